@@ -1,0 +1,71 @@
+namespace RenriDex.CoplanV202 {
+    using System.Xml.Serialization;
+    using System;
+    using System.Xml.Schema;
+    using System.Web.Services;
+    using System.Web.Services.Protocols;
+    
+    /// <remarks/>
+    [System.SerializableAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/nfse.xsd", IncludeInSchema=false)]
+    public enum ItemsChoiceType3 {
+
+        /// <remarks/>
+        DataRecebimento,
+
+        /// <remarks/>
+        ListaMensagemRetorno,
+
+        /// <remarks/>
+        NumeroLote,
+
+        /// <remarks/>
+        Protocolo,
+    }
+
+    /// <remarks/>
+    [System.SerializableAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.w3.org/2000/09/xmldsig#", IncludeInSchema=false)]
+    public enum ItemsChoiceType2 {
+
+        /// <remarks/>
+        [System.Xml.Serialization.XmlEnumAttribute("##any:")]
+        Item,
+
+        /// <remarks/>
+        KeyName,
+
+        /// <remarks/>
+        KeyValue,
+
+        /// <remarks/>
+        MgmtData,
+
+        /// <remarks/>
+        PGPData,
+
+        /// <remarks/>
+        RetrievalMethod,
+
+        /// <remarks/>
+        SPKIData,
+
+        /// <remarks/>
+        X509Data,
+    }
+
+    /// <remarks/>
+    [System.SerializableAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/nfse.xsd", IncludeInSchema=false)]
+    public enum ItemChoiceType {
+
+        /// <remarks/>
+        Cnpj,
+
+        /// <remarks/>
+        Cpf,
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Xml;
+using System.Xml.Serialization;
+
+using RenriDex.FrameWork;
+
+namespace RenriDex.GoianiaGOV20
+{
+	[System.Diagnostics.DebuggerStepThroughAttribute()]
+	[System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+	[System.SerializableAttribute()]
+	[System.ComponentModel.DesignerCategoryAttribute("code")]
+	[System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://nfse.goiania.go.gov.br/xsd/nfse_gyn_v02.xsd")]
+	[System.Xml.Serialization.XmlRootAttribute(Namespace="http://nfse.goiania.go.gov.br/xsd/nfse_gyn_v02.xsd", IsNullable=false)]
+	public class ConsultarLoteRpsResposta {
+		
+		private sbyte situacaoField;
+		
+		private object itemField;
+		
+		/// <remarks/>
+		public sbyte Situacao {
+			get {
+				return this.situacaoField;
+			}
+			set {
+				this.situacaoField = value;
+			}
+		}
+
+		[System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
+		[System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetornoLote", typeof(ListaMensagemRetornoLote))]
+		[System.Xml.Serialization.XmlElementAttribute("ListaNfse", typeof(ConsultarLoteRpsRespostaListaNfse))]
+		public object Item {
+			get {
+				return this.itemField;
+			}
+			set {
+				this.itemField = value;
+			}
+		}
+	}
+}

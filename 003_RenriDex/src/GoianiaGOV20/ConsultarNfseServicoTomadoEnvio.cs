@@ -1,0 +1,103 @@
+using System;
+using System.Xml;
+using System.Xml.Serialization;
+
+namespace RenriDex.GoianiaGOV20
+{
+	[System.Diagnostics.DebuggerStepThroughAttribute()]
+	[System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+	[System.SerializableAttribute()]
+	[System.ComponentModel.DesignerCategoryAttribute("code")]
+	[System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://nfse.goiania.go.gov.br/xsd/nfse_gyn_v02.xsd")]
+	[System.Xml.Serialization.XmlRootAttribute(Namespace="http://nfse.goiania.go.gov.br/xsd/nfse_gyn_v02.xsd", IsNullable=false)]
+	public class ConsultarNfseServicoTomadoEnvio {
+		
+		private tcIdentificacaoConsulente consulenteField;
+		
+		private string numeroNfseField;
+		
+		private object itemField;
+		
+		private tcIdentificacaoPrestador prestadorField;
+		
+		private tcIdentificacaoTomador tomadorField;
+		
+		private tcIdentificacaoIntermediario intermediarioField;
+		
+		private string paginaField;
+		
+		/// <remarks/>
+		public tcIdentificacaoConsulente Consulente {
+			get {
+				return this.consulenteField;
+			}
+			set {
+				this.consulenteField = value;
+			}
+		}
+		
+		/// <remarks/>
+		[System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
+		public string NumeroNfse {
+			get {
+				return this.numeroNfseField;
+			}
+			set {
+				this.numeroNfseField = value;
+			}
+		}
+		
+		/// <remarks/>
+		[System.Xml.Serialization.XmlElementAttribute("PeriodoCompetencia", typeof(ConsultarNfseServicoTomadoEnvioPeriodoCompetencia))]
+		[System.Xml.Serialization.XmlElementAttribute("PeriodoEmissao", typeof(ConsultarNfseServicoTomadoEnvioPeriodoEmissao))]
+		public object Item {
+			get {
+				return this.itemField;
+			}
+			set {
+				this.itemField = value;
+			}
+		}
+		
+		/// <remarks/>
+		public tcIdentificacaoPrestador Prestador {
+			get {
+				return this.prestadorField;
+			}
+			set {
+				this.prestadorField = value;
+			}
+		}
+		
+		/// <remarks/>
+		public tcIdentificacaoTomador Tomador {
+			get {
+				return this.tomadorField;
+			}
+			set {
+				this.tomadorField = value;
+			}
+		}
+		
+		/// <remarks/>
+		public tcIdentificacaoIntermediario Intermediario {
+			get {
+				return this.intermediarioField;
+			}
+			set {
+				this.intermediarioField = value;
+			}
+		}
+		
+		/// <remarks/>
+		[System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
+		public string Pagina {
+			get {
+				return this.paginaField;
+			}
+			set {
+				this.paginaField = value;
+			}
+		}
+	}
+}

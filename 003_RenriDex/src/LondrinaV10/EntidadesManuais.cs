@@ -1,0 +1,4 @@
+namespace RenriDex.LondrinaV10
+{
+    using FrameWork;
+}
