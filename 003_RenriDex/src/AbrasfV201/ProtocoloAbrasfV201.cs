@@ -7,13 +7,6 @@ using System.Web.Services;
 using System.Web.Services.Protocols;
 using log4net;
 
-using RenriDex.Conversores;
-using RenriDex.Exceptions;
-using RenriDex.Framework;
-using RenriDex.Geral;
-using RenriDex.Servicos;
-using RenriDex.Xml.XmlAssinado;
-using RenriDex.Servicos.Interfaces;
 using RenriDex.GeNfeV10;
 using RenriDex.FrameWork;
 

@@ -4,7 +4,6 @@ using System.Diagnostics.Contracts;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using log4net;
-using RenriDex.CNetEssencial;
 using RenriDex.Entidades;
 using RenriDex.Entidades.Generico;
 using RenriDex.FrameWork;

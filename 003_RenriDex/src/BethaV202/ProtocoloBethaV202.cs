@@ -8,8 +8,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using log4net;
 
-using RenriDex.Framework;
-using RenriDex.BethaV202.Servicos;
 using SharedUtils;
 using RenriDex.FrameWork;
 using System.ServiceModel;

@@ -4,7 +4,6 @@ namespace RenriDex.CoplanV202
     using FrameWork;
     using log4net;
     using SharedUtils;
-    using Main;
     using System;
     using System.Globalization;
     using System.IO;

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using log4net;
-using Main.DllAppSettings;
-using ProjetoBase;
 using RenriDex.Entidades;
 using RenriDex.FrameWork;
 using RenriDex.wsFiorilliV21;

@@ -7,8 +7,6 @@ namespace RenriDex.FrameWork {
 
     using log4net;
 
-    using RenriDex.FrameWork.Properties;
-
     using SharedUtils;
 
     using ImageDrawing = System.Drawing.Image;

@@ -1289,7 +1289,7 @@ namespace RenriDex.FrameWork
                                 Log.Info(registro);
                                 // Last() requires that a GN31 item exists. That is true here
                                 // because registroAnterior was GN31, which always adds one.
-                                var itemServico = rps.ItensServico.Last();
+                                itemServico = rps.ItensServico.Last();
                                 rps.ItensServico.Remove(rps.ItensServico.Last());
                                 itemServico = InicializarContinuacaoLinhaGn31(itemServico, splitLinha);
                                 rps.ItensServico.Add(itemServico);

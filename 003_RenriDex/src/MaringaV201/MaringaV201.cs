@@ -5,14 +5,12 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using log4net;
-using Main;
 
 using RenriDex.AbrasfV201;
 using RenriDex.Entidades;
 using RenriDex.FrameWork;
 using RenriDex.wsMaringaV201;
 using SharedUtils;
-using Log = RenriDex.ProjetoBase.Log;
 using System.Web;
 using RenriDex.Entidades.Generico;
 

@@ -4,7 +4,6 @@ using RenriDex.FrameWork;
 using RenriDex.srValterelV10WSEntrada;
 using RenriDex.srValterelV10WSSaida;
 using RenriDex.srValterelV10WSUtil;
-using RenriDex.FrameWork.Poco;
 using SharedUtils;
 using System;
 using System.Collections;
@@ -16,7 +15,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.Threading;
 using System.Xml.Serialization;
-using Main.DllAppSettings;
 
 namespace RenriDex.ValterelV10
 {
@@ -169,7 +167,7 @@ namespace RenriDex.ValterelV10
                     //loading certificado
                     var cert = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint,
                         senhaCert,
-                        !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags),
+                        !string.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags),
                         out CertificadoUtils.SituacaoCertificado situacaoCertificado);
 
                     switch (situacaoCertificado)
@@ -286,7 +284,7 @@ namespace RenriDex.ValterelV10
                     //loading certificado
                     var cert = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint,
                         senhaCert,
-                        !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags),
+                        !string.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags),
                         out CertificadoUtils.SituacaoCertificado situacaoCertificado);
 
                     switch (situacaoCertificado)

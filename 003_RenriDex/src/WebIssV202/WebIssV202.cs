@@ -12,7 +12,6 @@ namespace RenriDex.WebIssV202
     using log4net;
 
     using RenriDex.AbrasfV201;
-    using RenriDex.ClassesAbrasfV202;
     using RenriDex.Entidades;
     using RenriDex.Entidades.Generico;
     using RenriDex.FrameWork;

@@ -1,0 +1,101 @@
+namespace RenriDex.Entidades
+{
+    using System.Collections.Generic;
+
+    public class RpsAbrasf
+    {
+        public string DataEmissao { get; set; }
+        public string Discriminacao { get; set; }
+        public string CodigoMunicipio { get; set; }
+        public string CodigoPaisV2 { get; set; }
+        public string MunicipioIncidenciaV2 { get; set; }
+        public string NumeroProcessoV2 { get; set; }
+        public string IdRps { get; set; }
+        public string NaturezaOperacao { get; set; }
+        public string RegimeEspecialTributacao { get; set; }
+        public string OptanteSimplesNacional { get; set; }
+        public string IncentivadorCultural { get; set; }
+        public string Status { get; set; }
+        public string CompetenciaV2 { get; set; }
+        public string Num { get; set; }
+        public string Serie { get; set; }
+        public string Tipo { get; set; }
+        public string NumSubst { get; set; }
+        public string SerieSubst { get; set; }
+        public string TipoSubst { get; set; }
+        public string ItemListaServico { get; set; }
+        public string CodigoCnae { get; set; }
+        public string CodigoTributacaoMunicipio { get; set; }
+        public string ValorServicos { get; set; }
+        public string ValorDeducoes { get; set; }
+        public string ValorPis { get; set; }
+        public string ValorCofins { get; set; }
+        public string ValorInss { get; set; }
+        public string ValorIr { get; set; }
+        public string ValorCsll { get; set; }
+        public string IssRetido { get; set; }
+        public string ValorIss { get; set; }
+        public string ValorIssRetido { get; set; }
+        public string OutrasRetencoes { get; set; }
+        public string BaseCalculo { get; set; }
+        public string Aliquota { get; set; }
+        public string ValorLiquidoNfse { get; set; }
+        public string DescontoIncondicionado { get; set; }
+        public string DescontoCondicionado { get; set; }
+        public string ResponsavelRetencaoV2 { get; set; }
+        public string ExigibilidadeISSV2 { get; set; }
+        public string CpfCnpjPrestador { get; set; }
+        public string InscricaoPrestador { get; set; }
+        public string CpfCnpjTomador { get; set; }
+        public string InscricaoTomador { get; set; }
+        public string RazaoSocialTomador { get; set; }
+        public string InscricaoEstadualTomador { get; set; }
+        public string EnderecoTomador { get; set; }
+        public string NumeroEnderecoTomador { get; set; }
+        public string ComplementoTomador { get; set; }
+        public string BairroTomador { get; set; }
+        public string CodigoMunicipioTomador { get; set; }
+        public string UfTomador { get; set; }
+        public string CepTomador { get; set; }
+        public string CodigoPaisTomadorV2 { get; set; }
+        public string TelefoneTomador { get; set; }
+        public string EmailTomador { get; set; }
+        public string CpfCnpjIntermediario { get; set; }
+        public string RazaoSocialIntermediario { get; set; }
+        public string InscricaoIntermediario { get; set; }
+        public string CCCodigoObra { get; set; }
+        public string CCArt { get; set; }
+        public string Condicao { get; set; }
+        public string QtdParcelas { get; set; }
+        public string CaminhoLogoPdf { get; set; }
+        public string RodapeTextoLivre { get; set; }
+        public string RazaoSocialPrestador { get; set; }
+        public string EnderecoPrestador { get; set; }
+        public string MunicipioPrestador { get; set; }
+        public string UfPrestador { get; set; }
+        public string MunicipioTomador { get; set; }
+        public string UfTomadorDeprecate { get; set; }
+        public string TelefonePrestador { get; set; }
+        public string MunicipioPrestacao { get; set; }
+        public string DescricaoItemListaServico { get; set; }
+        public string DescricaoCnae { get; set; }
+        public string DescricaoNaturezaOperacao { get; set; }
+        public string CepPrestador { get; set; }
+        public string EmailPrestador { get; set; }
+        public string NumNFSe { get; set; }
+        public string CodVerificacao { get; set; }
+        public string DataEmissaoNfse { get; set; }
+        public string DataCancelamento { get; set; }
+        public string NumNFSeSubstituida { get; set; }
+        public string NomeCampo1 { get; set; }
+        public string DescricaoCampo1 { get; set; }
+        public string NomeCampo2 { get; set; }
+        public string DescricaoCampo2 { get; set; }
+        public string NomeCampo3 { get; set; }
+        public string DescricaoCampo3 { get; set; }
+        public string NomeCampo4 { get; set; }
+        public string DescricaoCampo4 { get; set; }
+
+        public List<ParcelaRpsAbrasf> ListaParcelaRpsAbrasfs { get; set; }
+    }
+}
