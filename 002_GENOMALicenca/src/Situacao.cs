@@ -2,7 +2,6 @@ namespace GENOMA.Licenca
 {
     using DAL;
     using Modelos;
-    using Modelos.Util;
     using System;
 
     public class Situacao

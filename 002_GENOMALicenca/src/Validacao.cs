@@ -7,6 +7,7 @@ namespace GENOMA.Licenca
     using Newtonsoft.Json;
     using System;
     using System.Collections.Generic;
+    using System.Configuration;
     using System.Linq;
     using System.Net.Http;
     using System.Windows.Forms;
@@ -161,7 +162,7 @@ namespace GENOMA.Licenca
 
             using (var cliente = new HttpClient())
             {
-                var ur = "http://api.fornecedor.example/api/boleto/Listar/?cnpj=" + cnpj;
+                var ur = (ConfigurationManager.AppSettings["ApiFornecedor"] ?? "http://api.fornecedor.example/") + "api/boleto/Listar/?cnpj=" + cnpj;
                 var json = cliente.GetStringAsync(ur);
                 return JsonConvert.DeserializeObject<IEnumerable<ClienteBoleto>>(json.Result);
             }
@@ -174,7 +175,7 @@ namespace GENOMA.Licenca
 
             using (var cliente = new HttpClient())
             {
-                var ur = "http://api.fornecedor.example/api/pessoas/ListarPorCNPJ/?cnpj=" + cnpj;
+                var ur = (ConfigurationManager.AppSettings["ApiFornecedor"] ?? "http://api.fornecedor.example/") + "api/pessoas/ListarPorCNPJ/?cnpj=" + cnpj;
                 var json = cliente.GetStringAsync(ur);
                 Clientes pess = JsonConvert.DeserializeObject<Clientes>(json.Result);
 

@@ -28,8 +28,6 @@ namespace RenriDex
       private const string AssemblyRenriDexFileName = @"RenriDex.dll";
       private const string UserRenriDexConfigFileName = @"UserRenriDex.config";
 
-      public static HandlerXmlConfig DllAppSettings;
-
       public static string DllPath { get; set; }
       public static string DllPathWeb { get; set; }
         public static string Ambiente; 

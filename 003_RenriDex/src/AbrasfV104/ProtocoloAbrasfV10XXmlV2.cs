@@ -5,7 +5,6 @@ using SharedUtils;
 using nsNotaCariocaV10;
 using RenriDex.FrameWork;
 using System.Xml.Serialization;
-using SharedUtils.c14n;
 
 namespace RenriDex.AbrasfV104
 {

@@ -1,5 +1,4 @@
 using log4net;
-using Main.DllAppSettings;
 using RenriDex.FrameWork;
 using RenriDex.FrameWork.nsHeaderBHISSV10;
 using RenriDex.wsBHISSV10;
@@ -273,7 +272,7 @@ namespace RenriDex.BHISSV10
                     SharedUtils.CertificadoUtils.SituacaoCertificado situacaoCertificado;
                     // The third argument is true whenever the X509KeyStorageFlags setting is
                     // non-blank. The setting's actual value is not passed along.
-                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     // Verificar a situação do Certificado e tomar as ações adequadas
                     if (situacaoCertificado != SharedUtils.CertificadoUtils.SituacaoCertificado.Normal)
@@ -365,7 +364,7 @@ namespace RenriDex.BHISSV10
 
                     // Carregar o certificado
                     SharedUtils.CertificadoUtils.SituacaoCertificado situacaoCertificado;
-                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     // Verificar a situação do Certificado e tomar as ações adequadas
                     if (situacaoCertificado != SharedUtils.CertificadoUtils.SituacaoCertificado.Normal)
@@ -470,7 +469,7 @@ namespace RenriDex.BHISSV10
 
                     // Carregar o certificado
                     SharedUtils.CertificadoUtils.SituacaoCertificado situacaoCertificado;
-                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     // Verificar a situação do Certificado e tomar as ações adequadas
                     if (situacaoCertificado != SharedUtils.CertificadoUtils.SituacaoCertificado.Normal)
@@ -567,7 +566,7 @@ namespace RenriDex.BHISSV10
 
                     // Carregar o certificado
                     SharedUtils.CertificadoUtils.SituacaoCertificado situacaoCertificado;
-                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     // Verificar a situação do Certificado e tomar as ações adequadas
                     if (situacaoCertificado != SharedUtils.CertificadoUtils.SituacaoCertificado.Normal)
@@ -699,7 +698,7 @@ namespace RenriDex.BHISSV10
 
                     // Carregar o certificado
                     SharedUtils.CertificadoUtils.SituacaoCertificado situacaoCertificado;
-                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     // Verificar a situação do Certificado e tomar as ações adequadas
                     if (situacaoCertificado != SharedUtils.CertificadoUtils.SituacaoCertificado.Normal)
@@ -821,7 +820,7 @@ namespace RenriDex.BHISSV10
 
                     // Carregar o certificado
                     SharedUtils.CertificadoUtils.SituacaoCertificado situacaoCertificado;
-                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                    X509Certificate2 clientCertificate = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     // Verificar a situação do Certificado e tomar as ações adequadas
                     if (situacaoCertificado != SharedUtils.CertificadoUtils.SituacaoCertificado.Normal)

@@ -17,6 +17,7 @@ using RenriDex.wsBethaRecepcionarV10;
 using SharedUtils;
 using ConsultarLoteRpsEnvio = RenriDex.wsBethaConsultarV10.ConsultarLoteRpsEnvio;
 using ConsultarSituacaoLoteRpsEnvio = RenriDex.wsBethaConsultarSituacaoV10.ConsultarSituacaoLoteRpsEnvio;
+using ProtocoloBethaV10 = RenriDex.FisslexV100.ProtocoloFisslexV100;
 
 #endregion
 

@@ -221,36 +221,6 @@ namespace RenriDex.BethaV202 {
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.betha.com.br/e-nota-contribuinte-ws")]
-    public class tcIdentificacaoOrgaoGerador {
-
-        private int codigoMunicipioField;
-
-        private string ufField;
-
-        public int CodigoMunicipio {
-            get {
-                return this.codigoMunicipioField;
-            }
-            set {
-                this.codigoMunicipioField = value;
-            }
-        }
-
-        public string Uf {
-            get {
-                return this.ufField;
-            }
-            set {
-                this.ufField = value;
-            }
-        }
-    }
-    
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.betha.com.br/e-nota-contribuinte-ws")]
     public class tcIdentificacaoRps {
 
         private string numeroField;
@@ -737,94 +707,6 @@ namespace RenriDex.BethaV202 {
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.betha.com.br/e-nota-contribuinte-ws")]
-    public class tcValoresNfse {
-
-        private decimal baseCalculoField;
-
-        private bool baseCalculoFieldSpecified;
-
-        private decimal aliquotaField;
-
-        private bool aliquotaFieldSpecified;
-
-        private decimal valorIssField;
-
-        private bool valorIssFieldSpecified;
-
-        private decimal valorLiquidoNfseField;
-
-        public decimal BaseCalculo {
-            get {
-                return this.baseCalculoField;
-            }
-            set {
-                this.baseCalculoField = value;
-            }
-        }
-
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public bool BaseCalculoSpecified {
-            get {
-                return this.baseCalculoFieldSpecified;
-            }
-            set {
-                this.baseCalculoFieldSpecified = value;
-            }
-        }
-
-        public decimal Aliquota {
-            get {
-                return this.aliquotaField;
-            }
-            set {
-                this.aliquotaField = value;
-            }
-        }
-
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public bool AliquotaSpecified {
-            get {
-                return this.aliquotaFieldSpecified;
-            }
-            set {
-                this.aliquotaFieldSpecified = value;
-            }
-        }
-
-        public decimal ValorIss {
-            get {
-                return this.valorIssField;
-            }
-            set {
-                this.valorIssField = value;
-            }
-        }
-
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public bool ValorIssSpecified {
-            get {
-                return this.valorIssFieldSpecified;
-            }
-            set {
-                this.valorIssFieldSpecified = value;
-            }
-        }
-
-        public decimal ValorLiquidoNfse {
-            get {
-                return this.valorLiquidoNfseField;
-            }
-            set {
-                this.valorLiquidoNfseField = value;
-            }
-        }
-    }
-    
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.betha.com.br/e-nota-contribuinte-ws")]
     public class tcDadosServico {
 
         private tcValoresDeclaracaoServico valoresField;
@@ -992,69 +874,6 @@ namespace RenriDex.BethaV202 {
             }
             set {
                 this.numeroProcessoField = value;
-            }
-        }
-    }
-    
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.betha.com.br/e-nota-contribuinte-ws")]
-    public class tcDadosPrestador {
-
-        private tcIdentificacaoPrestador identificacaoPrestadorField;
-
-        private string razaoSocialField;
-
-        private string nomeFantasiaField;
-
-        private tcEndereco enderecoField;
-
-        private tcContato contatoField;
-
-        public tcIdentificacaoPrestador IdentificacaoPrestador {
-            get {
-                return this.identificacaoPrestadorField;
-            }
-            set {
-                this.identificacaoPrestadorField = value;
-            }
-        }
-
-        public string RazaoSocial {
-            get {
-                return this.razaoSocialField;
-            }
-            set {
-                this.razaoSocialField = value;
-            }
-        }
-
-        public string NomeFantasia {
-            get {
-                return this.nomeFantasiaField;
-            }
-            set {
-                this.nomeFantasiaField = value;
-            }
-        }
-
-        public tcEndereco Endereco {
-            get {
-                return this.enderecoField;
-            }
-            set {
-                this.enderecoField = value;
-            }
-        }
-
-        public tcContato Contato {
-            get {
-                return this.contatoField;
-            }
-            set {
-                this.contatoField = value;
             }
         }
     }
@@ -1331,18 +1150,6 @@ namespace RenriDex.BethaV202 {
 
         private string nfseSubstituidaField;
 
-        private string outrasInformacoesField;
-
-        private tcValoresNfse valoresNfseField;
-
-        private decimal valorCreditoField;
-
-        private bool valorCreditoFieldSpecified;
-
-        private tcDadosPrestador prestadorServicoField;
-
-        private tcIdentificacaoOrgaoGerador orgaoGeradorField;
-
         private tcDeclaracaoPrestacaoServico declaracaoPrestacaoServicoField;
 
         private string idField;
@@ -1382,61 +1189,6 @@ namespace RenriDex.BethaV202 {
             }
             set {
                 this.nfseSubstituidaField = value;
-            }
-        }
-
-        public string OutrasInformacoes {
-            get {
-                return this.outrasInformacoesField;
-            }
-            set {
-                this.outrasInformacoesField = value;
-            }
-        }
-
-        public tcValoresNfse ValoresNfse {
-            get {
-                return this.valoresNfseField;
-            }
-            set {
-                this.valoresNfseField = value;
-            }
-        }
-
-        public decimal ValorCredito {
-            get {
-                return this.valorCreditoField;
-            }
-            set {
-                this.valorCreditoField = value;
-            }
-        }
-
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public bool ValorCreditoSpecified {
-            get {
-                return this.valorCreditoFieldSpecified;
-            }
-            set {
-                this.valorCreditoFieldSpecified = value;
-            }
-        }
-
-        public tcDadosPrestador PrestadorServico {
-            get {
-                return this.prestadorServicoField;
-            }
-            set {
-                this.prestadorServicoField = value;
-            }
-        }
-
-        public tcIdentificacaoOrgaoGerador OrgaoGerador {
-            get {
-                return this.orgaoGeradorField;
-            }
-            set {
-                this.orgaoGeradorField = value;
             }
         }
 
@@ -2358,18 +2110,7 @@ namespace RenriDex.BethaV202 {
     [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.betha.com.br/e-nota-contribuinte-ws", IsNullable=false)]
     public class ConsultarLoteRpsResposta {
 
-        private sbyte situacaoField;
-
         private object itemField;
-
-        public sbyte Situacao {
-            get {
-                return this.situacaoField;
-            }
-            set {
-                this.situacaoField = value;
-            }
-        }
 
         [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
         [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetornoLote", typeof(ListaMensagemRetornoLote))]

@@ -101,7 +101,7 @@ namespace RenriDex.wsBethaV202 {
         private string nfseDadosMsgField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseCabecMsg {
             get {
                 return this.nfseCabecMsgField;
@@ -112,7 +112,7 @@ namespace RenriDex.wsBethaV202 {
         }
         
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseDadosMsg {
             get {
                 return this.nfseDadosMsgField;
@@ -134,7 +134,7 @@ namespace RenriDex.wsBethaV202 {
         private string returnField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string @return {
             get {
                 return this.returnField;
@@ -158,7 +158,7 @@ namespace RenriDex.wsBethaV202 {
         private string nfseDadosMsgField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseCabecMsg {
             get {
                 return this.nfseCabecMsgField;
@@ -169,7 +169,7 @@ namespace RenriDex.wsBethaV202 {
         }
         
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseDadosMsg {
             get {
                 return this.nfseDadosMsgField;
@@ -191,7 +191,7 @@ namespace RenriDex.wsBethaV202 {
         private string returnField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string @return {
             get {
                 return this.returnField;
@@ -215,7 +215,7 @@ namespace RenriDex.wsBethaV202 {
         private string nfseDadosMsgField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseCabecMsg {
             get {
                 return this.nfseCabecMsgField;
@@ -226,7 +226,7 @@ namespace RenriDex.wsBethaV202 {
         }
         
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseDadosMsg {
             get {
                 return this.nfseDadosMsgField;
@@ -248,7 +248,7 @@ namespace RenriDex.wsBethaV202 {
         private string returnField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string @return {
             get {
                 return this.returnField;
@@ -272,7 +272,7 @@ namespace RenriDex.wsBethaV202 {
         private string nfseDadosMsgField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseCabecMsg {
             get {
                 return this.nfseCabecMsgField;
@@ -283,7 +283,7 @@ namespace RenriDex.wsBethaV202 {
         }
         
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseDadosMsg {
             get {
                 return this.nfseDadosMsgField;
@@ -305,7 +305,7 @@ namespace RenriDex.wsBethaV202 {
         private string returnField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string @return {
             get {
                 return this.returnField;
@@ -329,7 +329,7 @@ namespace RenriDex.wsBethaV202 {
         private string nfseDadosMsgField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseCabecMsg {
             get {
                 return this.nfseCabecMsgField;
@@ -340,7 +340,7 @@ namespace RenriDex.wsBethaV202 {
         }
         
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseDadosMsg {
             get {
                 return this.nfseDadosMsgField;
@@ -362,7 +362,7 @@ namespace RenriDex.wsBethaV202 {
         private string returnField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string @return {
             get {
                 return this.returnField;
@@ -386,7 +386,7 @@ namespace RenriDex.wsBethaV202 {
         private string nfseDadosMsgField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseCabecMsg {
             get {
                 return this.nfseCabecMsgField;
@@ -397,7 +397,7 @@ namespace RenriDex.wsBethaV202 {
         }
         
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string nfseDadosMsg {
             get {
                 return this.nfseDadosMsgField;
@@ -419,7 +419,7 @@ namespace RenriDex.wsBethaV202 {
         private string returnField;
 
         /// <remarks/>
-        System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string @return {
             get {
                 return this.returnField;

@@ -189,36 +189,6 @@ namespace RenriDex.ClassesAbrasfV202 {
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/nfse.xsd")]
-    public class tcIdentificacaoOrgaoGerador {
-
-        private int codigoMunicipioField;
-
-        private string ufField;
-
-        public int CodigoMunicipio {
-            get {
-                return this.codigoMunicipioField;
-            }
-            set {
-                this.codigoMunicipioField = value;
-            }
-        }
-
-        public string Uf {
-            get {
-                return this.ufField;
-            }
-            set {
-                this.ufField = value;
-            }
-        }
-    }
-    
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/nfse.xsd")]
     public class tcIdentificacaoRps {
 
         private string numeroField;
@@ -705,94 +675,6 @@ namespace RenriDex.ClassesAbrasfV202 {
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/nfse.xsd")]
-    public class tcValoresNfse {
-
-        private decimal baseCalculoField;
-
-        private bool baseCalculoFieldSpecified;
-
-        private decimal aliquotaField;
-
-        private bool aliquotaFieldSpecified;
-
-        private decimal valorIssField;
-
-        private bool valorIssFieldSpecified;
-
-        private decimal valorLiquidoNfseField;
-
-        public decimal BaseCalculo {
-            get {
-                return this.baseCalculoField;
-            }
-            set {
-                this.baseCalculoField = value;
-            }
-        }
-
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public bool BaseCalculoSpecified {
-            get {
-                return this.baseCalculoFieldSpecified;
-            }
-            set {
-                this.baseCalculoFieldSpecified = value;
-            }
-        }
-
-        public decimal Aliquota {
-            get {
-                return this.aliquotaField;
-            }
-            set {
-                this.aliquotaField = value;
-            }
-        }
-
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public bool AliquotaSpecified {
-            get {
-                return this.aliquotaFieldSpecified;
-            }
-            set {
-                this.aliquotaFieldSpecified = value;
-            }
-        }
-
-        public decimal ValorIss {
-            get {
-                return this.valorIssField;
-            }
-            set {
-                this.valorIssField = value;
-            }
-        }
-
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public bool ValorIssSpecified {
-            get {
-                return this.valorIssFieldSpecified;
-            }
-            set {
-                this.valorIssFieldSpecified = value;
-            }
-        }
-
-        public decimal ValorLiquidoNfse {
-            get {
-                return this.valorLiquidoNfseField;
-            }
-            set {
-                this.valorLiquidoNfseField = value;
-            }
-        }
-    }
-    
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/nfse.xsd")]
     public class tcDadosServico {
 
         private tcValoresDeclaracaoServico valoresField;
@@ -960,69 +842,6 @@ namespace RenriDex.ClassesAbrasfV202 {
             }
             set {
                 this.numeroProcessoField = value;
-            }
-        }
-    }
-    
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/nfse.xsd")]
-    public class tcDadosPrestador {
-
-        private tcIdentificacaoPrestador identificacaoPrestadorField;
-
-        private string razaoSocialField;
-
-        private string nomeFantasiaField;
-
-        private tcEndereco enderecoField;
-
-        private tcContato contatoField;
-
-        public tcIdentificacaoPrestador IdentificacaoPrestador {
-            get {
-                return this.identificacaoPrestadorField;
-            }
-            set {
-                this.identificacaoPrestadorField = value;
-            }
-        }
-
-        public string RazaoSocial {
-            get {
-                return this.razaoSocialField;
-            }
-            set {
-                this.razaoSocialField = value;
-            }
-        }
-
-        public string NomeFantasia {
-            get {
-                return this.nomeFantasiaField;
-            }
-            set {
-                this.nomeFantasiaField = value;
-            }
-        }
-
-        public tcEndereco Endereco {
-            get {
-                return this.enderecoField;
-            }
-            set {
-                this.enderecoField = value;
-            }
-        }
-
-        public tcContato Contato {
-            get {
-                return this.contatoField;
-            }
-            set {
-                this.contatoField = value;
             }
         }
     }
@@ -1299,18 +1118,6 @@ namespace RenriDex.ClassesAbrasfV202 {
 
         private string nfseSubstituidaField;
 
-        private string outrasInformacoesField;
-
-        private tcValoresNfse valoresNfseField;
-
-        private decimal valorCreditoField;
-
-        private bool valorCreditoFieldSpecified;
-
-        private tcDadosPrestador prestadorServicoField;
-
-        private tcIdentificacaoOrgaoGerador orgaoGeradorField;
-
         private tcDeclaracaoPrestacaoServico declaracaoPrestacaoServicoField;
 
         private string idField;
@@ -1350,61 +1157,6 @@ namespace RenriDex.ClassesAbrasfV202 {
             }
             set {
                 this.nfseSubstituidaField = value;
-            }
-        }
-
-        public string OutrasInformacoes {
-            get {
-                return this.outrasInformacoesField;
-            }
-            set {
-                this.outrasInformacoesField = value;
-            }
-        }
-
-        public tcValoresNfse ValoresNfse {
-            get {
-                return this.valoresNfseField;
-            }
-            set {
-                this.valoresNfseField = value;
-            }
-        }
-
-        public decimal ValorCredito {
-            get {
-                return this.valorCreditoField;
-            }
-            set {
-                this.valorCreditoField = value;
-            }
-        }
-
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public bool ValorCreditoSpecified {
-            get {
-                return this.valorCreditoFieldSpecified;
-            }
-            set {
-                this.valorCreditoFieldSpecified = value;
-            }
-        }
-
-        public tcDadosPrestador PrestadorServico {
-            get {
-                return this.prestadorServicoField;
-            }
-            set {
-                this.prestadorServicoField = value;
-            }
-        }
-
-        public tcIdentificacaoOrgaoGerador OrgaoGerador {
-            get {
-                return this.orgaoGeradorField;
-            }
-            set {
-                this.orgaoGeradorField = value;
             }
         }
 

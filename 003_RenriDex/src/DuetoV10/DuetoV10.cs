@@ -7,14 +7,13 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using log4net;
 using log4net.Config;
-using Main.DllAppSettings;
+using static RenriDex.Main;
 using RenriDex.Entidades;
 using RenriDex.Entidades.Generico;
 using RenriDex.FrameWork;
-using RenriDex.nsDuetoV10;
+using RenriDex.nsAbrasfV104;
 using RenriDex.wsDuetoV10;
 using SharedUtils;
-using SharedUtils.ConfigSection;
 
 namespace RenriDex.DuetoV10
 {

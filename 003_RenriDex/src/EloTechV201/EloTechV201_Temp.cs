@@ -9,7 +9,6 @@ using log4net;
 using RenriDex.Entidades.Generico;
 using RenriDex.FrameWork;
 using RenriDex.wsEloTechV201;
-using RenriDex.Entidades.Abrasf202;
 using SharedUtils;
 using ConvertUtils = SharedUtils.ConvertUtils;
 using ItemListaServico = RenriDex.Entidades.Generico.ItemServico;
@@ -17,7 +16,6 @@ using tcContato = RenriDex.wsEloTechV201.tcContato;
 using tcLoteRps = RenriDex.wsEloTechV201.tcLoteRps;
 using Rps = RenriDex.Entidades.Generico.Rps;
 using tcIdentificacaoRps = RenriDex.wsEloTechV201.tcIdentificacaoRps;
-using Path = RenriDex.FrameWork.Path;
 
 namespace RenriDex.EloTechV201
 {

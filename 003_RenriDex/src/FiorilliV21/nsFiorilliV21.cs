@@ -9,6 +9,7 @@
 
 namespace nsFiorilliV21 {
     using System.Xml.Serialization;
+    using System;
     
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
@@ -31,7 +32,7 @@ namespace nsFiorilliV21 {
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/nfse.xsd")]
     public partial class tcCpfCnpj {
         
-        private object itemField;
+        private string itemField;
         
         private ItemChoiceType itemElementNameField;
         
@@ -39,7 +40,7 @@ namespace nsFiorilliV21 {
         [System.Xml.Serialization.XmlElementAttribute("Cnpj", typeof(string))]
         [System.Xml.Serialization.XmlElementAttribute("Cpf", typeof(string))]
         [System.Xml.Serialization.XmlChoiceIdentifierAttribute("ItemElementName")]
-        public object Item {
+        public string Item {
             get {
                 return this.itemField;
             }

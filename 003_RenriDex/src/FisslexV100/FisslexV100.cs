@@ -8,7 +8,7 @@ using System.Threading;
 using System.Xml;
 using log4net;
 using log4net.Config;
-using ProjetoBase = Main.FrameWork.ProjetoBase;
+using ProjetoBase = RenriDex.ProjetoBase;
 using RenriDex.Entidades;
 using RenriDex.Entidades.Generico;
 using RenriDex.FrameWork;

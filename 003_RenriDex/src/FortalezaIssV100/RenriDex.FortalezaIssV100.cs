@@ -6,9 +6,7 @@ using System.Xml.Serialization;
 using System.Globalization;
 
 using log4net;
-using Main.DllAppSettings;
 using RenriDex.FrameWork;
-using NFeWebservicesEasy;
 using RenriDex.Entidades;
 using RenriDex.Entidades.Generico;
 using SharedUtils;

@@ -139,7 +139,7 @@ namespace RenriDex.FrameWork
                         case "CoplanV202":
                             return new CoplanV202.CoplanV202(codIbgeMunicipio);
                         case "EloTechV201":
-                            return new EloTechV201.EloTechV201(codIbgeMunicipio);
+                            return new EloTechV201.EloTechV201_Temp(codIbgeMunicipio);
                         case "GeNFeV10":
                             return new GeNfeV10.GeNfeV10(codIbgeMunicipio);
                         case "DuetoV10":

@@ -7,7 +7,6 @@ using System.ServiceModel;
 using System.Threading;
 using RenriDex.Entidades;
 using RenriDex.Entidades.Generico;
-using RenriDex.Entidades.Generico.NotasFiscais;
 using RenriDex.FrameWork;
 using SharedUtils;
 using RenriDex.wsGiapV10;

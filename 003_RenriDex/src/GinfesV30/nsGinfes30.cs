@@ -1307,64 +1307,6 @@ namespace nsGinfes30 {
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
-    public partial class tcIdentificacaoNfse {
-        
-        private string numeroField;
-        
-        private string cnpjField;
-        
-        private string inscricaoMunicipalField;
-        
-        private int codigoMunicipioField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
-        public string Numero {
-            get {
-                return this.numeroField;
-            }
-            set {
-                this.numeroField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public string Cnpj {
-            get {
-                return this.cnpjField;
-            }
-            set {
-                this.cnpjField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public string InscricaoMunicipal {
-            get {
-                return this.inscricaoMunicipalField;
-            }
-            set {
-                this.inscricaoMunicipalField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public int CodigoMunicipio {
-            get {
-                return this.codigoMunicipioField;
-            }
-            set {
-                this.codigoMunicipioField = value;
-            }
-        }
-    }
-
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
     public partial class tcInfNfse {
         
         private string numeroField;
@@ -1375,39 +1317,7 @@ namespace nsGinfes30 {
         
         private tcIdentificacaoRps identificacaoRpsField;
         
-        private System.DateTime dataEmissaoRpsField;
-        
-        private sbyte naturezaOperacaoField;
-        
-        private sbyte regimeEspecialTributacaoField;
-        
-        private bool regimeEspecialTributacaoFieldSpecified;
-        
-        private sbyte optanteSimplesNacionalField;
-        
-        private sbyte incentivadorCulturalField;
-        
-        private System.DateTime competenciaField;
-        
         private string nfseSubstituidaField;
-        
-        private string outrasInformacoesField;
-        
-        private tcDadosServico servicoField;
-        
-        private decimal valorCreditoField;
-        
-        private bool valorCreditoFieldSpecified;
-        
-        private tcDadosPrestador prestadorServicoField;
-        
-        private tcDadosTomador tomadorServicoField;
-        
-        private tcIdentificacaoIntermediarioServico intermediarioServicoField;
-        
-        private tcIdentificacaoOrgaoGerador orgaoGeradorField;
-        
-        private tcDadosConstrucaoCivil construcaoCivilField;
         
         private string idField;
         
@@ -1453,78 +1363,6 @@ namespace nsGinfes30 {
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute(DataType="date")]
-        public System.DateTime DataEmissaoRps {
-            get {
-                return this.dataEmissaoRpsField;
-            }
-            set {
-                this.dataEmissaoRpsField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public sbyte NaturezaOperacao {
-            get {
-                return this.naturezaOperacaoField;
-            }
-            set {
-                this.naturezaOperacaoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public sbyte RegimeEspecialTributacao {
-            get {
-                return this.regimeEspecialTributacaoField;
-            }
-            set {
-                this.regimeEspecialTributacaoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public bool RegimeEspecialTributacaoSpecified {
-            get {
-                return this.regimeEspecialTributacaoFieldSpecified;
-            }
-            set {
-                this.regimeEspecialTributacaoFieldSpecified = value;
-            }
-        }
-        
-        /// <remarks/>
-        public sbyte OptanteSimplesNacional {
-            get {
-                return this.optanteSimplesNacionalField;
-            }
-            set {
-                this.optanteSimplesNacionalField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public sbyte IncentivadorCultural {
-            get {
-                return this.incentivadorCulturalField;
-            }
-            set {
-                this.incentivadorCulturalField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public System.DateTime Competencia {
-            get {
-                return this.competenciaField;
-            }
-            set {
-                this.competenciaField = value;
-            }
-        }
-        
-        /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
         public string NfseSubstituida {
             get {
@@ -1532,97 +1370,6 @@ namespace nsGinfes30 {
             }
             set {
                 this.nfseSubstituidaField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public string OutrasInformacoes {
-            get {
-                return this.outrasInformacoesField;
-            }
-            set {
-                this.outrasInformacoesField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public tcDadosServico Servico {
-            get {
-                return this.servicoField;
-            }
-            set {
-                this.servicoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public decimal ValorCredito {
-            get {
-                return this.valorCreditoField;
-            }
-            set {
-                this.valorCreditoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public bool ValorCreditoSpecified {
-            get {
-                return this.valorCreditoFieldSpecified;
-            }
-            set {
-                this.valorCreditoFieldSpecified = value;
-            }
-        }
-        
-        /// <remarks/>
-        public tcDadosPrestador PrestadorServico {
-            get {
-                return this.prestadorServicoField;
-            }
-            set {
-                this.prestadorServicoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public tcDadosTomador TomadorServico {
-            get {
-                return this.tomadorServicoField;
-            }
-            set {
-                this.tomadorServicoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public tcIdentificacaoIntermediarioServico IntermediarioServico {
-            get {
-                return this.intermediarioServicoField;
-            }
-            set {
-                this.intermediarioServicoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public tcIdentificacaoOrgaoGerador OrgaoGerador {
-            get {
-                return this.orgaoGeradorField;
-            }
-            set {
-                this.orgaoGeradorField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public tcDadosConstrucaoCivil ConstrucaoCivil {
-            get {
-                return this.construcaoCivilField;
-            }
-            set {
-                this.construcaoCivilField = value;
             }
         }
         
@@ -1655,73 +1402,6 @@ namespace nsGinfes30 {
             }
             set {
                 this.infNfseField = value;
-            }
-        }
-    }
-
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
-    public partial class tcInfPedidoCancelamento {
-        
-        private tcIdentificacaoNfse identificacaoNfseField;
-        
-        private string codigoCancelamentoField;
-        
-        private string idField;
-        
-        /// <remarks/>
-        public tcIdentificacaoNfse IdentificacaoNfse {
-            get {
-                return this.identificacaoNfseField;
-            }
-            set {
-                this.identificacaoNfseField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public string CodigoCancelamento {
-            get {
-                return this.codigoCancelamentoField;
-            }
-            set {
-                this.codigoCancelamentoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
-        public string Id {
-            get {
-                return this.idField;
-            }
-            set {
-                this.idField = value;
-            }
-        }
-    }
-
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
-    public partial class tcPedidoCancelamento {
-        
-        private tcInfPedidoCancelamento infPedidoCancelamentoField;
-        
-        /// <remarks/>
-        public tcInfPedidoCancelamento InfPedidoCancelamento {
-            get {
-                return this.infPedidoCancelamentoField;
-            }
-            set {
-                this.infPedidoCancelamentoField = value;
             }
         }
     }
@@ -1767,21 +1447,9 @@ namespace nsGinfes30 {
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
     public partial class tcConfirmacaoCancelamento {
         
-        private tcPedidoCancelamento pedidoField;
-        
         private tcInfConfirmacaoCancelamento infConfirmacaoCancelamentoField;
         
         private string idField;
-        
-        /// <remarks/>
-        public tcPedidoCancelamento Pedido {
-            get {
-                return this.pedidoField;
-            }
-            set {
-                this.pedidoField = value;
-            }
-        }
         
         /// <remarks/>
         public tcInfConfirmacaoCancelamento InfConfirmacaoCancelamento {

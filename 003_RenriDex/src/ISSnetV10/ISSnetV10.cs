@@ -14,7 +14,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Xml.Schema;
-using RenriDex.Main;
 using log4net;
 using SharedUtils;
 using RenriDex.FrameWork; 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using SharedUtils;
 using RenriDex.FrameWork;
-using nsISSnetV10;
+using RenriDex.nsISSnetV10;
 
 namespace RenriDex.ISSnetV10
 {

@@ -84,7 +84,7 @@ namespace RenriDex.wsLondrinaV10 {
         public string valor;
         
         /// <remarks/>
-        public string base;
+        public string @base;
         
         /// <remarks/>
         public string descricaoNF;

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Web.Services;
 using log4net;
-using Main.DllAppSettings;
 using RenriDex.AbrasfV201;
 using RenriDex.Entidades;
 using RenriDex.Entidades.Generico;

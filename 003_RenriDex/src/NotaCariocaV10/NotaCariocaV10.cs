@@ -9,7 +9,6 @@ using RenriDex.Entidades.Generico;
 using RenriDex.FrameWork;
 using RenriDex.wsNotaCariocaV10;
 using SharedUtils;
-using Main.DllAppSettings;
 using log4net;
 using nsNotaCariocaV10;
 
@@ -271,7 +270,7 @@ namespace RenriDex.NotaCariocaV10
 
                     CertificadoUtils.SituacaoCertificado situacaoCertificado;
                     X509Certificate2 X509CertificadoCliente = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint,
-                        senha, !String.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                        senha, !String.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     if (situacaoCertificado != CertificadoUtils.SituacaoCertificado.Ok)
                     {
@@ -347,7 +346,7 @@ namespace RenriDex.NotaCariocaV10
 
                     CertificadoUtils.SituacaoCertificado situacaoCertificado;
                     X509Certificate2 X509CertificadoCliente = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint,
-                        senha, !String.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                        senha, !String.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     if (situacaoCertificado != CertificadoUtils.SituacaoCertificado.Ok)
                     {
@@ -434,7 +433,7 @@ namespace RenriDex.NotaCariocaV10
 
                     CertificadoUtils.SituacaoCertificado situacaoCertificado;
                     X509Certificate2 X509CertificadoCliente = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint,
-                        senha, !String.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                        senha, !String.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     if (situacaoCertificado != CertificadoUtils.SituacaoCertificado.Ok)
                     {
@@ -519,7 +518,7 @@ namespace RenriDex.NotaCariocaV10
 
                     CertificadoUtils.SituacaoCertificado situacaoCertificado;
                     X509Certificate2 X509CertificadoCliente = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint,
-                        senha, !String.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                        senha, !String.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     if (situacaoCertificado != CertificadoUtils.SituacaoCertificado.Ok)
                     {
@@ -631,7 +630,7 @@ namespace RenriDex.NotaCariocaV10
 
                     CertificadoUtils.SituacaoCertificado situacaoCertificado;
                     X509Certificate2 X509CertificadoCliente = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint,
-                    senha, !String.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                    senha, !String.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     if (situacaoCertificado != CertificadoUtils.SituacaoCertificado.Ok)
                     {
@@ -729,7 +728,7 @@ namespace RenriDex.NotaCariocaV10
 
                     CertificadoUtils.SituacaoCertificado situacaoCertificado;
                     X509Certificate2 X509CertificadoCliente = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint,
-                        senha, !String.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                        senha, !String.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     if (situacaoCertificado != CertificadoUtils.SituacaoCertificado.Ok)
                     {
@@ -805,7 +804,7 @@ namespace RenriDex.NotaCariocaV10
 
                     CertificadoUtils.SituacaoCertificado situacaoCertificado;
                     X509Certificate2 X509CertificadoCliente = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint,
-                        senha, !String.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
+                        senha, !String.IsNullOrWhiteSpace(Main.DllAppSettings.AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
                     if (situacaoCertificado != CertificadoUtils.SituacaoCertificado.Ok)
                     {

@@ -6,7 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using log4net;
 using log4net.Config;
-using Main;
 using RenriDex.Entidades;
 using SharedUtils;
 using RenriDex.FrameWork;

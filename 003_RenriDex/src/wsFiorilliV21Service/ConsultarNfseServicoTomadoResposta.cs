@@ -9,6 +9,7 @@
 
 namespace RenriDex.wsFiorilliV21Service {
     using System.Xml.Serialization;
+    using System;
     
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]

@@ -24,6 +24,9 @@ namespace RenriDex.Entidades.Generico
         public string AliquotaInss { get; set; }
         public string AliquotaIr { get; set; }
         public string AliquotaCsll { get; set; }
+        public string ValorCargaTributaria { get; set; }
+        public string PercentualCargaTributaria { get; set; }
+        public string FonteCargaTributaria { get; set; }
 
         public List<Deducao> Deducoes { get; set; }
 
