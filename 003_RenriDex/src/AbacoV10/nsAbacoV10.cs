@@ -272,8 +272,6 @@ namespace nsAbacoV10 {
         
         private tcInfPedidoCancelamento infPedidoCancelamentoField;
         
-        private System.Xml.XmlElement signatureField;
-        
         /// <remarks/>
         public tcInfPedidoCancelamento InfPedidoCancelamento {
             get {
@@ -281,17 +279,6 @@ namespace nsAbacoV10 {
             }
             set {
                 this.infPedidoCancelamentoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute(Name="Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
-            get {
-                return this.signatureField;
-            }
-            set {
-                this.signatureField = value;
             }
         }
     }
@@ -347,328 +334,11 @@ namespace nsAbacoV10 {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    public partial class tcCompNfse {
-        
-        private tcNfse nfseField;
-        
-        private tcCancelamentoNfse nfseCancelamentoField;
-        
-        private tcSubstituicaoNfse nfseSubstituicaoField;
-        
-        /// <remarks/>
-        public tcNfse Nfse {
-            get {
-                return this.nfseField;
-            }
-            set {
-                this.nfseField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public tcCancelamentoNfse NfseCancelamento {
-            get {
-                return this.nfseCancelamentoField;
-            }
-            set {
-                this.nfseCancelamentoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public tcSubstituicaoNfse NfseSubstituicao {
-            get {
-                return this.nfseSubstituicaoField;
-            }
-            set {
-                this.nfseSubstituicaoField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    public partial class tcNfse {
-        
-        private tcInfNfse infNfseField;
-        
-        /// <remarks/>
-        public tcInfNfse InfNfse {
-            get {
-                return this.infNfseField;
-            }
-            set {
-                this.infNfseField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    public partial class tcInfNfse {
-        
-        private string numeroField;
-        
-        private string codigoVerificacaoField;
-        
-        private System.DateTime dataEmissaoField;
-        
-        private tcIdentificacaoRps identificacaoRpsField;
-        
-        private string nfseSubstituidaField;
-        
-        private string idField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
-        public string Numero {
-            get {
-                return this.numeroField;
-            }
-            set {
-                this.numeroField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public string CodigoVerificacao {
-            get {
-                return this.codigoVerificacaoField;
-            }
-            set {
-                this.codigoVerificacaoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public System.DateTime DataEmissao {
-            get {
-                return this.dataEmissaoField;
-            }
-            set {
-                this.dataEmissaoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public tcIdentificacaoRps IdentificacaoRps {
-            get {
-                return this.identificacaoRpsField;
-            }
-            set {
-                this.identificacaoRpsField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
-        public string NfseSubstituida {
-            get {
-                return this.nfseSubstituidaField;
-            }
-            set {
-                this.nfseSubstituidaField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
-        public string id {
-            get {
-                return this.idField;
-            }
-            set {
-                this.idField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    public partial class tcCancelamentoNfse {
-        
-        private tcConfirmacaoCancelamento confirmacaoField;
-        
-        /// <remarks/>
-        public tcConfirmacaoCancelamento Confirmacao {
-            get {
-                return this.confirmacaoField;
-            }
-            set {
-                this.confirmacaoField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    public partial class tcConfirmacaoCancelamento {
-        
-        private tcPedidoCancelamento pedidoField;
-        
-        private System.DateTime dataHoraCancelamentoField;
-        
-        /// <remarks/>
-        public tcPedidoCancelamento Pedido {
-            get {
-                return this.pedidoField;
-            }
-            set {
-                this.pedidoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public System.DateTime DataHoraCancelamento {
-            get {
-                return this.dataHoraCancelamentoField;
-            }
-            set {
-                this.dataHoraCancelamentoField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    public partial class tcSubstituicaoNfse {
-        
-        private tcInfSubstituicaoNfse substituicaoNfseField;
-        
-        /// <remarks/>
-        public tcInfSubstituicaoNfse SubstituicaoNfse {
-            get {
-                return this.substituicaoNfseField;
-            }
-            set {
-                this.substituicaoNfseField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    public partial class tcInfSubstituicaoNfse {
-        
-        private string nfseSubstituidoraField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
-        public string NfseSubstituidora {
-            get {
-                return this.nfseSubstituidoraField;
-            }
-            set {
-                this.nfseSubstituidoraField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    public partial class tcMensagemRetorno {
-        
-        private string codigoField;
-        
-        private string mensagemField;
-        
-        private string correcaoField;
-        
-        /// <remarks/>
-        public string Codigo {
-            get {
-                return this.codigoField;
-            }
-            set {
-                this.codigoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public string Mensagem {
-            get {
-                return this.mensagemField;
-            }
-            set {
-                this.mensagemField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public string Correcao {
-            get {
-                return this.correcaoField;
-            }
-            set {
-                this.correcaoField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
-    public partial class ListaMensagemRetorno {
-        
-        private tcMensagemRetorno[] mensagemRetornoField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno")]
-        public tcMensagemRetorno[] MensagemRetorno {
-            get {
-                return this.mensagemRetornoField;
-            }
-            set {
-                this.mensagemRetornoField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
     [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
     public partial class EnviarLoteRpsEnvio {
         
         private tcLoteRps loteRpsField;
-        
-        private System.Xml.XmlElement signatureField;
         
         /// <remarks/>
         public tcLoteRps LoteRps {
@@ -677,17 +347,6 @@ namespace nsAbacoV10 {
             }
             set {
                 this.loteRpsField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute(Name="Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
-            get {
-                return this.signatureField;
-            }
-            set {
-                this.signatureField = value;
             }
         }
     }
@@ -787,8 +446,6 @@ namespace nsAbacoV10 {
         
         private tcInfRps infRpsField;
         
-        private System.Xml.XmlElement signatureField;
-        
         /// <remarks/>
         public tcInfRps InfRps {
             get {
@@ -796,17 +453,6 @@ namespace nsAbacoV10 {
             }
             set {
                 this.infRpsField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute(Name="Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
-            get {
-                return this.signatureField;
-            }
-            set {
-                this.signatureField = value;
             }
         }
     }
@@ -981,7 +627,6 @@ namespace nsAbacoV10 {
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("ConstrucaoCivil")]
         public tcDadosConstrucaoCivil ContrucaoCivil {
             get {
                 return this.contrucaoCivilField;
@@ -1729,46 +1374,6 @@ namespace nsAbacoV10 {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
     [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
-    public partial class EnviarLoteRpsResposta {
-        
-        private object[] itemsField;
-        
-        private ItemsChoiceType3[] itemsElementNameField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("DataRecebimento", typeof(System.DateTime))]
-        [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
-        [System.Xml.Serialization.XmlElementAttribute("NumeroLote", typeof(string), DataType="nonNegativeInteger")]
-        [System.Xml.Serialization.XmlElementAttribute("Protocolo", typeof(string))]
-        [System.Xml.Serialization.XmlChoiceIdentifierAttribute("ItemsElementName")]
-        public object[] Items {
-            get {
-                return this.itemsField;
-            }
-            set {
-                this.itemsField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public ItemsChoiceType3[] ItemsElementName {
-            get {
-                return this.itemsElementNameField;
-            }
-            set {
-                this.itemsElementNameField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
     public partial class ConsultarSituacaoLoteRpsEnvio {
         
         private tcIdentificacaoPrestador prestadorField;
@@ -1792,31 +1397,6 @@ namespace nsAbacoV10 {
             }
             set {
                 this.protocoloField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
-    public partial class ConsultarSituacaoLoteRpsResposta {
-        
-        private object[] itemsField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
-        [System.Xml.Serialization.XmlElementAttribute("NumeroLote", typeof(string), DataType="nonNegativeInteger")]
-        [System.Xml.Serialization.XmlElementAttribute("Situacao", typeof(sbyte))]
-        public object[] Items {
-            get {
-                return this.itemsField;
-            }
-            set {
-                this.itemsField = value;
             }
         }
     }
@@ -1862,30 +1442,6 @@ namespace nsAbacoV10 {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
     [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
-    public partial class ConsultarNfseRpsResposta {
-        
-        private object itemField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("CompNfse", typeof(tcCompNfse))]
-        [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
-        public object Item {
-            get {
-                return this.itemField;
-            }
-            set {
-                this.itemField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
     public partial class ConsultarLoteRpsEnvio {
         
         private tcIdentificacaoPrestador prestadorField;
@@ -1909,52 +1465,6 @@ namespace nsAbacoV10 {
             }
             set {
                 this.protocoloField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
-    public partial class ConsultarLoteRpsResposta {
-        
-        private object itemField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
-        [System.Xml.Serialization.XmlElementAttribute("ListaNfse", typeof(ConsultarLoteRpsRespostaListaNfse))]
-        public object Item {
-            get {
-                return this.itemField;
-            }
-            set {
-                this.itemField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
-    public partial class ConsultarLoteRpsRespostaListaNfse {
-        
-        private tcCompNfse[] compNfseField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("CompNfse")]
-        public tcCompNfse[] CompNfse {
-            get {
-                return this.compNfseField;
-            }
-            set {
-                this.compNfseField = value;
             }
         }
     }
@@ -2092,6 +1602,443 @@ namespace nsAbacoV10 {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    public partial class tcCompNfse {
+        
+        private tcNfse nfseField;
+        
+        private tcCancelamentoNfse nfseCancelamentoField;
+        
+        private tcSubstituicaoNfse nfseSubstituicaoField;
+        
+        /// <remarks/>
+        public tcNfse Nfse {
+            get {
+                return this.nfseField;
+            }
+            set {
+                this.nfseField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public tcCancelamentoNfse NfseCancelamento {
+            get {
+                return this.nfseCancelamentoField;
+            }
+            set {
+                this.nfseCancelamentoField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public tcSubstituicaoNfse NfseSubstituicao {
+            get {
+                return this.nfseSubstituicaoField;
+            }
+            set {
+                this.nfseSubstituicaoField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    public partial class tcNfse {
+        
+        private tcInfNfse infNfseField;
+        
+        /// <remarks/>
+        public tcInfNfse InfNfse {
+            get {
+                return this.infNfseField;
+            }
+            set {
+                this.infNfseField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    public partial class tcInfNfse {
+        
+        private string numeroField;
+        
+        private string codigoVerificacaoField;
+        
+        private System.DateTime dataEmissaoField;
+        
+        private tcIdentificacaoRps identificacaoRpsField;
+        
+        private string nfseSubstituidaField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
+        public string Numero {
+            get {
+                return this.numeroField;
+            }
+            set {
+                this.numeroField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public string CodigoVerificacao {
+            get {
+                return this.codigoVerificacaoField;
+            }
+            set {
+                this.codigoVerificacaoField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public System.DateTime DataEmissao {
+            get {
+                return this.dataEmissaoField;
+            }
+            set {
+                this.dataEmissaoField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public tcIdentificacaoRps IdentificacaoRps {
+            get {
+                return this.identificacaoRpsField;
+            }
+            set {
+                this.identificacaoRpsField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
+        public string NfseSubstituida {
+            get {
+                return this.nfseSubstituidaField;
+            }
+            set {
+                this.nfseSubstituidaField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    public partial class tcCancelamentoNfse {
+        
+        private tcConfirmacaoCancelamento confirmacaoField;
+        
+        /// <remarks/>
+        public tcConfirmacaoCancelamento Confirmacao {
+            get {
+                return this.confirmacaoField;
+            }
+            set {
+                this.confirmacaoField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    public partial class tcConfirmacaoCancelamento {
+        
+        private tcPedidoCancelamento pedidoField;
+        
+        private System.DateTime dataHoraCancelamentoField;
+        
+        /// <remarks/>
+        public tcPedidoCancelamento Pedido {
+            get {
+                return this.pedidoField;
+            }
+            set {
+                this.pedidoField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public System.DateTime DataHoraCancelamento {
+            get {
+                return this.dataHoraCancelamentoField;
+            }
+            set {
+                this.dataHoraCancelamentoField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    public partial class tcSubstituicaoNfse {
+        
+        private tcInfSubstituicaoNfse substituicaoNfseField;
+        
+        /// <remarks/>
+        public tcInfSubstituicaoNfse SubstituicaoNfse {
+            get {
+                return this.substituicaoNfseField;
+            }
+            set {
+                this.substituicaoNfseField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    public partial class tcInfSubstituicaoNfse {
+        
+        private string nfseSubstituidoraField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
+        public string NfseSubstituidora {
+            get {
+                return this.nfseSubstituidoraField;
+            }
+            set {
+                this.nfseSubstituidoraField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    public partial class tcMensagemRetorno {
+        
+        private string codigoField;
+        
+        private string mensagemField;
+        
+        private string correcaoField;
+        
+        /// <remarks/>
+        public string Codigo {
+            get {
+                return this.codigoField;
+            }
+            set {
+                this.codigoField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public string Mensagem {
+            get {
+                return this.mensagemField;
+            }
+            set {
+                this.mensagemField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public string Correcao {
+            get {
+                return this.correcaoField;
+            }
+            set {
+                this.correcaoField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
+    public partial class ListaMensagemRetorno {
+        
+        private tcMensagemRetorno[] mensagemRetornoField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno")]
+        public tcMensagemRetorno[] MensagemRetorno {
+            get {
+                return this.mensagemRetornoField;
+            }
+            set {
+                this.mensagemRetornoField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
+    public partial class EnviarLoteRpsResposta {
+        
+        private object[] itemsField;
+        
+        private ItemsChoiceType3[] itemsElementNameField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("DataRecebimento", typeof(System.DateTime))]
+        [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
+        [System.Xml.Serialization.XmlElementAttribute("NumeroLote", typeof(string), DataType="nonNegativeInteger")]
+        [System.Xml.Serialization.XmlElementAttribute("Protocolo", typeof(string))]
+        [System.Xml.Serialization.XmlChoiceIdentifierAttribute("ItemsElementName")]
+        public object[] Items {
+            get {
+                return this.itemsField;
+            }
+            set {
+                this.itemsField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlIgnoreAttribute()]
+        public ItemsChoiceType3[] ItemsElementName {
+            get {
+                return this.itemsElementNameField;
+            }
+            set {
+                this.itemsElementNameField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
+    public partial class ConsultarSituacaoLoteRpsResposta {
+        
+        private object[] itemsField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
+        [System.Xml.Serialization.XmlElementAttribute("NumeroLote", typeof(string), DataType="nonNegativeInteger")]
+        [System.Xml.Serialization.XmlElementAttribute("Situacao", typeof(sbyte))]
+        public object[] Items {
+            get {
+                return this.itemsField;
+            }
+            set {
+                this.itemsField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
+    public partial class ConsultarNfseRpsResposta {
+        
+        private object itemField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("CompNfse", typeof(tcCompNfse))]
+        [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
+        public object Item {
+            get {
+                return this.itemField;
+            }
+            set {
+                this.itemField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
+    public partial class ConsultarLoteRpsResposta {
+        
+        private object itemField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
+        [System.Xml.Serialization.XmlElementAttribute("ListaNfse", typeof(ConsultarLoteRpsRespostaListaNfse))]
+        public object Item {
+            get {
+                return this.itemField;
+            }
+            set {
+                this.itemField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
+    public partial class ConsultarLoteRpsRespostaListaNfse {
+        
+        private tcCompNfse[] compNfseField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("CompNfse")]
+        public tcCompNfse[] CompNfse {
+            get {
+                return this.compNfseField;
+            }
+            set {
+                this.compNfseField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd")]
     [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IsNullable=false)]
     public partial class CancelarNfseResposta {
@@ -2115,19 +2062,6 @@ namespace nsAbacoV10 {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
     [System.SerializableAttribute()]
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IncludeInSchema=false)]
-    public enum ItemChoiceType {
-        
-        /// <remarks/>
-        Cnpj,
-        
-        /// <remarks/>
-        Cpf,
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
-    [System.SerializableAttribute()]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IncludeInSchema=false)]
     public enum ItemsChoiceType3 {
         
         /// <remarks/>
@@ -2141,5 +2075,18 @@ namespace nsAbacoV10 {
         
         /// <remarks/>
         Protocolo,
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd", IncludeInSchema=false)]
+    public enum ItemChoiceType {
+        
+        /// <remarks/>
+        Cnpj,
+        
+        /// <remarks/>
+        Cpf,
     }
 }

@@ -1191,7 +1191,7 @@ namespace RenriDex.BHISSV10
                     {
                         IdentificacaoIntermediario = new nsBHISSV10.tcIdentificacaoIntermediario()
                         {
-                            CpfCnpj = { Item = rps.CpfCnpjIntermediario }
+                            CpfCnpj = new nsBHISSV10.tcCpfCnpj { Item = rps.CpfCnpjIntermediario }
                         }
                     };
                     if (!string.IsNullOrEmpty(rps.RazaoSocialIntermediario))
@@ -1486,7 +1486,7 @@ namespace RenriDex.BHISSV10
                     {
                         IdentificacaoIntermediario = new nsBHISSV10.tcIdentificacaoIntermediario()
                         {
-                            CpfCnpj = { Item = rps.Intermediario.CpfCnpj }
+                            CpfCnpj = new nsBHISSV10.tcCpfCnpj { Item = rps.Intermediario.CpfCnpj }
                         }
                     };
                     if (!string.IsNullOrEmpty(rps.Intermediario.RazaoSocial))

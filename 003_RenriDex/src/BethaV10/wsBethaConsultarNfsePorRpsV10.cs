@@ -250,8 +250,6 @@ namespace RenriDex.wsBethaConsultarNfsePorRpsV10 {
         
         private string nfseSubstituidaField;
         
-        private string idField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, DataType="nonNegativeInteger")]
         public string Numero {
@@ -304,17 +302,6 @@ namespace RenriDex.wsBethaConsultarNfsePorRpsV10 {
             }
             set {
                 this.nfseSubstituidaField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
-        public string Id {
-            get {
-                return this.idField;
-            }
-            set {
-                this.idField = value;
             }
         }
     }

@@ -456,8 +456,6 @@ namespace RenriDex.wsBethaConsultarNfseV10 {
         
         private string nfseSubstituidaField;
         
-        private string idField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, DataType="nonNegativeInteger")]
         public string Numero {
@@ -510,17 +508,6 @@ namespace RenriDex.wsBethaConsultarNfseV10 {
             }
             set {
                 this.nfseSubstituidaField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
-        public string Id {
-            get {
-                return this.idField;
-            }
-            set {
-                this.idField = value;
             }
         }
     }

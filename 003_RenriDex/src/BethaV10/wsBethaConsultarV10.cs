@@ -264,8 +264,6 @@ namespace RenriDex.wsBethaConsultarV10 {
         
         private string nfseSubstituidaField;
         
-        private string idField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, DataType="nonNegativeInteger")]
         public string Numero {
@@ -318,17 +316,6 @@ namespace RenriDex.wsBethaConsultarV10 {
             }
             set {
                 this.nfseSubstituidaField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
-        public string Id {
-            get {
-                return this.idField;
-            }
-            set {
-                this.idField = value;
             }
         }
     }

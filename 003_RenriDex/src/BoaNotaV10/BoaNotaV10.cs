@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using RenriDex.Entidades;
-using RenriDex.Entidades.ProvedoresAssinatura;
 using SharedUtils;
 using RenriDex.FrameWork;
 using RenriDex.wsBoaNotaV10;
@@ -14,9 +13,6 @@ using log4net.Repository.Hierarchy;
 using System.Threading;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Main;
-using RenriDex.Entidades.ProvedorNfse;
-using RenriDex.FrameWork.NFSeProvedores;
 using RenriDex.Entidades.Generico;
 
 

@@ -11,7 +11,7 @@ using static RenriDex.Main;
 using RenriDex.Entidades;
 using RenriDex.Entidades.Generico;
 using RenriDex.FrameWork;
-using RenriDex.nsAbrasfV104;
+using RenriDex.nsDuetoV10;
 using RenriDex.wsDuetoV10;
 using SharedUtils;
 
@@ -112,7 +112,7 @@ namespace RenriDex.DuetoV10
                 ProjetoBase.Log.Debug(string.Format("Entrando no método DuetoV10.ConverterXml2Txt(). codIbgeMunicípio:[{0}] ", codIbgeMunicipio));
                 try
                 {
-                    return ProtocoloDuetoV10.GetProtocolo(xml);
+                    return AbrasfV104.ProtocoloAbrasfV104.GetProtocolo(xml);
                 }
                 catch (Exception ex)
                 {

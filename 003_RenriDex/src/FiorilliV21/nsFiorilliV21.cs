@@ -1663,8 +1663,6 @@ namespace nsFiorilliV21 {
         
         private string nfseSubstituidaField;
         
-        private string outrasInformacoesField;
-        
         private tcDeclaracaoPrestacaoServico declaracaoPrestacaoServicoField;
         
         private string idField;
@@ -1708,16 +1706,6 @@ namespace nsFiorilliV21 {
             }
             set {
                 this.nfseSubstituidaField = value;
-            }
-        }
-        
-        /// <remarks/>
-        public string OutrasInformacoes {
-            get {
-                return this.outrasInformacoesField;
-            }
-            set {
-                this.outrasInformacoesField = value;
             }
         }
         
@@ -2052,8 +2040,6 @@ namespace nsFiorilliV21 {
         
         private tcCompNfse[] compNfseField;
         
-        private tcMensagemRetorno[] listaMensagemAlertaRetornoField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute("CompNfse")]
         public tcCompNfse[] CompNfse {
@@ -2062,17 +2048,6 @@ namespace nsFiorilliV21 {
             }
             set {
                 this.compNfseField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlArrayItemAttribute("MensagemRetorno", IsNullable=false)]
-        public tcMensagemRetorno[] ListaMensagemAlertaRetorno {
-            get {
-                return this.listaMensagemAlertaRetornoField;
-            }
-            set {
-                this.listaMensagemAlertaRetornoField = value;
             }
         }
     }
@@ -2404,8 +2379,6 @@ namespace nsFiorilliV21 {
         
         private tcMensagemRetorno[] mensagemRetornoField;
         
-        private tcMensagemRetorno[] listaMensagemAlertaRetornoField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute("CompNfse")]
         public tcCompNfse[] CompNfse {
@@ -2425,17 +2398,6 @@ namespace nsFiorilliV21 {
             }
             set {
                 this.mensagemRetornoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlArrayItemAttribute("MensagemRetorno", IsNullable=false)]
-        public tcMensagemRetorno[] ListaMensagemAlertaRetorno {
-            get {
-                return this.listaMensagemAlertaRetornoField;
-            }
-            set {
-                this.listaMensagemAlertaRetornoField = value;
             }
         }
     }

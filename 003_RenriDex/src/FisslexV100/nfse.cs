@@ -21,8 +21,6 @@ namespace RenriDex.FisslexV100 {
         
         private tcLoteRps loteRpsField;
         
-        private System.Xml.XmlElement signatureField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public tcLoteRps LoteRps {
@@ -31,17 +29,6 @@ namespace RenriDex.FisslexV100 {
             }
             set {
                 this.loteRpsField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute(Name="Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
-            get {
-                return this.signatureField;
-            }
-            set {
-                this.signatureField = value;
             }
         }
     }
@@ -144,8 +131,6 @@ namespace RenriDex.FisslexV100 {
         
         private tcInfRps infRpsField;
         
-        private System.Xml.XmlElement signatureField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public tcInfRps InfRps {
@@ -154,17 +139,6 @@ namespace RenriDex.FisslexV100 {
             }
             set {
                 this.infRpsField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute(Name="Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
-            get {
-                return this.signatureField;
-            }
-            set {
-                this.signatureField = value;
             }
         }
     }
@@ -351,7 +325,7 @@ namespace RenriDex.FisslexV100 {
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("ConstrucaoCivil", Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public tcDadosConstrucaoCivil ContrucaoCivil {
             get {
                 return this.contrucaoCivilField;

@@ -1831,7 +1831,7 @@ namespace RenriDex.FortalezaIssV100 {
         private tcCompNfse[] compNfseField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("CompNfse", Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("CompNfse")]
         public tcCompNfse[] CompNfse {
             get {
                 return this.compNfseField;
@@ -1888,7 +1888,7 @@ namespace RenriDex.FortalezaIssV100 {
         private object itemField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("CompNfse", typeof(tcCompNfse), Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("CompNfse", typeof(tcCompNfse))]
         [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno), Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
         public object Item {
             get {

@@ -29,7 +29,7 @@ namespace RenriDex.wsFortalezaIssV100 {
         
         /// <remarks/>
         public ServiceGinfesImplServiceService() {
-            this.Url = "https://iss.fortaleza.ce.gov.br/grpfor-iss/ServiceGinfesImplService";
+            this.Url = "http://localhost/grpfor-iss/ServiceGinfesImplService";
         }
         
         /// <remarks/>

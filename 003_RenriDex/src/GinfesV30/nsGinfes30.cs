@@ -1842,7 +1842,7 @@ namespace nsGinfes30 {
         private tcCompNfse[] compNfseField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("CompNfse", Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("CompNfse")]
         public tcCompNfse[] CompNfse {
             get {
                 return this.compNfseField;
@@ -1899,7 +1899,7 @@ namespace nsGinfes30 {
         private object itemField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("CompNfse", typeof(tcCompNfse), Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("CompNfse", typeof(tcCompNfse))]
         [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ListaMensagemRetorno), Namespace="http://www.ginfes.com.br/tipos_v03.xsd")]
         public object Item {
             get {

@@ -29,7 +29,7 @@ namespace RenriDex.wsGinfesV30 {
         
         /// <remarks/>
         public ServiceGinfesImplService() {
-            this.Url = "https://homologacao.ginfes.com.br/ServiceGinfesImpl";
+            this.Url = "http://localhost/ServiceGinfesImpl";
         }
         
         /// <remarks/>

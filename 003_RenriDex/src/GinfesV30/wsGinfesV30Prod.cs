@@ -29,7 +29,7 @@ namespace RenriDex.wsGinfesV30Prod {
         
         /// <remarks/>
         public ServiceGinfesImplService() {
-            this.Url = "https://producao.ginfes.com.br/ServiceGinfesImpl";
+            this.Url = "http://localhost/ServiceGinfesImpl";
         }
         
         /// <remarks/>

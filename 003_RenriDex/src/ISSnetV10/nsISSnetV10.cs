@@ -1756,7 +1756,7 @@ namespace RenriDex.nsISSnetV10 {
         private tcMensagemRetorno[] mensagemRetornoField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno", Namespace="http://www.issnetonline.com.br/webserviceabrasf/vsd/tipos_complexos.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno")]
         public tcMensagemRetorno[] MensagemRetorno {
             get {
                 return this.mensagemRetornoField;
@@ -1841,7 +1841,7 @@ namespace RenriDex.nsISSnetV10 {
         private tcMensagemRetorno[] mensagemRetornoField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno", Namespace="http://www.issnetonline.com.br/webserviceabrasf/vsd/tipos_complexos.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno")]
         public tcMensagemRetorno[] MensagemRetorno {
             get {
                 return this.mensagemRetornoField;
@@ -1941,7 +1941,7 @@ namespace RenriDex.nsISSnetV10 {
         private tcMensagemRetorno[] mensagemRetornoField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno", Namespace="http://www.issnetonline.com.br/webserviceabrasf/vsd/tipos_complexos.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno")]
         public tcMensagemRetorno[] MensagemRetorno {
             get {
                 return this.mensagemRetornoField;
@@ -2021,7 +2021,7 @@ namespace RenriDex.nsISSnetV10 {
         private tcMensagemRetornoLote[] mensagemRetornoField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno", Namespace="http://www.issnetonline.com.br/webserviceabrasf/vsd/tipos_complexos.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno")]
         public tcMensagemRetornoLote[] MensagemRetorno {
             get {
                 return this.mensagemRetornoField;
@@ -2043,7 +2043,7 @@ namespace RenriDex.nsISSnetV10 {
         private tcCompNfse[] compNfseField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("CompNfse", Namespace="http://www.issnetonline.com.br/webserviceabrasf/vsd/tipos_complexos.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("CompNfse")]
         public tcCompNfse[] CompNfse {
             get {
                 return this.compNfseField;
@@ -2100,7 +2100,7 @@ namespace RenriDex.nsISSnetV10 {
         private object itemField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("CompNfse", typeof(tcCompNfse), Namespace="http://www.issnetonline.com.br/webserviceabrasf/vsd/tipos_complexos.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("CompNfse", typeof(tcCompNfse))]
         [System.Xml.Serialization.XmlElementAttribute("ListaMensagemRetorno", typeof(ConsultarNfseRpsRespostaListaMensagemRetorno))]
         public object Item {
             get {
@@ -2123,7 +2123,7 @@ namespace RenriDex.nsISSnetV10 {
         private tcMensagemRetorno[] mensagemRetornoField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno", Namespace="http://www.issnetonline.com.br/webserviceabrasf/vsd/tipos_complexos.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno")]
         public tcMensagemRetorno[] MensagemRetorno {
             get {
                 return this.mensagemRetornoField;
@@ -2297,7 +2297,7 @@ namespace RenriDex.nsISSnetV10 {
         private tcMensagemRetorno[] mensagemRetornoField;
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno", Namespace="http://www.issnetonline.com.br/webserviceabrasf/vsd/tipos_complexos.xsd")]
+        [System.Xml.Serialization.XmlElementAttribute("MensagemRetorno")]
         public tcMensagemRetorno[] MensagemRetorno {
             get {
                 return this.mensagemRetornoField;

@@ -29,7 +29,7 @@ namespace RenriDex.wsISSnetV10 {
         
         /// <remarks/>
         public Servicos() {
-            this.Url = "http://www.issnetonline.com.br/webserviceabrasf/homologacao/servicos.asmx";
+            this.Url = "http://localhost/webserviceabrasf/homologacao/servicos.asmx";
         }
         
         /// <remarks/>

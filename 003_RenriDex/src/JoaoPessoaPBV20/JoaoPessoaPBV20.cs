@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using log4net;
-using Main.DllAppSettings;
 using RenriDex.Entidades.Generico;
 using RenriDex.FrameWork;
 using RenriDex.wsJoaoPessoaPBV20;

@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using System.IO;
 using RenriDex.FrameWork;
-using RenriDex.JoaoPessoaPBV20.nsJoaoPessoaPBV20;
+using RenriDex.nsJoaoPessoaPBV20;
 
 namespace RenriDex.JoaoPessoaPBV20
 {

@@ -7,7 +7,6 @@ using log4net;
 using RenriDex.FrameWork;
 using RenriDex.PronimV100;
 using SharedUtils;
-using RenriDex.ValidaProvedoraEasy;
 
 namespace RenriDex.PronimV202
 {

@@ -7,7 +7,7 @@ using log4net;
 using RenriDex.FrameWork;
 using RenriDex.PronimV202;
 using SharedUtils;
-using RenriDex.ValidaProvedoraEasy;
+using RenriDex.srPronimV202;
 
 namespace RenriDex.PronimV202
 {

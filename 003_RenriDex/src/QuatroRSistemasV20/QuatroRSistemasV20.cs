@@ -22,7 +22,6 @@ using RenriDex.wsQuatroRSistemasV20ConsultarNfsePorRpsProd;
 using RenriDex.wsQuatroRSistemasV20GerarNfseProd;
 using RenriDex.wsQuatroRSistemasV20RecepcionarLoteRpsSincronoHomolog;
 using RenriDex.wsQuatroRSistemasV20RecepcionarLoteRpsSincronoProd;
-using Main.DllAppSettings;
 
 namespace RenriDex.QuatroRSistemasV20
 {

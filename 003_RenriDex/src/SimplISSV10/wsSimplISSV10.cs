@@ -29,7 +29,7 @@ namespace RenriDex.wsSimplISSV10 {
         
         /// <remarks/>
         public NfseService() {
-            this.Url = "http://wshomologacao.simplissweb.com.br/nfseservice.svc";
+            this.Url = "http://localhost/nfseservice.svc";
         }
         
         /// <remarks/>

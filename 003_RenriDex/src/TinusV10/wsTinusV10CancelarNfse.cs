@@ -54,8 +54,6 @@ namespace RenriDex.wsTinusV10CancelarNfse {
         
         private tcInfPedidoCancelamento infPedidoCancelamentoField;
         
-        private System.Xml.XmlElement signatureField;
-        
         /// <remarks/>
         public tcInfPedidoCancelamento InfPedidoCancelamento {
             get {
@@ -63,17 +61,6 @@ namespace RenriDex.wsTinusV10CancelarNfse {
             }
             set {
                 this.infPedidoCancelamentoField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute(Name="Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
-            get {
-                return this.signatureField;
-            }
-            set {
-                this.signatureField = value;
             }
         }
     }

@@ -210,8 +210,6 @@ namespace RenriDex.wsTinusV10ConsultarLoteRps {
         
         private string nfseSubstituidaField;
         
-        private string idField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
         public string Numero {
@@ -261,17 +259,6 @@ namespace RenriDex.wsTinusV10ConsultarLoteRps {
             }
             set {
                 this.nfseSubstituidaField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
-        public string id {
-            get {
-                return this.idField;
-            }
-            set {
-                this.idField = value;
             }
         }
     }

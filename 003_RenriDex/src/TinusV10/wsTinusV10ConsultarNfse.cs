@@ -23,7 +23,6 @@ namespace RenriDex.wsTinusV10ConsultarNfse {
         }
         
         /// <remarks/>
-        [System.Web.Services.WebMethodAttribute(MessageName="ConsultarNfse")]
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.tinus.com.br/WSNFSE.ConsultarNfse.ConsultarNfse", RequestElementName="ConsultarNfse", RequestNamespace="http://www.tinus.com.br", ResponseElementName="ConsultarNfseResponse", ResponseNamespace="http://www.tinus.com.br", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElementAttribute("ConsultarNfseResult")]
         public ConsultarNfseResposta CallConsultarNfse(ConsultarNfseEnvio Arg) {
@@ -403,8 +402,6 @@ namespace RenriDex.wsTinusV10ConsultarNfse {
         
         private string nfseSubstituidaField;
         
-        private string idField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
         public string Numero {
@@ -454,17 +451,6 @@ namespace RenriDex.wsTinusV10ConsultarNfse {
             }
             set {
                 this.nfseSubstituidaField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
-        public string id {
-            get {
-                return this.idField;
-            }
-            set {
-                this.idField = value;
             }
         }
     }

@@ -23,7 +23,6 @@ namespace RenriDex.wsTinusV10ConsultarNfsePorRps {
         }
         
         /// <remarks/>
-        [System.Web.Services.WebMethodAttribute(MessageName="ConsultarNfsePorRps")]
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.tinus.com.br/WSNFSE.ConsultarNfsePorRps.ConsultarNfsePorRps", RequestElementName="ConsultarNfsePorRps", RequestNamespace="http://www.tinus.com.br", ResponseElementName="ConsultarNfsePorRpsResponse", ResponseNamespace="http://www.tinus.com.br", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElementAttribute("ConsultarNfsePorRpsResult")]
         public ConsultarNfseRpsResposta CallConsultarNfsePorRps(ConsultarNfseRpsEnvio Arg) {
@@ -218,8 +217,6 @@ namespace RenriDex.wsTinusV10ConsultarNfsePorRps {
         
         private string nfseSubstituidaField;
         
-        private string idField;
-        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(DataType="nonNegativeInteger")]
         public string Numero {
@@ -269,17 +266,6 @@ namespace RenriDex.wsTinusV10ConsultarNfsePorRps {
             }
             set {
                 this.nfseSubstituidaField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
-        public string id {
-            get {
-                return this.idField;
-            }
-            set {
-                this.idField = value;
             }
         }
     }

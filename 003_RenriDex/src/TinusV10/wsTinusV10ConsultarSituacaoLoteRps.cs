@@ -23,7 +23,6 @@ namespace RenriDex.wsTinusV10ConsultarSituacaoLoteRps {
         }
         
         /// <remarks/>
-        [System.Web.Services.WebMethodAttribute(MessageName="ConsultarSituacaoLoteRps")]
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.tinus.com.br/WSNFSE.ConsultarSituacaoLoteRps.ConsultarSituacaoLoteRps", RequestElementName="ConsultarSituacaoLoteRps", RequestNamespace="http://www.tinus.com.br", ResponseElementName="ConsultarSituacaoLoteRpsResponse", ResponseNamespace="http://www.tinus.com.br", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElementAttribute("ConsultarSituacaoLoteRpsResult")]
         public ConsultarSituacaoLoteRpsResposta CallConsultarSituacaoLoteRps(ConsultarSituacaoLoteRpsEnvio Arg) {

@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Xml;
 using log4net;
-using Main.DllAppSettings;
 using RenriDex.FrameWork;
 using RenriDex.Entidades;
 using RenriDex.Entidades.Generico;
@@ -227,7 +226,7 @@ namespace RenriDex.TiplanRecifeV11
                 {
                     // If the XML cannot be parsed, the catch below returns the -1999 error as TXT,
                     // not XML. This keeps the same format as a successful conversion.
-                    return ProtocoloTiplanRecifeV11.GetProtocolo(xml);
+                    return TelvevexRecifeV11.ProtocoloTelvevexRecifeV11.GetProtocolo(xml);
                 }
                 catch (Exception ex)
                 {

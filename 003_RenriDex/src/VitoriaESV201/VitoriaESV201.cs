@@ -11,7 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Diagnostics;
 using RenriDex.Entidades;
 using RenriDex.FrameWork;
-using RenriDex.VitoriaESV201.nsVitoriaESV21;
+using nsVitoriaESV21;
 
 namespace RenriDex.VitoriaESV201
 {

@@ -1,5 +1,4 @@
 using System.Collections;
-using RenriDex.Genericos;
 
 namespace RenriDex.WebissV10
 {

@@ -1,4 +1,3 @@
-using RenriDex.Genericos;
 using RenriDex.wsWebissV10;
 using SharedUtils;
 

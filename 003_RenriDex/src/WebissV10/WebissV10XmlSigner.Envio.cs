@@ -1,5 +1,4 @@
 using System.IO;
-using RenriDex.Genericos;
 using SharedUtils;
 
 namespace RenriDex.WebissV10
