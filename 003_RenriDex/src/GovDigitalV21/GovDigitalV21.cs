@@ -15,7 +15,6 @@ namespace RenriDex.GovDigitalV21
     using RenriDex.nsGovDigitalV21;
     using RenriDex.wsGovDigitalV21;
     using SharedUtils;
-    using Main;
 
     /// <summary>
     /// Classe específica para execução dos método com protocolos da versão 2.01.

@@ -17,7 +17,6 @@ using tcDadosConstrucaoCivil = RenriDex.nsJoaoPessoaPBV20.tcDadosConstrucaoCivil
 
 namespace RenriDex.JoaoPessoaPBV20
 {
-    using Evento;
     using nsJoaoPessoaPBV20;
     
 

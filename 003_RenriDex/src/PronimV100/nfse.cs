@@ -1157,7 +1157,7 @@ namespace RenriDex.PronimV100 {
         
         private tcInfRps infRpsField;
         
-        private System.Xml.XmlElement signatureField;
+        private SignatureType signatureField;
         
         /// <remarks/>
         public tcInfRps InfRps {
@@ -1170,8 +1170,8 @@ namespace RenriDex.PronimV100 {
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute("Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
+        [System.Xml.Serialization.XmlElementAttribute(Namespace="http://www.w3.org/2000/09/xmldsig#")]
+        public SignatureType Signature {
             get {
                 return this.signatureField;
             }
@@ -1379,7 +1379,7 @@ namespace RenriDex.PronimV100 {
         
         private tcInfPedidoCancelamento infPedidoCancelamentoField;
         
-        private System.Xml.XmlElement signatureField;
+        private SignatureType signatureField;
         
         /// <remarks/>
         public tcInfPedidoCancelamento InfPedidoCancelamento {
@@ -1392,8 +1392,8 @@ namespace RenriDex.PronimV100 {
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute("Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
+        [System.Xml.Serialization.XmlElementAttribute(Namespace="http://www.w3.org/2000/09/xmldsig#")]
+        public SignatureType Signature {
             get {
                 return this.signatureField;
             }
@@ -1494,7 +1494,7 @@ namespace RenriDex.PronimV100 {
         
         private tcInfSubstituicaoNfse substituicaoNfseField;
         
-        private System.Xml.XmlElement signatureField;
+        private SignatureType signatureField;
         
         /// <remarks/>
         public tcInfSubstituicaoNfse SubstituicaoNfse {
@@ -1507,8 +1507,8 @@ namespace RenriDex.PronimV100 {
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute("Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
+        [System.Xml.Serialization.XmlElementAttribute(Namespace="http://www.w3.org/2000/09/xmldsig#")]
+        public SignatureType Signature {
             get {
                 return this.signatureField;
             }
@@ -1612,7 +1612,7 @@ namespace RenriDex.PronimV100 {
         
         private tcInfNfse infNfseField;
         
-        private System.Xml.XmlElement signatureField;
+        private SignatureType signatureField;
         
         /// <remarks/>
         public tcInfNfse InfNfse {
@@ -1625,8 +1625,8 @@ namespace RenriDex.PronimV100 {
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute("Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
+        [System.Xml.Serialization.XmlElementAttribute(Namespace="http://www.w3.org/2000/09/xmldsig#")]
+        public SignatureType Signature {
             get {
                 return this.signatureField;
             }
@@ -1828,7 +1828,7 @@ namespace RenriDex.PronimV100 {
         
         private tcLoteRps loteRpsField;
         
-        private System.Xml.XmlElement signatureField;
+        private SignatureType signatureField;
         
         /// <remarks/>
         public tcLoteRps LoteRps {
@@ -1841,8 +1841,8 @@ namespace RenriDex.PronimV100 {
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlAnyElementAttribute("Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
-        public System.Xml.XmlElement Signature {
+        [System.Xml.Serialization.XmlElementAttribute(Namespace="http://www.w3.org/2000/09/xmldsig#")]
+        public SignatureType Signature {
             get {
                 return this.signatureField;
             }

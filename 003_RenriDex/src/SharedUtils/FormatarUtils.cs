@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -84,6 +85,20 @@ namespace SharedUtils
             if (string.IsNullOrEmpty(xml))
                 return xml;
             return Regex.Replace(xml, @"(<\?xml[^>]*encoding\s*=\s*[""'])utf-16([""'])", "$1utf-8$2", RegexOptions.IgnoreCase);
+        }
+
+        /// <summary>Remove a acentuação do texto ("ação" dá "acao"), sem alterar as marcações XML.</summary>
+        public static string RemoverAcentuacaoByEncode(this string texto)
+        {
+            if (string.IsNullOrEmpty(texto))
+                return texto;
+            var sb = new StringBuilder(texto.Length);
+            foreach (var c in texto.Normalize(NormalizationForm.FormD))
+            {
+                if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
+                    sb.Append(c);
+            }
+            return sb.ToString().Normalize(NormalizationForm.FormC);
         }
 
         private static string SoDigitos(string valor)
