@@ -69,7 +69,7 @@ namespace RenriDex.QuatroRSistemasV20.nsQuatroRSistemasV20 {
         
         private string ufField;
         
-        private string codigoPaisField;
+        private int codigoPaisField;
         
         private string cepField;
         
@@ -145,7 +145,7 @@ namespace RenriDex.QuatroRSistemasV20.nsQuatroRSistemasV20 {
         }
         
         /// <remarks/>
-        public string CodigoPais {
+        public int CodigoPais {
             get {
                 return this.codigoPaisField;
             }
