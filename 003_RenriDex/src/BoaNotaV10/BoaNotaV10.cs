@@ -598,7 +598,7 @@ namespace RenriDex.BoaNotaV10
 
                             ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (wsBoaNotaV10) ws.RecepcionarXml(\"RecepcionarLoteRps\").");
 
-                            string retorno = ws.RecepcionarXml("RecepcionarLoteRps", conteudoLoteXml);
+                            string retorno = ws.RecepcionarXml("RecepcionarLoteRps", loteAssinado);
 
                             ProjetoBase.Log.Debug(string.Format("Retorno do ws.RecepcionarLoteRps(): {0}{1}", Environment.NewLine, retorno));
 

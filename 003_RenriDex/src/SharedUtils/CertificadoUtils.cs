@@ -15,6 +15,8 @@ namespace SharedUtils
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(CertificadoUtils));
 
+        private static readonly string[] NomesSituacao = { "Ok", "Vencido", "SemCadeia", "SemChavePrivada", "Nulo", "Indefinida" };
+
         /// <summary>
         /// Situação do certificado carregado. Os nomes de uma mesma situação compartilham o valor.
         /// </summary>
@@ -139,7 +141,7 @@ namespace SharedUtils
             }
 
             situacao = VerificarSituacao(certificado, cadeia);
-            Log.Debug(string.Format("Situação do certificado: [{0}].", situacao));
+            Log.Debug(string.Format("Situação do certificado: [{0}].", NomesSituacao[(int)situacao]));
             return certificado;
         }
 
@@ -213,7 +215,35 @@ namespace SharedUtils
                 if (item != certificado)
                     cadeia.Add(item);
             }
+            if (colecao.Count == 1)
+                AdicionarCadeiaPfxMono(pfx, senha, certificado, cadeia);
             return certificado;
+        }
+
+        /// <summary>
+        /// No Mono a importação do PFX devolve só o certificado com a chave; os demais certificados do
+        /// arquivo (a cadeia exportada junto) são lidos com o leitor PKCS12 do próprio Mono.
+        /// </summary>
+        private static void AdicionarCadeiaPfxMono(byte[] pfx, string senha, X509Certificate2 certificado, X509Certificate2Collection cadeia)
+        {
+            var tipoPkcs12 = Type.GetType("Mono.Runtime") == null ? null
+                : Type.GetType("Mono.Security.X509.PKCS12, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            if (tipoPkcs12 == null)
+                return;
+            try
+            {
+                var pkcs12 = Activator.CreateInstance(tipoPkcs12, pfx, senha);
+                foreach (var item in (System.Collections.IEnumerable)tipoPkcs12.GetProperty("Certificates").GetValue(pkcs12, null))
+                {
+                    var outro = new X509Certificate2((byte[])item.GetType().GetProperty("RawData").GetValue(item, null));
+                    if (outro.Thumbprint != certificado.Thumbprint)
+                        cadeia.Add(outro);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Debug("Cadeia do PFX não lida: " + ex.Message);
+            }
         }
 
         private static X509Certificate2 BuscarNoRepositorio(string thumbPrint, StoreLocation local)

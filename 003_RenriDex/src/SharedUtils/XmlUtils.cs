@@ -127,8 +127,11 @@ namespace SharedUtils
             }
         }
 
+        /// <summary>Nome qualificado igual; sem prefixo (ou com prefixo vazio, ":Nome") compara o nome local.</summary>
         internal static bool MesmoNome(XmlNode node, string nome)
         {
+            if (nome.StartsWith(":"))
+                nome = nome.Substring(1);
             return node.Name == nome || (nome.IndexOf(':') < 0 && node.LocalName == nome);
         }
 
