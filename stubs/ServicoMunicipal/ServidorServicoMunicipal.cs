@@ -186,13 +186,15 @@ namespace ServicoMunicipal
         {
             if (Elemento == null)
                 return null;
+            if (Elemento.Name.LocalName.EndsWith("Envio"))
+                return Elemento;
             IEnumerable<XElement> candidatos = Elemento.Elements();
             if (nomes.Length > 0)
                 candidatos = candidatos.Where(e => nomes.Contains(e.Name.LocalName)).Concat(candidatos.Where(e => !nomes.Contains(e.Name.LocalName)));
             foreach (var parametro in candidatos)
             {
                 if (parametro.HasElements)
-                    return parametro.Elements().First();
+                    return parametro;
                 var texto = parametro.Value.Trim();
                 if (texto.StartsWith("<"))
                 {

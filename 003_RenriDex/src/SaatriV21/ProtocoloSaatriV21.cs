@@ -5,7 +5,6 @@ using System.IO;
 using System.Xml.Xsl;
 
 using SharedUtils.Win32;
-using nsSaatri = RenriDex.Saatri;
 using nsSaatriV21 = RenriDex.SaatriV21;
 using SharedUtils;
 using RenriDex.FrameWork;

@@ -5,7 +5,7 @@ using RenriDex.FrameWork;
 using RenriDex.Entidades;
 using RenriDex.Entidades.Generico;
 using SharedUtils;
-using nsSaatriV21;
+using nsSaatriV21 = RenriDex.SaatriV21;
 using RenriDex.FrameWork.nsHeaderSaatriV21;
 using System.Threading;
 using System.Globalization;

@@ -163,7 +163,7 @@ namespace SharedUtils
 
         private static XmlElement CriarAssinatura(XmlDocument doc, string uri, X509Certificate2 certificado)
         {
-            var signedXml = new SignedXml(doc) { SigningKey = GetChavePrivada(certificado) };
+            var signedXml = new SignedXmlPorId(doc) { SigningKey = GetChavePrivada(certificado) };
             signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
             signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
 
@@ -178,6 +178,27 @@ namespace SharedUtils
 
             signedXml.ComputeSignature();
             return signedXml.GetXml();
+        }
+
+        /// <summary>
+        /// Localiza a referência "#valor" pelo atributo Id/id/ID, aceitando também valores que não são
+        /// NCName (ex.: Id="lote:1ABCDZ"), que a busca padrão do SignedXml recusa.
+        /// </summary>
+        private class SignedXmlPorId : SignedXml
+        {
+            public SignedXmlPorId(XmlDocument doc) : base(doc)
+            {
+            }
+
+            public override XmlElement GetIdElement(XmlDocument document, string idValue)
+            {
+                foreach (XmlElement elemento in document.GetElementsByTagName("*"))
+                {
+                    if (GetId(elemento) == idValue)
+                        return elemento;
+                }
+                return base.GetIdElement(document, idValue);
+            }
         }
 
         private static RSA GetChavePrivada(X509Certificate2 certificado)

@@ -10,6 +10,7 @@ using System.Security.Cryptography.X509Certificates;
 using log4net;
 
 using SharedUtils;
+using nsTiplanSPV22 = RenriDex.TiplanSPV22;
 
 namespace RenriDex.TiplanSPV22
 {

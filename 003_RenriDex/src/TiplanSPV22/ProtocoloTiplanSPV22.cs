@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using RenriDex.FrameWork;
 using SharedUtils;
-using nsTiplanSPV22;
 
 namespace RenriDex.TiplanSPV22
 {
