@@ -25,6 +25,8 @@ namespace ServicoMunicipal
         public string ElementoConfirmacao = "Confirmacao";
         /// <summary>The cancellation request carries the number as InfPedidoCancelamento/Numero instead of IdentificacaoNfse.</summary>
         public bool NumeroNoPedido;
+        /// <summary>The cancellation reply is the short form: Sucesso, DataHora (and a MensagemRetorno when refused).</summary>
+        public bool CancelamentoSimples;
         public string ErroProtocolo = "E86", ErroRps = "E4", ErroNfse = "E78", ErroCancelada = "E79";
 
         public Abrasf(string provedor, Armazem armazem, XNamespace ns)
@@ -177,6 +179,17 @@ namespace ServicoMunicipal
             var anterior = armazem.BuscarNota(provedor, numero);
             var jaCancelada = anterior != null && anterior.Cancelada;
             var nota = armazem.Cancelar(provedor, numero, codigo);
+            if (CancelamentoSimples)
+            {
+                var erro = nota == null ? "Número da NFS-e " + numero + " inexistente para esse prestador." : jaCancelada ? "Essa NFS-e já está cancelada." : null;
+                return new XElement(r + "CancelarNfseResposta",
+                    new XElement(r + "Sucesso", erro == null ? "true" : "false"),
+                    new XElement(r + "DataHora", Xml.DataHora(erro == null ? nota.DataCancelamento.Value : DateTime.Now)),
+                    erro == null ? null : new XElement(Tipos + "MensagemRetorno",
+                        new XElement(Tipos + "Codigo", nota == null ? ErroNfse : ErroCancelada),
+                        new XElement(Tipos + "Mensagem", erro),
+                        new XElement(Tipos + "Correcao", "Confira o número da NFS-e informado.")));
+            }
             if (nota == null)
                 return new XElement(r + "CancelarNfseResposta", NfseInexistente(numero));
             if (jaCancelada)

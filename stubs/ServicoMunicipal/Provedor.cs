@@ -39,7 +39,9 @@ namespace ServicoMunicipal
             yield return new ProvedorAbrasfSoap("GinfesV30", armazem, new Abrasf("GinfesV30", armazem, "http://www.ginfes.com.br/tipos_v03.xsd")
             {
                 Versao = 1,
-                Raiz = resposta => "http://www.ginfes.com.br/servico_" + Ginfes(resposta) + "_resposta_v03.xsd"
+                Raiz = resposta => resposta == "CancelarNfseResposta" ? "http://www.ginfes.com.br/servico_cancelar_nfse_resposta"
+                    : "http://www.ginfes.com.br/servico_" + Ginfes(resposta) + "_resposta_v03.xsd",
+                CancelamentoSimples = true
             })
             {
                 RetornoQualificado = false,
@@ -59,7 +61,20 @@ namespace ServicoMunicipal
 
         private static IEnumerable<Provedor> Outros(Armazem armazem)
         {
-            yield break;
+            // DSF (Campinas): enviar/testeEnviar/consultarLote/consultarSequencialRps/cancelar(mensagemXml) -> <op>Response/<op>Return
+            yield return new ProvedorDsf(armazem) { RetornoQualificado = false, Retorno = op => op + "Return" };
+            // Valterel (WCF, SOAP 1.1): WSEntrada.nfdEntrada/nfdEntradaCancelar, WSSaida.nfdSaida -> <op>Response/return
+            yield return new ProvedorValterel(armazem);
+            // Londrina (SIGISS, urn:sigiss_ws): GerarNota/CancelarNota/ConsultarNfseServicoPrestado
+            yield return new ProvedorLondrina(armazem);
+            // Assessor Público: Nfse.Execute(Operacao, Usuario, Senha, Webxml) -> Nfse.ExecuteResponse/Resultado
+            yield return new ProvedorAssessorPublico(armazem);
+            // Nota Imperial (ws_nfe, namespace NFe): PROCESSARPS/CONSULTANOTASPROTOCOLO/CANCELANOTAELETRONICA
+            yield return new ProvedorNotaImperial(armazem);
+            // GIAP: run(token, xml, operacao) -> runResponse/return
+            yield return new ProvedorGiap(armazem);
+            // Saatri (WCF Infse, http://tempuri.org/): <Op>(nfseCabecMsg, nfseDadosMsg) -> <Op>Response/<Op>Result
+            yield return new ProvedorSaatri(armazem);
         }
 
         private static string Ginfes(string resposta)
@@ -71,7 +86,7 @@ namespace ServicoMunicipal
                 case "ConsultarLoteRpsResposta": return "consultar_lote_rps";
                 case "ConsultarNfseRpsResposta": return "consultar_nfse_rps";
                 case "ConsultarNfseResposta": return "consultar_nfse";
-                default: return "cancelar_nfse";
+                default: return "consultar_nfse";
             }
         }
 
@@ -83,37 +98,52 @@ namespace ServicoMunicipal
     }
 
     /// <summary>
-    /// A provider whose SOAP operations carry one ABRASF message as text (with a header message beside
-    /// it) and return the reply message as text, wrapped in the operation's response element.
+    /// A provider whose SOAP operations carry one XML message as text (a header message may go beside
+    /// it) and return the reply message as text in the operation's response element, or as an element.
     /// </summary>
-    public class ProvedorAbrasfSoap : Provedor
+    public abstract class ProvedorSoap : Provedor
     {
-        public readonly Abrasf Abrasf;
         public Func<string, string> Resposta = op => op + "Response";
         public Func<string, string> Retorno = op => op + "Result";
         public bool RetornoQualificado = true;
         /// <summary>The reply message goes as an element, not as text: inside the response element (wrapped) or alone in the Body (bare).</summary>
         public bool RespostaXml, Bare;
 
+        protected ProvedorSoap(string nome, Armazem armazem) : base(nome, armazem) { }
+
+        /// <summary>The reply message to the request message of an operation, or null when not supported.</summary>
+        protected abstract XElement Processar(string operacao, XElement mensagem, ChamadaSoap chamada);
+
+        public override XElement Atender(ChamadaSoap chamada)
+        {
+            var operacao = chamada.Elemento.Name.LocalName;
+            if (operacao.EndsWith("Request"))
+                operacao = operacao.Substring(0, operacao.Length - "Request".Length);
+            var resposta = Processar(operacao, chamada.Mensagem(), chamada);
+            if (resposta == null)
+                return null;
+            if (Bare)
+                return resposta;
+            if (RespostaXml)
+                return new XElement(chamada.Elemento.Name.Namespace + Resposta(operacao), resposta);
+            return Envolver(chamada.Elemento.Name.Namespace, Resposta(operacao), Retorno(operacao), RetornoQualificado,
+                resposta.ToString(SaveOptions.DisableFormatting));
+        }
+    }
+
+    /// <summary>A provider that carries ABRASF messages.</summary>
+    public class ProvedorAbrasfSoap : ProvedorSoap
+    {
+        public readonly Abrasf Abrasf;
+
         public ProvedorAbrasfSoap(string nome, Armazem armazem, Abrasf abrasf) : base(nome, armazem)
         {
             Abrasf = abrasf;
         }
 
-        public override XElement Atender(ChamadaSoap chamada)
+        protected override XElement Processar(string operacao, XElement mensagem, ChamadaSoap chamada)
         {
-            var resposta = Abrasf.Processar(chamada.Mensagem());
-            if (resposta == null)
-                return null;
-            if (Bare)
-                return resposta;
-            var operacao = chamada.Elemento.Name.LocalName;
-            if (operacao.EndsWith("Request"))
-                operacao = operacao.Substring(0, operacao.Length - "Request".Length);
-            if (RespostaXml)
-                return new XElement(chamada.Elemento.Name.Namespace + Resposta(operacao), resposta);
-            return Envolver(chamada.Elemento.Name.Namespace, Resposta(operacao), Retorno(operacao), RetornoQualificado,
-                resposta.ToString(SaveOptions.DisableFormatting));
+            return Abrasf.Processar(mensagem);
         }
     }
 }

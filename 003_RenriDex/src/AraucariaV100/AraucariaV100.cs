@@ -13,7 +13,7 @@ using Microsoft.Win32;
 using RenriDex.Entidades.Generico;
 using RenriDex.wsAraucariaV100;
 using SharedUtils;
-using Main;
+using static RenriDex.Main;
 using Environment = System.Environment;
 using System.Threading;
 using System.Globalization;

@@ -8,9 +8,6 @@
 // </auto-generated>
 //------------------------------------------------------------------------------
 
-// xsd ReqEnvioLoteRPS.xsd RetornoEnvioLoteRPS.xsd ReqConsultaLote.xsd RetornoConsultaLote.xsd
-//     ConsultaSeqRps.xsd RetornoConsultaSeqRps.xsd ReqCancelamentoNFSe.xsd RetornoCancelamentoNFSe.xsd
-//     Tipos.xsd /classes /fields /namespace:RenriDex.DsfSaoLuisV10.nsDsfSaoLuisV10
 namespace RenriDex.DsfSaoLuisV10.nsDsfSaoLuisV10 {
     using System.Xml.Serialization;
     using System.Xml.Schema;

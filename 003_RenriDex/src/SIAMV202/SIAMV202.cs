@@ -12,8 +12,6 @@ using RenriDex.Entidades.Generico;
 using RenriDex.srSIAMV202;
 using SharedUtils;
 using RenriDex.FrameWork;
-using RenriDex.Entidades.DocsBMS;
-using Main.DllAppSettings;
 
 namespace RenriDex.SIAMV202
 {

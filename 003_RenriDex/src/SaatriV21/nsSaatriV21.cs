@@ -8,8 +8,6 @@
 // </auto-generated>
 //------------------------------------------------------------------------------
 
-
-// xsd nfse.xsd /classes /fields /namespace:RenriDex.SaatriV21 (versão 2.01)
 namespace RenriDex.SaatriV21 {
 
     /// <remarks/>

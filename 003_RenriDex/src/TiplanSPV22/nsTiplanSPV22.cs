@@ -8,10 +8,6 @@
 // </auto-generated>
 //------------------------------------------------------------------------------
 
-
-// xsd PedidoEnvioLoteRPS_v01.xsd PedidoConsultaLote_v01.xsd PedidoCancelamentoNFe_v01.xsd RetornoEnvioLoteRPS_v01.xsd
-//     RetornoConsulta_v01.xsd RetornoConsultaCNPJ_v01.xsd RetornoInformacoesLote_v01.xsd RetornoCancelamentoNFe_v01.xsd
-//     TiposNFe_v01.xsd /classes /fields /namespace:RenriDex.TiplanSPV22
 namespace RenriDex.TiplanSPV22 {
 
     /// <remarks/>
@@ -41,10 +37,6 @@ namespace RenriDex.TiplanSPV22 {
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public tpCPFCNPJ CPFCNPJRemetente;
-
-        /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
-        public bool transacao;
 
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, DataType="date")]
