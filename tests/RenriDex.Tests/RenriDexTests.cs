@@ -58,7 +58,7 @@ namespace RenriDex.Tests
             imagens = 0;
             for (var i = 1; i < reader.XrefSize; i++)
             {
-                var fluxo = reader.GetPdfObject(i) as PRStream;
+                var fluxo = reader.GetPdfObject(i) as PrStream;
                 if (fluxo == null)
                     continue;
                 if (PdfName.Image.Equals(fluxo.Get(PdfName.Subtype)))
