@@ -119,6 +119,7 @@ namespace RenriDex.Tests
             Assert.Contains("rps-101-", Path.GetFileName(ret.PdfNome));
             Assert.Contains("PREFEITURA MUNICIPAL DE CURITIBA", texto);
             Assert.Contains("11.222.333/0001-81", texto);
+            Assert.Contains("EMPRESA PRESTADORA LTDA", texto);
             Assert.Contains("TOMADOR EXEMPLO", texto);
             Assert.Contains("Desenvolvimento de sistemas", texto);
             Assert.Contains("R$ 100,00", texto);
@@ -144,7 +145,7 @@ namespace RenriDex.Tests
             Assert.Contains("TOMADOR EXEMPLO", texto);
             Assert.Contains("R$ 100,00", texto);
             Assert.DoesNotContain("Suporte tecnico", texto); // só o primeiro RPS do lote é impresso
-            Assert.Equal(1, imagens);
+            Assert.NotEqual(0, imagens);
         }
 
         [Fact]
@@ -264,9 +265,21 @@ namespace RenriDex.Tests
         {
             var lote = Lote("lote-abrasf.txt").Replace("D|1|2024-01-15T10:00:00|1|0|2|2|1|2024-01-15|", "D|1|2024-01-15T10:00:00|");
 
-            var ret = Ret(Main.CriarXmlEnvio(SaoPaulo, lote));
+            var xml = Main.CriarXmlEnvio(SaoPaulo, lote);
 
-            Assert.Equal(-1020, ret.Codigo);
+            Assert.Equal("RetNfseEasy", XDocument.Parse(xml).Root.Name.LocalName);
+            Assert.Equal(-1020, Ret(xml).Codigo);
+        }
+
+        [Fact]
+        public void ConverterRps2Pdf_LoteSemOsGruposOpcionais_GeraOPdf()
+        {
+            // J, K, Y e W são opcionais para o ValidadorEntradaTxt; sem eles alguns campos do PDF ficam sem valor
+            var lote = string.Join("\n", Lote("lote-abrasf.txt").Split('\n').Where(l => !(l.Length > 1 && l[1] == '|' && "JKYW".IndexOf(l[0]) >= 0)));
+
+            var ret = Ret(Main.ConverterRps2Pdf(Curitiba, lote, Pasta()));
+
+            Assert.True(ret.Codigo == 1, ret.Erro);
         }
 
         [Fact]

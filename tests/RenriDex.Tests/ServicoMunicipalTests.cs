@@ -103,6 +103,7 @@ namespace RenriDex.Tests
                 "GN71|Rua|Rua das Flores|200||Bairro|Centro|",
                 "GN72|4106902|Curitiba|PR|80010000|1058|Brasil|",
                 "GN73|41|33334444|||tomador@example.com|",
+                "GN74||||",
                 "");
         }
 

@@ -59,7 +59,7 @@ namespace RenriDex.FrameWork
 				Log.Debug(string.Format("ClientCertificate = (null)"));
 			else
 				Log.Debug(string.Format("ClientCertificate = "+sp.ClientCertificate.ToString()));
-			Log.Debug(string.Format("ProtocolVersion = "+sp.ProtocolVersion.ToString()));
+			Log.Debug(string.Format("ProtocolVersion = "+sp.ProtocolVersion));
 			Log.Debug(string.Format("SupportsPipelining = "+sp.SupportsPipelining.ToString()));
 			Log.Debug(string.Format("UseNagleAlgorithm = "+sp.UseNagleAlgorithm.ToString()));
 			Log.Debug(string.Format("Expect 100-continue = "+sp.Expect100Continue.ToString()));
