@@ -17,25 +17,16 @@ namespace ServicoMunicipal
     public class ServidorServicoMunicipal : IDisposable
     {
         public const int PortaPadrao = 8095;
-        /// <summary>
-        /// HTTPS port, for the providers whose WCF binding demands TLS (SaatriV21). Mono's HttpListener
-        /// takes its certificate from ~/.config/.mono/httplistener/&lt;port&gt;.cer and .pvk (see README).
-        /// </summary>
-        public const int PortaHttpsPadrao = 8096;
 
         public readonly Armazem Armazem = new Armazem();
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, Provedor> provedores = new Dictionary<string, Provedor>(StringComparer.OrdinalIgnoreCase);
 
-        public ServidorServicoMunicipal(int porta) : this(porta, 0) { }
-
-        public ServidorServicoMunicipal(int porta, int portaHttps)
+        public ServidorServicoMunicipal(int porta)
         {
             foreach (var p in Provedor.Todos(Armazem))
                 provedores[p.Nome] = p;
             listener.Prefixes.Add("http://127.0.0.1:" + porta + "/");
-            if (portaHttps > 0)
-                listener.Prefixes.Add("https://127.0.0.1:" + portaHttps + "/");
             listener.Start();
             new Thread(Atender) { IsBackground = true }.Start();
         }
@@ -121,11 +112,9 @@ namespace ServicoMunicipal
         public static void Main(string[] args)
         {
             int porta = args.Length > 0 ? int.Parse(args[0]) : PortaPadrao;
-            int portaHttps = args.Length > 1 ? int.Parse(args[1]) : 0;
-            using (new ServidorServicoMunicipal(porta, portaHttps))
+            using (new ServidorServicoMunicipal(porta))
             {
-                Console.WriteLine("Serviço municipal de NFS-e (stand-in) em http://127.0.0.1:" + porta + "/<Provedor>"
-                    + (portaHttps > 0 ? " e https://127.0.0.1:" + portaHttps + "/<Provedor>" : "") + " — Ctrl+C para sair");
+                Console.WriteLine("Serviço municipal de NFS-e (stand-in) em http://127.0.0.1:" + porta + "/<Provedor> — Ctrl+C para sair");
                 Thread.Sleep(Timeout.Infinite);
             }
         }

@@ -12,6 +12,9 @@ using RenriDex.FrameWork;
 using SharedUtils;
 using Xunit;
 
+// Main.Ambiente e os textos de retorno de alguns Protocolo* são estáticos: os testes desta montagem correm um de cada vez.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RenriDex.Tests
 {
     /// <summary>
@@ -24,6 +27,7 @@ namespace RenriDex.Tests
         private const string FeiraDeSantana = "2910800"; // WebissV10 (ABRASF 1.0)
         private const string Campinas = "3509502";       // DsfV10
         private const string SaoPaulo = "3550308";       // TiplanSPV22
+        private const string Londrina = "4113700";       // LondrinaV10
         private const string Desconhecido = "9999999";
 
         private static readonly string Saida = Path.GetDirectoryName(typeof(RenriDexTests).Assembly.Location);
@@ -335,6 +339,15 @@ namespace RenriDex.Tests
 
             Assert.Equal(new[] { "Protocolo|True|1|5|12345678|11222333000181|CNPJ|2024-01-15T10:00:00|1|2|100|0|", "Alerta|101|Aviso|ChaveRPS|12345678|A|101|" },
                 Linhas(Main.ConverterXml2Txt(SaoPaulo, xml)));
+        }
+
+        [Fact]
+        public void ConverterXml2Txt_RetornoNotaLondrina()
+        {
+            const string xml = "<tcRetornoNota><Resultado>1</Resultado><Nota>55</Nota><LinkImpressao>http://127.0.0.1/nota?id=55</LinkImpressao>" +
+                "<autenticidade>XYZ9</autenticidade></tcRetornoNota>";
+
+            Assert.Equal(new[] { "NFSe|55|XYZ9|||||||||", "MensagemRetorno|0|http://127.0.0.1/nota?id=55|" }, Linhas(Main.ConverterXml2Txt(Londrina, xml)));
         }
 
         [Fact]

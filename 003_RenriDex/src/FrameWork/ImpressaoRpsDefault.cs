@@ -34,7 +34,7 @@ namespace RenriDex.FrameWork
         {
             using (log4net.ThreadContext.Stacks["NDC"].Push("InicializarTabelaDadosImpressao"))
             {
-                AcroFields acroFields = _stamper.AcroFields;
+                var acroFields = new CamposPdf(_stamper.AcroFields);
                 string lStrTemp = string.Empty;
 
                 // Only the first RPS of the batch is printed; First() throws on an empty ListaRps,

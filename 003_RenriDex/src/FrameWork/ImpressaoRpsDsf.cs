@@ -74,7 +74,7 @@ namespace RenriDex.FrameWork
 
             try
             {
-                AcroFields pdf = this._stamper.AcroFields;
+                var pdf = new CamposPdf(this._stamper.AcroFields);
 
                 situacao = "--> carregando dados rps";
                 pdf.SetField("numRPS", (string)this._htRps["NUMRPS"]);

@@ -37,7 +37,7 @@ namespace RenriDex.FrameWork
         {
             using (ThreadContext.Stacks["NDC"].Push("InicializarTabelaDadosImpressao"))
             {
-                AcroFields dadosPdf = _stamper.AcroFields;
+                var dadosPdf = new CamposPdf(_stamper.AcroFields);
                 // First() throws on a lot with no RPS. Every field below is taken from this one
                 // entry.
                 var rpsZero = _lote.ListaRps.First();
@@ -339,7 +339,7 @@ namespace RenriDex.FrameWork
 
             try
             {
-                AcroFields dadosPdf = _stamper.AcroFields;
+                var dadosPdf = new CamposPdf(_stamper.AcroFields);
                 var rpsZero = _lote.ListaRps.First();
 
                 #region Informações do RPS/NFS-e

@@ -517,10 +517,11 @@ namespace RenriDex.FrameWork
                         new iTextSharp.text.pdf.PdfReader(_ms.ToArray());
                     pdfCpy.AddPage(pdfCpy.GetImportedPage(rdEvento, 1));
 
-                    // Closing the document also finishes the copy and closes the file stream. The
+                    // Closing the document finishes the copy; the file stream is closed here. The
                     // finally block closes the document and the copy again on both the success and
                     // the error path.
                     doc.Close();
+                    fsPdfOutput.Close();
 
                     return true;
                 }

@@ -108,9 +108,9 @@ namespace RenriDex.TiplanSPV22
 
             try
             {
-                // Unlike RecepcionarLoteRpsTxt, retornoNfseEasy is not checked here. A validation
-                // failure still serialises the empty request that the initialiser returns.
                 var pedidoEnvioLoteRps = conteudoLoteTxt.StartsWith("GN") ? InicializarGenerico(out comandoRealizado, conteudoLoteTxt, out var retornoNfseEasy) : InicializarAbrasf(out comandoRealizado, conteudoLoteTxt, out retornoNfseEasy);
+                if (!string.IsNullOrEmpty(retornoNfseEasy))
+                    return retornoNfseEasy;
                 var xmlStream = XmlUtils.SerializeToXmlStream(pedidoEnvioLoteRps);
                 xmlStream.Flush();
                 xmlStream.Position = 0;
