@@ -6,7 +6,7 @@ using System.Reflection;
 namespace RenriDexExemplo
 {
     // Exemplo de chamador da RenriDex: chama o método público de RenriDex.Main cujo nome vem na linha de comando,
-    // com os argumentos que o seguem (um argumento que é o caminho de um arquivo é lido dele), e imprime o retorno.
+    // com os argumentos que o seguem (um lote ou XML dado pelo caminho de um arquivo é lido dele), e imprime o retorno.
     static class Program
     {
         static int Main(string[] args)
@@ -25,7 +25,10 @@ namespace RenriDexExemplo
                 return 2;
             }
 
-            object[] argumentos = args.Skip(1).Select(a => (object)(File.Exists(a) ? File.ReadAllText(a) : a)).ToArray();
+            // Só os conteúdos (lote, RPS, XML) são lidos do arquivo; certificado, PDF e licença seguem como caminho.
+            object[] argumentos = metodo.GetParameters()
+                .Select((p, i) => (object)((p.Name.StartsWith("conteudo") || p.Name == "xml") && File.Exists(args[i + 1]) ? File.ReadAllText(args[i + 1]) : args[i + 1]))
+                .ToArray();
             Console.WriteLine(metodo.Invoke(null, argumentos));
             return 0;
         }

@@ -203,10 +203,12 @@ namespace ServicoMunicipal
         {
             XNamespace r = NsRaiz("SubstituirNfseResposta");
             var numero = msg.Achar("IdentificacaoNfse").Texto("Numero");
+            var antiga = armazem.BuscarNota(provedor, numero);
+            if (antiga != null && antiga.Cancelada)
+                return new XElement(r + "SubstituirNfseResposta", Mensagens(ErroCancelada, "Essa NFS-e já está cancelada.", "Confira o número da NFS-e."));
             var nova = armazem.Substituir(provedor, numero, msg.Texto("CodigoCancelamento"), LerRps(msg.Achar("Rps")));
             if (nova == null)
                 return new XElement(r + "SubstituirNfseResposta", NfseInexistente(numero));
-            var antiga = armazem.BuscarNota(provedor, numero);
             return new XElement(r + "SubstituirNfseResposta",
                 new XElement(r + "RetSubstituicao",
                     new XElement(r + "NfseSubstituida", CompNfse(Tipos, antiga)),

@@ -55,12 +55,6 @@ namespace ServicoMunicipal
                 ElementoConfirmacao = "ConfirmacaoCancelamento",
                 NumeroNoPedido = true
             }) { Bare = true };
-            foreach (var p in Outros(armazem))
-                yield return p;
-        }
-
-        private static IEnumerable<Provedor> Outros(Armazem armazem)
-        {
             // DSF (Campinas): enviar/testeEnviar/consultarLote/consultarSequencialRps/cancelar(mensagemXml) -> <op>Response/<op>Return
             yield return new ProvedorDsf(armazem) { RetornoQualificado = false, Retorno = op => op + "Return" };
             // Valterel (WCF, SOAP 1.1): WSEntrada.nfdEntrada/nfdEntradaCancelar, WSSaida.nfdSaida -> <op>Response/return
@@ -85,7 +79,6 @@ namespace ServicoMunicipal
                 case "ConsultarSituacaoLoteRpsResposta": return "consultar_situacao_lote_rps";
                 case "ConsultarLoteRpsResposta": return "consultar_lote_rps";
                 case "ConsultarNfseRpsResposta": return "consultar_nfse_rps";
-                case "ConsultarNfseResposta": return "consultar_nfse";
                 default: return "consultar_nfse";
             }
         }

@@ -19,10 +19,12 @@ namespace RenriDex.Tests
         public const string Senha = "1234";
         public readonly string Pfx;
         public readonly ServidorServicoMunicipal Servidor;
+        private readonly string pasta;
+        private readonly X509Certificate2 ca;
 
         public ServicoMunicipalFixture()
         {
-            var pasta = Path.Combine(Path.GetTempPath(), "renridex-cert-" + Guid.NewGuid().ToString("N"));
+            pasta = Path.Combine(Path.GetTempPath(), "renridex-cert-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(pasta);
             OpenSsl(pasta, "req -x509 -newkey rsa:2048 -nodes -days 30 -keyout ca.key -out ca.crt -subj \"/C=BR/O=AC Teste/CN=AC Teste RenriDex\" -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign");
             OpenSsl(pasta, "req -newkey rsa:2048 -nodes -keyout cert.key -out cert.csr -subj \"/C=BR/O=Prestador Teste/CN=PRESTADOR TESTE:11222333000181\"");
@@ -31,10 +33,8 @@ namespace RenriDex.Tests
             OpenSsl(pasta, "pkcs12 -export -out cert.pfx -inkey cert.key -in cert.crt -certfile ca.crt -passout pass:" + Senha + " -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             Pfx = Path.Combine(pasta, "cert.pfx");
 
-            var raiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-            raiz.Open(OpenFlags.ReadWrite);
-            raiz.Add(new X509Certificate2(Path.Combine(pasta, "ca.crt")));
-            raiz.Close();
+            ca = new X509Certificate2(Path.Combine(pasta, "ca.crt"));
+            Raiz(s => s.Add(ca));
 
             Servidor = new ServidorServicoMunicipal(ServidorServicoMunicipal.PortaPadrao);
         }
@@ -54,9 +54,19 @@ namespace RenriDex.Tests
             }
         }
 
+        private static void Raiz(Action<X509Store> acao)
+        {
+            var raiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            raiz.Open(OpenFlags.ReadWrite);
+            acao(raiz);
+            raiz.Close();
+        }
+
         public void Dispose()
         {
             Servidor.Dispose();
+            Raiz(s => s.Remove(ca));
+            Directory.Delete(pasta, true);
         }
     }
 
@@ -69,7 +79,7 @@ namespace RenriDex.Tests
         private const string H = "Homologacao";
         private const string Cnpj = "11222333000181";
         private const string Im = "12345";
-        // municipalities of config/Municipio.config, one a provider
+        // municipalities of config/Municipio.config, one per provider
         private const string Curitiba = "4106902";       // AbrasfV201
         private const string FeiraDeSantana = "2910800"; // WebissV10
         private const string RibeiraoPreto = "3543402";  // GinfesV30
@@ -197,6 +207,16 @@ namespace RenriDex.Tests
             Assert.Equal(numero, Campo(txt, "Cancelamento", 5));
             var consulta = Txt(Curitiba, Main.ConsultarNfsePorRpsV2(H, Curitiba, Cnpj, Im, rps, "A", "1", f.Pfx, ServicoMunicipalFixture.Senha));
             Assert.NotEqual("", Campo(consulta, "NFSe", 7));
+        }
+
+        [Fact]
+        public void ConsultarLoteRpsV2_pelo_protocolo_do_envio()
+        {
+            string rps;
+            var envio = Main.RecepcionarLoteRpsTxtV2(H, Curitiba, LoteGn(out rps), f.Pfx, ServicoMunicipalFixture.Senha);
+            var protocolo = System.Xml.Linq.XElement.Parse(envio).Elements().First(e => e.Name.LocalName == "Protocolo").Value;
+            var txt = Txt(Curitiba, Main.ConsultarLoteRpsV2(H, Curitiba, Cnpj, Im, protocolo, f.Pfx, ServicoMunicipalFixture.Senha));
+            Assert.Equal(rps, Campo(txt, "NFSe", 6));
         }
 
         [Fact]
@@ -501,6 +521,20 @@ namespace RenriDex.Tests
             Assert.Equal(rps, Campo(consulta, "NFSe", 6));
             var canc = Main.CancelarNfseValterel(H, SaoBernardo, Cnpj, Im, numero, "Erro", f.Pfx, ServicoMunicipalFixture.Senha, Usuario, SenhaWs);
             Assert.Contains("CANCELADA", canc);
+        }
+
+        [Fact]
+        public void RecepcionarNfseValterel_xml_da_o_recibo()
+        {
+            var n = (++proximoRps).ToString();
+            var tbnfd = "<tbnfd><nfd><numeronfd>" + n + "</numeronfd><codseriedocumento>A</codseriedocumento><codnaturezaoperacao>1</codnaturezaoperacao>"
+                + "<codigocidade>3548708</codigocidade><inscricaomunicipalemissor>" + Im + "</inscricaomunicipalemissor><dataemissao>" + DateTime.Today.ToString("dd/MM/yyyy") + "</dataemissao>"
+                + "<razaotomador>TOMADOR TESTE SA</razaotomador><cpfcnpjtomador>99888777000166</cpfcnpjtomador><tbservico><servico><quantidade>1</quantidade>"
+                + "<descricao>Sistemas</descricao><codatividade>0107</codatividade><valorunitario>100,00</valorunitario><aliquota>2,00</aliquota><impostoretido>false</impostoretido>"
+                + "</servico></tbservico></nfd></tbnfd>";
+            var recibo = Campo(Txt(SaoBernardo, Main.RecepcionarNfseValterel(H, SaoBernardo, tbnfd, f.Pfx, ServicoMunicipalFixture.Senha, Usuario, SenhaWs)), "Protocolo", 3);
+            var consulta = Txt(SaoBernardo, Main.ConsultarNfseValterel(H, SaoBernardo, Cnpj, Im, recibo, f.Pfx, ServicoMunicipalFixture.Senha, Usuario, SenhaWs));
+            Assert.Equal(n, Campo(consulta, "NFSe", 6));
         }
 
         // ---------- Londrina (SIGISS) ----------
