@@ -361,7 +361,7 @@ namespace RenriDex.EloTechV201
                     var nfseServicePortService = (NfsePortService)WsHelper.GetWebService<NfsePortService>(codIbgeMunicipio);
                     nfseServicePortService.ClientCertificates.Add(cert);
                     
-                    var xmlStringRet = XmlUtils.Serialize(nfseServicePortService.CancelarNfse(cancelarNfseEnvio));
+                    var xmlStringRet = XmlUtils.Serialize(nfseServicePortService.CancelarNfse((CancelarNfseEnvio)ProtocoloEloTechV201.LoadObject(xmlAssinado, typeof(CancelarNfseEnvio))));
                      Log.Debug(string.Format("Retorno do CancelarNfse(): {0}{1}", Environment.NewLine, xmlStringRet.GetFormatXml()));
 
                     return xmlStringRet;

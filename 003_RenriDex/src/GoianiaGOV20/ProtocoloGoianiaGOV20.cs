@@ -7,7 +7,6 @@ using System.Xml;
 using System.Security.Cryptography.X509Certificates;
 using SharedUtils;
 using RenriDex.FrameWork;
-using SharedUtils.AssinaturaDigital;
 
 namespace RenriDex.GoianiaGOV20
 {

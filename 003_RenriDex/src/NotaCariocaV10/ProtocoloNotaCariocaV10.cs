@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Data.SqlClient;
 using SharedUtils;
-using SharedUtils.DBLayer;
 using RenriDex.FrameWork;
 
 namespace RenriDex.NotaCariocaV10 {

@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Xml.Xsl;
 
-using SharedUtils.Win32;
 using nsSaatriV21 = RenriDex.SaatriV21;
 using SharedUtils;
 using RenriDex.FrameWork;
