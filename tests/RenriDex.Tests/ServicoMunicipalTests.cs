@@ -550,6 +550,14 @@ namespace RenriDex.Tests
             Assert.Equal(numero, Campo(canc, "Cancelamento", 5));
         }
 
+        [Fact]
+        public void GerarNotaTxtLondrina_gera_a_NFSe_com_o_login_do_usuario()
+        {
+            string rps;
+            var txt = Txt(Londrina, Main.GerarNotaTxtLondrina(H, Londrina, LoteGn(out rps, "107"), f.Pfx, ServicoMunicipalFixture.Senha, Usuario, SenhaWs));
+            Assert.False(string.IsNullOrEmpty(Campo(txt, "NFSe", 1)), txt);
+        }
+
         // ---------- Assessor Público (Ponta Grossa) ----------
 
         [Fact]

@@ -106,6 +106,14 @@ namespace RenriDex.LondrinaV10
             }
         }
 
+        /// <summary>
+        /// A nota de Londrina é gerada como em EnviarLoteGenerico, com o login (CPF e senha) do usuário.
+        /// </summary>
+        internal override string GerarNotaTxtLondrina(string codIbgeMunicipio, string conteudoLoteTxt, string certFileNameOrThumbPrint, string senha, string cpf, string senhaUsuario)
+        {
+            return EnviarLoteGenerico(codIbgeMunicipio, conteudoLoteTxt, cpf, senhaUsuario);
+        }
+
         internal override string ConsultarLoteGenerico(string codIbgeMunicipio, string cnpj, string inscricaoEmissor,
             string protocolo, string certFileNameOrThumbPrint, string senha)
         {
