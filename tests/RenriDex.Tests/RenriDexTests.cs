@@ -392,7 +392,7 @@ namespace RenriDex.Tests
             return Path.Combine(pasta, "c.pfx");
         }
 
-        private static void Openssl(string pasta, string argumentos)
+        internal static void Openssl(string pasta, string argumentos)
         {
             var inicio = new ProcessStartInfo("openssl", argumentos)
             {

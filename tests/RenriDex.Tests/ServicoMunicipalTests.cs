@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -26,32 +25,17 @@ namespace RenriDex.Tests
         {
             pasta = Path.Combine(Path.GetTempPath(), "renridex-cert-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(pasta);
-            OpenSsl(pasta, "req -x509 -newkey rsa:2048 -nodes -days 30 -keyout ca.key -out ca.crt -subj \"/C=BR/O=AC Teste/CN=AC Teste RenriDex\" -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign");
-            OpenSsl(pasta, "req -newkey rsa:2048 -nodes -keyout cert.key -out cert.csr -subj \"/C=BR/O=Prestador Teste/CN=PRESTADOR TESTE:11222333000181\"");
+            RenriDexTests.Openssl(pasta, "req -x509 -newkey rsa:2048 -nodes -days 30 -keyout ca.key -out ca.crt -subj \"/C=BR/O=AC Teste/CN=AC Teste RenriDex\" -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign");
+            RenriDexTests.Openssl(pasta, "req -newkey rsa:2048 -nodes -keyout cert.key -out cert.csr -subj \"/C=BR/O=Prestador Teste/CN=PRESTADOR TESTE:11222333000181\"");
             File.WriteAllText(Path.Combine(pasta, "ext.cnf"), "basicConstraints=CA:FALSE\nkeyUsage=digitalSignature,keyEncipherment,nonRepudiation\nextendedKeyUsage=clientAuth,emailProtection\n");
-            OpenSsl(pasta, "x509 -req -in cert.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 20 -out cert.crt -extfile ext.cnf");
-            OpenSsl(pasta, "pkcs12 -export -out cert.pfx -inkey cert.key -in cert.crt -certfile ca.crt -passout pass:" + Senha + " -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            RenriDexTests.Openssl(pasta, "x509 -req -in cert.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 20 -out cert.crt -extfile ext.cnf");
+            RenriDexTests.Openssl(pasta, "pkcs12 -export -out cert.pfx -inkey cert.key -in cert.crt -certfile ca.crt -passout pass:" + Senha + " -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             Pfx = Path.Combine(pasta, "cert.pfx");
 
             ca = new X509Certificate2(Path.Combine(pasta, "ca.crt"));
             Raiz(s => s.Add(ca));
 
             Servidor = new ServidorServicoMunicipal(ServidorServicoMunicipal.PortaPadrao);
-        }
-
-        private static void OpenSsl(string pasta, string argumentos)
-        {
-            var info = new ProcessStartInfo("openssl", argumentos)
-            {
-                WorkingDirectory = pasta, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true
-            };
-            using (var p = Process.Start(info))
-            {
-                var erro = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0)
-                    throw new Exception("openssl " + argumentos + ": " + erro);
-            }
         }
 
         private static void Raiz(Action<X509Store> acao)
