@@ -1111,7 +1111,7 @@ string certFileNameOrThumbPrint, string senha)
         Ambiente = ambiente;
         WsHelper.SetAmbiente();
 
-        return Implementacao.GetImplementacao(codIbgeMunicipio).SubstituirNfseTxtV2(codIbgeMunicipio, cnpj, conteudoRpsTxt, inscricaoEmissor, numNFSe, codCancelamento,
+        return Implementacao.GetImplementacao(codIbgeMunicipio).SubstituirNfseTxtV2(codIbgeMunicipio, conteudoRpsTxt, cnpj, inscricaoEmissor, numNFSe, codCancelamento,
                                                     certFileNameOrThumbPrint, senha);
       }
       catch (Exception ex)

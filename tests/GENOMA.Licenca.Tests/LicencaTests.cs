@@ -53,9 +53,16 @@ namespace GENOMA.Licenca.Tests
         public void UltimaLeituraDepoisDaDataDoServidorInativa()
         {
             LimparLicenca();
-            new DALConfiguracoes().AlterarLicenca(new Modelos.Licenca { LastRead = DALGeral.DataHoraServidor.Date.AddDays(3), DiasRestante = 5, Inativo = false }.DadosEncriptados);
+            try
+            {
+                new DALConfiguracoes().AlterarLicenca(new Modelos.Licenca { LastRead = DALGeral.DataHoraServidor.Date.AddDays(3), DiasRestante = 5, Inativo = false }.DadosEncriptados);
 
-            Assert.True(new Situacao().DadosLicenca.Inativo);
+                Assert.True(new Situacao().DadosLicenca.Inativo);
+            }
+            finally
+            {
+                LimparLicenca();
+            }
         }
     }
 
