@@ -22,6 +22,7 @@ namespace RenriDex.AbacoV10
 
     internal class AbacoV10: Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         internal static string VersaoSchema => "2.01";
         internal static bool SetExpect100Continue = false;
@@ -763,7 +764,7 @@ namespace RenriDex.AbacoV10
 
                     ProjetoBase.Log.Debug("Assinando cancelamento de NFSe");
 
-                    var loteStrAssinado = XmlUtils.MsToString(arrByt);
+                    var loteStrAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(arrByt, "Pedido", certificado));
 
                     ProjetoBase.Log.Debug(
                         $"Documento XML do pedido de Cancelamento Assinado:{Environment.NewLine}" +
