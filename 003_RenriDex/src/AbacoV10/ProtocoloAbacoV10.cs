@@ -48,7 +48,7 @@ namespace RenriDex.AbacoV10
                 if (!(String.IsNullOrEmpty(tcmr.Codigo) && String.IsNullOrEmpty(tcmr.Correcao)) || !String.IsNullOrEmpty(tcmr.Mensagem))
                 {
                     protocolo += "MensagemRetorno|" + tcmr.Codigo + csv +
-                          tcmr.Mensagem.Replace("\r\n", str_replace).Replace("\n", str_replace).Replace("\r", str_replace) + csv +
+                          (tcmr.Mensagem != null ? tcmr.Mensagem.Replace("\r\n", str_replace).Replace("\n", str_replace).Replace("\r", str_replace) : String.Empty) + csv +
                           (tcmr.Correcao != null ? tcmr.Correcao.Replace("\r\n", str_replace).Replace("\n", str_replace).Replace("\r", str_replace) : String.Empty) + csv +
                           Environment.NewLine;
                 }
