@@ -31,6 +31,7 @@ namespace RenriDex.AbrasfV104
             }
         }
 
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
 
         internal static bool SetExpect100Continue = false;
@@ -1029,7 +1030,7 @@ namespace RenriDex.AbrasfV104
                     WsNfse.ClientCertificates.Add(X509Cert);
 
                     Log.Debug(("Iniciando chamada ao Web Service (AbrasfV104) ws.GerarNfse()."));
-                    string result = WsNfse.RecepcionarLoteRps(xmlbase);
+                    string result = WsNfse.GerarNfse(xmlbase);
 
                     Log.Debug((string.Format("Retorno do ws.GerarNfseV2(): {0}{1}", Environment.NewLine, result)));
                     return result;
