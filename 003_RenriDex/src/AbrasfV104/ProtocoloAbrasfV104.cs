@@ -62,7 +62,7 @@ namespace RenriDex.AbrasfV104
                 {
                     retorno += "MensagemRetorno" + csv +
                                tasks.Codigo + csv +
-                               tasks.Mensagem.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) + csv +
+                               (tasks.Mensagem != null ? tasks.Mensagem.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv +
                                (tasks.Correcao != null ? tasks.Correcao.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv +
                               System.Environment.NewLine;
                 }
@@ -129,7 +129,7 @@ namespace RenriDex.AbrasfV104
                         numeroLote = ((string)RetLoteRps.Items[i]);
                         break;
                     case ItemsChoiceType3.ListaMensagemRetorno:
-                        listaMensagemRetorno += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)RetLoteRps.Items[0]);
+                        listaMensagemRetorno += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)RetLoteRps.Items[i]);
                         break;
                 }
             }
