@@ -69,11 +69,11 @@ namespace RenriDex.AbrasfV201
                 if (!string.IsNullOrEmpty(retorno.Codigo) || !string.IsNullOrEmpty(retorno.Correcao) || !string.IsNullOrEmpty(retorno.Mensagem))
                 {
                     // Line breaks are removed from the text so one message never spans more than
-                    // one output line, which a line-based reader would split. Mensagem and Codigo
-                    // are used without a null check here, but Correcao may be null.
-                    string msg = retorno.Mensagem.Replace("\r\n", empty).Replace("\n", empty).Replace("\r", empty);
+                    // one output line, which a line-based reader would split. Any of Mensagem,
+                    // Codigo and Correcao may be null and is then written as an empty field.
+                    string msg = (retorno.Mensagem ?? string.Empty).Replace("\r\n", empty).Replace("\n", empty).Replace("\r", empty);
                     string correcao = retorno.Correcao != null ? retorno.Correcao.Replace("\r\n", empty).Replace("\n", empty).Replace("\r", empty) : string.Empty;
-                    txtFF = txtFF + "MensagemRetorno" + csv + retorno.Codigo.Trim() + csv + msg.Trim() + csv + correcao.Trim() + csv + Environment.NewLine;
+                    txtFF = txtFF + "MensagemRetorno" + csv + (retorno.Codigo ?? string.Empty).Trim() + csv + msg.Trim() + csv + correcao.Trim() + csv + Environment.NewLine;
                 }
                 else
                 {
@@ -199,9 +199,9 @@ namespace RenriDex.AbrasfV201
                 foreach (tcMensagemRetornoLote item in ((ListaMensagemRetornoLote)resp.Item).MensagemRetorno) {
                     mensagens = mensagens 
                                 + "MensagemRetornoLote" + csv 
-                                + item.IdentificacaoRps.Tipo + csv
-                                + item.IdentificacaoRps.Serie + csv
-                                + item.IdentificacaoRps.Numero + csv
+                                + (item.IdentificacaoRps != null ? (object)item.IdentificacaoRps.Tipo : string.Empty) + csv
+                                + (item.IdentificacaoRps != null ? (object)item.IdentificacaoRps.Serie : string.Empty) + csv
+                                + (item.IdentificacaoRps != null ? (object)item.IdentificacaoRps.Numero : string.Empty) + csv
                                 + item.Codigo + csv
                                 + item.Mensagem + csv
                                 + Environment.NewLine;
@@ -443,10 +443,12 @@ namespace RenriDex.AbrasfV201
                 {
                     foreach (tcMensagemRetorno item2 in tcMsgRet)
                     {
-                        // Alert lines are written raw, without the trimming, line-break removal or
-                        // empty placeholder of ProcessarMensagemRetorno, so a message with a line
-                        // break spans output lines.
-                        td = td + "MensagemRetorno" + csv + item2.Codigo + csv + item2.Mensagem + csv + item2.Correcao + csv + Environment.NewLine;
+                        // Alert lines are written without the trimming or empty placeholder of
+                        // ProcessarMensagemRetorno; line breaks are removed from Mensagem and
+                        // Correcao so each alert stays on one output line.
+                        td = td + "MensagemRetorno" + csv + item2.Codigo + csv
+                                + (item2.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv
+                                + (item2.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv + Environment.NewLine;
                     }
                 }
                 #endregion
