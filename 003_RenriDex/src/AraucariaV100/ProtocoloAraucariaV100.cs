@@ -44,7 +44,7 @@ namespace RenriDex.AraucariaV100
                     // Line breaks are removed from Mensagem and Correcao so that each message
                     // stays on one output line and the pipe-separated columns do not split. A null
                     // Correcao becomes an empty column.
-                    retorno += "MensagemRetorno|" + msg.Codigo + csv + msg.Mensagem.Replace("\r\n", semEnter).Replace("\n", semEnter).Replace("\r", semEnter) + csv + (msg.Correcao != null ? msg.Correcao.Replace("\r\n", semEnter).Replace("\n", semEnter).Replace("\r", semEnter) : string.Empty) + csv + Environment.NewLine;
+                    retorno += "MensagemRetorno|" + msg.Codigo + csv + (msg.Mensagem != null ? msg.Mensagem.Replace("\r\n", semEnter).Replace("\n", semEnter).Replace("\r", semEnter) : string.Empty) + csv + (msg.Correcao != null ? msg.Correcao.Replace("\r\n", semEnter).Replace("\n", semEnter).Replace("\r", semEnter) : string.Empty) + csv + Environment.NewLine;
                 }
                 else
                 {
@@ -125,7 +125,7 @@ namespace RenriDex.AraucariaV100
                         numeroLote = (string)lr.Items[i];
                         break;
                     case ItemsChoiceType3.ListaMensagemRetorno:
-                        erros += ProcessarListaMensagemRetorno((ListaMensagemRetorno)lr.Items[0]);
+                        erros += ProcessarListaMensagemRetorno((ListaMensagemRetorno)lr.Items[i]);
                         break;
                     default:
                         break;
@@ -157,7 +157,7 @@ namespace RenriDex.AraucariaV100
             {
                 if (item is ListaMensagemRetorno)
                 {
-                    retorno += ProcessarListaMensagemRetorno(csltres.Items.Cast<ListaMensagemRetorno>());
+                    retorno += ProcessarListaMensagemRetorno((ListaMensagemRetorno)item);
                 }
                 else if (item is string)
                 {
