@@ -19,9 +19,10 @@ namespace RenriDex.AssessorPublico
     internal class AssessorPublico : Implementacao      // Implementacao abstrata
     {
         /// <summary>
-        /// Static, so every instance and call shares this one field; each method assigns it and
+        /// Static, so every instance and call on a thread shares this one field; each method assigns it and
         /// reads it back straight away to build its error reply.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy = null;
 
         //Variavel utilizada  para informar se será utilizado o  System.Net.ServicePointManager.Expect100Continue.
@@ -76,6 +77,8 @@ namespace RenriDex.AssessorPublico
                 Log.Debug(String.Format("Entrando no método AssessorPublico.ConsultarLoteGenerico(). codIbgeMunicípio:[{0}] ", codIbgeMunicipio));
 
                 EasySslValidator.OverrideValidation(SetExpect100Continue);
+                try
+                {
 
                 var nfse = new NFSE
                 {
@@ -108,6 +111,11 @@ namespace RenriDex.AssessorPublico
 
                 Log.Debug(String.Format("Retorno do ws.ConsultarLoteGenerico(): {0}{1}", Environment.NewLine, retorno));
                 return retorno;
+                }
+                finally
+                {
+                    EasySslValidator.RestoreValidation();
+                }
             }
 
 
