@@ -20,9 +20,10 @@ namespace RenriDex.AtendenetV2
     internal class AtendenetV2 : Implementacao
     {
         /// <summary>
-        /// Shared by all instances and threads. It holds the last error reply, set either by the
+        /// Shared by all instances, with one value per thread. It holds the last error reply, set either by the
         /// TabelaDados out parameters or by a catch block. It is read right after being set.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
 
         /// <summary>
@@ -703,7 +704,7 @@ namespace RenriDex.AtendenetV2
             // unset.
             string fone = rpsAbrasf.TelefoneTomador;
 
-            if (fone.Length >= 10)
+            if (fone != null && fone.Length >= 10)
             {
                 nsnfse.tomador.ddd_fone_comercial = fone.Substring(0, 2);
                 nsnfse.tomador.fone_comercial = fone.Substring(2);
@@ -832,7 +833,7 @@ namespace RenriDex.AtendenetV2
             // digits.
             string fone = rps.Tomador.TelefoneCompletoTomador;
 
-            if (fone.Length >= 10)
+            if (fone != null && fone.Length >= 10)
             {
                 nsnfse.tomador.ddd_fone_comercial = fone.Substring(0, 2);
                 nsnfse.tomador.fone_comercial = fone.Substring(2);
