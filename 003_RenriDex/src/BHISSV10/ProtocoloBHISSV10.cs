@@ -51,7 +51,7 @@ namespace RenriDex.BHISSV10
                 // line, so each returned entry yields exactly one line.
                 if (!((String.IsNullOrEmpty(tcret.Codigo)) && (String.IsNullOrEmpty(tcret.Correcao))) || !String.IsNullOrEmpty(tcret.Mensagem))
                     retorno += "MensagemRetorno|" + tcret.Codigo
-                        + csv + tcret.Mensagem.Replace("\r\n", val).Replace("\n", val).Replace("\r", val)
+                        + csv + (tcret.Mensagem ?? string.Empty).Replace("\r\n", val).Replace("\n", val).Replace("\r", val)
                         + csv + (String.IsNullOrWhiteSpace(tcret.Correcao) ? "<Correcao>Vazia" :
                                  tcret.Correcao.Replace("\r\n", val).Replace("\n", val).Replace("\r", val))
                         + csv + Environment.NewLine;
@@ -123,7 +123,7 @@ namespace RenriDex.BHISSV10
                         break;
 
                     case ItemsChoiceType3.ListaMensagemRetorno:
-                        msg +=ProcessarListaMensagemRetorno((ListaMensagemRetorno)enviarLoteRpsResposta.Items[0]);
+                        msg +=ProcessarListaMensagemRetorno((ListaMensagemRetorno)enviarLoteRpsResposta.Items[i]);
                         break;
                 }
             }
@@ -158,7 +158,7 @@ namespace RenriDex.BHISSV10
             {
                 if (item is ListaMensagemRetorno)
                     msg += ProcessarListaMensagemRetorno(
-                           consultarSituacaoLoteRpsResposta.Items.Cast<ListaMensagemRetorno>());
+                           (ListaMensagemRetorno)item);
                 else if (item is string)
                     numerolote = !string.IsNullOrEmpty(item.ToString()) ? item.ToString() : " ";
                 else if (item is SByte)
