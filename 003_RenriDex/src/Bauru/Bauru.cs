@@ -24,9 +24,10 @@ namespace RenriDex.Bauru
         #region Atributos
 
         /// <summary>
-        /// Static, so it is shared by every instance and thread. Each call overwrites it with its
+        /// Static, so it is shared by every instance, with one value per thread. Each call overwrites it with its
         /// own last error.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy = null;
         /// <summary>
         /// Static and set by every constructor call, so the last municipality constructed decides
@@ -146,8 +147,8 @@ namespace RenriDex.Bauru
             using (ThreadContext.Stacks["NDC"].Push("ConsultarNotaPrestador"))
             {
                 Log.Debug(string.Format("Entrando no método Bauru.ConsultarSituacaoLoteRps(). codIbgeMunicípio:[{0}], certFileNameOrThumbPrint[{1}].", codIbgeMunicipio, certFileNameOrThumbPrint));
-                // This try has no finally, so the validation override set below is never restored
-                // on this path.
+                // The validation override set below is restored in the finally block on every
+                // path.
                 try
                 {
                     EasySslValidator.OverrideValidation(SetExpect100Continue);
@@ -187,6 +188,10 @@ namespace RenriDex.Bauru
                     Log.Error("Erro em (Bauru) ws.ConsultarNotaPrestador()", ex);
                     RetNfseEasy = new RetNfseEasy("MensagemNfseEasy|-1035|Ocorreu um erro de processamento em: Consultar NFS-e.|", strErrorMessage);
                     return RetNfseEasy.SerializeToXml();
+                }
+                finally
+                {
+                    EasySslValidator.RestoreValidation();
                 }
             }
         }
