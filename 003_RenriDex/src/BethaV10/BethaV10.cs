@@ -27,8 +27,9 @@ namespace RenriDex.BethaV10
     {
         /// <summary>
         /// Holds the last error built by any method of this class. It is static, so every instance
-        /// and every thread shares it, and each failure overwrites the previous one.
+        /// shares it, with one value per thread, and each failure overwrites the previous one.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         /// <summary>
         /// Static, so each new instance re-reads the setting for its own municipality and
@@ -816,9 +817,10 @@ namespace RenriDex.BethaV10
 					ws.ClientCertificates.Add(cert11);
 
 					Log.Debug("Iniciando chamada ao Web Service (BethaV10) ws.CancelarNfse().");
-					// The request object built above is what gets sent. The signed string at 735
-					// is used only for the debug log.
-					var rps = ws.CancelarNfseEnvio(cabec);
+					// The request object is rebuilt from the signed string so the signature is
+					// carried in the request that is sent.
+					var cabecAssinado = (RenriDex.wsBethaCancelarNfseV10.CancelarNfseEnvio)ProtocoloBethaV10.LoadObject(xml, typeof(RenriDex.wsBethaCancelarNfseV10.CancelarNfseEnvio));
+					var rps = ws.CancelarNfseEnvio(cabecAssinado);
 
 					Log.Debug("Retorno do ws.CancelarNfse(): " + Environment.NewLine + SharedUtils.XmlUtils.Serialize(rps));
 					// The response property name is used exactly as the generated proxy declares

@@ -65,6 +65,8 @@ namespace RenriDex.wsBethaCancelarNfseV10 {
         
         private tcInfPedidoCancelamento infPedidoCancelamentoField;
         
+        private System.Xml.XmlElement signatureField;
+        
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public tcInfPedidoCancelamento InfPedidoCancelamento {
@@ -73,6 +75,17 @@ namespace RenriDex.wsBethaCancelarNfseV10 {
             }
             set {
                 this.infPedidoCancelamentoField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlAnyElementAttribute(Name="Signature", Namespace="http://www.w3.org/2000/09/xmldsig#")]
+        public System.Xml.XmlElement Signature {
+            get {
+                return this.signatureField;
+            }
+            set {
+                this.signatureField = value;
             }
         }
     }
