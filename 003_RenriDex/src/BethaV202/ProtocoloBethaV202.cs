@@ -64,7 +64,7 @@ namespace RenriDex.BethaV202
                         csv +
                         msgRetorno.Codigo +
                         csv +
-                        msgRetorno.Mensagem.Replace("\r\n", "").Replace("\n", "").Replace("\r", "") +
+                        (msgRetorno.Mensagem != null ? msgRetorno.Mensagem.Replace("\r\n", "").Replace("\n", "").Replace("\r", "") : string.Empty) +
                         csv +
                         (msgRetorno.Correcao != null ? msgRetorno.Correcao.Replace("\r\n", "").Replace("\n", "").Replace("\r", "") : string.Empty) +
                         csv +
@@ -226,11 +226,11 @@ namespace RenriDex.BethaV202
                     _erroProc +=
                         "MensagemRetornoLote" +
                         csv +
-                        MensagemRetorno.IdentificacaoRps.Tipo +
+                        (MensagemRetorno.IdentificacaoRps != null ? (object)MensagemRetorno.IdentificacaoRps.Tipo : string.Empty) +
                         csv +
-                        MensagemRetorno.IdentificacaoRps.Serie +
+                        (MensagemRetorno.IdentificacaoRps != null ? MensagemRetorno.IdentificacaoRps.Serie : string.Empty) +
                         csv +
-                        MensagemRetorno.IdentificacaoRps.Numero +
+                        (MensagemRetorno.IdentificacaoRps != null ? MensagemRetorno.IdentificacaoRps.Numero : string.Empty) +
                         csv +
                         MensagemRetorno.Codigo +
                         csv +
@@ -274,11 +274,11 @@ namespace RenriDex.BethaV202
                     _erroProc +=
                         "MensagemRetornoLote" +
                         csv +
-                        MensagemRetorno.IdentificacaoRps.Tipo +
+                        (MensagemRetorno.IdentificacaoRps != null ? (object)MensagemRetorno.IdentificacaoRps.Tipo : string.Empty) +
                         csv +
-                        MensagemRetorno.IdentificacaoRps.Serie +
+                        (MensagemRetorno.IdentificacaoRps != null ? MensagemRetorno.IdentificacaoRps.Serie : string.Empty) +
                         csv +
-                        MensagemRetorno.IdentificacaoRps.Numero +
+                        (MensagemRetorno.IdentificacaoRps != null ? MensagemRetorno.IdentificacaoRps.Numero : string.Empty) +
                         csv +
                         MensagemRetorno.Codigo +
                         csv +
@@ -469,8 +469,8 @@ namespace RenriDex.BethaV202
                     }
                 }
 
-                // Alerts are written as received. A null Correcao becomes an empty field, because
-                // string concatenation treats null as "".
+                // Alerts are written as received, without line breaks, so each alert stays on one
+                // line. A null Mensagem or Correcao becomes an empty field.
                 tcMensagemRetorno[] tcmsg = ((GerarNfseRespostaListaNfse)resposta.Item).ListaMensagemAlertaRetorno;
                 if (tcmsg != null)
                 {
@@ -481,9 +481,9 @@ namespace RenriDex.BethaV202
                             csv +
                             msg.Codigo +
                             csv +
-                            msg.Mensagem +
+                            (msg.Mensagem ?? "").Replace("\r\n", "").Replace("\n", "").Replace("\r", "") +
                             csv +
-                            msg.Correcao +
+                            (msg.Correcao ?? "").Replace("\r\n", "").Replace("\n", "").Replace("\r", "") +
                             csv +
                             Environment.NewLine;
                     }
