@@ -40,7 +40,7 @@ namespace RenriDex.BoaNotaV10
                        // message stays on one output line; Correcao may be null and then becomes
                        // an empty field.
                        sRet += "MensagemRetorno|" + Msg.Codigo + csv +
-                               Msg.Mensagem.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) + csv +
+                               (Msg.Mensagem ?? vazio).Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) + csv +
                                (Msg.Correcao != null ? Msg.Correcao.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : vazio) + csv +
                                System.Environment.NewLine;
                    }
@@ -226,6 +226,8 @@ namespace RenriDex.BoaNotaV10
             sRet += ProcessarMensagemRetorno(ConsultarNfseRpsResposta.ListaMensagemRetorno);
 
             var nfse = ConsultarNfseRpsResposta.CompNfse;
+            if (nfse == null)
+                return sRet;
             // Same field layout as the NFSe lines from the batch query, so callers can read both
             // in the same way.
             msgRet += "NFSe" + csv + nfse.Nfse.InfNfse.Numero +
