@@ -212,13 +212,13 @@ using (NDC.Push("ConvertEnviarLoteRpsEnvioToTxt"))
 
             sb.Append(LinhaH1);
 
-            var tomador = infDPS.Element(real + "Tomador");
+            var tomador = infDPS.Element(real + "Tomador") ?? new XElement(real + "Tomador");
 
             Posicao = "CpfCnpj";
-            var cpfcnpj = tomador.Element(real + "IdentificacaoTomador").Element(real + "CpfCnpj");
+            var cpfcnpj = tomador.Elements(real + "IdentificacaoTomador").Elements(real + "CpfCnpj").FirstOrDefault();
             LinhaI1 = LinhaI1.Replace("CpfCnpjTomador", cpfcnpj != null ? cpfcnpj.Elements().FirstOrDefault().Value : "");
             Posicao = "InscricaoMunicipal";
-            var inscitomador = tomador.Element(real + "IdentificacaoTomador").Element(real + "InscricaoMunicipal");
+            var inscitomador = tomador.Elements(real + "IdentificacaoTomador").Elements(real + "InscricaoMunicipal").FirstOrDefault();
             LinhaI1 = LinhaI1.Replace("InscricaoTomador", inscitomador != null ? inscitomador.Value : "");
             Posicao = "RazaoSocial";
             var razaosocialtomador = tomador.Element(real + "RazaoSocial");
