@@ -421,14 +421,13 @@ namespace RenriDex.DorsarioV20
                 tcMensagemRetorno[] mrRet = ((GerarNfseRespostaListaNfse)gnr.Item).ListaMensagemAlertaRetorno;
                 if (mrRet != null)
                 {
-                    // Alert text is not stripped of line breaks, unlike in
-                    // ProcessarMensagemRetorno, so a multi-line message spans several output
-                    // lines.
+                    // Line breaks are removed from Mensagem and Correcao, as in
+                    // ProcessarMensagemRetorno, so each alert stays on one output line.
                     foreach (tcMensagemRetorno m_ret in mrRet)
                         temp1 += "MensagemRetorno" + csv
                               + m_ret.Codigo + csv
-                              + m_ret.Mensagem + csv
-                              + m_ret.Correcao + csv
+                              + (m_ret.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv
+                              + (m_ret.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv
                               + Environment.NewLine;
                 }
             }
@@ -468,7 +467,7 @@ namespace RenriDex.DorsarioV20
                 {
                     // Relative paths below use the prefix of this node rather than the document
                     // root, because the inner elements may be bound to a different prefix.
-                    xmlNameSpace = node.Prefix;
+                    xmlNameSpace = string.IsNullOrEmpty(node.Prefix) ? string.Empty : node.Prefix + ":";
 
                     DateTime t;
                     foreach (XmlNode nRoot in node)
