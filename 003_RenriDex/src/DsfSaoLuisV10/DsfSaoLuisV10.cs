@@ -18,10 +18,11 @@ namespace RenriDex.DsfSaoLuisV10
         #region Campos
 
         /// <summary>
-        /// This field is static, so every instance and every thread writes the same error object.
+        /// This field is static, so every instance writes the same error object, one per thread.
         /// Each method builds its return value right after assigning it, so callers do not rely on
         /// it surviving between calls.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
 
         /// <summary>
@@ -815,7 +816,7 @@ namespace RenriDex.DsfSaoLuisV10
                     else
                     {
                         Log.Debug("Iniciando chamada ao Web Service (DsfV10) ws.testeEnviar().");
-                        retorno = ws.enviar(loteAssinado);
+                        retorno = ws.testeEnviar(loteAssinado);
                     }
 
                     Log.Debug(string.Format("Retorno do ws.enviar() ou ws.testeEnviar(): {0}{1}", Environment.NewLine, retorno));
@@ -1234,10 +1235,10 @@ namespace RenriDex.DsfSaoLuisV10
                                                                            + itemLote.Tributacao.ToString().PadRight(2, ' ')
                                                                            + itemLote.SituacaoRPS.ToString()
                                                                            + (itemLote.TipoRecolhimento == NsDsfSaoLuis.tpTipoRecolhimento.A ? "N" : "S")
-                                                                           + (totalServicos - totalDeducoes).ToString().Replace(",", "").Replace(".", "").PadLeft(15, '0')
-                                                                           + totalDeducoes.ToString().Replace(",", "").Replace(".", "").PadLeft(15, '0')
+                                                                           + (totalServicos - totalDeducoes).ToString("F2").Replace(",", "").Replace(".", "").PadLeft(15, '0')
+                                                                           + totalDeducoes.ToString("F2").Replace(",", "").Replace(".", "").PadLeft(15, '0')
                                                                            + itemLote.CodigoAtividade.ToString().PadLeft(10, '0')
-                                                                           + itemLote.CPFCNPJTomador.PadLeft(14, '0');
+                                                                           + (itemLote.CPFCNPJTomador ?? "").PadLeft(14, '0');
 
                 var assinatura = assinaturaTexto.AssinaTextoSHA1();
                 itemLote.Assinatura = assinatura;
@@ -1603,8 +1604,8 @@ namespace RenriDex.DsfSaoLuisV10
                                                                            + itemLote.Tributacao.ToString().PadRight(2, ' ')
                                                                            + itemLote.SituacaoRPS.ToString()
                                                                            + (itemLote.TipoRecolhimento == NsDsfSaoLuis.tpTipoRecolhimento.A ? "N" : "S")
-                                                                           + (totalServicos - totalDeducoes).ToString().Replace(",", "").Replace(".", "").PadLeft(15, '0')
-                                                                           + totalDeducoes.ToString().Replace(",", "").Replace(".", "").PadLeft(15, '0')
+                                                                           + (totalServicos - totalDeducoes).ToString("F2").Replace(",", "").Replace(".", "").PadLeft(15, '0')
+                                                                           + totalDeducoes.ToString("F2").Replace(",", "").Replace(".", "").PadLeft(15, '0')
                                                                            + itemLote.CodigoAtividade.ToString().PadLeft(10, '0')
                                                                            + itemLote.CPFCNPJTomador.PadLeft(14, '0');
 

@@ -37,6 +37,15 @@ namespace RenriDex.wsDsfSaoLuisV10 {
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("", RequestNamespace="http://proces.wsnfe2.dsfnet.com.br", ResponseNamespace="http://proces.wsnfe2.dsfnet.com.br", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        [return: System.Xml.Serialization.XmlElementAttribute("testeEnviarReturn", Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string testeEnviar([System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)] string mensagemXml) {
+            object[] results = this.Invoke("testeEnviar", new object[] {
+                        mensagemXml});
+            return ((string)(results[0]));
+        }
+
+        /// <remarks/>
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("", RequestNamespace="http://proces.wsnfe2.dsfnet.com.br", ResponseNamespace="http://proces.wsnfe2.dsfnet.com.br", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElementAttribute("consultarLoteReturn", Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
         public string consultarLote([System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)] string mensagemXml) {
             object[] results = this.Invoke("consultarLote", new object[] {
