@@ -87,10 +87,10 @@
                 #region NF-e e Recibo
                 if (ret.ChavesNFSeRPS != null)
                 {
-                    string lineNf = string.Empty;
-                    string lineRps = string.Empty;
                     foreach (tpChaveNFeRPS tpChaveNfe in ret.ChavesNFSeRPS)
                     {
+                        string lineNf = string.Empty;
+                        string lineRps = string.Empty;
                         if (tpChaveNfe.ChaveNFe != null)
                         {
                             lineNf = "ChaveNFe|" + GetChaveNFe(tpChaveNfe.ChaveNFe, csv);
@@ -412,9 +412,8 @@
                 {
                     foreach (XmlElement chavenfse in chavesNfeRps)
                     {
-                        // The indexer returns only the first ChaveNFSeRPS child of each
-                        // ChavesNFSeRPS.
-                        XmlElement chaveNfse = chavenfse["ChaveNFSeRPS"];
+                        // Every ChaveNFSeRPS child of each ChavesNFSeRPS is visited.
+                        foreach (XmlElement chaveNfse in chavenfse.SelectNodes("ChaveNFSeRPS"))
                         if (chaveNfse != null)
                         {
                             XmlElement elementChaveRps = chaveNfse["ChaveRPS"];
