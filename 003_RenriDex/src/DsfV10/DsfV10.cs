@@ -26,9 +26,10 @@ namespace RenriDex.DsfV10
     internal class DsfV10 : Implementacao
     {
         /// <summary>
-        /// A shared static across all threads and instances. Concurrent calls can overwrite each
-        /// other's error object between assignment and serialization.
+        /// A shared static across all instances, with one value per thread, so concurrent calls
+        /// cannot overwrite each other's error object between assignment and serialization.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         /// <summary>
         /// Static, so the most recently constructed instance's municipality setting applies to
@@ -1193,12 +1194,12 @@ namespace RenriDex.DsfV10
                     rps.NumeroRPS.ToString().PadLeft(12, '0') +
                     rps.DataEmissaoRPS.ToString("yyyyMMdd") +
                     rps.Tributacao.ToString().PadRight(2, ' ') +
-                    rps.SituacaoRPS.ToString() +
+                    (rps.SituacaoRPS == tpSituacaoRPS.Cancelado ? "C" : "N") +
                     (rps.TipoRecolhimento == tpTipoRecolhimento.A ? "N" : "S") +
-                    (ValorFiscal - ValorDeducao).ToString().Replace(",", "").Replace(".", "").PadLeft(15, '0') +
-                    ValorDeducao.ToString().Replace(",", "").Replace(".", "").PadLeft(15, '0') +
+                    (ValorFiscal - ValorDeducao).ToString("0.00", CultureInfo.InvariantCulture).Replace(",", "").Replace(".", "").PadLeft(15, '0') +
+                    ValorDeducao.ToString("0.00", CultureInfo.InvariantCulture).Replace(",", "").Replace(".", "").PadLeft(15, '0') +
                     rps.CodigoAtividade.ToString().PadLeft(10, '0') +
-                    rps.CPFCNPJTomador.PadLeft(14, '0');
+                    (rps.CPFCNPJTomador ?? "").PadLeft(14, '0');
 
                 // The digest is computed over the text built above. Its encoding and hashing
                 // belong to AssinaDocs.
@@ -1533,10 +1534,10 @@ namespace RenriDex.DsfV10
                     rpsDsf.NumeroRPS.ToString().PadLeft(12, '0') +
                     rpsDsf.DataEmissaoRPS.ToString("yyyyMMdd") +
                     rpsDsf.Tributacao.ToString().PadRight(2, ' ') +
-                    rpsDsf.SituacaoRPS.ToString() +
+                    (rpsDsf.SituacaoRPS == tpSituacaoRPS.Cancelado ? "C" : "N") +
                     (rpsDsf.TipoRecolhimento == tpTipoRecolhimento.A ? "N" : "S") +
-                    (ValorFiscal - ValorDeducao).ToString().Replace(",", "").Replace(".", "").PadLeft(15, '0') +
-                    ValorDeducao.ToString().Replace(",", "").Replace(".", "").PadLeft(15, '0') +
+                    (ValorFiscal - ValorDeducao).ToString("0.00", CultureInfo.InvariantCulture).Replace(",", "").Replace(".", "").PadLeft(15, '0') +
+                    ValorDeducao.ToString("0.00", CultureInfo.InvariantCulture).Replace(",", "").Replace(".", "").PadLeft(15, '0') +
                     rpsDsf.CodigoAtividade.ToString().PadLeft(10, '0') +
                     rpsDsf.CPFCNPJTomador.PadLeft(14, '0');
 
