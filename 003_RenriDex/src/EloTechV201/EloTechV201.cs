@@ -18,6 +18,7 @@ namespace RenriDex.EloTechV201
         {
             get { return "2.01"; }
         }
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy = null;
         internal static bool SetExpect100Continue = false;
 
@@ -532,7 +533,7 @@ namespace RenriDex.EloTechV201
                             Bairro = rpsPadrao.Prestador.BairroPrestador,
                             Cep = rpsPadrao.Prestador.CepPrestador,
                             CidadeNome = rpsPadrao.Prestador.NomeMunicipioPrestador,
-                            CodigoMunicipio = int.Parse(rpsPadrao.Prestador.CodigoMunicipioPrestador),
+                            CodigoMunicipio = !string.IsNullOrEmpty(rpsPadrao.Prestador.CodigoMunicipioPrestador) ? int.Parse(rpsPadrao.Prestador.CodigoMunicipioPrestador) : 0,
                             CodigoMunicipioSpecified = !string.IsNullOrEmpty(rpsPadrao.Prestador.CodigoMunicipioPrestador),
                             Endereco = rpsPadrao.Prestador.EnderecoPrestador,
                             Numero = rpsPadrao.Prestador.NumeroEnderecoPrestador,
