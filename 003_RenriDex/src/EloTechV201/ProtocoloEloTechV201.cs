@@ -124,11 +124,9 @@ namespace RenriDex.EloTechV201
 
                     notas += System.Environment.NewLine;
 
-                    // Alert messages are appended once per invoice in the loop, so a batch of N
-                    // invoices repeats the same ListaMensagemAlertaRetorno block N times in the
-                    // output.
-                    mensagem += ProcessarMensagemRetorno(((EnviarLoteRpsSincronoRespostaListaNfse)obj.Item).ListaMensagemAlertaRetorno);
                 }
+                // Alert messages are appended once for the whole batch, after the invoices.
+                mensagem += ProcessarMensagemRetorno(((EnviarLoteRpsSincronoRespostaListaNfse)obj.Item).ListaMensagemAlertaRetorno);
             }
             else if (obj.Item is ListaMensagemRetornoLote)
             {
@@ -328,14 +326,14 @@ namespace RenriDex.EloTechV201
                 // A message is printed as-is when it has a Mensagem, or when it has either a
                 // Codigo or a Correcao. Only an entry with all three null or empty falls to the
                 // placeholder line. When Mensagem is null but Codigo or Correcao is set, the
-                // Replace call below is reached on a null Mensagem.
+                // message field is left empty.
                 if (!(string.IsNullOrEmpty(tMsgRet.Codigo) && string.IsNullOrEmpty(tMsgRet.Correcao)) || !string.IsNullOrEmpty(tMsgRet.Mensagem))
                 {
                     // CR/LF, LF and CR are stripped in that order so a message spanning several
                     // lines stays on one output line; "a\r\nb" becomes "ab", not "a" plus a stray
-                    // break. Correcao is null-checked here while Mensagem is not.
+                    // break. Both Mensagem and Correcao are null-checked here.
                     mensagem += "MensagemRetorno" + csv + tMsgRet.Codigo + csv
-                            + tMsgRet.Mensagem.Replace("\r\n", removeCr).Replace("\n", removeCr).Replace("\r", removeCr) + csv
+                            + ((tMsgRet.Mensagem != null) ? tMsgRet.Mensagem.Replace("\r\n", removeCr).Replace("\n", removeCr).Replace("\r", removeCr) : string.Empty) + csv
                             + ((tMsgRet.Correcao != null) ? tMsgRet.Correcao.Replace("\r\n", removeCr).Replace("\n", removeCr).Replace("\r", removeCr) : string.Empty) + csv
                             + System.Environment.NewLine;
                 }
