@@ -59,9 +59,9 @@ namespace RenriDex.FintelIssV20
                 if (!string.IsNullOrEmpty(itemTcMsgRet.Codigo) || !string.IsNullOrEmpty(itemTcMsgRet.Correcao) || !string.IsNullOrEmpty(itemTcMsgRet.Mensagem) )
                 {
                     // Line breaks are replaced with an empty string so each message stays on one
-                    // output line. For example, "a\r\nb" becomes "ab". A null Correcao gives an
-                    // empty field.
-                    result += "MensagemRetorno" + csv + itemTcMsgRet.Codigo + csv + itemTcMsgRet.Mensagem.Replace("\r\n", TextTest).Replace("\n", TextTest).Replace("\r", TextTest) + csv + (itemTcMsgRet.Correcao != null ? itemTcMsgRet.Correcao.Replace("\r\n", TextTest).Replace("\n", TextTest).Replace("\r", TextTest) : string.Empty) + csv + Environment.NewLine;
+                    // output line. For example, "a\r\nb" becomes "ab". A null Mensagem or Correcao
+                    // gives an empty field.
+                    result += "MensagemRetorno" + csv + itemTcMsgRet.Codigo + csv + (itemTcMsgRet.Mensagem != null ? itemTcMsgRet.Mensagem.Replace("\r\n", TextTest).Replace("\n", TextTest).Replace("\r", TextTest) : string.Empty) + csv + (itemTcMsgRet.Correcao != null ? itemTcMsgRet.Correcao.Replace("\r\n", TextTest).Replace("\n", TextTest).Replace("\r", TextTest) : string.Empty) + csv + Environment.NewLine;
                 }
                 else
                 {
@@ -508,8 +508,11 @@ namespace RenriDex.FintelIssV20
                 {
                     foreach (var item in listaMsgAlertaRetorno)
                     {
-                        // Alert text is written as received, without removing line breaks.
-                        alertas += "MensagemRetorno" + csv + item.Codigo + csv + item.Mensagem + csv + item.Correcao + csv + Environment.NewLine;
+                        // Line breaks are removed from Mensagem and Correcao so each alert stays on
+                        // one output line.
+                        alertas += "MensagemRetorno" + csv + item.Codigo + csv
+                                   + (item.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv
+                                   + (item.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv + Environment.NewLine;
                     }
                 }
             }
