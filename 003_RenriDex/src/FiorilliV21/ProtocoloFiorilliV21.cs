@@ -48,7 +48,7 @@ namespace RenriDex.FiorilliV21
                 // Codigo, Correcao and Mensagem are all empty.
                 if (!String.IsNullOrEmpty(mens.Codigo) || !String.IsNullOrEmpty(mens.Correcao) || !String.IsNullOrEmpty(mens.Mensagem))
                 {
-                    ret += "MensagemRetorno" + csv + mens.Codigo + csv + mens.Mensagem.Replace("\r\n", quebradeLinha).Replace("\n", quebradeLinha).Replace("\r", quebradeLinha) + csv +
+                    ret += "MensagemRetorno" + csv + mens.Codigo + csv + (mens.Mensagem != null ? mens.Mensagem.Replace("\r\n", quebradeLinha).Replace("\n", quebradeLinha).Replace("\r", quebradeLinha) : String.Empty) + csv +
                            (mens.Correcao != null ? mens.Correcao.Replace("\r\n", quebradeLinha).Replace("\n", quebradeLinha).Replace("\r", quebradeLinha) : String.Empty) + csv +
                            Environment.NewLine;
                 }
@@ -227,9 +227,9 @@ namespace RenriDex.FiorilliV21
                 foreach (tcMensagemRetornoLote RetornoLote in ((ListaMensagemRetornoLote) objLoteRps.Item).MensagemRetorno)
                 {
                     ret1 += "MensagemRetornoLote" + csv +
-                            RetornoLote.IdentificacaoRps.Tipo + csv +
-                            RetornoLote.IdentificacaoRps.Serie + csv +
-                            RetornoLote.IdentificacaoRps.Numero + csv +
+                            (RetornoLote.IdentificacaoRps != null ? (object)RetornoLote.IdentificacaoRps.Tipo : string.Empty) + csv +
+                            (RetornoLote.IdentificacaoRps != null ? (object)RetornoLote.IdentificacaoRps.Serie : string.Empty) + csv +
+                            (RetornoLote.IdentificacaoRps != null ? (object)RetornoLote.IdentificacaoRps.Numero : string.Empty) + csv +
                             RetornoLote.Codigo + csv +
                             RetornoLote.Mensagem + csv +
                             Environment.NewLine;
@@ -382,8 +382,8 @@ namespace RenriDex.FiorilliV21
                     foreach (tcMensagemRetorno MAlerta in ListaMensagemAlertaRetorno)
                         ret2 += "MensagemRetorno" + csv +
                                 MAlerta.Codigo + csv +
-                                MAlerta.Mensagem + csv +
-                                MAlerta.Correcao + csv +
+                                (MAlerta.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv +
+                                (MAlerta.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv +
                                 Environment.NewLine;
                 }
 
