@@ -63,9 +63,8 @@ namespace RenriDex.FortalezaIssV100
                 // that the city answered.
                 if (!String.IsNullOrEmpty(mens.Codigo) || !String.IsNullOrEmpty(mens.Correcao) || !String.IsNullOrEmpty(mens.Mensagem))
                 {
-                    // Mensagem is dereferenced without a null check, while Correcao is checked; a
-                    // message with only Codigo or Correcao set reaches Replace on a null Mensagem.
-                    ret += "MensagemRetorno" + csv + mens.Codigo + csv + mens.Mensagem.Replace("\r\n", quebradeLinha).Replace("\n", quebradeLinha).Replace("\r", quebradeLinha) + csv +
+                    // A missing Mensagem or Correcao is written as an empty field.
+                    ret += "MensagemRetorno" + csv + mens.Codigo + csv + (mens.Mensagem ?? String.Empty).Replace("\r\n", quebradeLinha).Replace("\n", quebradeLinha).Replace("\r", quebradeLinha) + csv +
                            (mens.Correcao != null ? mens.Correcao.Replace("\r\n", quebradeLinha).Replace("\n", quebradeLinha).Replace("\r", quebradeLinha) : String.Empty) + csv +
                            Environment.NewLine;
                 }
@@ -134,8 +133,7 @@ namespace RenriDex.FortalezaIssV100
                         numeroLote = (string)objLoteRpsResposta.Items[i];
                         break;
                     case ItemsChoiceType3.ListaMensagemRetorno:
-                        // This reads Items[0], not Items[i].
-                        mensagensRetorno += ProcessarListaMensagemRetorno((ListaMensagemRetorno)objLoteRpsResposta.Items[0]);
+                        mensagensRetorno += ProcessarListaMensagemRetorno((ListaMensagemRetorno)objLoteRpsResposta.Items[i]);
                         break;
                 }
             }
@@ -204,9 +202,8 @@ namespace RenriDex.FortalezaIssV100
                 }
             }
 
-            // With no sbyte item, "Situacao|..." has no newline and the first message line is
-            // joined onto it.
-            return ret1 + retorno + ret2;
+            // With no sbyte item, "Situacao|..." still ends with a newline before any message lines.
+            return ret1 + (retorno.Length > 0 ? retorno : Environment.NewLine) + ret2;
         }
         /// <summary>
         /// Messages come first, then one NFSe line per invoice. Each line has 9 fields: number,
@@ -278,20 +275,24 @@ namespace RenriDex.FortalezaIssV100
                 // Only the exact text "true" counts as success. On success the line is
                 // "Cancelamento|date|" padded with five empty fields, the same width as an NFSe
                 // line.
-                if (node.InnerText == "true")
+                if (node != null && node.InnerText == "true")
                 {
                     ret = "Cancelamento" + csv;
                     node = node.NextSibling;
                     // A missing date node is written as "InvalidDateTime ".
                     ret += node != null ? node.InnerText + csv : "InvalidDateTime " + csv;
                     ret += csv + csv + csv + csv + csv + Environment.NewLine;
+                    // Steps to the third child, which is the message list.
+                    if (node != null)
+                        node = node.NextSibling;
                 }
                 else
-                    node = node.NextSibling;
+                {
+                    // On failure the message list is the first child that holds elements.
+                    while (node != null && !(node.FirstChild is XmlElement))
+                        node = node.NextSibling;
+                }
 
-                // Both branches leave node on the second child, so this steps to the third child,
-                // which is the message list. A root with fewer than two children throws here.
-                node = node.NextSibling;
                 if (node != null)
                 {
                     ret += "MensagemRetorno" + csv;
