@@ -55,7 +55,7 @@ namespace RenriDex.FrameWork
 				else
 				{
 					DigitoLido = valor[Cont];
-					Soma += Tabela[2].IndexOf(DigitoLido.ToString().Trim()) * Param;
+					Soma += Tabela[2].IndexOf(((int)DigitoLido).ToString()) * Param;
 					Cont += 1;
 				}
     
@@ -90,7 +90,7 @@ namespace RenriDex.FrameWork
 		{
 			System.Text.RegularExpressions.Regex Pat = new System.Text.RegularExpressions.Regex("");
 
-			Pat = new System.Text.RegularExpressions.Regex("^((([0-9]{2})|(\\(&FN1\\))|(\\(&COA\\))|(\\(&COB\\))|(\\(&STA\\))|(\\(&STB\\))|(\\(&STC\\))|[" + montaStringStrControl() + "])+?)*$");
+			Pat = new System.Text.RegularExpressions.Regex("^(([0-9]{2})|(\\(&FN1\\))|(\\(&COA\\))|(\\(&COB\\))|(\\(&STA\\))|(\\(&STB\\))|(\\(&STC\\))|[" + montaStringStrControl() + "])*$");
 			return Pat.IsMatch(barcodeText);
 		}
 
@@ -128,7 +128,7 @@ namespace RenriDex.FrameWork
 
 			ArrayList[] Tabela = GetArrayForCode128c();
 
-			Chaves.String2BarCollection((string)ArrayFactory.ArrayCode128c.GetValue(Tabela[2].IndexOf(ReplaceControlCode("(&STC)")), 3), false); // código de início da tabela C
+			Chaves.String2BarCollection((string)ArrayFactory.ArrayCode128c.GetValue(Tabela[2].IndexOf(201.ToString()), 3), false); // código de início da tabela C
 
 			for (int X = 0; X < valor.Length; X++)
 			{
@@ -143,7 +143,7 @@ namespace RenriDex.FrameWork
 				else
 				{
 					DigitoLido = valor[X];
-					Chaves.String2BarCollection((string)ArrayFactory.ArrayCode128c.GetValue(Tabela[2].IndexOf(DigitoLido.ToString().Trim()), 3), false);
+					Chaves.String2BarCollection((string)ArrayFactory.ArrayCode128c.GetValue(Tabela[2].IndexOf(((int)DigitoLido).ToString()), 3), false);
 				}
 			}
 
@@ -178,12 +178,12 @@ namespace RenriDex.FrameWork
 		private string ReplaceControlCode(string valor)
 		{
 			string _v = valor;
-			_v = _v.Replace("(&FN1)", 192.ToString());
-			_v = _v.Replace("(&COA)", 196.ToString());
-			_v = _v.Replace("(&COB)", 197.ToString());
-			_v = _v.Replace("(&STA)", 199.ToString());
-			_v = _v.Replace("(&STB)", 200.ToString());
-			_v = _v.Replace("(&STC)", 201.ToString());
+			_v = _v.Replace("(&FN1)", ((char)192).ToString());
+			_v = _v.Replace("(&COA)", ((char)196).ToString());
+			_v = _v.Replace("(&COB)", ((char)197).ToString());
+			_v = _v.Replace("(&STA)", ((char)199).ToString());
+			_v = _v.Replace("(&STB)", ((char)200).ToString());
+			_v = _v.Replace("(&STC)", ((char)201).ToString());
 			return _v;
 		}
 
@@ -207,10 +207,12 @@ namespace RenriDex.FrameWork
 			barcode128c.barcodeText = aCodificar;
 			barcode128c.includeChecksumDigit = true; //coloca o check digit
 			BarCollection Chaves = barcode128c.getBars();
+			if (Chaves == null)
+				throw new System.Exception("O texto não pode ser codificado em Code128c.");
 			string ChavesBitMap = Chaves.GetBitMap();
-			System.Drawing.Bitmap objBitmap = new Bitmap(ChavesBitMap.Length, alturaBitmap, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+			System.Drawing.Bitmap objBitmap = new Bitmap(ChavesBitMap.Length * larguraBarraEmPontos, alturaBitmap, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 			System.Drawing.Graphics objGraphics = System.Drawing.Graphics.FromImage(objBitmap);
-			objGraphics.FillRectangle(new SolidBrush(Color.White), 0, 0, ChavesBitMap.Length, alturaBitmap);
+			objGraphics.FillRectangle(new SolidBrush(Color.White), 0, 0, ChavesBitMap.Length * larguraBarraEmPontos, alturaBitmap);
 			System.Drawing.Pen Barra = new Pen(new SolidBrush(Color.Black), larguraBarraEmPontos);
 			int PraOndeMandar = 0;
 			for (int i = 0; i < ChavesBitMap.Length; i++)
