@@ -39,7 +39,10 @@ namespace RenriDex.FrameWork
             IAsyncResult asyncResult = webRequest.BeginGetResponse(null, null);
 
             // Suspende a execução atual até que a chamada termine
-            asyncResult.AsyncWaitHandle.WaitOne();
+            if (!asyncResult.AsyncWaitHandle.WaitOne(webRequest.Timeout))
+            {
+                webRequest.Abort();
+            }
 
             // Pega o resultado da chamada do Webservice
             string soapResult;
