@@ -267,38 +267,37 @@ namespace RenriDex.FrameWork
                 string strValorCsll = (string)this._htRps["VALORCSLL"];
 
 
-                // Parsing uses the current culture. A value written with the wrong decimal
-                // separator either fails or is read at the wrong scale, and the amounts parsed so
-                // far are added to this text for the error message.
+                // Parsing uses the invariant culture, so the decimal separator is a dot, and the
+                // amounts parsed so far are added to this text for the error message.
                 situacao = "--> convertendo para decimal os Valores Tributos Federais. Valor: ";
                 if (!string.IsNullOrWhiteSpace(strValorPis))
                 {
                     situacao = string.Format("{0}{1}", situacao, strValorPis);
-                    valorPis = decimal.Parse(strValorPis);
+                    valorPis = decimal.Parse(strValorPis, CultureInfo.InvariantCulture);
                 }
 
                 if (!string.IsNullOrWhiteSpace(strValorCofins))
                 {
                     situacao = string.Format("{0}{1}", situacao, strValorCofins);
-                    valorCofins = decimal.Parse(strValorCofins);
+                    valorCofins = decimal.Parse(strValorCofins, CultureInfo.InvariantCulture);
                 }
 
                 if (!string.IsNullOrWhiteSpace(strValorInss))
                 {
                     situacao = string.Format("{0}{1}", situacao, strValorInss);
-                    valorInss = decimal.Parse(strValorInss);
+                    valorInss = decimal.Parse(strValorInss, CultureInfo.InvariantCulture);
                 }
 
                 if (!string.IsNullOrWhiteSpace(strValorIr))
                 {
                     situacao = string.Format("{0}{1}", situacao, strValorIr);
-                    valorIr = decimal.Parse(strValorIr);
+                    valorIr = decimal.Parse(strValorIr, CultureInfo.InvariantCulture);
                 }
 
                 if (!string.IsNullOrWhiteSpace(strValorCsll))
                 {
                     situacao = string.Format("{0}{1}", situacao, strValorCsll);
-                    valorCsll = decimal.Parse(strValorCsll);
+                    valorCsll = decimal.Parse(strValorCsll, CultureInfo.InvariantCulture);
                 }
 
 
@@ -333,13 +332,13 @@ namespace RenriDex.FrameWork
                 if (!string.IsNullOrWhiteSpace(strvalorTotalServicos))
                 {
                     situacao = string.Format("{0}{1}", situacao, strvalorTotalServicos);
-                    valorTotalServicos = decimal.Parse(strvalorTotalServicos);
+                    valorTotalServicos = decimal.Parse(strvalorTotalServicos, CultureInfo.InvariantCulture);
                 }
 
                 if (!string.IsNullOrWhiteSpace(strvalorTotalDeducoes))
                 {
                     situacao = string.Format("{0}{1}", situacao, strvalorTotalDeducoes);
-                    valorTotalDeducoes = decimal.Parse(strvalorTotalDeducoes);
+                    valorTotalDeducoes = decimal.Parse(strvalorTotalDeducoes, CultureInfo.InvariantCulture);
                 }
 
 
@@ -366,7 +365,7 @@ namespace RenriDex.FrameWork
                 {
                     situacao = string.Format("{0}{1}", situacao, strVlrAliq);
                     // The rate is a percentage, so a 900.00 base at 5 gives 45.00 of ISS.
-                    valorIss = valorBaseCalculo * decimal.Parse(strVlrAliq) / 100;
+                    valorIss = valorBaseCalculo * decimal.Parse(strVlrAliq, CultureInfo.InvariantCulture) / 100;
                 }
 
                 situacao = "--> carrregando alíquota atividade";
@@ -422,11 +421,11 @@ namespace RenriDex.FrameWork
                 {
                     string valorUnitario = (string)servico["VALORUNITARIO"];
                     if (!string.IsNullOrWhiteSpace(valorUnitario))
-                        valorUnitarioServicoItem = decimal.Parse(valorUnitario);
+                        valorUnitarioServicoItem = decimal.Parse(valorUnitario, CultureInfo.InvariantCulture);
 
                     string strValorTotal = (string)servico["VALORTOTAL"];
                     if (!string.IsNullOrWhiteSpace(strValorTotal))
-                        valorTotalServicoItem = decimal.Parse(strValorTotal);
+                        valorTotalServicoItem = decimal.Parse(strValorTotal, CultureInfo.InvariantCulture);
 
                     string item = (string)servico["DISCRIMINACAOSERVICO"];
                     if (!string.IsNullOrWhiteSpace(item))
