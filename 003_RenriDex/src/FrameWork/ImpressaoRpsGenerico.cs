@@ -519,30 +519,29 @@ namespace RenriDex.FrameWork
                 if (!string.IsNullOrWhiteSpace(rpsPis))
                 {
                     lastCommand=string.Format("{0}{1}", lastCommand, pis);
-                    // These parses use the current thread culture, unlike SetDadosRps, which
-                    // parses with the invariant culture. Under a pt-BR thread "10.50" parses as
-                    // 1050, so the input format has to match the culture the host runs in.
-                    pis = decimal.Parse(rpsPis);
+                    // These parses use the invariant culture, like SetDadosRps, so "10.50" reads
+                    // as 10.50 whatever culture the host thread runs in.
+                    pis = decimal.Parse(rpsPis, CultureInfo.InvariantCulture);
                 }
                 if (!string.IsNullOrWhiteSpace(rpsCofins))
                 {
                     lastCommand = string.Format("{0}{1}", lastCommand, cofins);
-                    cofins = decimal.Parse(rpsCofins);
+                    cofins = decimal.Parse(rpsCofins, CultureInfo.InvariantCulture);
                 }
                 if (!string.IsNullOrWhiteSpace(rpsInss))
                 {
                     lastCommand = string.Format("{0}{1}", lastCommand, inss);
-                    inss = decimal.Parse(rpsInss);
+                    inss = decimal.Parse(rpsInss, CultureInfo.InvariantCulture);
                 }
                 if (!string.IsNullOrWhiteSpace(rpsIr))
                 {
                     lastCommand = string.Format("{0}{1}", lastCommand, ir);
-                    ir = decimal.Parse(rpsIr);
+                    ir = decimal.Parse(rpsIr, CultureInfo.InvariantCulture);
                 }
                 if (!string.IsNullOrWhiteSpace(rpsCsll))
                 {
                     lastCommand = string.Format("{0}{1}", lastCommand, csll);
-                    csll = decimal.Parse(rpsCsll);
+                    csll = decimal.Parse(rpsCsll, CultureInfo.InvariantCulture);
                 }
 
                 lastCommand = "--> carregando descricao RPS";
@@ -566,12 +565,12 @@ namespace RenriDex.FrameWork
                 if (!string.IsNullOrWhiteSpace(rpsValorServicos))
                 {
                     lastCommand = string.Format("{0}{1}", lastCommand, rpsValorServicos);
-                    _temp = decimal.Parse(rpsValorServicos);
+                    _temp = decimal.Parse(rpsValorServicos, CultureInfo.InvariantCulture);
                 }
                 if (!string.IsNullOrWhiteSpace(rpsValorDeducoes))
                 {
                     lastCommand = string.Format("{0}{1}", lastCommand, rpsValorDeducoes);
-                    _temp2 = decimal.Parse(rpsValorDeducoes);
+                    _temp2 = decimal.Parse(rpsValorDeducoes, CultureInfo.InvariantCulture);
                 }
                 
                 lastCommand = "--> calculando base de calculo e formatando campos";
@@ -591,7 +590,7 @@ namespace RenriDex.FrameWork
                     // Despite the name, this holds the ISS amount, not the rate: base × rate /
                     // 100. Example: base 1000.00 with rate "5" gives 50.00. It stays zero when the
                     // rate is blank.
-                    _valorAliquota = _valorBaseCalculo * decimal.Parse(rpsAliquotaAtividade) / 100;
+                    _valorAliquota = _valorBaseCalculo * decimal.Parse(rpsAliquotaAtividade, CultureInfo.InvariantCulture) / 100;
                 }
 
                 lastCommand = "--> carrregando alíquota atividade";
@@ -644,9 +643,9 @@ namespace RenriDex.FrameWork
                 foreach (var v in rpsZero.ItensServico)
                 {
                     var qv = v.ValorUnitario;
-                    if (!string.IsNullOrWhiteSpace(qv)) valorUnitario = decimal.Parse(qv);
+                    if (!string.IsNullOrWhiteSpace(qv)) valorUnitario = decimal.Parse(qv, CultureInfo.InvariantCulture);
                     var vt = v.ValorTotal;
-                    if (!string.IsNullOrWhiteSpace(vt)) valorTotalItem = decimal.Parse(vt);
+                    if (!string.IsNullOrWhiteSpace(vt)) valorTotalItem = decimal.Parse(vt, CultureInfo.InvariantCulture);
                     var itemServicoDescricao = v.DiscriminacaoServico;
                     if (!string.IsNullOrWhiteSpace(itemServicoDescricao))
                         itemServicoDescricao = itemServicoDescricao.Replace(Environment.NewLine, ", ");
