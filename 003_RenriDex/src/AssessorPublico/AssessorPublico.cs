@@ -380,8 +380,8 @@ namespace RenriDex.AssessorPublico
                 NOTA nota = new NOTA();
                 nota.RPS = rps.Numero;
                 nota.LOTE = loteRps.Numero;
-                // Removes every "Lote" (case-sensitive) from the id. "Lote12" becomes "12".
-                nota.SEQUENCIA = rps.Id.Replace("Lote", String.Empty);
+                // Removes every "Rps" (case-sensitive) from the id. "Rps12" becomes "12".
+                nota.SEQUENCIA = rps.Id.Replace("Rps", String.Empty);
                 nota.DATAEMISSAO = String.Format("{0:dd/MM/yyyy}", dtEmissao);
                 nota.HORAEMISSAO = String.Format("{0:T}", dtEmissao);
                 // "D" when no service UF is given, or when it equals the provider's UF ignoring

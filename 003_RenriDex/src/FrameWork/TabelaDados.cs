@@ -1486,9 +1486,9 @@ namespace RenriDex.FrameWork
                     {
                         case 1:
                             long id;
-                            // RPS ids in the generic layout use the same "Lote" prefix as batch
-                            // ids. For example, "15" becomes "Lote15".
-                            rps.Id = (long.TryParse(valor, out id) ? "Lote" : string.Empty) + valor;
+                            // Numeric RPS ids in the generic layout get the prefix "Rps". For
+                            // example, "15" becomes "Rps15".
+                            rps.Id = (long.TryParse(valor, out id) ? "Rps" : string.Empty) + valor;
                             break;
                         case 2:
                             rps.Numero = valor;
