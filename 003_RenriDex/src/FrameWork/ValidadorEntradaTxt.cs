@@ -177,6 +177,10 @@ namespace RenriDex.FrameWork
             {
                 GrupoD();
             }
+            else if (!string.IsNullOrEmpty(_linha))
+            {
+                throw new Exception(string.Format("Após o GrupoB, não encontrou GrupoC ou GrupoD válido na sequência, corrija! Recebido [{0}]...", _linha));
+            }
         }
 
         //VALIDANDO GRUPO D
@@ -274,6 +278,10 @@ namespace RenriDex.FrameWork
                 {
                     throw new Exception("Grupo G com erro. A linha do Grupo G foi quebrada antes dos dados da DESCRIÇÃO. Corrija!");
                 }
+            }
+            else
+            {
+                throw new Exception(string.Format("Após o GrupoF, não encontrou GrupoG na sequência, corrija! Recebido [{0}]...", _linha));
             }
         }
 
