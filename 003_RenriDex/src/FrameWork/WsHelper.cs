@@ -433,15 +433,14 @@ namespace RenriDex.FrameWork
         {
             string result = string.Empty;
             //{GerarNfse}=http://webservice.saatri.com.br/2.1/nfse_pb/GerarNfse.php | {AbrirLoteRpsSincrono}=http://webservice.saatri.com/2.1/nfse_pb/AbrirRpsSincrono.php | {ConsultarLoteRps}=http://webservice.saatri.com.br/2.1/nfse_pb/AbrirLoteRps.php | {EnviarLoteRpsSincrono}=http://webservice.saatri.com.br/2.1/nfse_pb/EnviarLoteRpsSincrono.php |
-            string pattern = $"{{.*{service}.*}}\\s*=\\s*(.*|)";
+            string pattern = $"{{[^}}]*{service}[^}}]*}}\\s*=\\s*([^|\\s]*)";
             var regex = new System.Text.RegularExpressions.Regex(pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             var match = regex.Match(url);
 
             if (match.Success)
             {
-                // Group 1 still holds leading spaces and later "| {Other}=..." text when entries
-                // share one line, because ".*" is greedy; only pipes and carriage returns are
-                // removed here.
+                // Group 1 stops at the first whitespace or pipe, so later "| {Other}=..." text on
+                // the same line is not included; pipes and carriage returns are also removed here.
                 result = match.Groups[1].Value.Replace("|", "").Replace("\r", "");
             }
 
@@ -539,8 +538,15 @@ namespace RenriDex.FrameWork
                 }
                 finally
                 {
-                    if (doc != null) doc.Close();
-                    pdfCpy?.Close();
+                    try
+                    {
+                        if (doc != null) doc.Close();
+                        pdfCpy?.Close();
+                    }
+                    catch (System.Exception ex)
+                    {
+                        Log.Debug(ex.Message);
+                    }
                 }
 
             }
