@@ -79,7 +79,7 @@ namespace RenriDex.GinfesV30
             {
                 if (!string.IsNullOrEmpty(retorno.Codigo) || !string.IsNullOrEmpty(retorno.Correcao) || !string.IsNullOrEmpty(retorno.Mensagem))
                 {
-                    str = str + "MensagemRetorno|" + retorno.Codigo + csv + retorno.Mensagem.Replace("\r\n", replaceWith).Replace("\n", replaceWith).Replace("\r", replaceWith) + csv + ((retorno.Correcao != null) ? retorno.Correcao.Replace("\r\n", replaceWith).Replace("\n", replaceWith).Replace("\r", replaceWith) : string.Empty) + csv + Environment.NewLine;
+                    str = str + "MensagemRetorno|" + retorno.Codigo + csv + ((retorno.Mensagem != null) ? retorno.Mensagem.Replace("\r\n", replaceWith).Replace("\n", replaceWith).Replace("\r", replaceWith) : string.Empty) + csv + ((retorno.Correcao != null) ? retorno.Correcao.Replace("\r\n", replaceWith).Replace("\n", replaceWith).Replace("\r", replaceWith) : string.Empty) + csv + Environment.NewLine;
                 }
                 else
                 {
@@ -428,11 +428,12 @@ namespace RenriDex.GinfesV30
 
                 // Separators are stripped only to count digits; the date itself is still parsed
                 // from the original text. So "2015-03-05" counts as 8 digits and is parsed as is,
-                // while "20150305" also counts as 8 but usually fails TryParse and is replaced by
-                // today's local date.
+                // while "20150305" also counts as 8 and, when the original text does not parse,
+                // is read as YYYYMMDD before falling back to today's local date.
                 if (hh.Length == 8) //YYYYMMDD -> temos problemas no sql boy se data no formato YYYYMMDD!
                 {
-                    if (DateTime.TryParse(nodDataComp.InnerText, cInfo, DateTimeStyles.None, out dtDeterminada))
+                    if (DateTime.TryParse(nodDataComp.InnerText, cInfo, DateTimeStyles.None, out dtDeterminada)
+                        || DateTime.TryParseExact(hh, "yyyyMMdd", cInfo, DateTimeStyles.None, out dtDeterminada))
                     {
                         nodDataComp.InnerText = ConvertUtils.FormatDate(dtDeterminada);
                     }
