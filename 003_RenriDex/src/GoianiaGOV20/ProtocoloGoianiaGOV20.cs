@@ -312,6 +312,7 @@ namespace RenriDex.GoianiaGOV20
                     if (cnfse.NfseSubstituicao != null && cnfse.NfseSubstituicao.SubstituicaoNfse != null) retorno = retorno + cnfse.NfseSubstituicao.SubstituicaoNfse.NfseSubstituidora + csv;
                     else retorno += csv;
 
+                    retorno += Environment.NewLine;
                 }
 
                 var mnal = gerarNfseResposta.ListaNfse.ListaMensagemAlertaRetorno;
@@ -320,8 +321,8 @@ namespace RenriDex.GoianiaGOV20
                     foreach (var m in mnal)
                         mnaler = mnaler + "MensagemRetorno" + csv +
                                  m.Codigo + csv +
-                                 m.Mensagem + csv +
-                                 m.Correcao + csv +
+                                 (m.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv +
+                                 (m.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv +
                                  Environment.NewLine;
                 }
             }
