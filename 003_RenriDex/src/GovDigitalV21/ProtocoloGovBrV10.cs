@@ -42,7 +42,7 @@ namespace RenriDex.GovDigitalV21
                 {
                     strMensagemRet += "MensagemRetorno" + csv +
                                         mensagem.Codigo + csv +
-                                        mensagem.Mensagem.Replace(Environment.NewLine, strVazio).Replace("\n", strVazio).Replace("\r", strVazio) + csv +
+                                        (mensagem.Mensagem != null ? mensagem.Mensagem.Replace(Environment.NewLine, strVazio).Replace("\n", strVazio).Replace("\r", strVazio) : string.Empty) + csv +
                                         (mensagem.Correcao != null ? mensagem.Correcao.Replace(Environment.NewLine, strVazio).Replace("\n", strVazio).Replace("\r", strVazio) : string.Empty) + csv + Environment.NewLine;
                 }
                 else
@@ -200,9 +200,9 @@ namespace RenriDex.GovDigitalV21
                 foreach (var mensagem in ((nsGovDigitalV21.ListaMensagemRetornoLote)ret.Item).MensagemRetorno)
                 {
                     msgRet += "MensagemRetornoLote" + csv +
-                              mensagem.IdentificacaoRps.Tipo + csv +
-                              mensagem.IdentificacaoRps.Serie + csv +
-                              mensagem.IdentificacaoRps.Numero + csv +
+                              (mensagem.IdentificacaoRps != null ? (object)mensagem.IdentificacaoRps.Tipo : string.Empty) + csv +
+                              (mensagem.IdentificacaoRps != null ? (object)mensagem.IdentificacaoRps.Serie : string.Empty) + csv +
+                              (mensagem.IdentificacaoRps != null ? (object)mensagem.IdentificacaoRps.Numero : string.Empty) + csv +
                               mensagem.Codigo + csv +
                               mensagem.Mensagem + csv +
                               System.Environment.NewLine;
@@ -372,7 +372,9 @@ namespace RenriDex.GovDigitalV21
                 if (alertas != null)
                 {
                     foreach (var alerta in alertas)
-                        outros += "MensagemRetorno" + csv + alerta.Codigo + csv + alerta.Mensagem + csv + alerta.Correcao + csv + System.Environment.NewLine;
+                        outros += "MensagemRetorno" + csv + alerta.Codigo + csv
+                                + (alerta.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv
+                                + (alerta.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv + System.Environment.NewLine;
                 }
             }
 
