@@ -80,6 +80,7 @@ namespace RenriDex.HandlersXmlFiles
                     {
                         Log.Debug($"Path não encontrado, salvando um arquivo de configuração padrão.");
                         SaveXmlSerializerConfigXml(fileXmlSerializer);
+                        XmlConfig = new HandlerXmlConfig();
                     }
                 }
                 catch (Exception e)
