@@ -148,10 +148,7 @@ namespace RenriDex.ISSnetV10
 						NumeroLote = (string)EnviarLoteRpsResp.Items[i];
 						break;
 					case ItemsChoiceType3.ListaMensagemRetorno:
-						// Always casts Items[0], not Items[i], so the message list is read from
-						// the first choice element whatever position it holds; if that element is
-						// not a message list the cast throws.
-						listaMensagens += ProcessarListaMensagemRetorno((EnviarLoteRpsRespostaListaMensagemRetorno)EnviarLoteRpsResp.Items[0]);
+						listaMensagens += ProcessarListaMensagemRetorno((EnviarLoteRpsRespostaListaMensagemRetorno)EnviarLoteRpsResp.Items[i]);
 						break;
 				}
 
@@ -265,10 +262,9 @@ namespace RenriDex.ISSnetV10
 								else
 									if (tcCompNfse.NfseCancelamento.Confirmacao.InfConfirmacaoCancelamento.Items[j] is tcInfConfirmacaoCancelamentoListaMensagemRetorno)
 									{
-										// A message list inside the cancellation replaces
-										// everything gathered in retornoMsg so far, including
-										// lines from earlier invoices.
-										retornoMsg = "NFSe" + "|";
+										// A message list inside the cancellation is added after
+										// the lines from earlier invoices.
+										retornoMsg += "NFSe" + "|";
 										foreach (tcMensagemRetorno tcmr in ((tcInfConfirmacaoCancelamentoListaMensagemRetorno)tcCompNfse.NfseCancelamento.Confirmacao.InfConfirmacaoCancelamento.Items[j]).MensagemRetorno)
 										{
 											retornoMsg += tcmr.Codigo + csv + tcmr.Mensagem + csv + tcmr.Correcao + csv + Environment.NewLine;
@@ -335,8 +331,8 @@ namespace RenriDex.ISSnetV10
 					else
 						if (CancelarNfseConfirmacao.Confirmacao.InfConfirmacaoCancelamento.Items[i] is tcInfConfirmacaoCancelamentoListaMensagemRetorno)
 						{
-							// This message text is overwritten by the Cancelamento line built
-							// after the loop, so it never reaches the output.
+							// This message text is kept ahead of the Cancelamento line built
+							// after the loop.
 							retornoMsg = "NFSe" + "|";
 							foreach (tcMensagemRetorno tcmr in ((tcInfConfirmacaoCancelamentoListaMensagemRetorno)CancelarNfseConfirmacao.Confirmacao.InfConfirmacaoCancelamento.Items[i]).MensagemRetorno)
 							{
@@ -353,7 +349,7 @@ namespace RenriDex.ISSnetV10
 				// The line gives date, cancellation code, CNPJ, municipal registration, invoice
 				// number and city code in that order; the date field is empty when no DateTime
 				// came before a message list.
-				retornoMsg = "Cancelamento" + "|" + CancDataDesfazimento + csv + CancelarNfseConfirmacao.Confirmacao.Pedido.InfPedidoCancelamento.CodigoCancelamento + csv + CancelarNfseConfirmacao.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Cnpj + csv + CancelarNfseConfirmacao.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + csv + CancelarNfseConfirmacao.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero + csv + CancelarNfseConfirmacao.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + csv + Environment.NewLine;
+				retornoMsg += "Cancelamento" + "|" + CancDataDesfazimento + csv + CancelarNfseConfirmacao.Confirmacao.Pedido.InfPedidoCancelamento.CodigoCancelamento + csv + CancelarNfseConfirmacao.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Cnpj + csv + CancelarNfseConfirmacao.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + csv + CancelarNfseConfirmacao.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero + csv + CancelarNfseConfirmacao.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + csv + Environment.NewLine;
 			}
 
 			return retornoMsg;
