@@ -54,11 +54,11 @@ namespace RenriDex.JoaoPessoaPBV20
                     // Line breaks inside Mensagem and Correcao are removed by replacing them with
                     // an empty string, because a newline would split one record across lines of
                     // the pipe-delimited file. The pair \r\n is replaced before the single
-                    // characters so it is not turned into two replacements. Mensagem is not
-                    // null-checked, unlike Correcao.
+                    // characters so it is not turned into two replacements. A null Mensagem or
+                    // Correcao becomes an empty field.
                     protocolo += "MensagemRetorno|" +
                                     tmr.Codigo + csv +
-                                    tmr.Mensagem.Replace("\r\n", erro).Replace("\n", erro).Replace("\r", erro) + csv +
+                                    (tmr.Mensagem != null ? tmr.Mensagem.Replace("\r\n", erro).Replace("\n", erro).Replace("\r", erro) : string.Empty) + csv +
                                     (tmr.Correcao != null ? tmr.Correcao.Replace("\r\n", erro).Replace("\n", erro).Replace("\r", erro) : string.Empty) + csv +
                                     System.Environment.NewLine;
                 }
@@ -416,10 +416,12 @@ namespace RenriDex.JoaoPessoaPBV20
                 tcMensagemRetorno[] listaMsgRetorno = ((GerarNfseRespostaListaNfse)gernfrs.Item).ListaMensagemAlertaRetorno;
                 if (listaMsgRetorno != null)
                 {
-                    // Alert messages are written raw, without the line-break stripping used in
-                    // ProcessarMensagemRetorno, so multi-line text can break the record.
+                    // Line breaks are removed from Mensagem and Correcao, as in
+                    // ProcessarMensagemRetorno, so each alert stays on one output line.
                     foreach (tcMensagemRetorno tmr in listaMsgRetorno)
-                        msg += "MensagemRetorno" + csv + tmr.Codigo + csv + tmr.Mensagem + csv + tmr.Correcao + csv + System.Environment.NewLine;
+                        msg += "MensagemRetorno" + csv + tmr.Codigo + csv
+                               + (tmr.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv
+                               + (tmr.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv + System.Environment.NewLine;
                 }
             }
 
@@ -459,7 +461,7 @@ namespace RenriDex.JoaoPessoaPBV20
                 _node = _node.FirstChild;
                 if (_node != null)
                 {
-                    prefix = _node.Prefix;
+                    prefix = string.IsNullOrEmpty(_node.Prefix) ? string.Empty : _node.Prefix + ":";
                     // Each child of that first node is searched for all three dates relative to
                     // itself, so a date that sits at another depth is left untouched.
                     foreach (XmlNode child in _node)
