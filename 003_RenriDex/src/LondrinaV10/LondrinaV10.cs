@@ -13,6 +13,7 @@ namespace RenriDex.LondrinaV10
 
     class LondrinaV10 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy = null;
         internal static bool SetExpect100Continue = false;
 
@@ -166,6 +167,10 @@ namespace RenriDex.LondrinaV10
                     Log.Error("Erro em (LondrinaV10) ws.ConsultarNotaPrestador()", ex);
                     RetNfseEasy = new RetNfseEasy("MensagemNfseEasy|-1035|Ocorreu um erro de processamento em: Consultar NFS-e.|", exMessage);
                     return RetNfseEasy.SerializeToXml();
+                }
+                finally
+                {
+                    EasySslValidator.RestoreValidation();
                 }
             }
         }
