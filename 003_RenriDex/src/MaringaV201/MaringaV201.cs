@@ -24,9 +24,10 @@ namespace RenriDex.MaringaV201
         }
 
         /// <summary>
-        /// This holds the last error reply built by any method. It is static, so every instance and
-        /// thread shares it.
+        /// This holds the last error reply built by any method. It is static, so every instance
+        /// shares it, with one value per thread.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         /// <summary>
         /// This value is static and set by every constructor call, so the last instance built
@@ -167,6 +168,7 @@ namespace RenriDex.MaringaV201
                     // posicaoCodigo is updated as each step runs, so the catch can report which
                     // step failed.
                     object loteRps = GerarLoteRps(out posicaoCodigo, conteudoLoteTxt);
+                    if (loteRps is string) return (string)loteRps;
                     // Text that starts with "GN" is parsed as the generic layout. Anything else is
                     // parsed as the Abrasf layout, and the cast below must match the object that
                     // GerarLoteRps returned.
