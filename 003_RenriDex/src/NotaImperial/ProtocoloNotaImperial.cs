@@ -101,9 +101,9 @@ namespace RenriDex.NotaImperial
                 foreach (var item in retorno.XML_Notas.Reg20)
                 {
                     // Layout is "NFSe|NumNf|CodVernf|DtEmiNf||SerRps|NumRps|||". Field positions
-                    // are fixed by the empty slots, and no line break is appended between
-                    // invoices.
-                    msgTxt += string.Format("NFSe{5}{0}{5}{1}{5}{2}{5}{5}{3}{5}{4}{5}{5}{5}", item.NumNf, item.CodVernf, item.DtEmiNf, item.SerRps, item.NumRps, csv);
+                    // are fixed by the empty slots, and each invoice ends with a line
+                    // break.
+                    msgTxt += string.Format("NFSe{5}{0}{5}{1}{5}{2}{5}{5}{3}{5}{4}{5}{5}{5}", item.NumNf, item.CodVernf, item.DtEmiNf, item.SerRps, item.NumRps, csv) + Environment.NewLine;
                 }
 
                 return msgTxt;
