@@ -19,6 +19,7 @@ namespace RenriDex.PortalFacilV202
         /// This static field is shared by every instance and thread. Each error path overwrites it
         /// with the latest error before serializing it.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy;
 
         /// <summary>
@@ -134,9 +135,10 @@ namespace RenriDex.PortalFacilV202
 
                 try
                 {
-                    // GerarLoteRps returns either a batch entity or an error XML string. The casts
-                    // below throw on the string, and that lands in the catch with code -1037.
+                    // GerarLoteRps returns either a batch entity or an error XML string. The error
+                    // string is returned to the caller as it is.
                     var objRps = GerarLoteRps(out posicaoCodigo, conteudoLoteTxt);
+                    if (objRps is string erroValidacao) return erroValidacao;
 
                     // A "GN" prefix selects the generic text layout. Any other content is treated
                     // as the ABRASF layout. GerarLoteRps uses the same test, so the two must stay
@@ -151,7 +153,7 @@ namespace RenriDex.PortalFacilV202
                     
                     Log.Debug("Inicia serialização do lote.");
                     // The serialized batch is in the production namespace until the send step; the
-                    // namespace swap for the homologation service happens after signing, inside
+                    // namespace swap for the homologation service happens before signing, inside
                     // InternalRecepcionarLoteRpsV2.
                     var conteudoLoteXml = GerarLoteRpsXml(XmlUtils.SerializeToXmlStream(enviarLoteRpsSincrono));
 
@@ -336,6 +338,10 @@ namespace RenriDex.PortalFacilV202
                     var erroCert = GetCertificado(out cert, certFileNameOrThumbPrint, senha);
                     if (erroCert != null) return erroCert;
 
+                    if (!Main.Ambiente.ToUpper().StartsWith("P"))
+                        xml = xml.Replace("xmlns=\"http://nfejf.portalfacil.com.br/nfseserv/schema/nfse_v202.xsd\"",
+                                      "xmlns=\"http://nfejf.portalfacil.com.br/homologacao/schema/nfse_v202.xsd\"");
+
                     var doc = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(xml));
 
                     Log.Debug("Assinando cancelamento de NFSe");
@@ -437,6 +443,8 @@ namespace RenriDex.PortalFacilV202
                     }
                     else
                     {
+                        conteudoLoteXml = conteudoLoteXml.Replace("xmlns=\"http://nfejf.portalfacil.com.br/nfseserv/schema/nfse_v202.xsd\"",
+                                      "xmlns=\"http://nfejf.portalfacil.com.br/homologacao/schema/nfse_v202.xsd\"");
                         var ws = GetWebService(out string conteudoLoteXmlAssinado, conteudoLoteXml, cert, codIbgeMunicipio, "EnviarLoteRpsSincronoEnvio");
                         // In homologation the batch is sent under the homologation schema
                         // namespace. The reply is then mapped back to the production namespace, so
