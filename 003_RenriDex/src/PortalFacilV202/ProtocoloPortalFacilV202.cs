@@ -54,7 +54,7 @@ namespace RenriDex.PortalFacilV202
                 {
                     MsgRet = MsgRet + "MensagemRetorno" + Csv +
                             retornomunic.Codigo + Csv +
-                            retornomunic.Mensagem.Replace("\r\n", enter).Replace("\n", enter).Replace("\r", enter) + Csv +
+                            ((retornomunic.Mensagem == null) ? string.Empty : retornomunic.Mensagem.Replace("\r\n", enter).Replace("\n", enter).Replace("\r", enter)) + Csv +
                             ((retornomunic.Correcao == null) ? string.Empty : retornomunic.Correcao.Replace("\r\n", enter).Replace("\n", enter).Replace("\r", enter)) + Csv + Environment.NewLine;
                 }
                 else
@@ -306,6 +306,8 @@ namespace RenriDex.PortalFacilV202
             string TipoDocumento = ProcessarLicencaEasy.ObterXmlRoot(xmlRetorno);
             switch (TipoDocumento)
             {
+                case "EnviarLoteRpsResposta":
+                    return RetEnviarLoteRpsResposta(xmlRetorno);
                 case "EnviarLoteRpsSincronoResposta":
                     return RetEnviarLoteRpsSincronoResposta(xmlRetorno);
                 case "ConsultarLoteRpsResposta":
