@@ -121,19 +121,20 @@ namespace RenriDex.PronimV202
                     // Unlike the batch path, this always uses the 2.02 model, whatever the
                     // municipality's layout version.
                     bool isGenerico = conteudoRpsTxt.StartsWith("GN");
+                    RetNfseEasy retornoValidacao;
 
                     posicaoCodigo = "Iniciando validação de dados.";
                     if (isGenerico)
                     {
-                        // On failure the parser fills the shared RetNfseEasy field, and that error
-                        // is returned as XML.
-                        if (!TabelaDados.GerarGenerico(conteudoRpsTxt, out loteGenerico, out RetNfseEasy))
-                            return RetNfseEasy.SerializeToXml();
+                        // On failure the parser fills retornoValidacao, and that error is
+                        // returned as XML.
+                        if (!TabelaDados.GerarGenerico(conteudoRpsTxt, out loteGenerico, out retornoValidacao))
+                            return retornoValidacao.SerializeToXml();
                     }
                     else
                     {
-                        if (!TabelaDados.GerarAbrasf(conteudoRpsTxt, out loteRpsAbrasf, out RetNfseEasy))
-                            return RetNfseEasy.SerializeToXml();
+                        if (!TabelaDados.GerarAbrasf(conteudoRpsTxt, out loteRpsAbrasf, out retornoValidacao))
+                            return retornoValidacao.SerializeToXml();
                     }
                     var item = isGenerico ? InicializarGenerico(out posicaoCodigo, loteGenerico) : InicializarAbrasf(out posicaoCodigo, loteRpsAbrasf);
                     // First() throws if the file holds no RPS. The catch then reports it as error
@@ -189,15 +190,16 @@ namespace RenriDex.PronimV202
             bool isGenerico = conteudoLoteTxt.StartsWith("GN");
             posicaoCodigo = "Iniciando validação de dados.";
             LoteRpsAbrasf loteRpsAbrasf;
+            RetNfseEasy retornoValidacao;
             if (isGenerico)
             {
                 Entidades.Generico.Lote loteGenerico;
-                if (!TabelaDados.GerarGenerico(conteudoLoteTxt, out loteGenerico, out RetNfseEasy))
-                    return RetNfseEasy.SerializeToXml();
+                if (!TabelaDados.GerarGenerico(conteudoLoteTxt, out loteGenerico, out retornoValidacao))
+                    return retornoValidacao.SerializeToXml();
                 return loteGenerico;
             }
-            if (!TabelaDados.GerarAbrasf(conteudoLoteTxt, out loteRpsAbrasf, out RetNfseEasy))
-                return RetNfseEasy.SerializeToXml();
+            if (!TabelaDados.GerarAbrasf(conteudoLoteTxt, out loteRpsAbrasf, out retornoValidacao))
+                return retornoValidacao.SerializeToXml();
             return loteRpsAbrasf;
         }
 
