@@ -25,7 +25,7 @@ namespace RenriDex.PronimV202
                     CpfCnpj = new tcCpfCnpj
                     {
                         Item = cnpj,
-                        ItemElementName = cnpj.Length > 11 ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf,
+                        ItemElementName = FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11 ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf,
                     },
                     InscricaoMunicipal = inscricaoEmissor
                 },
