@@ -63,10 +63,10 @@ namespace RenriDex.PronimV202
                     !String.IsNullOrEmpty(mr.Mensagem))
                 {
                     Codigo    = mr.Codigo + csv;
-                    // This branch can be reached with a Codigo and a null Mensagem, and then
-                    // Replace throws. Line breaks are removed so that one message always stays on
+                    // This branch can be reached with a Codigo and a null Mensagem, which then
+                    // emits an empty field. Line breaks are removed so that one message always stays on
                     // one output line.
-                    Mensagem  = mr.Mensagem.Replace("\r\n", constr).Replace("\n", constr).Replace("\r", constr) + csv;
+                    Mensagem  = (mr.Mensagem != null ? mr.Mensagem.Replace("\r\n", constr).Replace("\n", constr).Replace("\r", constr) : String.Empty) + csv;
                     // A null Correcao still emits an empty field, so every MensagemRetorno line
                     // has the same number of separators.
                     Correcao  = (mr.Correcao != null ? mr.Correcao.Replace("\r\n", constr).Replace("\n", constr).Replace("\r", constr) : String.Empty) + csv;
