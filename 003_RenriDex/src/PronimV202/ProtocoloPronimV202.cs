@@ -64,10 +64,9 @@ namespace RenriDex.PronimV202
                 if (!(String.IsNullOrEmpty(mr.Codigo) && String.IsNullOrEmpty(mr.Correcao)) ||
                     !String.IsNullOrEmpty(mr.Mensagem))
                 {
-                    // Unlike V100, Codigo is trimmed, so a filled Mensagem paired with a null
-                    // Codigo throws here.
-                    Codigo    = mr.Codigo.Trim() + Csv;
-                    Mensagem  = mr.Mensagem.Replace("\r\n", constr).Replace("\n", constr).Replace("\r", constr).Trim() + Csv;
+                    // Unlike V100, Codigo is trimmed; a null Codigo becomes an empty field.
+                    Codigo    = (mr.Codigo != null ? mr.Codigo.Trim() : String.Empty) + Csv;
+                    Mensagem  = (mr.Mensagem != null ? mr.Mensagem.Replace("\r\n", constr).Replace("\n", constr).Replace("\r", constr).Trim() : String.Empty) + Csv;
                     Correcao  = (mr.Correcao != null ? mr.Correcao.Replace("\r\n", constr).Replace("\n", constr).Replace("\r", constr).Trim() : String.Empty) + Csv;
                     erros += "MensagemRetorno" + Csv + Codigo + Mensagem + Correcao + Environment.NewLine;
                 }
