@@ -46,13 +46,12 @@ namespace RenriDex
             String strConverte = string.Empty;
             foreach (tcMensagemRetorno mensagem in tcMsgRet)
             {
-                // Any one non-empty field is enough to take this branch, yet Mensagem is still
-                // dereferenced unguarded, so a message carrying only Codigo or Correcao throws
-                // here.
+                // Any one non-empty field is enough to take this branch, so a missing Mensagem
+                // is written as an empty field.
                 if (((!string.IsNullOrEmpty(mensagem.Codigo)) || (!string.IsNullOrEmpty(mensagem.Correcao))) || (!string.IsNullOrEmpty(mensagem.Mensagem)))
                 {
                     strSaida += "MensagemRetorno" + csv + mensagem.Codigo + csv +
-                        (mensagem.Mensagem.Replace("\r\n", strConverte).Replace("\n", strConverte).Replace("\r", strConverte)) + csv +
+                        (mensagem.Mensagem != null ? mensagem.Mensagem.Replace("\r\n", strConverte).Replace("\n", strConverte).Replace("\r", strConverte) : string.Empty) + csv +
                         (mensagem.Correcao != null ? mensagem.Correcao.Replace("\r\n", strConverte).Replace("\n", strConverte).Replace("\r", strConverte) : string.Empty) + csv + Environment.NewLine;
                 }
                 else
@@ -121,9 +120,8 @@ namespace RenriDex
                         sLote = (string)(EnviarLoteRpsResposta.Items[x]);
                         break;
                     case nsNotaCariocaV10.ItemsChoiceType3.ListaMensagemRetorno:
-                        // Index 0 is read here rather than x, so this cast only succeeds when the
-                        // message list is the first item.
-                        strSaidaMensagemRetorno += ProcessarListaMensagemRetorno((ListaMensagemRetorno)(EnviarLoteRpsResposta.Items[0]));
+                        // The message list is read from the same index as its element name.
+                        strSaidaMensagemRetorno += ProcessarListaMensagemRetorno((ListaMensagemRetorno)(EnviarLoteRpsResposta.Items[x]));
                         break;
                 }
             }
@@ -193,9 +191,8 @@ namespace RenriDex
                 }
 
             }
-            // With no status, the protocol field is followed directly by the message lines, with
-            // no line break in between.
-            return ("Situacao" + csv + sProtocolo + csv + strSaida + strSaidaMensagemRetorno);
+            // With no status, the line ends after the protocol field and the message lines follow.
+            return ("Situacao" + csv + sProtocolo + csv + (strSaida.Length > 0 ? strSaida : Environment.NewLine) + strSaidaMensagemRetorno);
         }
 
         /// <summary>
