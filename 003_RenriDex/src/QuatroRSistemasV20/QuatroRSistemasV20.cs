@@ -28,9 +28,10 @@ namespace RenriDex.QuatroRSistemasV20
     internal class QuatroRSistemasV20 : Implementacao
     {
         /// <summary>
-        /// This field is static and shared by all instances and threads. Each method overwrites it
+        /// This field is static and shared by all instances, with one value per thread. Each method overwrites it
         /// before serializing, so its value only matters within the call that just set it.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
 
         /// <summary>
