@@ -100,10 +100,13 @@ namespace RenriDex.SIAMV202
 
             if (retEnviarLoteRps.Item is EnviarLoteRpsSincronoRespostaListaNfse)
             {
-                // All invoices are joined into one line with no break between them; the single
-                // newline is added after the loop.
+                // Each invoice goes on its own line; the newline ending the last one is added
+                // after the loop.
                 foreach (var compNse in ((EnviarLoteRpsSincronoRespostaListaNfse)retEnviarLoteRps.Item).CompNfse)
                 {
+                    if (sNfse.Length > 0)
+                        sNfse += Environment.NewLine;
+
                     sNfse +=
                         "NFSe" + linha +
                         compNse.Nfse.InfNfse.Numero + linha +
@@ -145,9 +148,9 @@ namespace RenriDex.SIAMV202
                 {
                     sMsgRetorno +=
                         "MensagemRetornoLote" + linha +
-                        retornoLote.IdentificacaoRps.Tipo + linha +
-                        retornoLote.IdentificacaoRps.Serie + linha +
-                        retornoLote.IdentificacaoRps.Numero + linha +
+                        (retornoLote.IdentificacaoRps != null ? (object)retornoLote.IdentificacaoRps.Tipo : string.Empty) + linha +
+                        (retornoLote.IdentificacaoRps != null ? (object)retornoLote.IdentificacaoRps.Serie : string.Empty) + linha +
+                        (retornoLote.IdentificacaoRps != null ? (object)retornoLote.IdentificacaoRps.Numero : string.Empty) + linha +
                         retornoLote.Codigo + linha +
                         retornoLote.Mensagem + linha +
                         Environment.NewLine;
@@ -187,9 +190,9 @@ namespace RenriDex.SIAMV202
                 {
                     sMsgRetorno +=
                         "MensagemRetornoLote" + csv +
-                        retornoLote.IdentificacaoRps.Tipo + csv +
-                        retornoLote.IdentificacaoRps.Serie + csv +
-                        retornoLote.IdentificacaoRps.Numero + csv +
+                        (retornoLote.IdentificacaoRps != null ? (object)retornoLote.IdentificacaoRps.Tipo : string.Empty) + csv +
+                        (retornoLote.IdentificacaoRps != null ? (object)retornoLote.IdentificacaoRps.Serie : string.Empty) + csv +
+                        (retornoLote.IdentificacaoRps != null ? (object)retornoLote.IdentificacaoRps.Numero : string.Empty) + csv +
                         retornoLote.Codigo + csv +
                         retornoLote.Mensagem + csv +
                         Environment.NewLine;
@@ -361,14 +364,16 @@ namespace RenriDex.SIAMV202
                     }
                 }
 
-                // Alert messages are written as MensagemRetorno lines without newline stripping,
-                // unlike ProcessarMensagemRetorno.
+                // Alert messages are written as MensagemRetorno lines; line breaks are removed from
+                // Mensagem and Correcao so each alert stays on one output line.
                 var listaMsgAlerta = ((GerarNfseRespostaListaNfse)retGerarNfse.Item).ListaMensagemAlertaRetorno;
 
                 if (listaMsgAlerta != null)
                 {
                     foreach (var msgAlerta in listaMsgAlerta)
-                        sMsgAlerta += "MensagemRetorno" + csv + msgAlerta.Codigo + csv + msgAlerta.Mensagem + csv + msgAlerta.Correcao + csv + Environment.NewLine;
+                        sMsgAlerta += "MensagemRetorno" + csv + msgAlerta.Codigo + csv
+                                    + (msgAlerta.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv
+                                    + (msgAlerta.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv + Environment.NewLine;
                 }
             }
 
