@@ -169,9 +169,9 @@ namespace RenriDex.SaatriV21
                 foreach (nsSaatriV21.tcMensagemRetornoLote mr in ((nsSaatriV21.ListaMensagemRetornoLote)retorno.Item).MensagemRetorno)
                 {
                     resultadoAux += "MensagemRetornoLote" + csv +
-                        mr.IdentificacaoRps.Tipo + csv +
-                        mr.IdentificacaoRps.Serie + csv +
-                        mr.IdentificacaoRps.Numero + csv +
+                        (mr.IdentificacaoRps != null ? (object)mr.IdentificacaoRps.Tipo : string.Empty) + csv +
+                        (mr.IdentificacaoRps != null ? (object)mr.IdentificacaoRps.Serie : string.Empty) + csv +
+                        (mr.IdentificacaoRps != null ? (object)mr.IdentificacaoRps.Numero : string.Empty) + csv +
                         mr.Codigo + csv +
                         mr.Mensagem + csv +
                         Environment.NewLine;
@@ -300,8 +300,9 @@ namespace RenriDex.SaatriV21
                     }
                 }
 
-                // Alert messages are written as they are received, without the line-break
-                // stripping or empty-message placeholder used by ProcessarMensagemRetorno.
+                // Alert messages are written without the empty-message placeholder used by
+                // ProcessarMensagemRetorno; line breaks are removed from Mensagem and Correcao so
+                // each alert stays on one output line.
                 tcMensagemRetorno[] lmra = ((nsSaatriV21.GerarNfseRespostaListaNfse)retorno.Item).ListaMensagemAlertaRetorno;
 
                 if (lmra != null)
@@ -309,8 +310,8 @@ namespace RenriDex.SaatriV21
                     foreach (tcMensagemRetorno mr in lmra)
                         resultadoMensagens += "MensagemRetorno" + csv +
                             mr.Codigo + csv +
-                            mr.Mensagem + csv +
-                            mr.Correcao + csv +
+                            (mr.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv +
+                            (mr.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv +
                             Environment.NewLine;
                 }
             }
@@ -401,7 +402,7 @@ namespace RenriDex.SaatriV21
 
                 if (elemInterno != null)
                 {
-                    prefix = elemInterno.Prefix;
+                    prefix = String.IsNullOrEmpty(elemInterno.Prefix) ? string.Empty : elemInterno.Prefix + ":";
                     foreach (XmlNode item in elemInterno)
                     {
                         // Nfse/InfNfse/DataEmissao
