@@ -20,10 +20,11 @@ namespace RenriDex.SaatriV21
     {
          
         /// <summary>
-        /// Static, so it is shared by every instance and every thread. ConsultarNfseGenerico and
+        /// Static, so it is shared by every instance, with one value per thread. ConsultarNfseGenerico and
         /// ConsultarNfsePorRpsV2 write to this field, while the other methods declare a local of
         /// the same name that hides it.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         /// <summary>
         /// Static and written by each constructor, so the most recently built instance decides the
@@ -448,10 +449,9 @@ namespace RenriDex.SaatriV21
                     consultarLoteRpsEnvio.Prestador = new nsSaatriV21.tcIdentificacaoPrestador();
                     consultarLoteRpsEnvio.Prestador.CpfCnpj = new nsSaatriV21.tcCpfCnpj();
                     consultarLoteRpsEnvio.Prestador.CpfCnpj.Item = cnpj;
-                    // Length is compared on the value as given, so cnpj should arrive as digits
-                    // only: 11 characters is sent as Cpf and 14 as Cnpj. A null cnpj throws and is
-                    // reported as -1015.
-                    if (cnpj.Length > 11)
+                    // Dots, dashes and slashes are stripped before counting, so 11 digits is sent
+                    // as Cpf and 14 as Cnpj. Item itself keeps the original formatting.
+                    if (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11)
                         consultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         consultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;
@@ -613,7 +613,7 @@ namespace RenriDex.SaatriV21
                     //Pode Informar DataCompetencia ou DataEmissão
                     if (!string.IsNullOrEmpty(dataInicialEmissao) && !string.IsNullOrEmpty(dataFinalEmissao))
                     {
-                        var periodoEmissao = new nsSaatriV21.ConsultarNfseServicoPrestadoEnvioPeriodoCompetencia();
+                        var periodoEmissao = new nsSaatriV21.ConsultarNfseServicoPrestadoEnvioPeriodoEmissao();
                         // StringToDate is given the raw text, so its expected format applies to
                         // both ends of the range.
                         periodoEmissao.DataInicial = ConvertUtils.StringToDate(dataInicialEmissao);
@@ -749,7 +749,7 @@ namespace RenriDex.SaatriV21
                     //Pode Informar DataCompetencia ou DataEmissão
                     if (!string.IsNullOrEmpty(dataInicialEmissao) && !string.IsNullOrEmpty(dataFinalEmissao))
                     {
-                        var periodoEmissao = new nsSaatriV21.ConsultarNfseServicoTomadoEnvioPeriodoCompetencia();
+                        var periodoEmissao = new nsSaatriV21.ConsultarNfseServicoTomadoEnvioPeriodoEmissao();
                         periodoEmissao.DataInicial = ConvertUtils.StringToDate(dataInicialEmissao);
                         periodoEmissao.DataFinal = ConvertUtils.StringToDate(dataFinalEmissao);
                         consultarNfseServicoTomadoEnvio.Item = periodoEmissao;
