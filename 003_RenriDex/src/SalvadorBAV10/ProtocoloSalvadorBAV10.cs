@@ -153,8 +153,9 @@ namespace RenriDex.SalvadorBAV10
                     result = result3 + Environment.NewLine;
                 }
             }
-            // The Situacao fields and the status share one line, and message lines follow it.
-            result1 = result1 + result + result2;
+            // The Situacao fields and the status share one line, and message lines follow it. A
+            // reply with no status, such as an error reply, gives the message lines alone.
+            result1 = (result.Length > 0 ? result1 + result : string.Empty) + result2;
             return result1;
         }
 
