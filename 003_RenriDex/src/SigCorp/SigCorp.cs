@@ -192,6 +192,10 @@ namespace RenriDex.SigCorp
 
                     return RetNfseEasy.SerializeToXml();
                 }
+                finally
+                {
+                    EasySslValidator.RestoreValidation();
+                }
             }
         }
 
@@ -478,9 +482,10 @@ namespace RenriDex.SigCorp
         }
 
         /// <summary>
-        /// Shared static field holding the last error built by any instance, and also filled by
-        /// TabelaDados.GerarGenerico.
+        /// Static field, one copy per thread, holding the last error built on that thread, and
+        /// also filled by TabelaDados.GerarGenerico.
         /// </summary>
+        [ThreadStatic]
         internal static RenriDex.FrameWork.RetNfseEasy RetNfseEasy;
     }
 }
