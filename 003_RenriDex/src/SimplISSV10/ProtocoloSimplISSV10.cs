@@ -61,7 +61,7 @@ namespace RenriDex.SimplISSV10
                     // break. This only matters if acharNewLine is made non-empty.
                     Mensagem += "MensagemRetorno" + csv +
                                 mensagemRetorno.Codigo + csv +
-                                mensagemRetorno.Mensagem.Replace("\r\n", acharNewLine).Replace("\n", acharNewLine).Replace("\r", acharNewLine) + csv +
+                                ((object)mensagemRetorno.Mensagem != null ? mensagemRetorno.Mensagem.Replace("\r\n", acharNewLine).Replace("\n", acharNewLine).Replace("\r", acharNewLine) : string.Empty) + csv +
                                 ((object)mensagemRetorno.Correcao != null ? mensagemRetorno.Correcao.Replace("\r\n", acharNewLine).Replace("\n", acharNewLine).Replace("\r", acharNewLine) : string.Empty) + csv +
                                 Environment.NewLine;
                 }
@@ -217,7 +217,7 @@ namespace RenriDex.SimplISSV10
                         break;
 
                     case ItemsChoiceType3.ListaMensagemRetorno:
-                        Mensagem += ProcessarListaMensagemRetorno((EnviarLoteRpsRespostaListaMensagemRetorno)enviarLoteResposta.Items[0]);
+                        Mensagem += ProcessarListaMensagemRetorno((EnviarLoteRpsRespostaListaMensagemRetorno)enviarLoteResposta.Items[i]);
                         break;
                 }
             }
