@@ -39,10 +39,11 @@ namespace RenriDex.TelvevexRecifeV11
                 if ((!string.IsNullOrEmpty(mensagem.Codigo)) || (!string.IsNullOrEmpty(mensagem.Correcao)) || !string.IsNullOrEmpty(mensagem.Mensagem))
                 {
                     // Line breaks are removed from the message and correction because each entry
-                    // must stay on a single output line. A null correction becomes an empty field.
+                    // must stay on a single output line. A null message or correction becomes an
+                    // empty field.
                     tmpRetorno += "MensagemRetorno" + csv +
                                   mensagem.Codigo + csv +
-                                  mensagem.Mensagem.Replace("\r\n", tmpVazia).Replace("\n", tmpVazia).Replace("\r", tmpVazia) + csv +
+                                  (mensagem.Mensagem != null ? mensagem.Mensagem.Replace("\r\n", tmpVazia).Replace("\n", tmpVazia).Replace("\r", tmpVazia) : string.Empty) + csv +
                                   (mensagem.Correcao != null ? mensagem.Correcao.Replace("\r\n", tmpVazia).Replace("\n", tmpVazia).Replace("\r", tmpVazia) : string.Empty) + csv +
                                   Environment.NewLine;
                 }
@@ -120,7 +121,7 @@ namespace RenriDex.TelvevexRecifeV11
                         numLote = (string)(response.Items)[i];
                         break;
                     case ItemsChoiceType3.ListaMensagemRetorno:
-                        tmpRetorno += ProcessarListaMensagemRetorno((ListaMensagemRetorno)(response.Items)[0]);
+                        tmpRetorno += ProcessarListaMensagemRetorno((ListaMensagemRetorno)(response.Items)[i]);
                         break;
                 }
             }
@@ -185,8 +186,8 @@ namespace RenriDex.TelvevexRecifeV11
             }
 
             // Status text comes first and message lines last, whatever order the items had in the
-            // XML.
-            return linha1 + retorno + linha3;
+            // XML. A reply with no status gives the message lines alone.
+            return (retorno.Length > 0 ? linha1 + retorno : string.Empty) + linha3;
         }
 
         private static string retConsultarLoteRpsResposta(string xml)
@@ -209,7 +210,7 @@ namespace RenriDex.TelvevexRecifeV11
                                nfse.Nfse.InfNfse.IdentificacaoRps.Tipo + csv + nfse.Nfse.InfNfse.IdentificacaoRps.Serie + csv +
                                nfse.Nfse.InfNfse.IdentificacaoRps.Numero + csv;
                     if (nfse.NfseCancelamento != null && nfse.NfseCancelamento.Confirmacao != null)
-                        retorno += SharedUtils.ConvertUtils.FormatDate(nfse.NfseCancelamento.Confirmacao.DataHoraCancelamento) + csv;
+                        retorno += SharedUtils.ConvertUtils.FormatDate(nfse.NfseCancelamento.Confirmacao.DataHoraCancelamento);
                     retorno += csv + nfse.Nfse.InfNfse.NfseSubstituida + csv;
                     if (nfse.NfseSubstituicao != null && nfse.NfseSubstituicao.SubstituicaoNfse != null)
                             retorno += nfse.NfseSubstituicao.SubstituicaoNfse.NfseSubstituidora;
