@@ -53,7 +53,7 @@ namespace RenriDex.TinusV10
                 var reflectedListaMsg = mr.GetType();
 
                 string codigo = reflectedListaMsg.InvokeMember("Codigo", BindingFlags.GetProperty, null, mr, null).ToString();
-                string message = reflectedListaMsg.InvokeMember("Mensagem", BindingFlags.GetProperty, null, mr, null).ToString();
+                string message = Convert.ToString(reflectedListaMsg.InvokeMember("Mensagem", BindingFlags.GetProperty, null, mr, null));
                 string correcao = reflectedListaMsg.InvokeMember("Correcao", BindingFlags.GetProperty, null, mr, null) != null ? reflectedListaMsg.InvokeMember("Correcao", BindingFlags.GetProperty, null, mr, null).ToString() : String.Empty;
 
                 if ((!String.IsNullOrEmpty(codigo)) || (!String.IsNullOrEmpty(message)))
@@ -288,7 +288,7 @@ namespace RenriDex.TinusV10
                     return retConsultarLoteRpsResposta(xmlRetorno);
 
                 case "ConsultarLoteRpsResult":
-                    return retConsultarLoteRpsResposta(xmlRetorno);
+                    return retConsultarLoteRpsResposta(xmlRetorno.Replace("ConsultarLoteRpsResult", "ConsultarLoteRpsResposta"));
 
                 case "CancelarNfseResposta":
                     return retCancelarNfseResposta(xmlRetorno);
