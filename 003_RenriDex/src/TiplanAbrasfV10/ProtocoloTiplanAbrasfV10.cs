@@ -64,7 +64,7 @@ namespace RenriDex.TiplanAbrasfV10
                     // non-empty one, a CRLF would otherwise be replaced twice.
                     Mensagem += "MensagemRetorno" + csv +
                                 mensagemRetorno.Codigo + csv +
-                                mensagemRetorno.Mensagem.Replace("\r\n", acharNewLine).Replace("\n", acharNewLine).Replace("\r", acharNewLine) + csv +
+                                ((object)mensagemRetorno.Mensagem != null ? mensagemRetorno.Mensagem.Replace("\r\n", acharNewLine).Replace("\n", acharNewLine).Replace("\r", acharNewLine) : string.Empty) + csv +
                                 ((object)mensagemRetorno.Correcao != null ? mensagemRetorno.Correcao.Replace("\r\n", acharNewLine).Replace("\n", acharNewLine).Replace("\r", acharNewLine) : string.Empty) + csv +
                                 Environment.NewLine;
                 }
@@ -165,7 +165,7 @@ namespace RenriDex.TiplanAbrasfV10
                         break;
 
                     case ItemsChoiceType3.ListaMensagemRetorno:
-                        Mensagem += ProcessarListaMensagemRetorno((ListaMensagemRetorno)enviarLoteResposta.Items[0]);
+                        Mensagem += ProcessarListaMensagemRetorno((ListaMensagemRetorno)enviarLoteResposta.Items[i]);
                         break;
                 }
             }
@@ -187,7 +187,8 @@ namespace RenriDex.TiplanAbrasfV10
         /// <summary>
         /// The output starts with "Situacao|", followed by every string item in order. The status
         /// code and its description come next, then a newline, then any message lines. Dados has no
-        /// newline of its own, so the status continues the same text line.
+        /// newline of its own, so the status continues the same text line. A reply with no status
+        /// code gives the message lines alone.
         /// </summary>
         static String retConsultarSituacaoLoteRpsResposta(String xml)
         {
@@ -243,7 +244,7 @@ namespace RenriDex.TiplanAbrasfV10
                 }
             }
 
-            return Dados + Retorno + Mensagem;
+            return (Retorno.Length > 0 ? Dados + Retorno : string.Empty) + Mensagem;
         }
 
         /// <summary>
@@ -274,7 +275,7 @@ namespace RenriDex.TiplanAbrasfV10
                                conNfse.Nfse.InfNfse.IdentificacaoRps.Serie + csv +
                                conNfse.Nfse.InfNfse.IdentificacaoRps.Numero + csv;
 
-                    if (conNfse.NfseCancelamento != null && conNfse.NfseCancelamento.Confirmacao != null) Retorno += SharedUtils.ConvertUtils.FormatDate(conNfse.NfseCancelamento.Confirmacao.DataHoraCancelamento) + csv;
+                    if (conNfse.NfseCancelamento != null && conNfse.NfseCancelamento.Confirmacao != null) Retorno += SharedUtils.ConvertUtils.FormatDate(conNfse.NfseCancelamento.Confirmacao.DataHoraCancelamento);
 
                     Retorno += csv + conNfse.Nfse.InfNfse.NfseSubstituida + csv;
 
