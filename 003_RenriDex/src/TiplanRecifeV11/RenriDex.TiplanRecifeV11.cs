@@ -24,9 +24,10 @@ namespace RenriDex.TiplanRecifeV11
         #region Variáveis
 
         /// <summary>
-        /// A single static slot shared by all instances and threads. Every error path overwrites it
+        /// A static slot shared by all instances, with one copy per thread. Every error path overwrites it
         /// just before serializing it. Read it only right after assigning it, never across calls.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
 
         internal static bool SetExpect100Continue = false;
