@@ -185,12 +185,14 @@ namespace RenriDex.TiplanSPV22
             ProcessarAlertaErro(objResposta.Alerta, TipoAlertaErro.Alerta);
             ProcessarAlertaErro(objResposta.Erro, TipoAlertaErro.Erro);
 
-            // As in the batch reply, the NFe and RPS strings carry over between iterations when
-            // one of the keys is missing.
+            // The NFe and RPS strings are cleared on each iteration, so a missing key leaves its
+            // part of the line empty.
             if (objResposta.NFe != null && objResposta.NFe.Length > 0)
             {
                 foreach (tpNFe obNFe in objResposta.NFe)
                 {
+                    strEvenNFe = string.Empty;
+                    strEvenRPS = string.Empty;
                     if (obNFe.ChaveNFe != null)
                     {
                         strChaveNFe = GetChaveNFe(obNFe.ChaveNFe, csv);
@@ -289,8 +291,8 @@ namespace RenriDex.TiplanSPV22
                 return;
 
             string strDetail = string.Empty;
-            // strDetAlerErro is not reset for each event. An event with no key of its own keeps
-            // the previous event's key.
+            // strDetAlerErro is reset for each event. An event with no key of its own has an
+            // empty key part.
             string strDetAlerErro = string.Empty;
 
             // lnBreak is empty, so line breaks in a description are removed and each event stays
@@ -299,6 +301,7 @@ namespace RenriDex.TiplanSPV22
 
             for (int i = 0; i < objAlertaErro.Length; i++)
             {
+                strDetAlerErro = string.Empty;
                 // Descricao is assumed to be non-null here.
                 strDetail = objAlertaErro[i].Codigo + csv +
                             objAlertaErro[i].Descricao.Replace("\r\n",lnBreak).Replace("\n",lnBreak).Replace("\r",lnBreak) + csv;
