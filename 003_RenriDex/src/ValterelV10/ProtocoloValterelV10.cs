@@ -62,7 +62,9 @@ namespace RenriDex.ValterelV10
             const string sep = "|";
             var xdoc = System.Xml.Linq.XDocument.Parse(xml);
             var raiz = xdoc.Root;
-            var envLoteEl = raiz.Element("nfdok").Element("NewDataSet").Element("NOTA_FISCAL");
+            var envLoteEl = raiz.Element("nfdok")?.Element("NewDataSet")?.Element("NOTA_FISCAL");
+            if (envLoteEl == null)
+                return "Protocolo||||";
             temp = "NFSe" + sep +
                     envLoteEl.Element("NumeroNota").Value + sep +
                     envLoteEl.Element("ChaveValidacao").Value + sep +
