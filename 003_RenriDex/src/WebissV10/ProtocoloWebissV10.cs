@@ -39,9 +39,8 @@ namespace RenriDex.WebissV10
                 if ((!string.IsNullOrEmpty(tcMensagemRetorno.Codigo) || !string.IsNullOrEmpty(tcMensagemRetorno.Correcao)) || !string.IsNullOrEmpty(tcMensagemRetorno.Mensagem))
                 {
                     // Line breaks are removed from Mensagem and Correcao so each message stays on
-                    // one output line. A null Correcao gives an empty field. Mensagem is used
-                    // without a null check.
-                    str = str + "MensagemRetorno|" + tcMensagemRetorno.Codigo + csv + tcMensagemRetorno.Mensagem.Replace("\r\n", newValue).Replace("\n", newValue).Replace("\r", newValue) + csv + ((tcMensagemRetorno.Correcao == null) ? string.Empty : tcMensagemRetorno.Correcao.Replace("\r\n", newValue).Replace("\n", newValue).Replace("\r", newValue)) + csv + Environment.NewLine;
+                    // one output line. A null Mensagem or Correcao gives an empty field.
+                    str = str + "MensagemRetorno|" + tcMensagemRetorno.Codigo + csv + ((tcMensagemRetorno.Mensagem == null) ? string.Empty : tcMensagemRetorno.Mensagem.Replace("\r\n", newValue).Replace("\n", newValue).Replace("\r", newValue)) + csv + ((tcMensagemRetorno.Correcao == null) ? string.Empty : tcMensagemRetorno.Correcao.Replace("\r\n", newValue).Replace("\n", newValue).Replace("\r", newValue)) + csv + Environment.NewLine;
                 }
                 else
                 {
@@ -86,7 +85,7 @@ namespace RenriDex.WebissV10
             {
                 foreach (tcMensagemRetornoLote tcMensagemRetornoLote in ((ListaMensagemRetornoLote) item.Item).MensagemRetorno)
                 {
-                    str2 = str2 + "MensagemRetornoLote" + csv + tcMensagemRetornoLote.IdentificacaoRps.Tipo + csv + tcMensagemRetornoLote.IdentificacaoRps.Serie + csv + tcMensagemRetornoLote.IdentificacaoRps.Numero + csv + tcMensagemRetornoLote.Codigo + csv + tcMensagemRetornoLote.Mensagem + csv + Environment.NewLine;
+                    str2 = str2 + "MensagemRetornoLote" + csv + (tcMensagemRetornoLote.IdentificacaoRps != null ? (object)tcMensagemRetornoLote.IdentificacaoRps.Tipo : string.Empty) + csv + (tcMensagemRetornoLote.IdentificacaoRps != null ? (object)tcMensagemRetornoLote.IdentificacaoRps.Serie : string.Empty) + csv + (tcMensagemRetornoLote.IdentificacaoRps != null ? (object)tcMensagemRetornoLote.IdentificacaoRps.Numero : string.Empty) + csv + tcMensagemRetornoLote.Codigo + csv + tcMensagemRetornoLote.Mensagem + csv + Environment.NewLine;
                 }
                 return (str + str2);
             }
