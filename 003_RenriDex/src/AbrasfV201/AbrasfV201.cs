@@ -17,6 +17,7 @@ namespace RenriDex.AbrasfV201
         internal static string VersaoSchema => "2.01";
         internal static bool SetExpect100Continue = false;
 
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
 
 

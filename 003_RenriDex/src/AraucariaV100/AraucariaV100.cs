@@ -25,9 +25,10 @@ namespace RenriDex.AraucariaV100
         #region Propriedades
 
         /// <summary>
-        /// Shared by every instance and every thread. Each failing call overwrites it with its own
-        /// error before serializing it, so concurrent failures can overwrite one another's result.
+        /// Shared by every instance, with one value per thread. Each failing call overwrites it with
+        /// its own error before serializing it.
         /// </summary>
+        [ThreadStatic]
         internal static FrameWork.RetNfseEasy retNfseEasy = null;
 
         /// <summary>

@@ -22,9 +22,10 @@ namespace RenriDex.BHISSV10
     internal class BHISSV10 : RenriDex.FrameWork.Implementacao
     {
         /// <summary>
-        /// Static and shared by all instances and threads. It holds the last error built by any
+        /// Static and shared by all instances, with one value per thread. It holds the last error built by any
         /// method, and the methods return its serialized form right after assigning it.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         /// <summary>
         /// Static, so every instance shares one value. Each constructor overwrites it, so the most

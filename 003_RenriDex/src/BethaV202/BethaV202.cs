@@ -34,6 +34,7 @@ namespace RenriDex.BethaV202
         /// it before serializing it, so its value only means something right after the assignment
         /// in the same call.
         /// </summary>
+        [ThreadStatic]
         internal static FrameWork.RetNfseEasy RetNfseEasy = null;
 
         /// <summary>

@@ -20,6 +20,7 @@ namespace RenriDex.BoaNotaV10
 {
     class BoaNotaV10 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
 
         internal static bool SetExpect100Continue = false;

@@ -14,6 +14,7 @@ namespace RenriDex.CoplanV202
 
     internal class CoplanV202 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy;
 
         internal static bool SetExpect100Continue;

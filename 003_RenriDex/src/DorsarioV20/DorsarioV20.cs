@@ -17,6 +17,7 @@ namespace RenriDex.DorsarioV20
         {
             get { return "2.02"; }
         }
+        [ThreadStatic]
         internal static FrameWork.RetNfseEasy retNfseEasy = null;
         internal static bool SetExpect100Continue = false;
 

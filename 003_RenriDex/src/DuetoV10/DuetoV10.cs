@@ -20,6 +20,7 @@ namespace RenriDex.DuetoV10
     class DuetoV10 : Implementacao
     {
         internal static bool SetExpect100Continue;
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy = null;
 
         public DuetoV10(string codIbgeMunicipio)

@@ -26,6 +26,7 @@ namespace RenriDex.EloTechV201
             get { return "2.01"; }
         }
 
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy = null;
         internal static bool SetExpect100Continue = false;
 

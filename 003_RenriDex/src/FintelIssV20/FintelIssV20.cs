@@ -16,6 +16,7 @@ namespace RenriDex.FintelIssV20
 {
     internal class FintelIssV20 : Implementacao
     {
+        [ThreadStatic]
         internal static FrameWork.RetNfseEasy RetNfseEasy = null;
         internal static bool SetExpect100Continue = false;
 

@@ -18,6 +18,7 @@ namespace RenriDex.FiorilliV21 {
         internal static string VersaoSchema {
             get { return "2.01"; }
         }
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
 
         internal static bool SetExpect100Continue = false;

@@ -20,6 +20,7 @@ namespace RenriDex.FisslexV100
     internal class FisslexV100 : Implementacao
 	{
 
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         internal static bool SetExpect100Continue = false;
 

@@ -37,9 +37,10 @@ namespace RenriDex.FortalezaIssV100 {
 		}
 		
 		/// <summary>
-		/// This field is static, so every instance and every thread shares it. Each error path
+		/// This field is static, so every instance shares it, with one value per thread. Each error path
 		/// overwrites it with the latest RetNfseEasy just before serializing it.
 		/// </summary>
+		[ThreadStatic]
 		internal static RetNfseEasy retNfseEasy = null;
 		
 		/// <summary>

@@ -33,9 +33,10 @@ namespace RenriDex.GeNfeV10
         private static readonly string _soapHeaderTail = @"</soap:Body></soap:Envelope>";
 
         /// <summary>
-        /// Shared static holder for the last error reply. Concurrent calls on different threads can
-        /// overwrite each other's value.
+        /// Shared static holder for the last error reply, with one value per thread, so concurrent
+        /// calls on different threads do not overwrite each other's value.
         /// </summary>
+        [ThreadStatic]
         internal static FrameWork.RetNfseEasy RetNfseEasy;
 
         /// <summary>

@@ -15,6 +15,7 @@ namespace RenriDex.GiapV10
 {
     class GiapV10 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         internal static bool SetExpect100Continue = false;
 

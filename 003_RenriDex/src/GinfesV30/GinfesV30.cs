@@ -27,10 +27,10 @@ namespace RenriDex.GinfesV30
 	internal class GinfesV30 : Implementacao
 	{
         /// <summary>
-        /// Shared static error holder. Every method overwrites it before returning an error, so
-        /// concurrent calls on different threads can replace each other's value. Use the returned
-        /// string, not this field, as the result of a call.
+        /// Shared static error holder, with one value per thread. Every method overwrites it before
+        /// returning an error. Use the returned string, not this field, as the result of a call.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy;
 
         /// <summary>

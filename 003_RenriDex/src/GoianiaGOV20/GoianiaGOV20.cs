@@ -4,6 +4,7 @@ namespace RenriDex.GoianiaGOV20
 {
     internal class GoianiaGOV20 : Implementacao
     {
+        [System.ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         /// <summary>
         /// Static, so the last constructed instance's setting applies to every instance.

@@ -20,6 +20,7 @@ namespace RenriDex.GovBRV104
 {
     internal class GovBRV104 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         internal static bool SetExpect100Continue = false;
 

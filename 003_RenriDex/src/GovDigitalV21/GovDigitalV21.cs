@@ -1536,6 +1536,7 @@ namespace RenriDex.GovDigitalV21
             return elementLoteRpsAbrasf;
         }
         #endregion Métodos Privates
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         internal static bool SetExpect100Continue = false;
     }

@@ -22,6 +22,7 @@ namespace RenriDex.ISSnetV10
 {
     class ISSnetV10 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
 
         internal static bool SetExpect100Continue = false;

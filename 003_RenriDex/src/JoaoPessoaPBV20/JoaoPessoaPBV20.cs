@@ -37,10 +37,10 @@ namespace RenriDex.JoaoPessoaPBV20
         }
 
         /// <summary>
-        /// This is shared by every instance and thread. Each error path overwrites it before
-        /// serializing, so a concurrent call can replace it between the assignment and the
-        /// SerializeToXml call. Callers should rely on the returned string, not on this field.
+        /// This is shared by every instance, with one value per thread. Each error path overwrites
+        /// it before serializing. Callers should rely on the returned string, not on this field.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         /// <summary>
         /// This is static, so the last constructed instance decides the value for all calls. Every

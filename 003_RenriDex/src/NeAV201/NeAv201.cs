@@ -21,6 +21,7 @@ namespace RenriDex.NeAV201
 
     internal class NeAv201 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy;
         internal static bool SetExpect100Continue;
 

@@ -17,6 +17,7 @@ namespace RenriDex.NotaCariocaV10
     // ReSharper disable once InconsistentNaming
     internal class NotaCariocaV10 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         internal static bool SetExpect100Continue = false;
 

@@ -11,6 +11,7 @@ namespace RenriDex.NotaImperial
 {
     internal class NotaImperial : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy;
         internal static bool SetExpect100Continue;
 

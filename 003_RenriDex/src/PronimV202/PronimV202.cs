@@ -11,9 +11,10 @@ namespace RenriDex.PronimV202
     internal partial class PronimV202 : Implementacao
     {
         /// <summary>
-        /// Shared by every instance and thread. Each failing call overwrites it before serializing
-        /// its own error, so concurrent calls can interleave.
+        /// Shared by every instance, with one value per thread. Each failing call overwrites it
+        /// before serializing its own error.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy RetNfseEasy;
         /// <summary>
         /// Set by every constructor call from the municipality config. The last municipality

@@ -17,6 +17,7 @@ namespace RenriDex.SIAMV202
 {
     internal class SIAMV202 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;  // Classe de retorno padrão.
 
         internal static String VersaoSchema { get { return "2.02"; } }

@@ -22,6 +22,7 @@ namespace RenriDex.SemFazOnlineV20
 {
     class SemFazOnlineV20 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy;
         internal static bool SetExpect100Continue;
         

@@ -15,6 +15,7 @@ namespace RenriDex.SimplISSV10
 {
     internal class SimplISSV10 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy;
 
         internal static bool SetExpect100Continue;

@@ -20,9 +20,10 @@ namespace RenriDex.ThemaV10
     class ThemaV10 : FrameWork.Implementacao
     {
         /// <summary>
-        /// Static and shared by all calls and threads. Each error path overwrites it just before it
+        /// Static and shared by all calls, with one value per thread. Each error path overwrites it just before it
         /// serializes it, so read it only right after it is set.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         internal static Boolean SetExpect100Continue = false;
 

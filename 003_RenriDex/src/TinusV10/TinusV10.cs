@@ -19,6 +19,7 @@ namespace RenriDex.TinusV10
     /// </summary>
     internal class TinusV10 : RenriDex.FrameWork.Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy;
         internal static bool SetExpect100Continue;
 

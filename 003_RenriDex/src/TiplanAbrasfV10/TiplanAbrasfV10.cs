@@ -22,9 +22,10 @@ namespace RenriDex.TiplanAbrasfV10
     internal class TiplanAbrasfV10 : Implementacao
     {
         /// <summary>
-        /// Shared by every instance and thread. Each failing call overwrites it with its own error
-        /// before returning, so read it only right after the call that set it.
+        /// Shared by every instance, with one copy per thread. Each failing call overwrites it
+        /// with its own error before returning, so read it only right after the call that set it.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         /// <summary>
         /// Static, so the last constructed instance decides the value for all instances. It stays

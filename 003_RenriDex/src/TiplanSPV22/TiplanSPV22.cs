@@ -502,9 +502,11 @@ namespace RenriDex.TiplanSPV22
         #region statics
 
         /// <summary>
-        /// retNfseEasy and SetExpect100Continue are static. Every instance and thread shares the
-        /// last error message and the Expect100 setting of the most recently built instance.
+        /// retNfseEasy and SetExpect100Continue are static. retNfseEasy has one copy per thread;
+        /// every instance and thread shares the Expect100 setting of the most recently built
+        /// instance.
         /// </summary>
+        [ThreadStatic]
         internal static RenriDex.FrameWork.RetNfseEasy retNfseEasy = null;
 
         internal static bool SetExpect100Continue = false;

@@ -20,6 +20,7 @@ namespace RenriDex.ValterelV10
 {
     internal class ValterelV10 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         internal static bool SetExpect100Continue = false;
 

@@ -19,6 +19,7 @@ namespace RenriDex.VitoriaESV201
     {
         #region Essenciais
 
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         internal static bool SetExpect100Continue = false;
         internal static string VersaoSchema => "2.01";

@@ -22,6 +22,7 @@ namespace RenriDex.WebIssV202
     using Main = RenriDex.Main;
     internal class WebIssV202 : Implementacao
     {
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         internal static bool SetExpect100Continue = false;
         internal static string VersaoSchema => "2.02";

@@ -17,10 +17,11 @@ namespace RenriDex.WebissV10
     class WebissV10 : Implementacao
     {
         /// <summary>
-        /// Shared by every instance and thread. Each error path overwrites it, and the text-batch
-        /// parsers write into it through their out parameter, so it holds only the most recent
-        /// error.
+        /// Shared by every instance, with one copy per thread. Each error path overwrites it, and
+        /// the text-batch parsers write into it through their out parameter, so it holds only the
+        /// most recent error.
         /// </summary>
+        [ThreadStatic]
         internal static RetNfseEasy retNfseEasy = null;
         /// <summary>
         /// Static, so each new instance reloads it for its municipality, and the value applies to
