@@ -346,7 +346,7 @@ namespace RenriDex.AbrasfV201
                     envio.Prestador.CpfCnpj = new tcCpfCnpj();
 
                     envio.Prestador.CpfCnpj.Item = cnpj;
-                    if (cnpj.Length > 11) envio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
+                    if (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11) envio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else envio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;
 
                     envio.Prestador.InscricaoMunicipal = inscricaoEmissor;

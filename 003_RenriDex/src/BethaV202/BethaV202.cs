@@ -397,7 +397,7 @@ namespace RenriDex.BethaV202
                                                                            new tcCpfCnpj
                                                                                {
                                                                                    Item = cnpj,
-                                                                                   ItemElementName = (cnpj.Length > 11
+                                                                                   ItemElementName = (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11
                                                                                                           ? ItemChoiceType.
                                                                                                                 Cnpj
                                                                                                           : ItemChoiceType

@@ -264,7 +264,7 @@ namespace RenriDex.CoplanV202
                     consultarLoteRps.Prestador = new tcIdentificacaoPrestador();
                     consultarLoteRps.Prestador.CpfCnpj = new tcCpfCnpj();
                     consultarLoteRps.Prestador.CpfCnpj.Item = cnpj;
-                    consultarLoteRps.Prestador.CpfCnpj.ItemElementName = cnpj.Length > 11 ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
+                    consultarLoteRps.Prestador.CpfCnpj.ItemElementName = FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11 ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
                     consultarLoteRps.Prestador.InscricaoMunicipal = inscricaoEmissor;
                     consultarLoteRps.Protocolo = protocolo;
 

@@ -261,7 +261,7 @@ namespace RenriDex.DorsarioV20
                             }
                         }
                     };
-                    if (cnpj.Length > 11)
+                    if (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11)
                         consultarNfse.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         consultarNfse.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;

@@ -167,7 +167,7 @@ namespace RenriDex.EloTechV201
                                                         CpfCnpj = new tcCpfCnpj
                                                         {
                                                             Item = cnpj,
-                                                            ItemElementName = cnpj.Length > 11 ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf
+                                                            ItemElementName = cnpj.RemoveFormat(".-/").Length > 11 ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf
                                                         },
                                                         InscricaoMunicipal = inscricaoEmissor,
                                                         Senha = senhaWs,

@@ -258,7 +258,7 @@ namespace RenriDex.FintelIssV20
                     consultaXml.Prestador.CpfCnpj = new tcCpfCnpj();
 
                     consultaXml.Prestador.CpfCnpj.Item = cnpj;
-                    if (cnpj.Length > 11)
+                    if (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11)
                         consultaXml.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         consultaXml.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;

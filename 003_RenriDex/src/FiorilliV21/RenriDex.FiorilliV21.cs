@@ -237,7 +237,7 @@ namespace RenriDex.FiorilliV21 {
                     consultarLoteRpsEnvio.Prestador = new tcIdentificacaoPrestador();
                     consultarLoteRpsEnvio.Prestador.CpfCnpj = new tcCpfCnpj();
                     consultarLoteRpsEnvio.Prestador.CpfCnpj.Item = cnpj;
-                    if (cnpj.Length > 11)
+                    if (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11)
                         consultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         consultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;

@@ -232,7 +232,7 @@ namespace RenriDex.ISSnetV10
                     pedido.Prestador = new tcIdentificacaoPrestador();
                     pedido.Prestador.CpfCnpj = new tcCpfCnpj();
                     pedido.Prestador.CpfCnpj.Item = cnpj;
-                    if (cnpj.Length > 11)
+                    if (cnpj.RemoveFormat(".-/").Length > 11)
                         pedido.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         pedido.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;
@@ -307,7 +307,7 @@ namespace RenriDex.ISSnetV10
                     pedido.Prestador = new tcIdentificacaoPrestador();
                     pedido.Prestador.CpfCnpj = new tcCpfCnpj();
                     pedido.Prestador.CpfCnpj.Item = cnpj;
-                    if (cnpj.Length > 11)
+                    if (cnpj.RemoveFormat(".-/").Length > 11)
                         pedido.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         pedido.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;
@@ -393,7 +393,7 @@ namespace RenriDex.ISSnetV10
                     pedido.Prestador = new tcIdentificacaoPrestador();
                     pedido.Prestador.CpfCnpj = new tcCpfCnpj();
                     pedido.Prestador.CpfCnpj.Item = cnpj;
-                    if (cnpj.Length > 11)
+                    if (cnpj.RemoveFormat(".-/").Length > 11)
                         pedido.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         pedido.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;
@@ -477,7 +477,7 @@ namespace RenriDex.ISSnetV10
                     cabecalho.Prestador = new tcIdentificacaoPrestador();
                     cabecalho.Prestador.CpfCnpj = new tcCpfCnpj();
                     cabecalho.Prestador.CpfCnpj.Item = cnpjEmissor;
-                    if (cnpjEmissor.Length > 11)
+                    if (cnpjEmissor.RemoveFormat(".-/").Length > 11)
                         cabecalho.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         cabecalho.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;

@@ -408,10 +408,9 @@ namespace RenriDex.JoaoPessoaPBV20
                         consultarLoteRpsEnvio.Prestador = new tcIdentificacaoPrestador();
                         consultarLoteRpsEnvio.Prestador.CpfCnpj = new tcCpfCnpj();
                         consultarLoteRpsEnvio.Prestador.CpfCnpj.Item = cnpj;
-                        // Unlike the other queries, the length here is taken without removing
-                        // formatting. A formatted CPF such as "123.456.789-01" (14 characters) is
-                        // therefore tagged as Cnpj.
-                        if (cnpj.Length > 11)
+                        // As in the other queries, formatting is removed before the length is
+                        // taken, so a formatted CPF such as "123.456.789-01" is tagged as Cpf.
+                        if (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11)
                             consultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                         else
                             consultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;

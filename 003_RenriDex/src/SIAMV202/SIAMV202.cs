@@ -244,7 +244,7 @@ namespace RenriDex.SIAMV202
                     consultaLote.Prestador = new tcIdentificacaoPrestador();
                     consultaLote.Prestador.CpfCnpj = new tcCpfCnpj();
                     consultaLote.Prestador.CpfCnpj.Item = cnpj;
-                    if (cnpj.Length > 11)
+                    if (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11)
                         consultaLote.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         consultaLote.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;

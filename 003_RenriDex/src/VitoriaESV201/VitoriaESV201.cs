@@ -304,7 +304,7 @@ namespace RenriDex.VitoriaESV201
                     consultarLoteEnvio.Prestador = new tcIdentificacaoPrestador();
                     consultarLoteEnvio.Prestador.CpfCnpj = new tcCpfCnpj();
                     consultarLoteEnvio.Prestador.CpfCnpj.Item = cnpj;
-                    if (cnpj.Length > 11)
+                    if (cnpj.RemoveFormat().Length > 11)
                         consultarLoteEnvio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         consultarLoteEnvio.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;

@@ -276,7 +276,7 @@ namespace RenriDex.WebIssV202
                     objetoConsulta.Prestador.CpfCnpj = new tcCpfCnpj();
                     objetoConsulta.Prestador.CpfCnpj.Item = cnpj;
                     // Verifica se é CPF ou CNPJ
-                    if (cnpj.Length > 11)
+                    if (cnpj.RemoveFormat(".-/").Length > 11)
                         objetoConsulta.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
                         objetoConsulta.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;
