@@ -117,6 +117,8 @@ namespace RenriDex.EloTechV201
                 {
                     // verificar se é um lote Generico
                     var lote = GerarLoteRps(out posicaoCodigo, conteudoLoteTxt);
+                    if (lote is string)
+                        return (string)lote;
                     
                     // Verificar se o RPS é genérico[True] ou Abrasf[False]
                     var rpsGenerico = conteudoLoteTxt.StartsWith("GN");

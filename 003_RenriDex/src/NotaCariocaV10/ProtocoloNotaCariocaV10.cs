@@ -119,7 +119,7 @@ namespace RenriDex.NotaCariocaV10 {
                         break;
 
                     case nsNotaCariocaV10.ItemsChoiceType3.ListaMensagemRetorno:
-                        tau += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)tn.Items[0]);
+                        tau += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)tn.Items[pos]);
                         break;
                 }
             }
@@ -133,7 +133,7 @@ namespace RenriDex.NotaCariocaV10 {
         }
         private static string retConsultarSituacaoLoteRpsResposta(string xml)
         {
-            string tstr = String.Empty;
+            string tstr = Environment.NewLine;
             // Each string item is appended as one field in document order. An empty string becomes
             // a single space so later fields keep their positions.
             string tlote = "Situacao|";

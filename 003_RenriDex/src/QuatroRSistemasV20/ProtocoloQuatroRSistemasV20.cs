@@ -137,9 +137,9 @@ namespace RenriDex.QuatroRSistemasV20
         foreach (tcMensagemRetornoLote mensagemRetornoLote in ((ListaMensagemRetornoLote)objRetorno.Item).MensagemRetorno)
         {
           retUsaErro += "MensagemRetornoLote" + csv +
-                     mensagemRetornoLote.IdentificacaoRps.Tipo + csv +
-                     mensagemRetornoLote.IdentificacaoRps.Serie + csv +
-                     mensagemRetornoLote.IdentificacaoRps.Numero + csv +
+                     (mensagemRetornoLote.IdentificacaoRps != null ? (object)mensagemRetornoLote.IdentificacaoRps.Tipo : string.Empty) + csv +
+                     (mensagemRetornoLote.IdentificacaoRps != null ? (object)mensagemRetornoLote.IdentificacaoRps.Serie : string.Empty) + csv +
+                     (mensagemRetornoLote.IdentificacaoRps != null ? (object)mensagemRetornoLote.IdentificacaoRps.Numero : string.Empty) + csv +
                      mensagemRetornoLote.Codigo + csv +
                      mensagemRetornoLote.Mensagem + csv + System.Environment.NewLine;
         }
@@ -179,9 +179,9 @@ namespace RenriDex.QuatroRSistemasV20
         foreach (tcMensagemRetornoLote mensagemRetornoLote in ((ListaMensagemRetornoLote)objRetorno.Item).MensagemRetorno)
         {
           retUsaErro += "MensagemRetornoLote" + csv +
-                     mensagemRetornoLote.IdentificacaoRps.Tipo + csv +
-                     mensagemRetornoLote.IdentificacaoRps.Serie + csv +
-                     mensagemRetornoLote.IdentificacaoRps.Numero + csv +
+                     (mensagemRetornoLote.IdentificacaoRps != null ? (object)mensagemRetornoLote.IdentificacaoRps.Tipo : string.Empty) + csv +
+                     (mensagemRetornoLote.IdentificacaoRps != null ? (object)mensagemRetornoLote.IdentificacaoRps.Serie : string.Empty) + csv +
+                     (mensagemRetornoLote.IdentificacaoRps != null ? (object)mensagemRetornoLote.IdentificacaoRps.Numero : string.Empty) + csv +
                      mensagemRetornoLote.Codigo + csv +
                      mensagemRetornoLote.Mensagem + csv + System.Environment.NewLine;
         }
@@ -327,7 +327,9 @@ namespace RenriDex.QuatroRSistemasV20
         var ret = ((GerarNfseRespostaListaNfse)objRetorno.Item).ListaMensagemAlertaRetorno;
         if (ret != null)
         {
-          foreach (tcMensagemRetorno mensagem in ret) retUsaErro += "MensagemRetorno" + csv + mensagem.Codigo + csv + mensagem.Mensagem + csv + mensagem.Correcao + csv +
+          foreach (tcMensagemRetorno mensagem in ret) retUsaErro += "MensagemRetorno" + csv + mensagem.Codigo + csv +
+                                (mensagem.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv +
+                                (mensagem.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv +
                                 System.Environment.NewLine;
         }
       }
@@ -369,7 +371,7 @@ namespace RenriDex.QuatroRSistemasV20
 
         if (xmlnode != null)
         {
-          _prefix = xmlnode.Prefix;
+          _prefix = string.IsNullOrEmpty(xmlnode.Prefix) ? string.Empty : xmlnode.Prefix + ":";
 
           foreach (XmlNode nodes in xmlnode)
           {

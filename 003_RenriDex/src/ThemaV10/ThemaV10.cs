@@ -231,7 +231,6 @@ namespace RenriDex.ThemaV10
                 try
                 {
                     EasySslValidator.OverrideValidation(SetExpect100Continue);
-                    EasySslValidator.OverrideValidation();
 
                     //Carregando certificado
                     SharedUtils.CertificadoUtils.SituacaoCertificado situacaoCertificado;

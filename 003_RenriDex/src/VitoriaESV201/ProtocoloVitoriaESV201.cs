@@ -55,9 +55,9 @@ namespace RenriDex.VitoriaESV201
                 if (!String.IsNullOrEmpty(mr.Codigo) || !String.IsNullOrEmpty(mr.Correcao) || !String.IsNullOrEmpty(mr.Mensagem))
                 {
                     // Line breaks inside Mensagem and Correcao are removed, so one message always
-                    // stays on one output line. A null Correcao becomes an empty field. Example
-                    // output: "MensagemRetorno|E10|texto|corr|" plus a newline.
-                    result += "MensagemRetorno" + csv + mr.Codigo + csv + mr.Mensagem.Replace("\r\n", newLineReplace).Replace("\n", newLineReplace).Replace("\r", newLineReplace) + csv + (mr.Correcao != null ? mr.Correcao.Replace("\r\n", newLineReplace).Replace("\n", newLineReplace).Replace("\r", newLineReplace) : string.Empty) + csv + Environment.NewLine;
+                    // stays on one output line. A null Mensagem or Correcao becomes an empty
+                    // field. Example output: "MensagemRetorno|E10|texto|corr|" plus a newline.
+                    result += "MensagemRetorno" + csv + mr.Codigo + csv + (mr.Mensagem != null ? mr.Mensagem.Replace("\r\n", newLineReplace).Replace("\n", newLineReplace).Replace("\r", newLineReplace) : string.Empty) + csv + (mr.Correcao != null ? mr.Correcao.Replace("\r\n", newLineReplace).Replace("\n", newLineReplace).Replace("\r", newLineReplace) : string.Empty) + csv + Environment.NewLine;
                 }
                 else
                 {
@@ -148,9 +148,9 @@ namespace RenriDex.VitoriaESV201
                 foreach (tcMensagemRetornoLote currMsgRetLote in ((ListaMensagemRetornoLote)retornolote.Item).MensagemRetorno)
                 {
                     resultErrors += "MensagemRetornoLote"
-                                 + csv + currMsgRetLote.IdentificacaoRps.Tipo
-                                 + csv + currMsgRetLote.IdentificacaoRps.Serie
-                                 + csv + currMsgRetLote.IdentificacaoRps.Numero
+                                 + csv + (currMsgRetLote.IdentificacaoRps != null ? (object)currMsgRetLote.IdentificacaoRps.Tipo : string.Empty)
+                                 + csv + (currMsgRetLote.IdentificacaoRps != null ? (object)currMsgRetLote.IdentificacaoRps.Serie : string.Empty)
+                                 + csv + (currMsgRetLote.IdentificacaoRps != null ? (object)currMsgRetLote.IdentificacaoRps.Numero : string.Empty)
                                  + csv + currMsgRetLote.Codigo
                                  + csv + currMsgRetLote.Mensagem
                                  + csv + Environment.NewLine;
@@ -185,9 +185,9 @@ namespace RenriDex.VitoriaESV201
                 foreach (tcMensagemRetornoLote currMsgRetLote in ((ListaMensagemRetornoLote)retornolote.Item).MensagemRetorno)
                 {
                     resultErrors += "MensagemRetornoLote"
-                                 + csv + currMsgRetLote.IdentificacaoRps.Tipo
-                                 + csv + currMsgRetLote.IdentificacaoRps.Serie
-                                 + csv + currMsgRetLote.IdentificacaoRps.Numero
+                                 + csv + (currMsgRetLote.IdentificacaoRps != null ? (object)currMsgRetLote.IdentificacaoRps.Tipo : string.Empty)
+                                 + csv + (currMsgRetLote.IdentificacaoRps != null ? (object)currMsgRetLote.IdentificacaoRps.Serie : string.Empty)
+                                 + csv + (currMsgRetLote.IdentificacaoRps != null ? (object)currMsgRetLote.IdentificacaoRps.Numero : string.Empty)
                                  + csv + currMsgRetLote.Codigo
                                  + csv + currMsgRetLote.Mensagem
                                  + csv + Environment.NewLine;
@@ -350,13 +350,13 @@ namespace RenriDex.VitoriaESV201
                 tcMensagemRetorno[] listaMsgsRetorno = ((GerarNfseRespostaListaNfse)retornoNfse.Item).ListaMensagemAlertaRetorno;
                 if (listaMsgsRetorno != null)
                 {
-                    // Warnings are written directly here, so line breaks inside the text are kept
-                    // and Correcao may be empty.
+                    // Warnings are written directly here, and Correcao may be empty; line breaks
+                    // are removed from Mensagem and Correcao so each warning stays on one line.
                     foreach (tcMensagemRetorno msgRet in listaMsgsRetorno)
                         resultErrors += "MensagemRetorno"
                             + csv + msgRet.Codigo
-                            + csv + msgRet.Mensagem
-                            + csv + msgRet.Correcao
+                            + csv + (msgRet.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty)
+                            + csv + (msgRet.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty)
                             + csv + Environment.NewLine;
                 }
             }
