@@ -28,6 +28,8 @@ namespace RenriDex.Tests
         private const string Campinas = "3509502";       // DsfV10
         private const string SaoPaulo = "3550308";       // TiplanSPV22
         private const string Londrina = "4113700";       // LondrinaV10
+        private const string DuqueDeCaxias = "3301702";  // BoaNotaV10
+        private const string Salvador = "2927408";       // SalvadorBAV10
         private const string Desconhecido = "9999999";
 
         private static readonly string Saida = Path.GetDirectoryName(typeof(RenriDexTests).Assembly.Location);
@@ -309,9 +311,25 @@ namespace RenriDex.Tests
         {
             const string xml = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno>" +
                 "<Codigo>E4</Codigo><Mensagem>RPS ja informado.</Mensagem><Correcao>Informe outro numero.</Correcao>" +
+                "</MensagemRetorno><MensagemRetorno><Codigo>E5</Codigo><Correcao>Informe o tomador.</Correcao>" +
                 "</MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
 
-            Assert.Equal("MensagemRetorno|E4|RPS ja informado.|Informe outro numero.|" + Environment.NewLine, Main.ConverterXml2Txt(Curitiba, xml));
+            Assert.Equal(new[] { "MensagemRetorno|E4|RPS ja informado.|Informe outro numero.|", "MensagemRetorno|E5||Informe o tomador.|" },
+                Linhas(Main.ConverterXml2Txt(Curitiba, xml)));
+        }
+
+        [Fact]
+        public void ConverterXml2Txt_RespostasSoComMensagens()
+        {
+            const string lista = "<ListaMensagemRetorno><MensagemRetorno><Codigo>E92</Codigo><Mensagem>RPS nao encontrado</Mensagem>" +
+                "</MensagemRetorno></ListaMensagemRetorno>";
+            const string ns = " xmlns=\"http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd\">";
+
+            // a consulta por RPS ainda não processado e a situação de um protocolo desconhecido só trazem as mensagens
+            Assert.Equal("MensagemRetorno|E92|RPS nao encontrado||" + Environment.NewLine,
+                Main.ConverterXml2Txt(DuqueDeCaxias, "<ConsultarNfseRpsResposta" + ns + lista + "</ConsultarNfseRpsResposta>"));
+            Assert.Equal("MensagemRetorno|E92|RPS nao encontrado||" + Environment.NewLine,
+                Main.ConverterXml2Txt(Salvador, "<ConsultarSituacaoLoteRpsResposta" + ns + lista + "</ConsultarSituacaoLoteRpsResposta>"));
         }
 
         [Fact]
