@@ -54,16 +54,16 @@ namespace RenriDex.AbrasfV104
         {
             string retorno = string.Empty;
             string vazio = string.Empty;
-            foreach (nsNotaCariocaV10.tcMensagemRetorno tasks in tcMsgRet)
+            foreach (nsNotaCariocaV10.tcMensagemRetorno mensagem in tcMsgRet)
             {
                 // An entry counts as data when Codigo, Correcao or Mensagem is non-empty.
                 // Otherwise the placeholder below is written.
-                if (!(string.IsNullOrEmpty(tasks.Codigo) && string.IsNullOrEmpty(tasks.Correcao)) || !string.IsNullOrEmpty(tasks.Mensagem))
+                if (!(string.IsNullOrEmpty(mensagem.Codigo) && string.IsNullOrEmpty(mensagem.Correcao)) || !string.IsNullOrEmpty(mensagem.Mensagem))
                 {
                     retorno += "MensagemRetorno" + csv +
-                               tasks.Codigo + csv +
-                               (tasks.Mensagem != null ? tasks.Mensagem.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv +
-                               (tasks.Correcao != null ? tasks.Correcao.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv +
+                               mensagem.Codigo + csv +
+                               (mensagem.Mensagem != null ? mensagem.Mensagem.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv +
+                               (mensagem.Correcao != null ? mensagem.Correcao.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv +
                               System.Environment.NewLine;
                 }
                 else
