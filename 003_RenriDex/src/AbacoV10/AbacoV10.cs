@@ -759,12 +759,12 @@ namespace RenriDex.AbacoV10
                     var loteStr = XmlUtils.Serialize(cancelarNfse);
 
                     ProjetoBase.Log.Debug("Convertendo string para array de bytes");
-                    var arrByt = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(loteStr));
+                    var xmlStream = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(loteStr));
 
 
                     ProjetoBase.Log.Debug("Assinando cancelamento de NFSe");
 
-                    var loteStrAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(arrByt, "Pedido", certificado));
+                    var loteStrAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, "Pedido", certificado));
 
                     ProjetoBase.Log.Debug(
                         $"Documento XML do pedido de Cancelamento Assinado:{Environment.NewLine}" +
@@ -846,9 +846,9 @@ namespace RenriDex.AbacoV10
                     }
                     ProjetoBase.Log.Debug("Certificado carregado.");
 
-                    var arrByt = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
+                    var xmlStream = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
                     ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
-                    var loteStrAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(arrByt, tagEnvio, certificado));
+                    var loteStrAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, tagEnvio, certificado));
 
 
                     ProjetoBase.Log.Debug($"Assinatura do lote terminada. NFS-e assinada:{Environment.NewLine}" + loteStrAssinado.GetFormatXml());
