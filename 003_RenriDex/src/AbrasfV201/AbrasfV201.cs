@@ -1508,12 +1508,12 @@ namespace RenriDex.AbrasfV201
             posicaoCodigo = "Iniciando validação de dados.";
             if (generico)
             {
-                if (!TabelaDados.GerarGenerico(conteudoLoteTxt, out Lote generico2, out retNfseEasy))
+                if (!TabelaDados.GerarGenerico(conteudoLoteTxt, out Lote loteGenerico, out retNfseEasy))
                 {
                     return retNfseEasy.SerializeToXml();
                 }
 
-                return generico2;
+                return loteGenerico;
             }
 
             if (!TabelaDados.GerarAbrasf(conteudoLoteTxt, out Entidades.LoteRpsAbrasf rps,

@@ -398,7 +398,7 @@ namespace RenriDex.AbrasfV201
         {
             string txtFF = string.Empty;
             string mensagens = string.Empty;
-            string td = string.Empty;  
+            string alertas = string.Empty;  
             
             GerarNfseResposta gerarNfseResposta = (GerarNfseResposta)LoadObject(xml, typeof(GerarNfseResposta));
 
@@ -446,7 +446,7 @@ namespace RenriDex.AbrasfV201
                         // Alert lines are written without the trimming or empty placeholder of
                         // ProcessarMensagemRetorno; line breaks are removed from Mensagem and
                         // Correcao so each alert stays on one output line.
-                        td = td + "MensagemRetorno" + csv + item2.Codigo + csv
+                        alertas = alertas + "MensagemRetorno" + csv + item2.Codigo + csv
                                 + (item2.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv
                                 + (item2.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv + Environment.NewLine;
                     }
@@ -461,7 +461,7 @@ namespace RenriDex.AbrasfV201
                 mensagens += ProcessarListaMensagemRetorno((ListaMensagemRetorno)gerarNfseResposta.Item);
             }
 
-            return txtFF + td + mensagens;
+            return txtFF + alertas + mensagens;
         }
 
         /// <summary>
