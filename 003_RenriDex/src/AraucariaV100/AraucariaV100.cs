@@ -312,7 +312,7 @@ namespace RenriDex.AraucariaV100
                     consultarSituacaoLoteRpsEnvio.Protocolo = protocolo;
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
-                    var xmlResponse = XmlUtils.Serialize(consultarSituacaoLoteRpsEnvio);
+                    var xmlEnvio = XmlUtils.Serialize(consultarSituacaoLoteRpsEnvio);
 
                     XmlNode xmlRetNode;
 
@@ -327,7 +327,7 @@ namespace RenriDex.AraucariaV100
                         var xmlDoc = new XmlDocument();
                         // The web service method takes an XmlNode, so the serialized string is
                         // reparsed and only its root element is passed.
-                        xmlDoc.LoadXml(xmlResponse);
+                        xmlDoc.LoadXml(xmlEnvio);
                         var xmlNode = xmlDoc.DocumentElement;
 
                         xmlRetNode = ws.ConsultarSituacaoLoteRPS(xmlNode);
@@ -505,7 +505,7 @@ namespace RenriDex.AraucariaV100
                     consultarLoteRpsEnvio.Protocolo = protocolo;
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
-                    var xmlResponse = XmlUtils.Serialize(consultarLoteRpsEnvio);
+                    var xmlEnvio = XmlUtils.Serialize(consultarLoteRpsEnvio);
 
                     XmlNode xmlRetNode;
 
@@ -516,7 +516,7 @@ namespace RenriDex.AraucariaV100
 
                         ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (AraucariaV100) ws.ConsultarLoteRps().");
                         var xmlDoc = new XmlDocument();
-                        xmlDoc.LoadXml(xmlResponse);
+                        xmlDoc.LoadXml(xmlEnvio);
                         var xmlNode = xmlDoc.DocumentElement;
 
                         xmlRetNode = ws.ConsultarLoteRPS(xmlNode);

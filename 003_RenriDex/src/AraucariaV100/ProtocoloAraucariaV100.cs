@@ -252,7 +252,7 @@ namespace RenriDex.AraucariaV100
 
         private static string retCancelarNfseResposta(string xml)
         {
-            string erros = string.Empty;
+            string retorno = string.Empty;
 
             CancelarNfseResposta cnr = (CancelarNfseResposta)LoadObject(xml, typeof(CancelarNfseResposta));
 
@@ -260,14 +260,14 @@ namespace RenriDex.AraucariaV100
             // must carry one of those two types.
             if (cnr.Item is ListaMensagemRetorno)
             {
-                erros = ProcessarListaMensagemRetorno((ListaMensagemRetorno)cnr.Item);
+                retorno = ProcessarListaMensagemRetorno((ListaMensagemRetorno)cnr.Item);
             }
             else
             {
                 var item = (tcCancelamentoNfse)cnr.Item;
                 // Cancellation line columns: date and time, cancellation code, CNPJ, municipal
                 // registration, NFS-e number and municipality code.
-                erros = "Cancelamento|" + ConvertUtils.FormatDate(item.Confirmacao.DataHoraCancelamento) + csv
+                retorno = "Cancelamento|" + ConvertUtils.FormatDate(item.Confirmacao.DataHoraCancelamento) + csv
                     + item.Confirmacao.Pedido.InfPedidoCancelamento.CodigoCancelamento + csv
                     + item.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Cnpj + csv
                     + item.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + csv
@@ -276,7 +276,7 @@ namespace RenriDex.AraucariaV100
                     + Environment.NewLine;
             }
 
-            return erros;
+            return retorno;
         }
 
         private static string retConsultarNfseRpsResposta(string xml)
