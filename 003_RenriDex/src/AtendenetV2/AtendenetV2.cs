@@ -513,7 +513,7 @@ namespace RenriDex.AtendenetV2
 
                     Log.Debug(string.Format("XML NFS-e: {0}", FormatarUtils.GetFormatXml(conteudoLoteXml)));
 
-                    var encodedCustomerModelData = System.Text.Encoding.UTF8.GetBytes(conteudoLoteXml);
+                    var xmlBytes = System.Text.Encoding.UTF8.GetBytes(conteudoLoteXml);
                     var postParameters = new Dictionary<string, object>();
                     postParameters.Add("login", certFileNameOrThumbPrint);
                     postParameters.Add("senha", senha);
@@ -521,7 +521,7 @@ namespace RenriDex.AtendenetV2
                     // overwrites the static flag. The override has already been applied with the
                     // previous value, so the new value only takes effect on the next call.
                     postParameters.Add("cidade", new AtendenetV2(codIbgeMunicipio).GetCodigoTom(codIbgeMunicipio));
-                    postParameters.Add("f1", new FormUpload.FileParameter(encodedCustomerModelData, "xmlEnvio.txt", "plain/text"));
+                    postParameters.Add("f1", new FormUpload.FileParameter(xmlBytes, "xmlEnvio.txt", "plain/text"));
 
                     var urlProducao = WsHelper.GetUrl(codIbgeMunicipio);
                     var userAgent = ".NET Framework Client";
@@ -894,11 +894,11 @@ namespace RenriDex.AtendenetV2
                     Log.Debug(string.Format("XML NFS-e: {0}", FormatarUtils.GetFormatXml(xmlInputSchemaString)));
 
 
-                    var encodedCustomerModelData = System.Text.Encoding.UTF8.GetBytes(xmlInputSchemaString);
+                    var xmlBytes = System.Text.Encoding.UTF8.GetBytes(xmlInputSchemaString);
                     var postParameters = new Dictionary<string, object>();
                     postParameters.Add("login", certFileNameOrThumbPrint);
                     postParameters.Add("senha", senha);
-                    postParameters.Add("f1", new FormUpload.FileParameter(encodedCustomerModelData, "xmlEnvio.txt", "plain/text"));
+                    postParameters.Add("f1", new FormUpload.FileParameter(xmlBytes, "xmlEnvio.txt", "plain/text"));
 
                     var urlProducao = WsHelper.GetUrl(codIbgeMunicipio);
                     var userAgent = ".NET Framework Client";
