@@ -812,7 +812,7 @@ namespace RenriDex.BHISSV10
             {
                 ProjetoBase.Log.Debug(string.Format("Entrando no método BHISSV10.InternalRecepcionarLoteRps(). codIbgeMunicípio:[{0}], certFileNameOrThumbPrint[{1}].", (object)codIbgeMunicipio, (object)certFileNameOrThumbPrint));
                 // The lote signature is applied to the element found by this root name.
-                string id = "EnviarLoteRpsEnvio";
+                string tagEnvio = "EnviarLoteRpsEnvio";
                 ProjetoBase.Log.Debug("XML recebido foi validado corretamente, iniciando o envio do documento XML.");
                 try
                 {
@@ -855,7 +855,7 @@ namespace RenriDex.BHISSV10
 
                     // AssinaLote receives the stream returned by the Rps signing, not the original
                     // one.
-                    docXmlMemoryStream = AssinaDocs.AssinaLote(docXmlMemoryStream, id, clientCertificate);
+                    docXmlMemoryStream = AssinaDocs.AssinaLote(docXmlMemoryStream, tagEnvio, clientCertificate);
                     string value = XmlUtils.MsToString(docXmlMemoryStream);
                     ProjetoBase.Log.Debug("Assinatura do lote terminada.");
 
