@@ -98,10 +98,10 @@ namespace RenriDex.Bauru
                     xmlMemoryStream.Flush();
                     xmlMemoryStream.Position = 0;
                     var streamReader = new StreamReader(xmlMemoryStream);
-                    var xmlRetorno = streamReader.ReadToEnd();
+                    var xmlEnvio = streamReader.ReadToEnd();
                     streamReader.Close();
                     xmlMemoryStream.Close();
-                    Log.Debug("XML gerado: " + xmlRetorno);
+                    Log.Debug("XML gerado: " + xmlEnvio);
 
                     var webService = WsHelper.GetWebService<WebService>(codIbgeMunicipio);
                     Log.Debug("Iniciando chamada ao Web Service (Bauru) ws.EnviarLoteGenerico().");
@@ -175,9 +175,9 @@ namespace RenriDex.Bauru
                         xmlRetorno = XmlUtils.Serialize(retorno);
                     else
                     {
-                        var teste = listaMsgRetorno.ToList();
-                        teste.Add(new tcEstruturaDescricaoErros() { DescricaoErro = string.Format("Nota número {0} não encontrada.", protocolo), DescricaoProcesso = "Favor informar o número da nota corretamente." });
-                        xmlRetorno = XmlUtils.Serialize(teste);
+                        var mensagens = listaMsgRetorno.ToList();
+                        mensagens.Add(new tcEstruturaDescricaoErros() { DescricaoErro = string.Format("Nota número {0} não encontrada.", protocolo), DescricaoProcesso = "Favor informar o número da nota corretamente." });
+                        xmlRetorno = XmlUtils.Serialize(mensagens);
                     }
                     Log.Debug(string.Format("Retorno do ws.ConsultarSituacaoLoteRps(): {0}{1}", Environment.NewLine, xmlRetorno));
                     return xmlRetorno;

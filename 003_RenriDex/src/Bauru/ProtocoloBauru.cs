@@ -112,17 +112,17 @@ namespace RenriDex.Bauru
             var nFSeElement = xe.Element("Nota");
             string nFSe = nFSeElement != null ? nFSeElement.Value : string.Empty;
 
-            var cancelamentoElement =xe.Element("autenticidade");
-            string cancelamento = cancelamentoElement != null ? cancelamentoElement.Value : string.Empty;
+            var autenticidadeElement =xe.Element("autenticidade");
+            string autenticidade = autenticidadeElement != null ? autenticidadeElement.Value : string.Empty;
 
-            if (!string.IsNullOrEmpty(cancelamento))
+            if (!string.IsNullOrEmpty(autenticidade))
             {
 
                 // Nine fields: the issue date is the local clock at conversion time, not a value
                 // from the answer. The empty fields keep the positions the caller expects.
                 var txtProtocolo = "NFSe" + csv
                                            + nFSe + csv
-                                           + cancelamento + csv
+                                           + autenticidade + csv
                                            + DateTime.Now + csv
                                            + string.Empty + csv
                                            + string.Empty + csv
@@ -165,8 +165,8 @@ namespace RenriDex.Bauru
             var nFSeElement = xe.Descendants().FirstOrDefault(d => d.Name.LocalName == "nota");
             string nFSe = nFSeElement != null ? nFSeElement.Value : string.Empty;
 
-            var cancelamentoElement = xe.Descendants().FirstOrDefault(d => d.Name.LocalName == "autenticidade");
-            string cancelamento = cancelamentoElement != null ? cancelamentoElement.Value : string.Empty;
+            var autenticidadeElement = xe.Descendants().FirstOrDefault(d => d.Name.LocalName == "autenticidade");
+            string autenticidade = autenticidadeElement != null ? autenticidadeElement.Value : string.Empty;
 
             var dataEmissaoNfseElement = xe.Descendants().FirstOrDefault(d => d.Name.LocalName == "dt_conversao");
             var dataEmissaoNfse = dataEmissaoNfseElement != null ? dataEmissaoNfseElement.Value : string.Empty;
@@ -181,7 +181,7 @@ namespace RenriDex.Bauru
             // date, the RPS series and the RPS number come from the answer.
             var txtProtocolo = "NFSe" + csv
                                + nFSe + csv
-                               + cancelamento + csv
+                               + autenticidade + csv
                                + dataEmissaoNfse + csv
                                + string.Empty + csv
                                + serieRps + csv
