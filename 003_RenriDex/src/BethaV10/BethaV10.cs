@@ -203,9 +203,9 @@ namespace RenriDex.BethaV10
 
 					// A "GN" prefix selects the generic text layout; any other content is treated
 					// as the ABRASF layout. The flag also picks which initializer runs at 195.
-					var lDebug = conteudoLoteTxt.StartsWith("GN");
+					var ehGenerico = conteudoLoteTxt.StartsWith("GN");
 					posicaoCodigo = "Iniciando validação de dados.";
-					if (lDebug)
+					if (ehGenerico)
 					{
 						// On a validation failure, the error built by TabelaDados is serialized
 						// and returned. Nothing is sent to the service in that case.
@@ -226,7 +226,7 @@ namespace RenriDex.BethaV10
 					// initializers lands directly in this method's local. If an initializer throws
 					// midway, the catch at 204 still reports the last step it reached, such as
 					// "Aliquota".
-					EnviarLoteRpsEnvio enviarLoteRpsEnvio = lDebug ? InicializarGenerico(out posicaoCodigo, loteRps) : InicializarAbrasf(out posicaoCodigo, loteRpsAbrasf);
+					EnviarLoteRpsEnvio enviarLoteRpsEnvio = ehGenerico ? InicializarGenerico(out posicaoCodigo, loteRps) : InicializarAbrasf(out posicaoCodigo, loteRpsAbrasf);
 
 					Log.Debug("Executando chamada do método para envio do lote.");
 					posicaoCodigo = "Executando chamada do método para envio do lote.";
@@ -317,11 +317,11 @@ namespace RenriDex.BethaV10
                     ws.ClientCertificates.Add(cert11);
 
                     Log.Debug("Iniciando chamada ao Web Service (BethaV10) ws.ConsultarSituacaoLoteRpsEnvio().");
-                    var rps = ws.ConsultarSituacaoLoteRpsEnvio(cabec);
+                    var resposta = ws.ConsultarSituacaoLoteRpsEnvio(cabec);
 
-                    Log.Debug("Retorno do ws.ConsultarSituacaoLoteRps(): " + Environment.NewLine + XmlUtils.Serialize(rps.ConsultarSituacaoLoteRpsResposta));
+                    Log.Debug("Retorno do ws.ConsultarSituacaoLoteRps(): " + Environment.NewLine + XmlUtils.Serialize(resposta.ConsultarSituacaoLoteRpsResposta));
 
-                    return XmlUtils.Serialize(rps.ConsultarSituacaoLoteRpsResposta);
+                    return XmlUtils.Serialize(resposta.ConsultarSituacaoLoteRpsResposta);
                 }
                 catch (System.Security.Cryptography.CryptographicException ex)
                 {
@@ -438,13 +438,13 @@ namespace RenriDex.BethaV10
                     ws.ClientCertificates.Add(cert11);
 
                     Log.Debug("Iniciando chamada ao Web Service (BethaV10) ws.ConsultarNfsePorRps().");
-                    var rps = ws.ConsultarNfsePorRpsEnvio(cabec);
+                    var resposta = ws.ConsultarNfsePorRpsEnvio(cabec);
 
-                    Log.Debug("Retorno do ws.ConsultarNfsePorRps(): " + Environment.NewLine + SharedUtils.XmlUtils.Serialize(rps));
+                    Log.Debug("Retorno do ws.ConsultarNfsePorRps(): " + Environment.NewLine + SharedUtils.XmlUtils.Serialize(resposta));
 
                     // Only the inner response element is serialized for the caller; the full
                     // envelope is written to the debug log only.
-                    return SharedUtils.XmlUtils.Serialize(rps.ConsultarNfseRpsResposta);
+                    return SharedUtils.XmlUtils.Serialize(resposta.ConsultarNfseRpsResposta);
 	            }
                 catch (System.Security.Cryptography.CryptographicException ex)
                 {
@@ -542,11 +542,11 @@ namespace RenriDex.BethaV10
                     ws.ClientCertificates.Add(cert11);
 
                     Log.Debug("Iniciando chamada ao Web Service (BethaV10) ws.ConsultarLoteRps().");
-                    var rps = ws.ConsultarLoteRpsEnvio(cabec);
+                    var resposta = ws.ConsultarLoteRpsEnvio(cabec);
 
-                    Log.Debug("Retorno do ws.ConsultarNfsePorRps(): " + Environment.NewLine + SharedUtils.XmlUtils.Serialize(rps));
+                    Log.Debug("Retorno do ws.ConsultarNfsePorRps(): " + Environment.NewLine + SharedUtils.XmlUtils.Serialize(resposta));
 
-                    return SharedUtils.XmlUtils.Serialize(rps.ConsultarLoteRpsResposta);
+                    return SharedUtils.XmlUtils.Serialize(resposta.ConsultarLoteRpsResposta);
                 }
                 catch (System.Security.Cryptography.CryptographicException ex)
                 {
@@ -685,11 +685,11 @@ namespace RenriDex.BethaV10
                     ws.ClientCertificates.Add(cert11);
 
 					Log.Debug("Iniciando chamada ao Web Service (BethaV10) ws.ConsultarNfse().");
-					var rps = ws.ConsultarNfseEnvio(cabec);
+					var resposta = ws.ConsultarNfseEnvio(cabec);
 
-					Log.Debug("Retorno do ws.ConsultarNfse(): " + Environment.NewLine + SharedUtils.XmlUtils.Serialize(rps));
+					Log.Debug("Retorno do ws.ConsultarNfse(): " + Environment.NewLine + SharedUtils.XmlUtils.Serialize(resposta));
 
-                    return SharedUtils.XmlUtils.Serialize(rps.ConsultarNfseResposta);
+                    return SharedUtils.XmlUtils.Serialize(resposta.ConsultarNfseResposta);
                 }
                 catch (System.Security.Cryptography.CryptographicException ex)
                 {
@@ -820,12 +820,12 @@ namespace RenriDex.BethaV10
 					// The request object is rebuilt from the signed string so the signature is
 					// carried in the request that is sent.
 					var cabecAssinado = (RenriDex.wsBethaCancelarNfseV10.CancelarNfseEnvio)ProtocoloBethaV10.LoadObject(xml, typeof(RenriDex.wsBethaCancelarNfseV10.CancelarNfseEnvio));
-					var rps = ws.CancelarNfseEnvio(cabecAssinado);
+					var resposta = ws.CancelarNfseEnvio(cabecAssinado);
 
-					Log.Debug("Retorno do ws.CancelarNfse(): " + Environment.NewLine + SharedUtils.XmlUtils.Serialize(rps));
+					Log.Debug("Retorno do ws.CancelarNfse(): " + Environment.NewLine + SharedUtils.XmlUtils.Serialize(resposta));
 					// The response property name is used exactly as the generated proxy declares
 					// it.
-					return SharedUtils.XmlUtils.Serialize(rps.CancelarNfseReposta);
+					return SharedUtils.XmlUtils.Serialize(resposta.CancelarNfseReposta);
 				}
 				catch (System.Security.Cryptography.CryptographicException ex)
                 {
@@ -995,13 +995,13 @@ namespace RenriDex.BethaV10
             ms.Flush();
             ms.Position = 0;
             var tr = new StreamReader(ms);
-            string strXmlRetorno = tr.ReadToEnd();
+            string loteXml = tr.ReadToEnd();
 
             // fecha objetos da classe stream
             tr.Close();
             ms.Close();
 
-            return strXmlRetorno;
+            return loteXml;
         }
         /// <summary>
         /// Maps a parsed ABRASF text lot to the service request. Each field is parsed only when
@@ -1732,8 +1732,8 @@ namespace RenriDex.BethaV10
                 // independent of QtdeParcelas.
                 if (!string.IsNullOrEmpty(rps.Condicao))
                 {
-                    IList<Parcela> believe = rps.Parcelas;
-                    var countParcelas = believe.Count;
+                    IList<Parcela> parcelas = rps.Parcelas;
+                    var countParcelas = parcelas.Count;
                     enviarRpsRequestRpsinfRps.CondicaoPagamento = new tcCondicoesPagamentos[1];
                     var condicao = new tcCondicoesPagamentos
                     {
@@ -1747,9 +1747,9 @@ namespace RenriDex.BethaV10
                     {
                         var parcela = new tcParcelas
                         {
-                            Parcela = int.Parse(believe[i].NumeroParcela),
-                            DataVencimento = believe[i].DataVencimento,
-                            Valor = decimal.Parse(believe[i].Valor),
+                            Parcela = int.Parse(parcelas[i].NumeroParcela),
+                            DataVencimento = parcelas[i].DataVencimento,
+                            Valor = decimal.Parse(parcelas[i].Valor),
                             ValorSpecified = true
                         };
                         condicao.Parcelas[i] = parcela;
