@@ -423,7 +423,7 @@ namespace RenriDex.AbrasfV201
                     envio.Prestador = new tcIdentificacaoPrestador();
                     envio.Prestador.CpfCnpj = new tcCpfCnpj();
                     envio.Prestador.CpfCnpj.Item = cnpj;
-                    envio.Prestador.CpfCnpj.ItemElementName = (ItemChoiceType) (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11
+                    envio.Prestador.CpfCnpj.ItemElementName = (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11
                         ? ItemChoiceType.Cnpj
                         : ItemChoiceType.Cpf);
                     envio.Prestador.InscricaoMunicipal = inscricaoEmissor;
@@ -739,7 +739,7 @@ namespace RenriDex.AbrasfV201
             loteRps.CpfCnpj = new tcCpfCnpj();
             posicaoCodigo = "Informações Prestador: [CPF ou CNPJ]";
             loteRps.CpfCnpj.Item = loteRpsAbrasf.CpfCnpjPrestador;
-            loteRps.CpfCnpj.ItemElementName = (ItemChoiceType) (loteRpsAbrasf.CpfCnpjPrestador.Length > 11
+            loteRps.CpfCnpj.ItemElementName = (loteRpsAbrasf.CpfCnpjPrestador.Length > 11
                 ? ItemChoiceType.Cnpj
                 : ItemChoiceType.Cpf);
             posicaoCodigo = "Informações Prestador: [Insc. Prestador]";
@@ -768,7 +768,7 @@ namespace RenriDex.AbrasfV201
             loteRps.CpfCnpj = new tcCpfCnpj();
             posicaoCodigo = "Informações Prestador: [CPF ou CNPJ]";
             loteRps.CpfCnpj.Item = loteRpsAbrasf.CpfCnpjPrestador;
-            loteRps.CpfCnpj.ItemElementName = (ItemChoiceType) (loteRpsAbrasf.CpfCnpjPrestador.Length > 11
+            loteRps.CpfCnpj.ItemElementName = (loteRpsAbrasf.CpfCnpjPrestador.Length > 11
                 ? ItemChoiceType.Cnpj
                 : ItemChoiceType.Cpf);
             posicaoCodigo = "Informações Prestador: [Insc. Prestador]";
@@ -995,7 +995,7 @@ namespace RenriDex.AbrasfV201
                 {
                     CpfCnpj = new tcCpfCnpj {Item = loteRpsAbrasf.CpfCnpjPrestador}
                 };
-                infDPServico.Prestador.CpfCnpj.ItemElementName = (ItemChoiceType) (loteRpsAbrasf.CpfCnpjPrestador.Length > 11
+                infDPServico.Prestador.CpfCnpj.ItemElementName = (loteRpsAbrasf.CpfCnpjPrestador.Length > 11
                     ? ItemChoiceType.Cnpj
                     : ItemChoiceType.Cpf);
                 infDPServico.Prestador.InscricaoMunicipal = loteRpsAbrasf.InscriaoPrestador;
@@ -1017,7 +1017,7 @@ namespace RenriDex.AbrasfV201
                         infDPServico.Tomador.IdentificacaoTomador.CpfCnpj.Item = rpsAbrs.CpfCnpjTomador;
 
                         infDPServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName =
-                            (ItemChoiceType) (infDPServico.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length >
+                            (infDPServico.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length >
                                               11
                                 ? ItemChoiceType.Cnpj
                                 : ItemChoiceType.Cpf);
@@ -1091,7 +1091,7 @@ namespace RenriDex.AbrasfV201
                         infDPServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item =
                             rpsAbrs.CpfCnpjIntermediario;
                         infDPServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.ItemElementName =
-                            (ItemChoiceType) (infDPServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item
+                            (infDPServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item
                                                   .Length > 11
                                 ? ItemChoiceType.Cnpj
                                 : ItemChoiceType.Cpf);
@@ -1126,7 +1126,7 @@ namespace RenriDex.AbrasfV201
             loteSend.CpfCnpj = new tcCpfCnpj();
             posicaoCodigo = "Informações Prestador: [CPF ou CNPJ]";
             loteSend.CpfCnpj.Item = loteRps.CpfCnpjRemetente;
-            loteSend.CpfCnpj.ItemElementName = (ItemChoiceType) (loteRps.CpfCnpjRemetente.Length > 11
+            loteSend.CpfCnpj.ItemElementName = (loteRps.CpfCnpjRemetente.Length > 11
                 ? ItemChoiceType.Cnpj
                 : ItemChoiceType.Cpf);
             posicaoCodigo = "Informações Prestador: [Insc. Prestador]";
@@ -1154,7 +1154,7 @@ namespace RenriDex.AbrasfV201
             loteSend.CpfCnpj = new tcCpfCnpj();
             posicaoCodigo = "Informações Prestador: [CPF ou CNPJ]";
             loteSend.CpfCnpj.Item = loteRps.CpfCnpjRemetente;
-            loteSend.CpfCnpj.ItemElementName = (ItemChoiceType) (loteRps.CpfCnpjRemetente.Length > 11
+            loteSend.CpfCnpj.ItemElementName = (loteRps.CpfCnpjRemetente.Length > 11
                 ? ItemChoiceType.Cnpj
                 : ItemChoiceType.Cpf);
             posicaoCodigo = "Informações Prestador: [Insc. Prestador]";
@@ -1380,7 +1380,7 @@ namespace RenriDex.AbrasfV201
                 {
                     CpfCnpj = new tcCpfCnpj {Item = loteRps.CpfCnpjRemetente}
                 };
-                infDPServico.Prestador.CpfCnpj.ItemElementName = (ItemChoiceType) (loteRps.CpfCnpjRemetente.Length > 11
+                infDPServico.Prestador.CpfCnpj.ItemElementName = (loteRps.CpfCnpjRemetente.Length > 11
                     ? ItemChoiceType.Cnpj
                     : ItemChoiceType.Cpf);
                 infDPServico.Prestador.InscricaoMunicipal = loteRps.InscriaoMunicipalRemetente;
@@ -1402,7 +1402,7 @@ namespace RenriDex.AbrasfV201
                         infDPServico.Tomador.IdentificacaoTomador.CpfCnpj.Item = rpsAbrs.Tomador.CpfCnpjTomador;
 
                         infDPServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName =
-                            (ItemChoiceType) (infDPServico.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length >
+                            (infDPServico.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length >
                                               11
                                 ? ItemChoiceType.Cnpj
                                 : ItemChoiceType.Cpf);
@@ -1476,7 +1476,7 @@ namespace RenriDex.AbrasfV201
                         infDPServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item =
                             rpsAbrs.Intermediario.CpfCnpj;
                         infDPServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.ItemElementName =
-                            (ItemChoiceType) (infDPServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item
+                            (infDPServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item
                                                   .Length > 11
                                 ? ItemChoiceType.Cnpj
                                 : ItemChoiceType.Cpf);

@@ -38,7 +38,7 @@ namespace RenriDex.AbrasfV201
             // is returned.
             XmlSerializer serializer1 = new XmlSerializer(objType);
             if (string.IsNullOrEmpty(value))
-                return (object)null;
+                return null;
             StringReader stringReader = new StringReader(value);
             try
             {

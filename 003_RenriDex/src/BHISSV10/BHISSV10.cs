@@ -64,7 +64,7 @@ namespace RenriDex.BHISSV10
         {
             using (ThreadContext.Stacks["NDC"].Push("EnviarLoteGenerico"))
             {
-                ProjetoBase.Log.Debug(string.Format((string)"Entrando no método BHISSV10.EnviarLoteGenerico(). codIbgeMunicípio:[{0}] ", (object)codIbgeMunicipio));
+                ProjetoBase.Log.Debug(string.Format("Entrando no método BHISSV10.EnviarLoteGenerico(). codIbgeMunicípio:[{0}] ", (object)codIbgeMunicipio));
                 return RecepcionarLoteRpsTxt(codIbgeMunicipio, conteudoLoteTxt, certFileNameOrThumbPrint, senha);
             }
         }
@@ -130,7 +130,7 @@ namespace RenriDex.BHISSV10
         {
             using (ThreadContext.Stacks["NDC"].Push("CancelarNfseGenerico"))
             {
-                ProjetoBase.Log.Debug(string.Format((string)"Entrando no método BHISSV10.CancelarNfseGenerico(). codIbgeMunicípio:[{0}] ", (object)codIbgeMunicipio));
+                ProjetoBase.Log.Debug(string.Format("Entrando no método BHISSV10.CancelarNfseGenerico(). codIbgeMunicípio:[{0}] ", (object)codIbgeMunicipio));
                 return CancelarNfse(codIbgeMunicipio, cnpj, inscricaoEmissor, numNfse, codCancelamento, certFileNameOrThumbPrint, senha);
             }
         }
@@ -139,7 +139,7 @@ namespace RenriDex.BHISSV10
         {
             using (ThreadContext.Stacks["NDC"].Push("Echo"))
             {
-                ProjetoBase.Log.Debug(string.Format((string)"Entrando no método BHISSV10.Echo(). codIbgeMunicípio:[{0}].", (object)codIbgeMunicipio));
+                ProjetoBase.Log.Debug(string.Format("Entrando no método BHISSV10.Echo(). codIbgeMunicípio:[{0}].", (object)codIbgeMunicipio));
                 return string.Format("Método chamado BHISSV10.Echo(). Código IBGE:[{0}]. Texto ECHO[{1}].", (object)codIbgeMunicipio, (object)texto);    
             }
         }
@@ -152,7 +152,7 @@ namespace RenriDex.BHISSV10
         {
             using (ThreadContext.Stacks["NDC"].Push("ConverterXml2Txt"))
             {
-                ProjetoBase.Log.Debug(string.Format((string)"Entrando no método BHISSV10.ConverterXml2Txt(). codIbgeMunicípio:[{0}] ", (object)codIbgeMunicipio));
+                ProjetoBase.Log.Debug(string.Format("Entrando no método BHISSV10.ConverterXml2Txt(). codIbgeMunicípio:[{0}] ", (object)codIbgeMunicipio));
 
                 try
                 {
@@ -175,7 +175,7 @@ namespace RenriDex.BHISSV10
         {
             using (ThreadContext.Stacks["NDC"].Push("RecepcionarLoteRps"))
             {
-                ProjetoBase.Log.Debug(string.Format((string)"Entrando no método BHISSV10.RecepcionarLoteRps(). codIbgeMunicípio:[{0}] ", (object)codIbgeMunicipio));
+                ProjetoBase.Log.Debug(string.Format("Entrando no método BHISSV10.RecepcionarLoteRps(). codIbgeMunicípio:[{0}] ", (object)codIbgeMunicipio));
                 return InternalRecepcionarLoteRps(codIbgeMunicipio, conteudoLoteXml, certFileNameOrThumbPrint, senha);
             }
         }
@@ -546,7 +546,7 @@ namespace RenriDex.BHISSV10
         {
             using (ThreadContext.Stacks["NDC"].Push("ConsultarNfseGenerico"))
             {
-                ProjetoBase.Log.Debug(string.Format((string)"Entrando no método BHISSV10.CancelarNfseGenerico(). codIbgeMunicípio:[{0}] ", (object)codIbgeMunicipio));
+                ProjetoBase.Log.Debug(string.Format("Entrando no método BHISSV10.CancelarNfseGenerico(). codIbgeMunicípio:[{0}] ", (object)codIbgeMunicipio));
                 return ConsultarNfse(codIbgeMunicipio, cnpjEmissor, inscricaoEmissor, numNfse, dataInicial, dataFinal, cnpjTomador, inscricaoTomador, cnpjIntermediario, inscricaoIntermediario, razaoSocialIntermediario, certFileNameOrThumbPrint, senha);
             }
         }
