@@ -1138,7 +1138,7 @@ namespace RenriDex.BHISSV10
                         // The length is taken from the raw string. More than 11 characters selects
                         // enum value 0 and 11 or fewer selects 1. Formatting characters count, so
                         // "123.456.789-01" has 14 characters.
-                        tcInfRps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (nsBHISSV10.ItemChoiceType)(tcInfRps.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length > 11 ? 0 : 1);
+                        tcInfRps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = tcInfRps.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length > 11 ? nsBHISSV10.ItemChoiceType.Cnpj : nsBHISSV10.ItemChoiceType.Cpf;
                     }
                     if (!string.IsNullOrEmpty(rps.InscricaoTomador))
                         tcInfRps.Tomador.IdentificacaoTomador.InscricaoMunicipal = rps.InscricaoTomador;
@@ -1206,7 +1206,7 @@ namespace RenriDex.BHISSV10
                         tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj.Item = rps.CpfCnpjIntermediario;
                         // Same raw-length rule as the tomador: more than 11 characters gives enum
                         // value 0.
-                        tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj.ItemElementName = (nsBHISSV10.ItemChoiceType)(tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj.Item.Length > 11 ? 0 : 1);
+                        tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj.ItemElementName = tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj.Item.Length > 11 ? nsBHISSV10.ItemChoiceType.Cnpj : nsBHISSV10.ItemChoiceType.Cpf;
                     }
                 }
 
@@ -1437,7 +1437,7 @@ namespace RenriDex.BHISSV10
                         tcInfRps.Tomador.IdentificacaoTomador.CpfCnpj.Item = rps.Tomador.CpfCnpjTomador;
                         // The raw length rule applies: more than 11 characters selects enum value
                         // 0, otherwise 1.
-                        tcInfRps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (nsBHISSV10.ItemChoiceType)(tcInfRps.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length > 11 ? 0 : 1);
+                        tcInfRps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = tcInfRps.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length > 11 ? nsBHISSV10.ItemChoiceType.Cnpj : nsBHISSV10.ItemChoiceType.Cpf;
                     }
                     if (!string.IsNullOrEmpty(rps.Tomador.InscricaoMunicipalTomador))
                         tcInfRps.Tomador.IdentificacaoTomador.InscricaoMunicipal = rps.Tomador.InscricaoMunicipalTomador;
@@ -1499,7 +1499,7 @@ namespace RenriDex.BHISSV10
                         posicaoCodigo = "CPF /CNPJ Intermediário";
                         tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj = new nsBHISSV10.tcCpfCnpj();
                         tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj.Item = rps.Intermediario.CpfCnpj;
-                        tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj.ItemElementName = (nsBHISSV10.ItemChoiceType)(tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj.Item.Length > 11 ? 0 : 1);
+                        tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj.ItemElementName = tcInfRps.IntermediarioServico.IdentificacaoIntermediario.CpfCnpj.Item.Length > 11 ? nsBHISSV10.ItemChoiceType.Cnpj : nsBHISSV10.ItemChoiceType.Cpf;
                     }
                 }
                 if (!string.IsNullOrEmpty(rps.CcCodigoObra))
