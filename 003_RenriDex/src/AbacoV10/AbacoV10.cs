@@ -64,9 +64,7 @@ namespace RenriDex.AbacoV10
                 ProjetoBase.Log.Debug(
                     $"Entrando no método AbacoV10.EnviarLoteGenerico(). codIbgeMunicípio:[{codIbgeMunicipio}] ");
 
-                var envio = RecepcionarLoteRpsTxt(codIbgeMunicipio, conteudoLoteTxt, certFileNameOrThumbPrint, senha);
-
-                return envio;
+                return RecepcionarLoteRpsTxt(codIbgeMunicipio, conteudoLoteTxt, certFileNameOrThumbPrint, senha);
             }
         }
         internal override string ConsultarLoteGenerico(
@@ -138,7 +136,7 @@ namespace RenriDex.AbacoV10
                 ProjetoBase.Log.Debug(
                     $"Entrando no método AbacoV10.CancelarNfseGenerico(). codIbgeMunicípio:[{codIbgeMunicipio}] ");
 
-                var cancel = CancelarNfse(
+                return CancelarNfse(
                     codIbgeMunicipio,
                     cnpj,
                     inscricaoEmissor,
@@ -146,8 +144,6 @@ namespace RenriDex.AbacoV10
                     codCancelamento,
                     certFileNameOrThumbPrint,
                     senha);
-
-                return cancel;
             }
         }
         internal override string Echo(
@@ -563,7 +559,7 @@ namespace RenriDex.AbacoV10
                 ProjetoBase.Log.Debug(
                     $"Entrando no método AbacoV10.CancelarNfseGenerico(). codIbgeMunicípio:[{codIbgeMunicipio}] ");
 
-                var consult = ConsultarNfse(
+                return ConsultarNfse(
                     codIbgeMunicipio,
                     cnpjEmissor,
                     inscricaoEmissor,
@@ -577,8 +573,6 @@ namespace RenriDex.AbacoV10
                     razaoSocialIntermediario,
                     certFileNameOrThumbPrint,
                     senha);
-
-                return consult;
             }
         }
         internal override string ConsultarNfse(
@@ -752,8 +746,7 @@ namespace RenriDex.AbacoV10
                     cancelarNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = numNFSe;
                     cancelarNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = Convert.ToInt32(codIbgeMunicipio.Trim());
                     cancelarNfse.Pedido.InfPedidoCancelamento.CodigoCancelamento = codCancelamento;
-                    var idCancelamentoNfse = $"Canc{cnpj}{numNFSe}";
-                    cancelarNfse.Pedido.InfPedidoCancelamento.id = idCancelamentoNfse; //Obrigatório !!!!
+                    cancelarNfse.Pedido.InfPedidoCancelamento.id = $"Canc{cnpj}{numNFSe}"; //Obrigatório !!!!
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
                     var loteStr = XmlUtils.Serialize(cancelarNfse);

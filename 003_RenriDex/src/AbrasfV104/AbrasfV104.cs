@@ -805,8 +805,7 @@ namespace RenriDex.AbrasfV104
                     enviCancelNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = numNFSe;
                     enviCancelNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = Convert.ToInt32(codIbgeMunicipio.Trim());
                     enviCancelNfse.Pedido.InfPedidoCancelamento.CodigoCancelamento = codCancelamento;
-                    string pedidoId = string.Format("Canc{0}{1}", cnpj, numNFSe);
-                    enviCancelNfse.Pedido.InfPedidoCancelamento.Id = pedidoId;
+                    enviCancelNfse.Pedido.InfPedidoCancelamento.Id = string.Format("Canc{0}{1}", cnpj, numNFSe);
                     #endregion
 
 

@@ -520,8 +520,7 @@ namespace RenriDex.AbrasfV201
                         cancelar.Pedido.InfPedidoCancelamento.CodigoCancelamentoSpecified = true;
                     }
 
-                    var idpedido = $"Canc_{cnpj}{numNFSe}{DateTime.Now:-HH'h'mm'm's's'fff'ms'}";
-                    cancelar.Pedido.InfPedidoCancelamento.Id = idpedido;
+                    cancelar.Pedido.InfPedidoCancelamento.Id = $"Canc_{cnpj}{numNFSe}{DateTime.Now:-HH'h'mm'm's's'fff'ms'}";
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
 

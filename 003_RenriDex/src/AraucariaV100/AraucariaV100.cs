@@ -743,8 +743,7 @@ namespace RenriDex.AraucariaV100
                     // Reference id for the signature. CNPJ "12345678000190" and invoice "15" give
                     // "Canc1234567800019015". Both values are used exactly as received, including
                     // any punctuation.
-                    var Id = $"Canc{cnpj}{numNFSe}";
-                    cancelarNfseEnvio.Pedido.InfPedidoCancelamento.id = Id;
+                    cancelarNfseEnvio.Pedido.InfPedidoCancelamento.id = $"Canc{cnpj}{numNFSe}";
                     #endregion
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
                     var xmlEnvio = XmlUtils.Serialize(cancelarNfseEnvio);

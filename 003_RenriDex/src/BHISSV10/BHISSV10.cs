@@ -734,8 +734,7 @@ namespace RenriDex.BHISSV10
 
                     // The Id joins "Canc" with the CNPJ and the number as given. CNPJ "123" and
                     // number "45" give "Canc12345". The signature references this Id.
-                    string id = string.Format("Canc{0}{1}", cnpj, numNFSe);
-                    pedido.Pedido.InfPedidoCancelamento.Id = id;
+                    pedido.Pedido.InfPedidoCancelamento.Id = string.Format("Canc{0}{1}", cnpj, numNFSe);
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
                     string xml = XmlUtils.Serialize(pedido);

@@ -274,8 +274,7 @@ namespace RenriDex.Bauru
 
                 try
                 {
-                    var xmlTxt = ProtocoloBauru.GetProtocolo(xml);
-                    return xmlTxt;
+                    return ProtocoloBauru.GetProtocolo(xml);
                 }
                 catch (Exception ex)
                 {

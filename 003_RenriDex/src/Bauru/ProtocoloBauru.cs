@@ -137,10 +137,9 @@ namespace RenriDex.Bauru
                 // its query string.
                 var urlImpressao = "MensagemRetorno" + csv + "0" + csv
                                 + HttpUtility.HtmlDecode(linkImpressao) + csv;
-                var strConteudo = txtProtocolo
+                return txtProtocolo
                                   + Environment.NewLine
                                   + urlImpressao;
-                return strConteudo;
             }
             else
             {

@@ -793,8 +793,7 @@ namespace RenriDex.BethaV10
 					// The Id is built from the CNPJ and the invoice number: CNPJ 12345678000190
 					// with invoice 15 gives "Canc1234567800019015". It is set before serialization
 					// so the signature at 734 can reference it.
-					var id = string.Format("Canc{0}{1}", cnpj, numNFSe);
-					cabec.Pedido.InfPedidoCancelamento.Id = id;
+					cabec.Pedido.InfPedidoCancelamento.Id = string.Format("Canc{0}{1}", cnpj, numNFSe);
 					Log.Debug("Serializando o objeto para consulta");
 					string pXmlString = SharedUtils.XmlUtils.Serialize(cabec);
 					// Namespace declarations are removed from the root before signing, because any
