@@ -183,7 +183,7 @@ namespace RenriDex.EloTechV201
                     Log.Debug(string
                         .Format("Objeto Consulta Serializado, XML:{0}{1}", Environment.NewLine, MascararSenha(xmlStringConsultarLoteRpsEnvio).GetFormatXml()));
 
-                    var nfseServicePortService = (NfsePortService)WsHelper.GetWebService<NfsePortService>(codIbgeMunicipio);
+                    var nfseServicePortService = WsHelper.GetWebService<NfsePortService>(codIbgeMunicipio);
                     nfseServicePortService.ClientCertificates.Add(cert);
 
                     Log.Debug("Iniciando chamada ao Web Service (EloTechV201) ws.ConsultarLoteRps().");
@@ -361,7 +361,7 @@ namespace RenriDex.EloTechV201
 
                     Log.Debug("Iniciando chamada ao Web Service (EloTechV201) ws.CancelarNfse().");
 
-                    var nfseServicePortService = (NfsePortService)WsHelper.GetWebService<NfsePortService>(codIbgeMunicipio);
+                    var nfseServicePortService = WsHelper.GetWebService<NfsePortService>(codIbgeMunicipio);
                     nfseServicePortService.ClientCertificates.Add(cert);
                     
                     var xmlStringRet = XmlUtils.Serialize(nfseServicePortService.CancelarNfse((CancelarNfseEnvio)ProtocoloEloTechV201.LoadObject(xmlAssinado, typeof(CancelarNfseEnvio))));
@@ -928,7 +928,7 @@ namespace RenriDex.EloTechV201
             xmlAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(ms, rootLoteRps, cert));
             Log.Debug("Assinatura do lote terminada. NFS-e assinada:" + Environment.NewLine + MascararSenha(xmlAssinado).GetFormatXml());
 
-            var nfseServicePortService = (NfsePortService)WsHelper.GetWebService<NfsePortService>(codIbgeMunicipio);
+            var nfseServicePortService = WsHelper.GetWebService<NfsePortService>(codIbgeMunicipio);
             nfseServicePortService.ClientCertificates.Add(cert);
 
             EasySslValidator.ShowPropertiesServicePoint(nfseServicePortService.Url);
