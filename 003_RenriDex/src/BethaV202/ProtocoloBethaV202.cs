@@ -567,8 +567,7 @@ namespace RenriDex.BethaV202
                 content = from el in root.Elements()
                           select StripNameSpace(el);
 
-            XElement strippedRoot = new XElement(name, content);
-            return strippedRoot;
+            return new XElement(name, content);
         }
     }
 }

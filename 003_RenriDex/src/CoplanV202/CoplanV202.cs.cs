@@ -1159,12 +1159,11 @@ namespace RenriDex.CoplanV202
             var xmldados = new XmlDocument();
             var cdata = xmldados.CreateCDataSection(xmlDados);
 
-            var input = new wsCoplanV202.input
+            return new wsCoplanV202.input
             {
                 nfseCabecMsg = cabecxml,
                 nfseDadosMsg = cdata
             };
-            return input;
         }
     }
 }

@@ -482,13 +482,10 @@ namespace RenriDex.DorsarioV20
                     ProjetoBase.Log.Debug("Certificado carregado.");
                     var msDadosNfse = new MemoryStream(SharedUtils.ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
 
-                    var idRps = "ListaRps";
-                    var child = "Rps";
-                    msDadosNfse = AssinaDocs.AssinaListaRps(msDadosNfse, idRps, child, certificado);
+                    msDadosNfse = AssinaDocs.AssinaListaRps(msDadosNfse, "ListaRps", "Rps", certificado);
                     ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
 
-                    var idLote = "EnviarLoteRpsSincronoEnvio";
-                    var xmlAssinado = SharedUtils.XmlUtils.MsToString(AssinaDocs.AssinaLote(msDadosNfse, idLote, certificado));
+                    var xmlAssinado = SharedUtils.XmlUtils.MsToString(AssinaDocs.AssinaLote(msDadosNfse, "EnviarLoteRpsSincronoEnvio", certificado));
                     ProjetoBase.Log.Debug(string.Format("Assinatura do lote terminada. NFS-e assinada:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(xmlAssinado)));
 
                     var cabec = new cabecalho

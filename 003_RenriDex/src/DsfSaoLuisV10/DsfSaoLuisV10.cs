@@ -214,9 +214,7 @@ namespace RenriDex.DsfSaoLuisV10
 
                     // The text path feeds the serialized XML into the same signing and sending
                     // routine as the XML path.
-                    var retorno = InternalRecepcionarLoteRps(codIbgeMunicipio, xmlLote, certFileNameOrThumbPrint, senha);
-
-                    return retorno;
+                    return InternalRecepcionarLoteRps(codIbgeMunicipio, xmlLote, certFileNameOrThumbPrint, senha);
                 }
                 catch (Exception e)
                 {

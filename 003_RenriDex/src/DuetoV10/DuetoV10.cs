@@ -77,8 +77,7 @@ namespace RenriDex.DuetoV10
                     return -1;
                 }
                 var arrResSitcCons = strSitcCons.Split("|".ToCharArray());
-                var iResConsulta = int.Parse(arrResSitcCons[2]);
-                return iResConsulta;
+                return int.Parse(arrResSitcCons[2]);
             }
         }
 

@@ -348,8 +348,7 @@ namespace RenriDex.FintelIssV20
                     catch (Exception)
                     {
                         ProjetoBase.Log.Error("TipoRps deve ser um tipo SByte (Signed Byte)");
-                        const string strteste = "TipoRps deve ser um tipo SByte (Signed Byte)";
-                        return strteste;
+                        return "TipoRps deve ser um tipo SByte (Signed Byte)";
                     }
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
