@@ -275,8 +275,8 @@ namespace RenriDex.DorsarioV20
 
                     var cabec = new cabecalho
                     {
-                        versao = "2.02",
-                        versaoDados = "2.02"
+                        versao = VersaoSchema,
+                        versaoDados = VersaoSchema
                     };
                     var xmlCabec = XmlUtils.Serialize(cabec);
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (DorsarioV20) ws.ConsultarLoteRpsV2().");
@@ -356,8 +356,8 @@ namespace RenriDex.DorsarioV20
                     var xmlNfseConsulta = XmlUtils.Serialize(consultarNfse);
                     var cabec = new cabecalho
                     {
-                        versao = "2.02",
-                        versaoDados = "2.02"
+                        versao = VersaoSchema,
+                        versaoDados = VersaoSchema
                     };
                     var xmlCabec = XmlUtils.Serialize(cabec);
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (DorsarioV20) ws.ConsultarNfsePorRpsV2().");
@@ -431,7 +431,7 @@ namespace RenriDex.DorsarioV20
                     msXmlNfse = AssinaDocs.AssinaLote(msXmlNfse, "CancelarNfseEnvio/Pedido", certificado);
                     var xmlAssinado = SharedUtils.XmlUtils.MsToString(msXmlNfse);
                     ProjetoBase.Log.Debug(string.Format("Documento XML do pedido de Cancelamento Assinado:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(xmlAssinado)));
-                    var cabec = new cabecalho { versao = "2.02", versaoDados = "2.02" };
+                    var cabec = new cabecalho { versao = VersaoSchema, versaoDados = VersaoSchema };
                     var xmlCabec = SharedUtils.XmlUtils.Serialize(cabec);
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (DorsarioV20) ws.CancelarNfseV2().");
                     var ws = FrameWork.WsHelper.GetWebService<NFEServicesService>(codIbgeMunicipio);
@@ -490,8 +490,8 @@ namespace RenriDex.DorsarioV20
 
                     var cabec = new cabecalho
                     {
-                        versao = "2.02",
-                        versaoDados = "2.02"
+                        versao = VersaoSchema,
+                        versaoDados = VersaoSchema
                     };
                     var xmlCabec = XmlUtils.Serialize(cabec);
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (DorsarioV20) ws.RecepcionarLoteRpsTxtV2().");
@@ -539,8 +539,8 @@ namespace RenriDex.DorsarioV20
                     ProjetoBase.Log.Debug(string.Format("Cabeçalho e Documento XML do pedido de Cancelamento Sem Assinatura:{0}Cabeçalho/GerarNfseV2:{0}{1}", Environment.NewLine, SharedUtils.FormatarUtils.GetFormatXml(conteudoRpsXml)));
                     var cabec = new cabecalho
                     {
-                        versao = "2.02",
-                        versaoDados = "2.02"
+                        versao = VersaoSchema,
+                        versaoDados = VersaoSchema
                     };
                     var xmlCabec = XmlUtils.Serialize(cabec);
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (DorsarioV20) ws.GerarNfse().");
