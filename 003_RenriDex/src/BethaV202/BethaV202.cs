@@ -485,7 +485,7 @@ namespace RenriDex.BethaV202
                     if (retCert != null)
                         return retCert;
 
-                    var consultarLoteRps = new ConsultarNfseRpsEnvio
+                    var consultarNfseRps = new ConsultarNfseRpsEnvio
                                                {
                                                    Prestador =
                                                        new tcIdentificacaoPrestador
@@ -509,7 +509,7 @@ namespace RenriDex.BethaV202
                         // Convert.ToSByte accepts only -128 to 127, so text outside that range or
                         // non-numeric text ends up in the catch. A null string converts to 0
                         // without error.
-                        consultarLoteRps.IdentificacaoRps.Tipo = Convert.ToSByte(tipoRps);
+                        consultarNfseRps.IdentificacaoRps.Tipo = Convert.ToSByte(tipoRps);
                     }
                     catch (Exception)
                     {
@@ -520,7 +520,7 @@ namespace RenriDex.BethaV202
                     }
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
-                    var pedidoXml = SharedUtils.XmlUtils.Serialize(consultarLoteRps);
+                    var pedidoXml = SharedUtils.XmlUtils.Serialize(consultarNfseRps);
 
                     ProjetoBase.Log.Debug(
                         $"Objeto Consulta Serializado, XML:{Environment.NewLine}{pedidoXml.GetFormatXml()}");
@@ -650,13 +650,13 @@ namespace RenriDex.BethaV202
                     // text is sent exactly as signed.
                     docXmlCancelamentoNfseAssinado = RemoverTagXml(docXmlCancelamentoNfseAssinado);
 
-                    var nfseConsult = new CancelarNfse
+                    var cancelarNfse = new CancelarNfse
                                           {
                                               nfseCabecMsg = cabec,
                                               nfseDadosMsg = docXmlCancelamentoNfseAssinado,
                                           };
 
-                    var retorno = ws.CancelarNfse(nfseConsult);
+                    var retorno = ws.CancelarNfse(cancelarNfse);
                     ProjetoBase.Log.Debug(
                         $"Retorno do CancelarNfse(): {Environment.NewLine}{retorno.@return}");
                     return retorno.@return;
@@ -707,7 +707,7 @@ namespace RenriDex.BethaV202
 
                     ProjetoBase.Log.Debug("Certificado carregado.");
 
-                    var xml_base64Encoded =
+                    var msXml =
                         new MemoryStream(SharedUtils.ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
 
                     var _tagAssinar = "ListaRps";
@@ -716,13 +716,13 @@ namespace RenriDex.BethaV202
                     // First each Rps inside ListaRps is signed, using its Id attribute. The whole
                     // lote is signed afterwards, so the lote signature also covers the RPS
                     // signatures. Reversing the order would break the lote signature.
-                    var msg = SharedUtils.AssinaDocs.AssinaListaRps(xml_base64Encoded, _tagAssinar, _tagAtributoID, cert);
+                    var msAssinado = SharedUtils.AssinaDocs.AssinaListaRps(msXml, _tagAssinar, _tagAtributoID, cert);
                     ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
 
 
                     // The lote signature is placed on the EnviarLoteRpsSincronoEnvio root, using
                     // the stream returned by the RPS signing step.
-                    var xmlAssinado = SharedUtils.XmlUtils.MsToString(SharedUtils.AssinaDocs.AssinaLote(msg, "EnviarLoteRpsSincronoEnvio", cert));
+                    var xmlAssinado = SharedUtils.XmlUtils.MsToString(SharedUtils.AssinaDocs.AssinaLote(msAssinado, "EnviarLoteRpsSincronoEnvio", cert));
                     ProjetoBase.Log.Debug(
                         $"Assinatura do lote terminada. NFS-e assinada:{Environment.NewLine}{xmlAssinado.GetFormatXml()}");
 
@@ -788,16 +788,16 @@ namespace RenriDex.BethaV202
 
                     ProjetoBase.Log.Debug("Certificado carregado.");
 
-                    var xml_base64Encoded =
+                    var msXml =
                         new MemoryStream(SharedUtils.ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
 
                     // The two-stage signing runs in the same order as the synchronous send: each
                     // Rps in ListaRps first, then the EnviarLoteRpsEnvio lote.
-                    var msg = SharedUtils.AssinaDocs.AssinaListaRps(xml_base64Encoded, "ListaRps", "Rps", cert);
+                    var msAssinado = SharedUtils.AssinaDocs.AssinaListaRps(msXml, "ListaRps", "Rps", cert);
                     ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
 
 
-                    var xmlAssinado = SharedUtils.XmlUtils.MsToString(SharedUtils.AssinaDocs.AssinaLote(msg, "EnviarLoteRpsEnvio", cert));
+                    var xmlAssinado = SharedUtils.XmlUtils.MsToString(SharedUtils.AssinaDocs.AssinaLote(msAssinado, "EnviarLoteRpsEnvio", cert));
                     ProjetoBase.Log.Debug(
                         $"Assinatura do lote terminada. NFS-e assinada:{Environment.NewLine}{xmlAssinado.GetFormatXml()}");
 
@@ -862,15 +862,15 @@ namespace RenriDex.BethaV202
                     if (retCert != null)
                         return retCert;
 
-                    var xml_base64Encoded =
+                    var msXml =
                         new MemoryStream(SharedUtils.ConvertUtils.StringToUTF8ByteArray(conteudoRpsXml));
 
                     // The path "GerarNfseEnvio/Rps" selects the element to sign. The Rps root name
                     // produced by serialization must stay GerarNfseEnvio.
-                    var msg = SharedUtils.AssinaDocs.AssinaRps(xml_base64Encoded, "GerarNfseEnvio/Rps", cert);
+                    var msAssinado = SharedUtils.AssinaDocs.AssinaRps(msXml, "GerarNfseEnvio/Rps", cert);
                     ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
 
-                    var xmlRpsAssinado = SharedUtils.XmlUtils.MsToString(msg);
+                    var xmlRpsAssinado = SharedUtils.XmlUtils.MsToString(msAssinado);
                     ProjetoBase.Log.Debug(
                         $"Assinatura do RPS terminada. XML assinado:{Environment.NewLine}{xmlRpsAssinado.GetFormatXml()}");
 
