@@ -251,7 +251,7 @@ namespace RenriDex.DorsarioV20
                         case CertificadoUtils.SituacaoCertificado.Nulo:
                             return new FrameWork.RetNfseEasy("MensagemNfseEasy|-1060|Certificado Nulo ou inexistente. Erro ao tentar carregar certificado de um arquivo (PFX), reposutório (ThumbPrint) ou formato Base64.|").SerializeToXml();
                     }
-                    var consultarNfse = new ConsultarLoteRpsEnvio
+                    var consultarLote = new ConsultarLoteRpsEnvio
                     {
                         Prestador = new tcIdentificacaoPrestador
                         {
@@ -262,16 +262,16 @@ namespace RenriDex.DorsarioV20
                         }
                     };
                     if (FormatarUtils.RemoveFormat(cnpj, ".-/").Length > 11)
-                        consultarNfse.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
+                        consultarLote.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                     else
-                        consultarNfse.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;
+                        consultarLote.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;
 
-                    consultarNfse.Prestador.InscricaoMunicipal = inscricaoEmissor;
-                    consultarNfse.Protocolo = protocolo;
+                    consultarLote.Prestador.InscricaoMunicipal = inscricaoEmissor;
+                    consultarLote.Protocolo = protocolo;
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
-                    var xmlNfseConsulta = XmlUtils.Serialize(consultarNfse);
-                    ProjetoBase.Log.Debug(string.Format("Objeto ConsultaLote serializado: {0}", xmlNfseConsulta));
+                    var xmlLoteConsulta = XmlUtils.Serialize(consultarLote);
+                    ProjetoBase.Log.Debug(string.Format("Objeto ConsultaLote serializado: {0}", xmlLoteConsulta));
 
                     var cabec = new cabecalho
                     {
@@ -283,7 +283,7 @@ namespace RenriDex.DorsarioV20
                     var ws = FrameWork.WsHelper.GetWebService<NFEServicesService>(codIbgeMunicipio);
                     ws.ClientCertificates.Add(certificado);
 
-                    var retXml = (string)ws.ConsultarLoteRps(xmlCabec, xmlNfseConsulta);
+                    var retXml = (string)ws.ConsultarLoteRps(xmlCabec, xmlLoteConsulta);
                     ProjetoBase.Log.Debug(string.Format("Retorno do ws.ConsultarLoteRpsV2(): {0}{1}", Environment.NewLine, retXml));
                     return retXml;
                 }

@@ -42,7 +42,7 @@ namespace RenriDex.DorsarioV20
         private static string ProcessarMensagemRetorno(tcMensagemRetorno[] tcMsgRet)
         {
             string ret = String.Empty;
-            string temp = String.Empty;
+            string vazio = String.Empty;
 
             if (tcMsgRet == null)
                 return "";
@@ -53,11 +53,11 @@ namespace RenriDex.DorsarioV20
                 // Mensagem. Only a message with all three empty gets the placeholder line.
                 if (!(string.IsNullOrEmpty(msg.Codigo) && string.IsNullOrEmpty(msg.Correcao)) || !string.IsNullOrEmpty(msg.Mensagem))
                 {
-                    // Line breaks inside Mensagem and Correcao are removed (temp is empty), so
+                    // Line breaks inside Mensagem and Correcao are removed, so
                     // that each message stays on one output line. Null fields become empty.
                     ret += "MensagemRetorno|" + msg.Codigo + csv +
-                        (msg.Mensagem != null ? msg.Mensagem.Replace("\r\n", temp).Replace("\n", temp).Replace("\r", temp) : string.Empty) + csv +
-                        (msg.Correcao != null ? msg.Correcao.Replace("\r\n", temp).Replace("\n", temp).Replace("\r", temp) : string.Empty) + csv + Environment.NewLine;
+                        (msg.Mensagem != null ? msg.Mensagem.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv +
+                        (msg.Correcao != null ? msg.Correcao.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv + Environment.NewLine;
                 }
                 else //vazio
                 {
@@ -584,8 +584,8 @@ namespace RenriDex.DorsarioV20
         /// </summary>
         internal static string GetProtocolo(string xmlRetorno)
         {
-            string sMsg = ProcessarLicencaEasy.ObterXmlRoot(xmlRetorno);
-            switch (sMsg)
+            string rootXml = ProcessarLicencaEasy.ObterXmlRoot(xmlRetorno);
+            switch (rootXml)
             {
                 case "GerarNfseResposta": //GerarNfse 
                     // GerarNfseResposta dates must be normalized before retGerarNfseResposta runs,
