@@ -215,17 +215,17 @@ namespace RenriDex.DsfV10
 
                     // posicaoCodigo is updated by the initializer before each risky parse. If
                     // parsing throws, the catch below reports the last step reached.
-                    var lote1 = isLayoutDsf ? InicializarDsf(out posicaoCodigo, htLote, arRpss) : InicializarGenerico(out posicaoCodigo, lote);
+                    var envioLote = isLayoutDsf ? InicializarDsf(out posicaoCodigo, htLote, arRpss) : InicializarGenerico(out posicaoCodigo, lote);
 
                     ProjetoBase.Log.Debug("Inicia serialização do lote.");
 
                     //Serializando o objeto para .XML
-                    MemoryStream stream = XmlUtils.SerializeToStreamDsf(lote1);
+                    MemoryStream stream = XmlUtils.SerializeToStreamDsf(envioLote);
 
                     stream.Flush();
                     stream.Position = 0;
                     var objStreamReader = new StreamReader(stream);
-                    string cabec = objStreamReader.ReadToEnd();
+                    string xmlLote = objStreamReader.ReadToEnd();
                     objStreamReader.Close();
                     stream.Close();
 
@@ -235,7 +235,7 @@ namespace RenriDex.DsfV10
                     // The serialized XML, not yet signed, is passed on. Signing and sending happen
                     // in InternalRecepcionarLoteRps, which returns its own error XML rather than
                     // throwing.
-                    return InternalRecepcionarLoteRps(codIbgeMunicipio, cabec, certFileNameOrThumbPrint, senha);
+                    return InternalRecepcionarLoteRps(codIbgeMunicipio, xmlLote, certFileNameOrThumbPrint, senha);
                 }
 
                 catch (Exception ex)
@@ -362,11 +362,11 @@ namespace RenriDex.DsfV10
                     stream.Flush();
                     stream.Position = 0;
                     var objStreamReader = new StreamReader(stream);
-                    string cabec = objStreamReader.ReadToEnd();
+                    string xmlConsulta = objStreamReader.ReadToEnd();
                     objStreamReader.Close();
                     stream.Close();
 
-                    ProjetoBase.Log.Debug($@"XML ConsultaLote:{Environment.NewLine}{FormatarUtils.GetFormatXml(cabec)}");
+                    ProjetoBase.Log.Debug($@"XML ConsultaLote:{Environment.NewLine}{FormatarUtils.GetFormatXml(xmlConsulta)}");
 
                     var webserv = WsHelper.GetWebService<LoteRpsService>(codIbgeMunicipio);
 
@@ -376,7 +376,7 @@ namespace RenriDex.DsfV10
 
                     // The service's reply is returned unchanged. Only local exceptions become
                     // RetNfseEasy error XML.
-                    string retorno = webserv.consultarLote(cabec);
+                    string retorno = webserv.consultarLote(xmlConsulta);
 
                     ProjetoBase.Log.Debug($@"Retorno do ws.ConsultarLoteRpsDsf(): {Environment.NewLine}{retorno}");
                     return retorno;
@@ -476,11 +476,11 @@ namespace RenriDex.DsfV10
                     stream.Flush();
                     stream.Position = 0;
                     var objStreamReader = new StreamReader(stream);
-                    string cabec = objStreamReader.ReadToEnd();
+                    string xmlConsulta = objStreamReader.ReadToEnd();
                     objStreamReader.Close();
                     stream.Close();
 
-                    ProjetoBase.Log.Debug($@"XML ConsultaLote:{Environment.NewLine}{FormatarUtils.GetFormatXml(cabec)}");
+                    ProjetoBase.Log.Debug($@"XML ConsultaLote:{Environment.NewLine}{FormatarUtils.GetFormatXml(xmlConsulta)}");
 
                     var webserv = WsHelper.GetWebService<LoteRpsService>(codIbgeMunicipio);
 
@@ -488,7 +488,7 @@ namespace RenriDex.DsfV10
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (DsfV10) ws.ConsultarSequencialRpsDsf().");
 
-                    string retorno = webserv.consultarSequencialRps(cabec);
+                    string retorno = webserv.consultarSequencialRps(xmlConsulta);
 
                     ProjetoBase.Log.Debug($@"Retorno do ws.ConsultarSequencialRpsDsf(): {Environment.NewLine}{retorno}");
                     return retorno;

@@ -289,14 +289,14 @@ namespace RenriDex.DsfV10
 
       string linha = string.Empty;
       string lineChave = string.Empty;
-      string comp = string.Empty;
+      string vazio = string.Empty;
 
       foreach (nsDsfV10.tpEvento item in objAlertaErro)
       {
         lineChave = string.Empty;
 
         linha = item.Codigo + csv +
-          item.Descricao.Replace("\r\n", comp).Replace("\n", comp).Replace("\r", comp) + csv;
+          item.Descricao.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) + csv;
 
         //verifica se existe chaveRPS
         if (item.ChaveRPS != null)
@@ -355,10 +355,10 @@ namespace RenriDex.DsfV10
       _lineErros = string.Empty;
       _lineChaveNfeRps = string.Empty;
 
-        string xmlDoc = ProcessarLicencaEasy.ObterXmlRoot(xmlRetorno);
+        string rootXml = ProcessarLicencaEasy.ObterXmlRoot(xmlRetorno);
 
       // Dispatch is by the XML root element name; it must match the name exactly, including case.
-      switch (xmlDoc)
+      switch (rootXml)
       {
         case "RetornoEnvioLoteRPS":
           return retRetornoEnvioLoteRps(xmlRetorno);
