@@ -327,24 +327,24 @@
                 }
 
                 // Dots are removed, so "1.234" becomes "1234".
-                var te = doc.Descendants().FirstOrDefault(el => el.Name.LocalName == "TempoProcessamento");
-                if (te != null)
+                var tempoProcessamento = doc.Descendants().FirstOrDefault(el => el.Name.LocalName == "TempoProcessamento");
+                if (tempoProcessamento != null)
                 {
-                    te.Value = te.Value.Replace(".", "");
+                    tempoProcessamento.Value = tempoProcessamento.Value.Replace(".", "");
                 }
 
                 // S and N become true and false, which XmlSerializer accepts for a bool. Other
                 // values are left as they are.
-                var su = doc.Descendants().FirstOrDefault(el => el.Name.LocalName == "Sucesso");
-                if (su != null)
+                var sucesso = doc.Descendants().FirstOrDefault(el => el.Name.LocalName == "Sucesso");
+                if (sucesso != null)
                 {
-                    if (su.Value == "S")
+                    if (sucesso.Value == "S")
                     {
-                        su.Value = "true";
+                        sucesso.Value = "true";
                     }
-                    else if (su.Value == "N")
+                    else if (sucesso.Value == "N")
                     {
-                        su.Value = "false";
+                        sucesso.Value = "false";
                     }
                 }
 
