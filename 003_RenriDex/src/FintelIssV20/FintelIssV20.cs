@@ -100,10 +100,10 @@ namespace RenriDex.FintelIssV20
                 {
                     return ProtocoloFintelIssV20.GetProtocolo(xml);
                 }
-                catch (Exception excode)
+                catch (Exception ex)
                 {
-                    ProjetoBase.Log.Error(String.Format("[FintelIssV20] Erro em ws.ConverterXml2Txt().{0}--> Erro na analise do documento XML recebido. Verifique se o documento informado está correto. {0}Codigo Municipio: [{1}], {0}XML Recebido: {2}", Environment.NewLine, codIbgeMunicipio, xml), excode);
-                    var errDesc = MessageUtils.ExtractMessageAndStackTrace(excode);
+                    ProjetoBase.Log.Error(String.Format("[FintelIssV20] Erro em ws.ConverterXml2Txt().{0}--> Erro na analise do documento XML recebido. Verifique se o documento informado está correto. {0}Codigo Municipio: [{1}], {0}XML Recebido: {2}", Environment.NewLine, codIbgeMunicipio, xml), ex);
+                    var errDesc = MessageUtils.ExtractMessageAndStackTrace(ex);
                     RetNfseEasy = new FrameWork.RetNfseEasy("MensagemNfseEasy|-1031| Falha na conversão do XML. O documento pode conter erros na sua formatação ou caracteres inválidos (parsing EntityName Error). Acione seu suporte caso persista a condição de erro.|", errDesc);
                     return RetNfseEasy.MsgErrToStringTxt();
                 }
@@ -146,11 +146,11 @@ namespace RenriDex.FintelIssV20
                     posicaoCodigo = "Executando chamada do método para envio do lote.";
                     return InternalRecepcionarLoteRpsV2(codIbgeMunicipio, conteudoLoteXml, certFileNameOrThumbPrint, senha);
                 }
-                catch (Exception exforeach)
+                catch (Exception ex)
                 {
                     var posicaoProblematica = string.Format("Erro em RecepcionarLoteRpsTxtV2: [{0}]. ", posicaoCodigo);
-                    posicaoProblematica += MessageUtils.ExtractMessageAndStackTrace(exforeach);
-                    ProjetoBase.Log.Error("Erro em (FintelIssV20) ws.RecepcionarLoteRpsTxtV2().", exforeach);
+                    posicaoProblematica += MessageUtils.ExtractMessageAndStackTrace(ex);
+                    ProjetoBase.Log.Error("Erro em (FintelIssV20) ws.RecepcionarLoteRpsTxtV2().", ex);
                     RetNfseEasy = new FrameWork.RetNfseEasy("MensagemNfseEasy|-1037|Ocorreu um erro de processamento em: Recepcionar Lotes.|", posicaoProblematica);
                     return RetNfseEasy.SerializeToXml();
                 }
@@ -437,7 +437,7 @@ namespace RenriDex.FintelIssV20
                     protocoloCancelamento = protocoloCancelamento.RemoverNamespaceW3C("CancelarNfseEnvio");
                     ProjetoBase.Log.Debug(string.Format("Protocolo de Cancelamento: {0}{1}", Environment.NewLine, protocoloCancelamento));
 
-                    var retor = GetCertificado(out cert, certFileNameOrThumbPrint, senha); if (retor != null) { return retor; }
+                    var retornoCert = GetCertificado(out cert, certFileNameOrThumbPrint, senha); if (retornoCert != null) { return retornoCert; }
 
                     var cancelamento = new MemoryStream(protocoloCancelamento.StringToUTF8ByteArray());
 

@@ -47,7 +47,7 @@ namespace RenriDex.FintelIssV20
         private static string ProcessarMensagemRetorno(tcMensagemRetorno[] tcMsgRet)
         {
             var result = string.Empty;
-            var TextTest = string.Empty;
+            var vazio = string.Empty;
             if (tcMsgRet == null)
                 return "";
 
@@ -61,7 +61,7 @@ namespace RenriDex.FintelIssV20
                     // Line breaks are replaced with an empty string so each message stays on one
                     // output line. For example, "a\r\nb" becomes "ab". A null Mensagem or Correcao
                     // gives an empty field.
-                    result += "MensagemRetorno" + csv + itemTcMsgRet.Codigo + csv + (itemTcMsgRet.Mensagem != null ? itemTcMsgRet.Mensagem.Replace("\r\n", TextTest).Replace("\n", TextTest).Replace("\r", TextTest) : string.Empty) + csv + (itemTcMsgRet.Correcao != null ? itemTcMsgRet.Correcao.Replace("\r\n", TextTest).Replace("\n", TextTest).Replace("\r", TextTest) : string.Empty) + csv + Environment.NewLine;
+                    result += "MensagemRetorno" + csv + itemTcMsgRet.Codigo + csv + (itemTcMsgRet.Mensagem != null ? itemTcMsgRet.Mensagem.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv + (itemTcMsgRet.Correcao != null ? itemTcMsgRet.Correcao.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv + Environment.NewLine;
                 }
                 else
                 {
