@@ -473,7 +473,7 @@ namespace RenriDex.EloTechV201
             posicaoCodigo = "Inicia loop";
 
             var indice = 0;
-            var enviarLoteRpsEnvio = new tcDeclaracaoPrestacaoServico[loteRps.ListaRps.Count];
+            var listaRps = new tcDeclaracaoPrestacaoServico[loteRps.ListaRps.Count];
 
             foreach (Rps rps in loteRps.ListaRps)
             {
@@ -853,12 +853,12 @@ namespace RenriDex.EloTechV201
                 }
 
                 //Adiciona elemento ao objeto primário.
-                enviarLoteRpsEnvio[indice] = rpsX;
+                listaRps[indice] = rpsX;
                 indice++;
             } // ------ Fim do loop para montar RPS ------
 
             Log.Debug("Criando registro do lote (RPS's já criados).");
-            return enviarLoteRpsEnvio;
+            return listaRps;
         }
 
         private object GerarLoteRps(out string posicaoCodigo, string conteudoLoteTxt)
