@@ -17,8 +17,8 @@ namespace RenriDex.BoaNotaV10
         {
             var objXmlSerializer = new XmlSerializer(objType);
             if (string.IsNullOrEmpty(value)) return null;
-            var objMemoryStream = new StringReader(value);
-            return objXmlSerializer.Deserialize(objMemoryStream);
+            var reader = new StringReader(value);
+            return objXmlSerializer.Deserialize(reader);
         }
       
         private static string ProcessarMensagemRetorno(tcMensagemRetorno[] tcMsgRet)
