@@ -355,12 +355,12 @@ namespace RenriDex.FisslexV100
 
                     #endregion
 
-                    var wsFisslexDesenvolvimentoOficial = WsHelper.GetWebService<WS_RecepcionarLoteRps>(codIbgeMunicipio, metodo);
-                    wsFisslexDesenvolvimentoOficial.ClientCertificates.Add(cert);
+                    var ws = WsHelper.GetWebService<WS_RecepcionarLoteRps>(codIbgeMunicipio, metodo);
+                    ws.ClientCertificates.Add(cert);
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FisslexV100) ws.RecepcionarLoteRps().");
 
-                    var retorno = wsFisslexDesenvolvimentoOficial.Execute(loteAssinado);
+                    var retorno = ws.Execute(loteAssinado);
 
                     ProjetoBase.Log.Debug(String.Format("Retorno do ws.RecepcionarLoteRps(): {0}{1}", Environment.NewLine, retorno));
 
@@ -1135,12 +1135,12 @@ namespace RenriDex.FisslexV100
 
                     ProjetoBase.Log.Debug(String.Format("Documento XML do pedido de Consulta Situacao Lote sem Assinatura:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(xmlEnvio)));
 
-                    var wsFisslexDesenvolvimentoOficial = WsHelper.GetWebService<wsFisslexV100ConsultarSituacaoLoteRps.WS_ConsultarSituacaoLoteRps>(codIbgeMunicipio, metodo);
-                    wsFisslexDesenvolvimentoOficial.ClientCertificates.Add(cert);
+                    var ws = WsHelper.GetWebService<wsFisslexV100ConsultarSituacaoLoteRps.WS_ConsultarSituacaoLoteRps>(codIbgeMunicipio, metodo);
+                    ws.ClientCertificates.Add(cert);
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FisslexV100) ws.ConsultarSituacaoLoteRpsEnvio().");
 
-                    var retornoWs = wsFisslexDesenvolvimentoOficial.Execute(consultarSituacaoLoteRpsEnvio);
+                    var retornoWs = ws.Execute(consultarSituacaoLoteRpsEnvio);
 
                     var retorno = SharedUtils.XmlUtils.Serialize(retornoWs);
 
@@ -1216,20 +1216,20 @@ namespace RenriDex.FisslexV100
                             return new RetNfseEasy("MensagemNfseEasy|-1060|Certificado Nulo ou inexistente. Erro ao tentar carregar certificado de um arquivo (PFX), reposutório (ThumbPrint) ou formato Base64.|").SerializeToXml();
                     }
 
-                    var consultarSituacaoLoteRpsEnvio = new wsFisslexV100ConsultarNfsePorRps.ConsultarNfseRpsEnvio();
+                    var consultarNfseRpsEnvio = new wsFisslexV100ConsultarNfsePorRps.ConsultarNfseRpsEnvio();
 
-                    consultarSituacaoLoteRpsEnvio.Prestador = new wsFisslexV100ConsultarNfsePorRps.tcIdentificacaoPrestador();
+                    consultarNfseRpsEnvio.Prestador = new wsFisslexV100ConsultarNfsePorRps.tcIdentificacaoPrestador();
 
-                    consultarSituacaoLoteRpsEnvio.Prestador.Cnpj = cnpj;
-                    consultarSituacaoLoteRpsEnvio.Prestador.InscricaoMunicipal = inscricaoEmissor;
+                    consultarNfseRpsEnvio.Prestador.Cnpj = cnpj;
+                    consultarNfseRpsEnvio.Prestador.InscricaoMunicipal = inscricaoEmissor;
 
-                    consultarSituacaoLoteRpsEnvio.IdentificacaoRps = new wsFisslexV100ConsultarNfsePorRps.tcIdentificacaoRps();
-                    consultarSituacaoLoteRpsEnvio.IdentificacaoRps.Numero = int.Parse(numRps);
-                    consultarSituacaoLoteRpsEnvio.IdentificacaoRps.Serie = serieRps;
+                    consultarNfseRpsEnvio.IdentificacaoRps = new wsFisslexV100ConsultarNfsePorRps.tcIdentificacaoRps();
+                    consultarNfseRpsEnvio.IdentificacaoRps.Numero = int.Parse(numRps);
+                    consultarNfseRpsEnvio.IdentificacaoRps.Serie = serieRps;
 
                     try
                     {
-                      consultarSituacaoLoteRpsEnvio.IdentificacaoRps.Tipo = Convert.ToSByte(tipoRps);
+                      consultarNfseRpsEnvio.IdentificacaoRps.Tipo = Convert.ToSByte(tipoRps);
                     }
                     catch (Exception)
                     {
@@ -1239,18 +1239,18 @@ namespace RenriDex.FisslexV100
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
 
-                    var xmlEnvio = SharedUtils.XmlUtils.Serialize(consultarSituacaoLoteRpsEnvio);
+                    var xmlEnvio = SharedUtils.XmlUtils.Serialize(consultarNfseRpsEnvio);
 
                     ProjetoBase.Log.Debug(String.Format("Documento XML do pedido de Consulta NFS-e por RPS sem Assinatura:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(xmlEnvio)));
 
-                    var wsFisslexDesenvolvimentoOficial = WsHelper.GetWebService<wsFisslexV100ConsultarNfsePorRps.WS_ConsultaNfsePorRps>(codIbgeMunicipio, metodo);
-                    wsFisslexDesenvolvimentoOficial.ClientCertificates.Add(cert);
+                    var ws = WsHelper.GetWebService<wsFisslexV100ConsultarNfsePorRps.WS_ConsultaNfsePorRps>(codIbgeMunicipio, metodo);
+                    ws.ClientCertificates.Add(cert);
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FisslexV100) ws.ConsultarNfsePorRps().");
 
                     wsFisslexV100ConsultarNfsePorRps.tcMensagemRetorno[] listaMensagemRetortno;
 
-                    var retorno = wsFisslexDesenvolvimentoOficial.Execute(consultarSituacaoLoteRpsEnvio, out listaMensagemRetortno);
+                    var retorno = ws.Execute(consultarNfseRpsEnvio, out listaMensagemRetortno);
 
                     var listaMensagemRetornoTxt = ProtocoloFisslexV100.ProcessarMensagemRetorno(listaMensagemRetortno);
 
@@ -1266,9 +1266,9 @@ namespace RenriDex.FisslexV100
                     xmlReturn.InsertBefore(xmldecl, root);
 
 
-                    var xmlDocQualquerCoisa = new XmlDocument();
-                    xmlDocQualquerCoisa.LoadXml(retorno);
-                    XmlElement elemRoot = xmlDocQualquerCoisa.DocumentElement;
+                    var xmlDocRetorno = new XmlDocument();
+                    xmlDocRetorno.LoadXml(retorno);
+                    XmlElement elemRoot = xmlDocRetorno.DocumentElement;
 
                     if (elemRoot.HasChildNodes)
                     {
@@ -1389,14 +1389,14 @@ namespace RenriDex.FisslexV100
 
                     ProjetoBase.Log.Debug(String.Format("Documento XML do pedido de Consulta Lote sem Assinatura:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(xmlEnvio)));
 
-                    var wsFisslexDesenvolvimentoOficial = WsHelper.GetWebService<wsFisslexV100ConsultarLoteRps.WS_ConsultaLoteRps>(codIbgeMunicipio, metodo);
-                    wsFisslexDesenvolvimentoOficial.ClientCertificates.Add(cert);
+                    var ws = WsHelper.GetWebService<wsFisslexV100ConsultarLoteRps.WS_ConsultaLoteRps>(codIbgeMunicipio, metodo);
+                    ws.ClientCertificates.Add(cert);
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FisslexV100) ws.ConsultarLoteRps().");
 
                     wsFisslexV100ConsultarLoteRps.tcMensagemRetorno[] listaMensagemRetortno;
 
-                    var retorno = wsFisslexDesenvolvimentoOficial.Execute(consultarLoteRpsEnvio, out listaMensagemRetortno);
+                    var retorno = ws.Execute(consultarLoteRpsEnvio, out listaMensagemRetortno);
 
                     var listaMensagemRetornoTxt = ProtocoloFisslexV100.ProcessarMensagemRetorno(listaMensagemRetortno);
 
@@ -1412,9 +1412,9 @@ namespace RenriDex.FisslexV100
                     xmlReturn.InsertBefore(xmldecl, root);
 
 
-                    var xmlDocQualquerCoisa = new XmlDocument();
-                    xmlDocQualquerCoisa.LoadXml(retorno);
-                    XmlElement elemRoot = xmlDocQualquerCoisa.DocumentElement;
+                    var xmlDocRetorno = new XmlDocument();
+                    xmlDocRetorno.LoadXml(retorno);
+                    XmlElement elemRoot = xmlDocRetorno.DocumentElement;
 
                     if (elemRoot.HasChildNodes)
                     {
@@ -1534,60 +1534,60 @@ namespace RenriDex.FisslexV100
                             return new RetNfseEasy("MensagemNfseEasy|-1060|Certificado Nulo ou inexistente. Erro ao tentar carregar certificado de um arquivo (PFX), reposutório (ThumbPrint) ou formato Base64.|").SerializeToXml();
                     }
 
-                    var consultarLoteRpsEnvio = new wsFisslexV100ConsultarNfse.ConsultarNfseEnvio();
+                    var consultarNfseEnvio = new wsFisslexV100ConsultarNfse.ConsultarNfseEnvio();
 
-                    consultarLoteRpsEnvio.Prestador = new wsFisslexV100ConsultarNfse.tcIdentificacaoPrestador();
+                    consultarNfseEnvio.Prestador = new wsFisslexV100ConsultarNfse.tcIdentificacaoPrestador();
 
-                    consultarLoteRpsEnvio.Prestador.Cnpj = cnpjEmissor;
-                    consultarLoteRpsEnvio.Prestador.InscricaoMunicipal = inscricaoEmissor;
+                    consultarNfseEnvio.Prestador.Cnpj = cnpjEmissor;
+                    consultarNfseEnvio.Prestador.InscricaoMunicipal = inscricaoEmissor;
 
                     if (!String.IsNullOrEmpty(numNfSe))
-                        consultarLoteRpsEnvio.NumeroNfse = int.Parse(numNfSe);
+                        consultarNfseEnvio.NumeroNfse = int.Parse(numNfSe);
 
                     if (!String.IsNullOrEmpty(dataInicial) && !String.IsNullOrEmpty(dataFinal))
                     {
-                        consultarLoteRpsEnvio.PeriodoEmissao = new wsFisslexV100ConsultarNfse.ABRASFConsultarNfseEnvioPeriodoEmissao();
-                        consultarLoteRpsEnvio.PeriodoEmissao.DataInicial = SharedUtils.ConvertUtils.StringToDate(dataInicial);
-                        consultarLoteRpsEnvio.PeriodoEmissao.DataFinal = SharedUtils.ConvertUtils.StringToDate(dataFinal);
+                        consultarNfseEnvio.PeriodoEmissao = new wsFisslexV100ConsultarNfse.ABRASFConsultarNfseEnvioPeriodoEmissao();
+                        consultarNfseEnvio.PeriodoEmissao.DataInicial = SharedUtils.ConvertUtils.StringToDate(dataInicial);
+                        consultarNfseEnvio.PeriodoEmissao.DataFinal = SharedUtils.ConvertUtils.StringToDate(dataFinal);
                     }
 
                     if (!String.IsNullOrEmpty(cnpjTomador))
                     {
-                        consultarLoteRpsEnvio.Tomador = new wsFisslexV100ConsultarNfse.tcIdentificacaoTomador();
-                        consultarLoteRpsEnvio.Tomador.CpfCnpj = new wsFisslexV100ConsultarNfse.tcCpfCnpj();
+                        consultarNfseEnvio.Tomador = new wsFisslexV100ConsultarNfse.tcIdentificacaoTomador();
+                        consultarNfseEnvio.Tomador.CpfCnpj = new wsFisslexV100ConsultarNfse.tcCpfCnpj();
                         if (FormatarUtils.RemoveFormat(cnpjTomador, ".-/").Length > 12)
-                            consultarLoteRpsEnvio.Tomador.CpfCnpj.Cnpj = FormatarUtils.RemoveFormat(cnpjTomador, ".-/");
-                        else consultarLoteRpsEnvio.Tomador.CpfCnpj.Cpf = FormatarUtils.RemoveFormat(cnpjTomador, ".-/");
+                            consultarNfseEnvio.Tomador.CpfCnpj.Cnpj = FormatarUtils.RemoveFormat(cnpjTomador, ".-/");
+                        else consultarNfseEnvio.Tomador.CpfCnpj.Cpf = FormatarUtils.RemoveFormat(cnpjTomador, ".-/");
 
-                        consultarLoteRpsEnvio.Tomador.InscricaoMunicipal = inscricaoTomador;
+                        consultarNfseEnvio.Tomador.InscricaoMunicipal = inscricaoTomador;
 
                     }
 
                     if (!String.IsNullOrEmpty(cnpjIntermediario))
                     {
-                        consultarLoteRpsEnvio.IntermediarioServico = new wsFisslexV100ConsultarNfse.tcIdentificacaoIntermediarioServico();
-                        consultarLoteRpsEnvio.IntermediarioServico.CpfCnpj = new wsFisslexV100ConsultarNfse.tcCpfCnpj();
+                        consultarNfseEnvio.IntermediarioServico = new wsFisslexV100ConsultarNfse.tcIdentificacaoIntermediarioServico();
+                        consultarNfseEnvio.IntermediarioServico.CpfCnpj = new wsFisslexV100ConsultarNfse.tcCpfCnpj();
                         if (FormatarUtils.RemoveFormat(cnpjIntermediario, ".-/").Length > 12)
-                            consultarLoteRpsEnvio.IntermediarioServico.CpfCnpj.Cnpj = FormatarUtils.RemoveFormat(cnpjIntermediario, ".-/");
-                        else consultarLoteRpsEnvio.IntermediarioServico.CpfCnpj.Cpf = FormatarUtils.RemoveFormat(cnpjIntermediario, ".-/");
+                            consultarNfseEnvio.IntermediarioServico.CpfCnpj.Cnpj = FormatarUtils.RemoveFormat(cnpjIntermediario, ".-/");
+                        else consultarNfseEnvio.IntermediarioServico.CpfCnpj.Cpf = FormatarUtils.RemoveFormat(cnpjIntermediario, ".-/");
 
-                        consultarLoteRpsEnvio.IntermediarioServico.InscricaoMunicipal = inscricaoIntermediario;
-                        consultarLoteRpsEnvio.IntermediarioServico.RazaoSocial = razaoSocialIntermediario;
+                        consultarNfseEnvio.IntermediarioServico.InscricaoMunicipal = inscricaoIntermediario;
+                        consultarNfseEnvio.IntermediarioServico.RazaoSocial = razaoSocialIntermediario;
                     }
                     ProjetoBase.Log.Debug("Serializando o objeto para debug");
 
-                    var xmlEnvio = SharedUtils.XmlUtils.Serialize(consultarLoteRpsEnvio);
+                    var xmlEnvio = SharedUtils.XmlUtils.Serialize(consultarNfseEnvio);
 
                     ProjetoBase.Log.Debug(String.Format("Documento XML do pedido de Consulta NFS-e sem Assinatura:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(xmlEnvio)));
 
-                    var wsFisslexDesenvolvimentoOficial = WsHelper.GetWebService<wsFisslexV100ConsultarNfse.WS_ConsultaNfse>(codIbgeMunicipio, metodo);
-                    wsFisslexDesenvolvimentoOficial.ClientCertificates.Add(cert);
+                    var ws = WsHelper.GetWebService<wsFisslexV100ConsultarNfse.WS_ConsultaNfse>(codIbgeMunicipio, metodo);
+                    ws.ClientCertificates.Add(cert);
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FisslexV100) ws.ConsultarNfse().");
 
                     wsFisslexV100ConsultarNfse.tcMensagemRetorno[] listaMensagemRetortno;
 
-                    var retorno = wsFisslexDesenvolvimentoOficial.Execute(consultarLoteRpsEnvio, out listaMensagemRetortno);
+                    var retorno = ws.Execute(consultarNfseEnvio, out listaMensagemRetortno);
 
                     var listaMensagemRetornoTxt = ProtocoloFisslexV100.ProcessarMensagemRetorno(listaMensagemRetortno);
 
@@ -1602,9 +1602,9 @@ namespace RenriDex.FisslexV100
                     var xmldecl = xmlReturn.CreateXmlDeclaration("1.0", "UTF-8", null);
                     xmlReturn.InsertBefore(xmldecl, root);
 
-                    var xmlDocQualquerCoisa = new XmlDocument();
-                    xmlDocQualquerCoisa.LoadXml(retorno);
-                    XmlElement elemRoot = xmlDocQualquerCoisa.DocumentElement;
+                    var xmlDocRetorno = new XmlDocument();
+                    xmlDocRetorno.LoadXml(retorno);
+                    XmlElement elemRoot = xmlDocRetorno.DocumentElement;
 
                     if (elemRoot.HasChildNodes)
                     {
@@ -1741,12 +1741,12 @@ namespace RenriDex.FisslexV100
 
                     ProjetoBase.Log.Debug(String.Format("Documento XML do pedido de Cancelamento Assinado:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(nfseCancelada)));
 
-                    var wsFisslexDesenvolvimentoOficial = WsHelper.GetWebService<wsFisslexV100CancelarNfse.WS_CancelarNfse>(codIbgeMunicipio, metodo);
-                    wsFisslexDesenvolvimentoOficial.ClientCertificates.Add(cert);
+                    var ws = WsHelper.GetWebService<wsFisslexV100CancelarNfse.WS_CancelarNfse>(codIbgeMunicipio, metodo);
+                    ws.ClientCertificates.Add(cert);
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FisslexV100) ws.CancelarNfse().");
 
-                    var retorno = wsFisslexDesenvolvimentoOficial.Execute(nfseCancelada);
+                    var retorno = ws.Execute(nfseCancelada);
 
                     ProjetoBase.Log.Debug(String.Format("Retorno do ws.CancelarNfse(): {0}{1}", Environment.NewLine, retorno));
 

@@ -139,10 +139,10 @@ namespace RenriDex.FisslexV100
                 // DataEmissao and IdentificacaoRps (Tipo, Serie, Numero). Any of these missing
                 // throws. The last three fields (cancellation time, replaced invoice, replacing
                 // invoice) are optional and become empty fields, so every NFSe line has 10 fields.
-                foreach (System.Xml.Linq.XElement Erro in rootElement.Element("ListaNfse").Elements())
+                foreach (System.Xml.Linq.XElement compNfse in rootElement.Element("ListaNfse").Elements())
                 {
 
-                    System.Xml.Linq.XElement infNfse = Erro.Element("Nfse").Element("InfNfse");
+                    System.Xml.Linq.XElement infNfse = compNfse.Element("Nfse").Element("InfNfse");
                     strRetorno += "NFSe" + csv +
                         infNfse.Element("Numero").Value + csv +
                         infNfse.Element("CodigoVerificacao").Value + csv +
@@ -151,8 +151,8 @@ namespace RenriDex.FisslexV100
                         infNfse.Element("IdentificacaoRps").Element("Serie").Value + csv +
                         infNfse.Element("IdentificacaoRps").Element("Numero").Value + csv;
 
-                    if (Erro.Element("NfseCancelamento") != null && Erro.Element("NfseCancelamento").Element("Confirmacao") != null)
-                        strRetorno += Erro.Element("NfseCancelamento").Element("Confirmacao").Element("DataHoraCancelamento").Value + csv;
+                    if (compNfse.Element("NfseCancelamento") != null && compNfse.Element("NfseCancelamento").Element("Confirmacao") != null)
+                        strRetorno += compNfse.Element("NfseCancelamento").Element("Confirmacao").Element("DataHoraCancelamento").Value + csv;
                     else
                         strRetorno += csv;
 
@@ -160,8 +160,8 @@ namespace RenriDex.FisslexV100
                         strRetorno += infNfse.Element("NfseSubstituida").Value + csv;
                     else strRetorno += csv;
 
-                    if (Erro.Element("NfseSubstituicao") != null && Erro.Element("NfseSubstituicao").Element("SubstituicaoNfse") != null)
-                        strRetorno += Erro.Element("NfseSubstituicao").Element("SubstituicaoNfse").Element("NfseSubstituidora").Value + csv;
+                    if (compNfse.Element("NfseSubstituicao") != null && compNfse.Element("NfseSubstituicao").Element("SubstituicaoNfse") != null)
+                        strRetorno += compNfse.Element("NfseSubstituicao").Element("SubstituicaoNfse").Element("NfseSubstituidora").Value + csv;
                     else strRetorno += csv;
 
                     strRetorno += System.Environment.NewLine;
@@ -182,14 +182,14 @@ namespace RenriDex.FisslexV100
             // NullReferenceException is thrown.
             if (rootElement.Element("Cancelamento") != null)
             {
-                System.Xml.Linq.XElement Erro = rootElement.Element("Cancelamento");
+                System.Xml.Linq.XElement cancelamento = rootElement.Element("Cancelamento");
                 strRetorno = "Cancelamento" + csv +
-                    Erro.Element("Confirmacao").Element("DataHoraCancelamento").Value + csv +
-                    Erro.Element("Confirmacao").Element("Pedido").Element("InfPedidoCancelamento").Element("CodigoCancelamento").Value + csv +
-                    Erro.Element("Confirmacao").Element("Pedido").Element("InfPedidoCancelamento").Element("IdentificacaoNfse").Element("Cnpj").Value + csv +
-                    Erro.Element("Confirmacao").Element("Pedido").Element("InfPedidoCancelamento").Element("IdentificacaoNfse").Element("InscricaoMunicipal").Value + csv +
-                    Erro.Element("Confirmacao").Element("Pedido").Element("InfPedidoCancelamento").Element("IdentificacaoNfse").Element("Numero").Value + csv +
-                    Erro.Element("Confirmacao").Element("Pedido").Element("InfPedidoCancelamento").Element("IdentificacaoNfse").Element("CodigoMunicipio").Value + csv +
+                    cancelamento.Element("Confirmacao").Element("DataHoraCancelamento").Value + csv +
+                    cancelamento.Element("Confirmacao").Element("Pedido").Element("InfPedidoCancelamento").Element("CodigoCancelamento").Value + csv +
+                    cancelamento.Element("Confirmacao").Element("Pedido").Element("InfPedidoCancelamento").Element("IdentificacaoNfse").Element("Cnpj").Value + csv +
+                    cancelamento.Element("Confirmacao").Element("Pedido").Element("InfPedidoCancelamento").Element("IdentificacaoNfse").Element("InscricaoMunicipal").Value + csv +
+                    cancelamento.Element("Confirmacao").Element("Pedido").Element("InfPedidoCancelamento").Element("IdentificacaoNfse").Element("Numero").Value + csv +
+                    cancelamento.Element("Confirmacao").Element("Pedido").Element("InfPedidoCancelamento").Element("IdentificacaoNfse").Element("CodigoMunicipio").Value + csv +
                     System.Environment.NewLine;
             }
             return strRetorno + strRetSemNumero;
@@ -205,9 +205,9 @@ namespace RenriDex.FisslexV100
                 strRetSemNumero += ProcessarMensagemRetorno(rootElement.Element("ListaMensagemRetorno"));
             if (rootElement.Element("CompNfse") != null)
             {
-                System.Xml.Linq.XElement Erro = rootElement.Element("CompNfse");
+                System.Xml.Linq.XElement compNfse = rootElement.Element("CompNfse");
 
-                System.Xml.Linq.XElement infNfse = Erro.Element("Nfse").Element("InfNfse");
+                System.Xml.Linq.XElement infNfse = compNfse.Element("Nfse").Element("InfNfse");
                 strRetorno += "NFSe" + csv +
                         infNfse.Element("Numero").Value + csv +
                         infNfse.Element("CodigoVerificacao").Value + csv +
@@ -216,8 +216,8 @@ namespace RenriDex.FisslexV100
                         infNfse.Element("IdentificacaoRps").Element("Serie").Value + csv +
                         infNfse.Element("IdentificacaoRps").Element("Numero").Value + csv;
 
-                if (Erro.Element("NfseCancelamento") != null && Erro.Element("NfseCancelamento").Element("Confirmacao") != null)
-                    strRetorno += Erro.Element("NfseCancelamento").Element("Confirmacao").Element("DataHoraCancelamento").Value + csv;
+                if (compNfse.Element("NfseCancelamento") != null && compNfse.Element("NfseCancelamento").Element("Confirmacao") != null)
+                    strRetorno += compNfse.Element("NfseCancelamento").Element("Confirmacao").Element("DataHoraCancelamento").Value + csv;
                 else
                     strRetorno += csv;
 
@@ -225,8 +225,8 @@ namespace RenriDex.FisslexV100
                     strRetorno += infNfse.Element("NfseSubstituida").Value + csv;
                 else strRetorno += csv;
 
-                if (Erro.Element("NfseSubstituicao") != null && Erro.Element("NfseSubstituicao").Element("SubstituicaoNfse") != null)
-                    strRetorno += Erro.Element("NfseSubstituicao").Element("SubstituicaoNfse").Element("NfseSubstituidora").Value + csv;
+                if (compNfse.Element("NfseSubstituicao") != null && compNfse.Element("NfseSubstituicao").Element("SubstituicaoNfse") != null)
+                    strRetorno += compNfse.Element("NfseSubstituicao").Element("SubstituicaoNfse").Element("NfseSubstituidora").Value + csv;
                 else strRetorno += csv;
 
                 strRetorno += System.Environment.NewLine;
@@ -281,18 +281,18 @@ namespace RenriDex.FisslexV100
             string strMensagem = string.Empty;
             string strCorrecao = string.Empty;
             string empty = string.Empty;
-            foreach (var oCabec in tcMsgRet)
+            foreach (var mensagem in tcMsgRet)
             {
                 // The message types are reached by reflection, so any object with readable Codigo,
                 // Mensagem and Correcao properties works here. A missing property throws at run
                 // time. A null property value becomes an empty string through Convert.ToString.
-                Type objType = oCabec.GetType();
+                Type objType = mensagem.GetType();
                 strCodigo = Convert.ToString(objType.InvokeMember("Codigo",
-                    System.Reflection.BindingFlags.GetProperty, null, oCabec, null));
+                    System.Reflection.BindingFlags.GetProperty, null, mensagem, null));
                 strMensagem = Convert.ToString(objType.InvokeMember("Mensagem",
-                    System.Reflection.BindingFlags.GetProperty, null, oCabec, null));
+                    System.Reflection.BindingFlags.GetProperty, null, mensagem, null));
                 strCorrecao = Convert.ToString(objType.InvokeMember("Correcao",
-                    System.Reflection.BindingFlags.GetProperty, null, oCabec, null));
+                    System.Reflection.BindingFlags.GetProperty, null, mensagem, null));
                 // A line with the reply's values is written when Mensagem is present or when
                 // either Codigo or Correcao is present. Only when all three are null or empty is a
                 // placeholder line written, so every input element always yields exactly one
