@@ -190,11 +190,11 @@ namespace RenriDex.FortalezaIssV100 {
                     Lote loteRps = new Lote();
                     // Input starting with "GN" takes the generic layout
                     // (GerarGenerico/InicializarGenerico). Anything else is parsed as the Abrasf
-                    // layout. Despite its name, gerarAbrasf is true for the generic path.
-                    bool gerarAbrasf = conteudoLoteTxt.StartsWith("GN");
+                    // layout.
+                    bool ehGenerico = conteudoLoteTxt.StartsWith("GN");
 
                     verificarPasso = "Iniciando validação de dados.";
-                    if (gerarAbrasf)
+                    if (ehGenerico)
                     {
                         // The out parameter overwrites the shared retNfseEasy even on success.
                         if (!TabelaDados.GerarGenerico(conteudoLoteTxt, out loteRps, out retNfseEasy)) 
@@ -208,7 +208,7 @@ namespace RenriDex.FortalezaIssV100 {
 
                     // Only the lote object filled by the matching Gerar call is used. The other
                     // one stays a freshly constructed empty instance.
-                    EnviarLoteRpsEnvio enviarLoteRpsEnvio = gerarAbrasf ? InicializarGenerico(out verificarPasso, loteRps) : InicializarAbrasf(out verificarPasso, loteRpsAbrasf);
+                    EnviarLoteRpsEnvio enviarLoteRpsEnvio = ehGenerico ? InicializarGenerico(out verificarPasso, loteRps) : InicializarAbrasf(out verificarPasso, loteRpsAbrasf);
 
                     ProjetoBase.Log.Debug("Inicia serialização do lote.");
                     MemoryStream memoryStreamXmlEnvio = XmlUtils.SerializeToXmlStream(enviarLoteRpsEnvio);
@@ -261,7 +261,7 @@ namespace RenriDex.FortalezaIssV100 {
 
 					// This is the root element name passed to AssinaLote. It must match the
 					// serialized ConsultarSituacaoLoteRpsEnvio element.
-					const string include = "ConsultarSituacaoLoteRpsEnvio";
+					const string tagAssinatura = "ConsultarSituacaoLoteRpsEnvio";
 					CertificadoUtils.SituacaoCertificado situacaoCertificado;
 					// The third argument is true whenever the X509KeyStorageFlags setting has any
 					// non-blank value. The setting's content is not read here.
@@ -293,7 +293,7 @@ namespace RenriDex.FortalezaIssV100 {
             
 					// AssinaLote returns a stream, which is turned back into a string because the
 					// web service takes the signed XML as a string argument.
-					string outStrOrMemory = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, include, certificado));
+					string xmlAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, tagAssinatura, certificado));
 
                     wsFortalezaIssV100.ServiceGinfesImplServiceService wsConsultarLote = WsHelper.GetWebService<wsFortalezaIssV100.ServiceGinfesImplServiceService>(codIbgeMunicipio);
                     // When no web service URL is configured for the municipality, the signed XML
@@ -302,7 +302,7 @@ namespace RenriDex.FortalezaIssV100 {
                     if (wsConsultarLote == null)
                     {
                         ProjetoBase.Log.Debug("URL do Web Service não informada. Retornando XML assinado do ws.ConsultarSituacaoLoteRps()");
-                        return outStrOrMemory;
+                        return xmlAssinado;
                     }
 
                     // The certificate is attached for the TLS client handshake, in addition to the
@@ -315,7 +315,7 @@ namespace RenriDex.FortalezaIssV100 {
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FortalezaIssV100Prod) ws.ConsultarSituacaoLoteRpsV3().");
 
-					string aux = wsConsultarLote.ConsultarSituacaoLoteRpsV3(cabec, outStrOrMemory);
+					string aux = wsConsultarLote.ConsultarSituacaoLoteRpsV3(cabec, xmlAssinado);
 
                     ProjetoBase.Log.Debug("Retorno do ws.ConsultarSituacaoLoteRpsV3(): " + Environment.NewLine + aux);
 
@@ -376,7 +376,7 @@ namespace RenriDex.FortalezaIssV100 {
 
 					// This root element name for signing must match the serialized
 					// ConsultarNfseRpsEnvio element.
-					const string include = "ConsultarNfseRpsEnvio";
+					const string tagAssinatura = "ConsultarNfseRpsEnvio";
 					CertificadoUtils.SituacaoCertificado situacaoCertificado;
 					X509Certificate2 certificado = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
@@ -417,13 +417,13 @@ namespace RenriDex.FortalezaIssV100 {
 
            			ProjetoBase.Log.Debug("Assinando XML consulta nfse");
 
-					string outStrOrMemory = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, include, certificado));
+					string xmlAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, tagAssinatura, certificado));
 
                     wsFortalezaIssV100.ServiceGinfesImplServiceService wsConsultarRps = WsHelper.GetWebService<wsFortalezaIssV100.ServiceGinfesImplServiceService>(codIbgeMunicipio);
                     if (wsConsultarRps == null)
                     {
                         ProjetoBase.Log.Debug("URL do Web Service não informada. Retornando XML assinado do ws.ConsultarNfsePorRps()");
-                        return outStrOrMemory;
+                        return xmlAssinado;
                     }
 
                     wsConsultarRps.ClientCertificates.Add(certificado);
@@ -432,7 +432,7 @@ namespace RenriDex.FortalezaIssV100 {
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FortalezaIssV100Prod) ws.ConsultarNfsePorRps().");
 
-					string aux = wsConsultarRps.ConsultarNfsePorRpsV3(cabec, outStrOrMemory);
+					string aux = wsConsultarRps.ConsultarNfsePorRpsV3(cabec, xmlAssinado);
 
                     ProjetoBase.Log.Debug("Retorno do ws.ConsultarNfsePorRps(): " + Environment.NewLine + aux);
 
@@ -480,7 +480,7 @@ namespace RenriDex.FortalezaIssV100 {
 
 					// This root element name for signing must match the serialized
 					// ConsultarLoteRpsEnvio element.
-					const string include = "ConsultarLoteRpsEnvio";
+					const string tagAssinatura = "ConsultarLoteRpsEnvio";
 					CertificadoUtils.SituacaoCertificado situacaoCertificado;
 					X509Certificate2 certificado = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
@@ -506,13 +506,13 @@ namespace RenriDex.FortalezaIssV100 {
 
 					ProjetoBase.Log.Debug("Assinando XML consulta lote");
 
-					string outStrOrMemory = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, include, certificado));
+					string xmlAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, tagAssinatura, certificado));
 
                     wsFortalezaIssV100.ServiceGinfesImplServiceService wsConsultarLote = WsHelper.GetWebService<wsFortalezaIssV100.ServiceGinfesImplServiceService>(codIbgeMunicipio);
                     if (wsConsultarLote == null)
                     {
                         ProjetoBase.Log.Debug("URL do Web Service não informada. Retornando XML assinado do ws.ConsultarLoteRps()");
-                        return outStrOrMemory;
+                        return xmlAssinado;
                     }
 
                     wsConsultarLote.ClientCertificates.Add(certificado);
@@ -521,7 +521,7 @@ namespace RenriDex.FortalezaIssV100 {
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FortalezaIssV100Prod) ws.ConsultarLoteRps().");
 
-					string aux = wsConsultarLote.ConsultarLoteRpsV3(cabec, outStrOrMemory);
+					string aux = wsConsultarLote.ConsultarLoteRpsV3(cabec, xmlAssinado);
 
                     ProjetoBase.Log.Debug("Retorno do ws.ConsultarLoteRps(): " + Environment.NewLine + aux);
 
@@ -583,7 +583,7 @@ namespace RenriDex.FortalezaIssV100 {
                 {
 					EasySslValidator.OverrideValidation(SetExpect100Continue);
 
-					const string include = "ConsultarNfseEnvio";
+					const string tagAssinatura = "ConsultarNfseEnvio";
 					CertificadoUtils.SituacaoCertificado situacaoCertificado;
 					X509Certificate2 certificado = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 
@@ -650,7 +650,7 @@ namespace RenriDex.FortalezaIssV100 {
 					string strXmlEnvio = XmlUtils.Serialize(consultarNfse);
                     MemoryStream xmlStream = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(strXmlEnvio));
            			ProjetoBase.Log.Debug("Assinando XML Consultar Nfse ");
-					string outStrOrMemory = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, include, certificado));
+					string xmlAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, tagAssinatura, certificado));
                     // The unsigned XML is logged here. The signed version is what gets sent.
                     ProjetoBase.Log.Debug(string.Format("Documento XML do pedido de Consulta NFS-e sem Assinatura:{0}{1}", Environment.NewLine, strXmlEnvio.GetFormatXml()));
 
@@ -658,7 +658,7 @@ namespace RenriDex.FortalezaIssV100 {
                     if (wsConsultarNfse == null)
                     {
                         ProjetoBase.Log.Debug("URL do Web Service não informada. Retornando XML assinado do ws.ConsultarNfse()");
-                        return outStrOrMemory;
+                        return xmlAssinado;
                     }
 
                     wsConsultarNfse.ClientCertificates.Add(certificado);
@@ -666,7 +666,7 @@ namespace RenriDex.FortalezaIssV100 {
                     string cabec = GetCabec("3");
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FortalezaIssV100Prod) ws.ConsultarNfse().");
-					string aux = wsConsultarNfse.ConsultarNfseV3(cabec, outStrOrMemory);
+					string aux = wsConsultarNfse.ConsultarNfseV3(cabec, xmlAssinado);
 
 
                     ProjetoBase.Log.Debug("Retorno do ws.ConsultarNfse(): " + Environment.NewLine + aux);
@@ -737,7 +737,7 @@ namespace RenriDex.FortalezaIssV100 {
 
 					ProjetoBase.Log.Debug("Serializando o objeto para consulta");
 					string strXmlCancelar = XmlUtils.Serialize(cancelarNfseEnvio);
-                    string outStrOrMemory = string.Empty;
+                    string xmlAssinado = string.Empty;
 
 					ProjetoBase.Log.Debug("Convertendo string para array de bytes");
 					MemoryStream xmlStream = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(strXmlCancelar));
@@ -746,22 +746,22 @@ namespace RenriDex.FortalezaIssV100 {
 					// "CancelarNfseEnvio" is the root element name for signing and must match the
 					// serialized nsGinfes20 request.
 					xmlStream = AssinaDocs.AssinaLote(xmlStream, "CancelarNfseEnvio", certificado);
-					outStrOrMemory = XmlUtils.MsToString(xmlStream);
+					xmlAssinado = XmlUtils.MsToString(xmlStream);
 
-					ProjetoBase.Log.Debug(string.Format("Documento XML de pedido de Cancelamento Assinado:{0}{1}", Environment.NewLine, outStrOrMemory.GetFormatXml()));
+					ProjetoBase.Log.Debug(string.Format("Documento XML de pedido de Cancelamento Assinado:{0}{1}", Environment.NewLine, xmlAssinado.GetFormatXml()));
 
 					wsFortalezaIssV100.ServiceGinfesImplServiceService wsCancelarNfse = WsHelper.GetWebService<wsFortalezaIssV100.ServiceGinfesImplServiceService>(codIbgeMunicipio);
                     if (wsCancelarNfse == null)
                     {
                         ProjetoBase.Log.Debug("URL do Web Service não informada. Retornando XML assinado do ws.CancelarNfse()");
-                        return outStrOrMemory;
+                        return xmlAssinado;
                     }
 
 					wsCancelarNfse.ClientCertificates.Add(certificado);
 
 					ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FortalezaIssV100Prod) ws.CancelarNfse().");
 					// This call takes only the signed XML, with no header argument.
-					string aux = wsCancelarNfse.CancelarNfse(outStrOrMemory);
+					string aux = wsCancelarNfse.CancelarNfse(xmlAssinado);
 
                     ProjetoBase.Log.Debug("Retorno do ws.CancelarNfse(): " + Environment.NewLine + aux);
 
@@ -810,7 +810,7 @@ namespace RenriDex.FortalezaIssV100 {
 
 					// This root element name for signing must match the batch XML root. XML passed
 					// in by callers must have it.
-					const string include = "EnviarLoteRpsEnvio";
+					const string tagAssinatura = "EnviarLoteRpsEnvio";
 					CertificadoUtils.SituacaoCertificado situacaoCertificado;
 					X509Certificate2 certificado = CertificadoUtils.GetCertificate(certFileNameOrThumbPrint, senha, !string.IsNullOrWhiteSpace(AppSettings.X509KeyStorageFlags), out situacaoCertificado);
 				
@@ -830,22 +830,22 @@ namespace RenriDex.FortalezaIssV100 {
 
 					ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
 
-					string outStrOrMemory = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, include, certificado));
-					ProjetoBase.Log.Debug(string.Format("Assinatura do lote terminada. NFS-e assinada:{0}{1}", Environment.NewLine, outStrOrMemory.GetFormatXml()));
+					string xmlAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, tagAssinatura, certificado));
+					ProjetoBase.Log.Debug(string.Format("Assinatura do lote terminada. NFS-e assinada:{0}{1}", Environment.NewLine, xmlAssinado.GetFormatXml()));
 					string cabec = GetCabec("3");
 
 					wsFortalezaIssV100.ServiceGinfesImplServiceService wsRecepcionarLote = WsHelper.GetWebService<wsFortalezaIssV100.ServiceGinfesImplServiceService>(codIbgeMunicipio);
 					if (wsRecepcionarLote == null)
 					{
 						ProjetoBase.Log.Debug("URL do Web Service não informada. Retornando XML assinado do ws.RecepcionarLoteRps()");
-						return outStrOrMemory;
+						return xmlAssinado;
 					}
 
 					wsRecepcionarLote.ClientCertificates.Add(certificado);
 
 					ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (FortalezaIssV100Prod) ws.RecepcionarLoteRps().");
 
-					string aux = wsRecepcionarLote.RecepcionarLoteRpsV3(cabec, outStrOrMemory);
+					string aux = wsRecepcionarLote.RecepcionarLoteRpsV3(cabec, xmlAssinado);
 
 					ProjetoBase.Log.Debug("Retorno do ws.RecepcionarLoteRps(): " + Environment.NewLine + aux);
 
