@@ -76,9 +76,9 @@ namespace RenriDex.GiapV10
                     LoteRpsAbrasf lote = new LoteRpsAbrasf();
                     Lote loteGen = new Lote();
 
-                    var b = conteudoLoteTxt.StartsWith("GN");
+                    var ehGenerico = conteudoLoteTxt.StartsWith("GN");
 
-                    if (b)
+                    if (ehGenerico)
                     {
                         if (!TabelaDados.GerarGenerico(conteudoLoteTxt, out loteGen, out retNfseEasy)) return retNfseEasy.SerializeToXml();
                     }
@@ -88,7 +88,7 @@ namespace RenriDex.GiapV10
                     }
 
                     // Inicializando o objeto que representa a mensagem do web service específico do fornecedor.
-                    nsGiapV10.Nfse providerNfse = b
+                    nsGiapV10.Nfse providerNfse = ehGenerico
                         ? InicilizarGenerico(loteGen.ListaRps.FirstOrDefault(), out posCodigo, codIbgeMunicipio)
                         : InicilizarAbrasf(lote.ListaRps.FirstOrDefault(), out posCodigo, codIbgeMunicipio);
 
@@ -209,13 +209,13 @@ namespace RenriDex.GiapV10
 
         private static nsGiapV10.Nfse InicilizarAbrasf(RpsAbrasf rpsAbrasf, out string posicaoCodigo, string codIbgeMunicipio)
         {
-            nsGiapV10.Nfse gift = new nsGiapV10.Nfse();
-            nsGiapV10.EmissaoNota giftEmiNota = new nsGiapV10.EmissaoNota();
-            gift.EmissaoNota = giftEmiNota;
-            giftEmiNota.AliquotaSimplesNascional = rpsAbrasf.Aliquota.Replace('.', ',');
-            giftEmiNota.CnaeItemLista = rpsAbrasf.CodigoTributacaoMunicipio;
+            nsGiapV10.Nfse nfse = new nsGiapV10.Nfse();
+            nsGiapV10.EmissaoNota emissaoNota = new nsGiapV10.EmissaoNota();
+            nfse.EmissaoNota = emissaoNota;
+            emissaoNota.AliquotaSimplesNascional = rpsAbrasf.Aliquota.Replace('.', ',');
+            emissaoNota.CnaeItemLista = rpsAbrasf.CodigoTributacaoMunicipio;
             nsGiapV10.DadosTomador ddosTomador = new nsGiapV10.DadosTomador();
-            giftEmiNota.DadosTomador = ddosTomador;
+            emissaoNota.DadosTomador = ddosTomador;
             ddosTomador.Bairro = rpsAbrasf.BairroTomador;
             ddosTomador.Cep = rpsAbrasf.CepTomador;
             ddosTomador.Cidade = rpsAbrasf.CodigoMunicipioTomador;
@@ -232,39 +232,39 @@ namespace RenriDex.GiapV10
             ddosTomador.Uf = rpsAbrasf.UfTomador;
             posicaoCodigo = "DataEmissao";
             var dataConvertida = DateTime.Parse(rpsAbrasf.DataEmissao);
-            giftEmiNota.DataCompetencia = dataConvertida.ToString("dd/MM/yyyy");
-            giftEmiNota.DescontosLegais = rpsAbrasf.DescontoIncondicionado.Replace('.', ',');
-            giftEmiNota.DescricaoObservacao = rpsAbrasf.Discriminacao;
-            giftEmiNota.IdBloco = rpsAbrasf.Num;
-            giftEmiNota.InscricaoMunicipal = rpsAbrasf.InscricaoPrestador;
-            var x = rpsAbrasf.IssRetido;
-            giftEmiNota.IssPagoTomadorServico = x == "S" || x == "1" ? "S" : "N";
+            emissaoNota.DataCompetencia = dataConvertida.ToString("dd/MM/yyyy");
+            emissaoNota.DescontosLegais = rpsAbrasf.DescontoIncondicionado.Replace('.', ',');
+            emissaoNota.DescricaoObservacao = rpsAbrasf.Discriminacao;
+            emissaoNota.IdBloco = rpsAbrasf.Num;
+            emissaoNota.InscricaoMunicipal = rpsAbrasf.InscricaoPrestador;
+            var issRetido = rpsAbrasf.IssRetido;
+            emissaoNota.IssPagoTomadorServico = issRetido == "S" || issRetido == "1" ? "S" : "N";
             var cidade = MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, MunicipioKeyValues.cidade);
 
-            giftEmiNota.NomCidadePrestacao =
+            emissaoNota.NomCidadePrestacao =
                 cidade.Split('/')[0].Trim();
-            giftEmiNota.NomUfPrestacao = cidade.Split('/')[1].Trim();
-            giftEmiNota.NumeroCnaeAtividade = rpsAbrasf.CodigoCnae;
-            giftEmiNota.Operacao = "5";
-            giftEmiNota.ValorCofins = rpsAbrasf.ValorCofins.Replace('.', ',');
-            giftEmiNota.ValorCssl = rpsAbrasf.ValorCsll.Replace('.', ',');
-            giftEmiNota.ValorInss = rpsAbrasf.ValorInss.Replace('.', ',');
-            giftEmiNota.ValorIrrf = rpsAbrasf.ValorIr.Replace('.', ',');
-            giftEmiNota.ValorNf = rpsAbrasf.ValorServicos.Replace('.', ',');
-            giftEmiNota.ValorPis = rpsAbrasf.ValorPis.Replace('.', ',');
-            return gift;
+            emissaoNota.NomUfPrestacao = cidade.Split('/')[1].Trim();
+            emissaoNota.NumeroCnaeAtividade = rpsAbrasf.CodigoCnae;
+            emissaoNota.Operacao = "5";
+            emissaoNota.ValorCofins = rpsAbrasf.ValorCofins.Replace('.', ',');
+            emissaoNota.ValorCssl = rpsAbrasf.ValorCsll.Replace('.', ',');
+            emissaoNota.ValorInss = rpsAbrasf.ValorInss.Replace('.', ',');
+            emissaoNota.ValorIrrf = rpsAbrasf.ValorIr.Replace('.', ',');
+            emissaoNota.ValorNf = rpsAbrasf.ValorServicos.Replace('.', ',');
+            emissaoNota.ValorPis = rpsAbrasf.ValorPis.Replace('.', ',');
+            return nfse;
         }
 
         private static nsGiapV10.Nfse InicilizarGenerico(Rps rps, out string posicaoCodigo, string codIbgeMunicipio)
         {
-            nsGiapV10.Nfse gift = new nsGiapV10.Nfse();
-            nsGiapV10.EmissaoNota giftEmiNota = new nsGiapV10.EmissaoNota();
-            gift.EmissaoNota = giftEmiNota;
-            giftEmiNota.AliquotaSimplesNascional = rps.Valores.Aliquota.Replace('.', ',');
-            giftEmiNota.CnaeItemLista = rps.CodigoTributacaoMunicipio;
+            nsGiapV10.Nfse nfse = new nsGiapV10.Nfse();
+            nsGiapV10.EmissaoNota emissaoNota = new nsGiapV10.EmissaoNota();
+            nfse.EmissaoNota = emissaoNota;
+            emissaoNota.AliquotaSimplesNascional = rps.Valores.Aliquota.Replace('.', ',');
+            emissaoNota.CnaeItemLista = rps.CodigoTributacaoMunicipio;
 
 
-            giftEmiNota.DadosTomador = new nsGiapV10.DadosTomador
+            emissaoNota.DadosTomador = new nsGiapV10.DadosTomador
             {
                 Bairro = rps.Tomador.BairroTomador,
                 Cep = rps.Tomador.CepTomador,
@@ -279,31 +279,31 @@ namespace RenriDex.GiapV10
                 Telefone = rps.Tomador.TelefoneCompletoTomador,
                 Uf = rps.Tomador.UfTomador,
             };
-            if (rps.Tomador.CpfCnpjTomador.Length > 11) giftEmiNota.DadosTomador.NumCnpj = rps.Tomador.CpfCnpjTomador;
-            else giftEmiNota.DadosTomador.NumCpf = rps.Tomador.CpfCnpjTomador;
+            if (rps.Tomador.CpfCnpjTomador.Length > 11) emissaoNota.DadosTomador.NumCnpj = rps.Tomador.CpfCnpjTomador;
+            else emissaoNota.DadosTomador.NumCpf = rps.Tomador.CpfCnpjTomador;
             posicaoCodigo = "DataEmissao";
             var dataConvertida = DateTime.Parse(rps.DataEmissao);
-            giftEmiNota.DataCompetencia = dataConvertida.ToString("dd/MM/yyyy");
-            giftEmiNota.DescontosLegais = rps.Valores.DescontoIncondicionado.Replace('.', ',');
-            giftEmiNota.DescricaoObservacao = rps.Discriminacao;
-            giftEmiNota.IdBloco = rps.Numero;
-            giftEmiNota.InscricaoMunicipal = rps.Prestador.InscricaoMunicipalPrestador;
-            var x = rps.IssRetido;
-            giftEmiNota.IssPagoTomadorServico = x == "S" || x == "1" ? "S" : "N";
+            emissaoNota.DataCompetencia = dataConvertida.ToString("dd/MM/yyyy");
+            emissaoNota.DescontosLegais = rps.Valores.DescontoIncondicionado.Replace('.', ',');
+            emissaoNota.DescricaoObservacao = rps.Discriminacao;
+            emissaoNota.IdBloco = rps.Numero;
+            emissaoNota.InscricaoMunicipal = rps.Prestador.InscricaoMunicipalPrestador;
+            var issRetido = rps.IssRetido;
+            emissaoNota.IssPagoTomadorServico = issRetido == "S" || issRetido == "1" ? "S" : "N";
             var cidade = MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, MunicipioKeyValues.cidade);
 
-            giftEmiNota.NomCidadePrestacao =
+            emissaoNota.NomCidadePrestacao =
                 cidade.Split('/')[0].Trim();
-            giftEmiNota.NomUfPrestacao = cidade.Split('/')[1].Trim();
-            giftEmiNota.NumeroCnaeAtividade = rps.CodigoCnae;
-            giftEmiNota.Operacao = "5";
-            giftEmiNota.ValorCofins = rps.Valores.ValorCofins.Replace('.', ',');
-            giftEmiNota.ValorCssl = rps.Valores.ValorCsll.Replace('.', ',');
-            giftEmiNota.ValorInss = rps.Valores.ValorInss.Replace('.', ',');
-            giftEmiNota.ValorIrrf = rps.Valores.ValorIr.Replace('.', ',');
-            giftEmiNota.ValorNf = rps.Valores.ValorServicos.Replace('.', ',');
-            giftEmiNota.ValorPis = rps.Valores.ValorPis.Replace('.', ',');
-            return gift;
+            emissaoNota.NomUfPrestacao = cidade.Split('/')[1].Trim();
+            emissaoNota.NumeroCnaeAtividade = rps.CodigoCnae;
+            emissaoNota.Operacao = "5";
+            emissaoNota.ValorCofins = rps.Valores.ValorCofins.Replace('.', ',');
+            emissaoNota.ValorCssl = rps.Valores.ValorCsll.Replace('.', ',');
+            emissaoNota.ValorInss = rps.Valores.ValorInss.Replace('.', ',');
+            emissaoNota.ValorIrrf = rps.Valores.ValorIr.Replace('.', ',');
+            emissaoNota.ValorNf = rps.Valores.ValorServicos.Replace('.', ',');
+            emissaoNota.ValorPis = rps.Valores.ValorPis.Replace('.', ',');
+            return nfse;
         }
 
     }
