@@ -215,11 +215,11 @@ namespace RenriDex.GinfesV30
 					Lote loteRps = new Lote();
 					// Throws NullReferenceException on a null batch, which the general catch turns
 					// into code -1037.
-					bool sefin = (conteudoLoteTxt.StartsWith("GN"));
+					bool ehGenerico = (conteudoLoteTxt.StartsWith("GN"));
 
 					posicaoCodigo = "Iniciando validação de dados.";
 					//Carrega registros do arquivo TXT na classe.
-					if (sefin)
+					if (ehGenerico)
 					{
 						// When the text fails validation, the parser supplies the error in
 						// retNfseEasy, and it is returned serialized as XML with no web service
@@ -238,7 +238,7 @@ namespace RenriDex.GinfesV30
 					}
 
 					// inicia o objeto que será serializado para a string do xml
-					EnviarLoteRpsEnvio loteRpsEnvio = sefin ? InicializarGenerico(out posicaoCodigo, loteRps) : InicializarAbrasf(out posicaoCodigo, loteRpsAbrasf);
+					EnviarLoteRpsEnvio loteRpsEnvio = ehGenerico ? InicializarGenerico(out posicaoCodigo, loteRps) : InicializarAbrasf(out posicaoCodigo, loteRpsAbrasf);
 					ProjetoBase.Log.Debug("Inicia serialização do lote.");
 					MemoryStream memStreamLoteXml = loteRpsEnvio.SerializeToXmlStream();
 					// The serializer leaves the stream at its end; rewinding to 0 is required or
@@ -528,16 +528,16 @@ namespace RenriDex.GinfesV30
                     }
 
                     
-					ConsultarLoteRpsEnvio consultarNfseRpsEnvio = new ConsultarLoteRpsEnvio();
-					consultarNfseRpsEnvio.Prestador = new tcIdentificacaoPrestador();
-					consultarNfseRpsEnvio.Prestador.Cnpj = cnpj;
-					consultarNfseRpsEnvio.Prestador.InscricaoMunicipal = inscricaoEmissor;
-					consultarNfseRpsEnvio.Protocolo = protocolo;
+					ConsultarLoteRpsEnvio consultarLoteRpsEnvio = new ConsultarLoteRpsEnvio();
+					consultarLoteRpsEnvio.Prestador = new tcIdentificacaoPrestador();
+					consultarLoteRpsEnvio.Prestador.Cnpj = cnpj;
+					consultarLoteRpsEnvio.Prestador.InscricaoMunicipal = inscricaoEmissor;
+					consultarLoteRpsEnvio.Protocolo = protocolo;
 					ProjetoBase.Log.Debug("Serializando o objeto para consulta");
-					string xmlConsultarNfseRpsEnvio = consultarNfseRpsEnvio.Serialize();
-					MemoryStream memoryStreamConsultarNfseRpsEnvio = new MemoryStream(xmlConsultarNfseRpsEnvio.StringToUTF8ByteArray());
+					string xmlConsultarLoteRpsEnvio = consultarLoteRpsEnvio.Serialize();
+					MemoryStream memoryStreamConsultarLoteRpsEnvio = new MemoryStream(xmlConsultarLoteRpsEnvio.StringToUTF8ByteArray());
 					ProjetoBase.Log.Debug("Assinando XML consulta lote");
-					string bodyXml = AssinaDocs.AssinaLote(memoryStreamConsultarNfseRpsEnvio, servico, cert).MsToString();
+					string bodyXml = AssinaDocs.AssinaLote(memoryStreamConsultarLoteRpsEnvio, servico, cert).MsToString();
 
 					string retornoWebservice;
 					if (WsHelper.GetAmbiente().Trim().ToUpper().StartsWith("P"))

@@ -113,8 +113,8 @@ namespace RenriDex.GinfesV30
             xml = FormatarUtils.TrocarUTF16_UTF8(xml);
             EnviarLoteRpsResposta resposta = (EnviarLoteRpsResposta)LoadObject(xml, typeof(EnviarLoteRpsResposta));
             string protocolo = string.Empty;
-            string format = string.Empty;
-            string str5 = string.Empty;
+            string dataRecebimento = string.Empty;
+            string numeroLote = string.Empty;
             // Items and ItemsElementName are parallel arrays: the element name at index i says how
             // to cast Items[i].
             for (int i = 0; i < resposta.Items.Length; i++)
@@ -127,11 +127,11 @@ namespace RenriDex.GinfesV30
 
                     case ItemsChoiceType3.DataRecebimento:
                         if (!string.IsNullOrEmpty(((DateTime)resposta.Items[i]).ToString(CultureInfo.InvariantCulture)))
-                            format = ConvertUtils.FormatDate((DateTime)resposta.Items[i]);
+                            dataRecebimento = ConvertUtils.FormatDate((DateTime)resposta.Items[i]);
                         break;
 
                     case ItemsChoiceType3.NumeroLote:
-                        str5 = (string)resposta.Items[i];
+                        numeroLote = (string)resposta.Items[i];
                         break;
 
                     case ItemsChoiceType3.ListaMensagemRetorno:
@@ -142,8 +142,8 @@ namespace RenriDex.GinfesV30
             // The Protocolo line is written only when at least one of number, date or protocol
             // came back. The message lines always follow it. Field order is NumeroLote,
             // DataRecebimento, Protocolo, not the order in which they were read.
-            if ((protocolo + format + str5).Length > 0)
-                str = str + "Protocolo|" + str5 + csv + format + csv + protocolo + csv + Environment.NewLine;
+            if ((protocolo + dataRecebimento + numeroLote).Length > 0)
+                str = str + "Protocolo|" + numeroLote + csv + dataRecebimento + csv + protocolo + csv + Environment.NewLine;
             return (str + str2);
         }
         //------------------------------------------------------------------------
