@@ -24,9 +24,9 @@ namespace RenriDex.GoianiaGOV20
 
                 // The city config value must parse as "true" or "false"; anything else, including
                 // a missing value, leaves the flag false and logs an error.
-                bool retorno = bool.TryParse(SharedUtils.MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, SharedUtils.MunicipioKeyValues.expect100), out SetExpect100Continue);
+                bool parsed = bool.TryParse(SharedUtils.MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, SharedUtils.MunicipioKeyValues.expect100), out SetExpect100Continue);
 
-                if (!retorno) {
+                if (!parsed) {
                     SetExpect100Continue = false;
                     ProjetoBase.Log.Error(" Erro no TryParse do atributo expect100 do arquivo Municipio.config. Parâmetro [SetExpect100Continue] definido como falso");
                 }

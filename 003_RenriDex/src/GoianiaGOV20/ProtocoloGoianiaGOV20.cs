@@ -68,9 +68,9 @@ namespace RenriDex.GoianiaGOV20
             string mensagemRetornoLote = string.Empty;
             string nfse = string.Empty;
 
-            var w = XDocument.Parse(xml);
+            var doc = XDocument.Parse(xml);
 
-            var root = w.Root;
+            var root = doc.Root;
             XNamespace ns = XNamespace.Get("http://www.abrasf.org.br/nfse.xsd");
 
             if (root.Element(ns + "Protocolo") != null)
@@ -290,8 +290,8 @@ namespace RenriDex.GoianiaGOV20
         private static string retGerarNfseResposta(string xml)
         {
             string retorno = string.Empty;
-            string retornoNfse = string.Empty;
-            string mnaler = string.Empty;
+            string mensagensRetorno = string.Empty;
+            string mensagensAlerta = string.Empty;
             GerarNfseResposta gerarNfseResposta = (GerarNfseResposta)LoadObject(xml, typeof(GerarNfseResposta));
 
             if (gerarNfseResposta.ListaNfse != null)
@@ -315,11 +315,11 @@ namespace RenriDex.GoianiaGOV20
                     retorno += Environment.NewLine;
                 }
 
-                var mnal = gerarNfseResposta.ListaNfse.ListaMensagemAlertaRetorno;
-                if (mnal != null)
+                var alertas = gerarNfseResposta.ListaNfse.ListaMensagemAlertaRetorno;
+                if (alertas != null)
                 {
-                    foreach (var m in mnal)
-                        mnaler = mnaler + "MensagemRetorno" + csv +
+                    foreach (var m in alertas)
+                        mensagensAlerta = mensagensAlerta + "MensagemRetorno" + csv +
                                  m.Codigo + csv +
                                  (m.Mensagem ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv +
                                  (m.Correcao ?? string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty) + csv +
@@ -329,9 +329,9 @@ namespace RenriDex.GoianiaGOV20
 
             if (gerarNfseResposta.ListaMensagemRetorno != null)
             {
-                retornoNfse += ProcessarListaMensagemRetorno(gerarNfseResposta.ListaMensagemRetorno);
+                mensagensRetorno += ProcessarListaMensagemRetorno(gerarNfseResposta.ListaMensagemRetorno);
             }
-            return retorno + mnaler + retornoNfse;
+            return retorno + mensagensAlerta + mensagensRetorno;
         }
 
         internal static string GetProtocolo(string xmlRetorno)
