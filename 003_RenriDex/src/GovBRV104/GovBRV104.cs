@@ -771,7 +771,7 @@ namespace RenriDex.GovBRV104
                     * Algumas municipalidades fazem a recepção de um Lote RPS já assinado
                     *****************************************************/
 
-                    string xmlGuid = "EnviarLoteRpsEnvio";
+                    string tagRaiz = "EnviarLoteRpsEnvio";
 
                     CertificadoUtils.SituacaoCertificado situacaoCertificado;
 
@@ -797,7 +797,7 @@ namespace RenriDex.GovBRV104
                     ProjetoBase.Log.Debug("Certificado carregado.");
 
                     // Remover namespaces desnecessários
-                    conteudoLoteXml = XmlUtils.RemoverNamespaceW3C(conteudoLoteXml, xmlGuid);
+                    conteudoLoteXml = XmlUtils.RemoverNamespaceW3C(conteudoLoteXml, tagRaiz);
 
                     // Converte o XML recebido em um array de bytes
                     var ms = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
@@ -805,7 +805,7 @@ namespace RenriDex.GovBRV104
                     ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
 
                     // Iniciar Assinatura
-                    string loteRpsAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(ms, xmlGuid, x509));
+                    string loteRpsAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(ms, tagRaiz, x509));
 
                     ProjetoBase.Log.Debug("Assinatura do lote terminada. NFS-e assinada:" +
                                         Environment.NewLine +
