@@ -125,7 +125,7 @@ namespace RenriDex.ISSnetV10
 		{
 
 			string listaMensagens = String.Empty;
-			string tmpListaMsg = String.Empty;
+			string linhaProtocolo = String.Empty;
 			string protocolo = String.Empty;
 			string dataRecebimento = String.Empty;
 			string NumeroLote = String.Empty;
@@ -155,10 +155,10 @@ namespace RenriDex.ISSnetV10
 			// The Protocolo line is emitted only when at least one of its three fields arrived;
 			// its field order is NumeroLote, date, protocol, not the order the loop reads them.
 			if ((protocolo + dataRecebimento + NumeroLote).Length > 0)
-				tmpListaMsg += "Protocolo|" + NumeroLote + csv + dataRecebimento + csv + protocolo + csv + Environment.NewLine;
+				linhaProtocolo += "Protocolo|" + NumeroLote + csv + dataRecebimento + csv + protocolo + csv + Environment.NewLine;
 
 			// Any Protocolo line comes before the message lines.
-			return String.Concat(tmpListaMsg, listaMensagens);
+			return String.Concat(linhaProtocolo, listaMensagens);
 		}
 
 		private static string retConsultarSituacaoLoteRpsResposta(string xml)
@@ -166,7 +166,7 @@ namespace RenriDex.ISSnetV10
 			string outString = string.Empty;
 			// Starts with the "Situacao|" prefix so string items append as fields of the same
 			// line; a message list clears it, dropping any fields already collected before it.
-			string listaMensagens = "Situacao|";
+			string linhaSituacao = "Situacao|";
 			string tmpListaMsg = string.Empty;
 			string tmpSitLote = string.Empty;
 
@@ -176,14 +176,14 @@ namespace RenriDex.ISSnetV10
 				if (item is ConsultarSituacaoLoteRpsRespostaListaMensagemRetorno)
 				{
 					tmpListaMsg += ProcessarListaMensagemRetorno((ConsultarSituacaoLoteRpsRespostaListaMensagemRetorno)item);
-					listaMensagens = string.Empty;
+					linhaSituacao = string.Empty;
 				}
 				else
 					if (item is string)
 					{
 						// An empty string item still takes a field, written as a single space, so
 						// later columns keep their positions.
-						listaMensagens += !String.IsNullOrEmpty(item.ToString()) ? item + csv : " " + csv;
+						linhaSituacao += !String.IsNullOrEmpty(item.ToString()) ? item + csv : " " + csv;
 					}
 					else
 						if (item is sbyte)
@@ -217,7 +217,7 @@ namespace RenriDex.ISSnetV10
 			}
 
 			// Order is the Situacao fields, then the status line, then any message lines.
-			return String.Concat(listaMensagens, outString, tmpListaMsg);
+			return String.Concat(linhaSituacao, outString, tmpListaMsg);
 		}
 
 		private static string retConsultarLoteRpsResposta(string xml)
