@@ -64,8 +64,8 @@ namespace RenriDex.JoaoPessoaPBV20
                 ProjetoBase.Log.Debug(String.Format("Entrando no contrutor da classe, codIbgeMunicípio:[{0}].", codIbgeMunicipio));
                 // When TryParse fails it has already written false to the out field. The explicit
                 // reset below is there only so the intent is visible.
-                bool test =  bool.TryParse(MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, MunicipioKeyValues.Expect100), out SetExpect100Continue);
-                if (!test)
+                bool parsed =  bool.TryParse(MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, MunicipioKeyValues.Expect100), out SetExpect100Continue);
+                if (!parsed)
                 {
                     SetExpect100Continue = false;
                     ProjetoBase.Log.Error(" Erro no TryParse do atributo expect100 do arquivo Municipio.config. Parâmetro [SetExpect100Continue] definido como falso");
@@ -189,7 +189,7 @@ namespace RenriDex.JoaoPessoaPBV20
 
                 // This tracks the last step reached, so the -1020 error can say how far the
                 // conversion got.
-                string historicoStackTrace = String.Empty;
+                string posicaoCodigo = String.Empty;
 
                 try
                 {
@@ -197,7 +197,7 @@ namespace RenriDex.JoaoPessoaPBV20
                     var loteRpsAbrasf = new LoteRpsAbrasf();
                     var loteRps = new Lote();
                     var generico = conteudoLoteTxt.StartsWith("GN");
-                    historicoStackTrace = "Iniciando validação de dados.";
+                    posicaoCodigo = "Iniciando validação de dados.";
                     if (generico)
                     {
                         // A validation failure returns the parser's own message. Only exceptions
@@ -215,7 +215,7 @@ namespace RenriDex.JoaoPessoaPBV20
                     
                     // The out parameter is overwritten field by field as the builders progress. If
                     // a Parse throws inside them, the catch reports the field name last assigned.
-                    var loteRpsObj = generico ? InicializarGenerico(out historicoStackTrace, loteRps) : InicializarAbrasf(out historicoStackTrace, loteRpsAbrasf);
+                    var loteRpsObj = generico ? InicializarGenerico(out posicaoCodigo, loteRps) : InicializarAbrasf(out posicaoCodigo, loteRpsAbrasf);
     
                     ProjetoBase.Log.Debug("Inicia serialização do lote.");
 
@@ -239,7 +239,7 @@ namespace RenriDex.JoaoPessoaPBV20
                     #endregion SERIALIZACAO
 
                     ProjetoBase.Log.Debug("Executando chamada do método para envio do lote.");
-                    historicoStackTrace = "Executando chamada do método para envio do lote.";
+                    posicaoCodigo = "Executando chamada do método para envio do lote.";
                     
 
                     return InternalRecepcionarLoteRpsV2(codIbgeMunicipio, xmlLote, certFileNameOrThumbPrint, senha);
@@ -247,7 +247,7 @@ namespace RenriDex.JoaoPessoaPBV20
                 catch (Exception ex)
                 {
                     string msgErro = MessageUtils.ExtractMessageAndStackTrace(ex);
-                    msgErro += "Erro em RecepcionarLoteRpsTxtV2: " + historicoStackTrace;
+                    msgErro += "Erro em RecepcionarLoteRpsTxtV2: " + posicaoCodigo;
                     ProjetoBase.Log.Error("Erro em (JoaoPessoaPBV20) ws.RecepcionarLoteRpsTxtV2().", ex);
                     retNfseEasy = new RetNfseEasy("MensagemNfseEasy|-1020|Erro na analise do documento TXT recebido. Verifique se o documento informado está correto.|", msgErro);
                     return retNfseEasy.SerializeToXml();
@@ -284,7 +284,7 @@ namespace RenriDex.JoaoPessoaPBV20
 
                 ProjetoBase.Log.Debug(String.Format("Entrando no método JoaoPessoaPBV20.GerarNfseV2Txt(). codIbgeMunicípio:[{0}], certFileNameOrThumbPrint[{1}].", codIbgeMunicipio, certFileNameOrThumbPrint));
 
-                string historicoStackTrace = String.Empty;
+                string posicaoCodigo = String.Empty;
 
                 try
                 {
@@ -293,7 +293,7 @@ namespace RenriDex.JoaoPessoaPBV20
                     var loteRpsAbrasf = new LoteRpsAbrasf();
                     var loteRps = new Lote();
                     var generico = conteudoRpsTxt.StartsWith("GN");
-                    historicoStackTrace = "Iniciando validação de dados.";
+                    posicaoCodigo = "Iniciando validação de dados.";
                     if (generico)
                     {
                         if (!TabelaDados.GerarGenerico(conteudoRpsTxt, out loteRps, out retNfseEasy))
@@ -307,7 +307,7 @@ namespace RenriDex.JoaoPessoaPBV20
                     
                     
                     
-                    var loteRpsObj = generico ? InicializarGenerico(out historicoStackTrace, loteRps) : InicializarAbrasf(out historicoStackTrace, loteRpsAbrasf);
+                    var loteRpsObj = generico ? InicializarGenerico(out posicaoCodigo, loteRps) : InicializarAbrasf(out posicaoCodigo, loteRpsAbrasf);
 
                     var rps = new GerarNfseEnvio { Rps = loteRpsObj.LoteRps.ListaRps.First() };
 
@@ -328,7 +328,7 @@ namespace RenriDex.JoaoPessoaPBV20
                     #endregion SERIALIZACAO
 
                     ProjetoBase.Log.Debug("Executando chamada do método para envio do Rps.");
-                    historicoStackTrace = "Executando chamada do método para envio do Rps.";
+                    posicaoCodigo = "Executando chamada do método para envio do Rps.";
                     
 
                     return InternalGerarNfseV2(codIbgeMunicipio, xmlLote, certFileNameOrThumbPrint, senha);
@@ -336,7 +336,7 @@ namespace RenriDex.JoaoPessoaPBV20
                 catch (Exception ex)
                 {
                     string msgErro = MessageUtils.ExtractMessageAndStackTrace(ex);
-                    msgErro += "Erro em GerarNfseTxtV2: " + historicoStackTrace;
+                    msgErro += "Erro em GerarNfseTxtV2: " + posicaoCodigo;
                     // The logged method name does not match this method. Search the logs by the
                     // -1020 message instead of by this text.
                     ProjetoBase.Log.Error("Erro em (VitoriaESV21) ws.RecepcionarLoteRpsTxtV2().", ex);

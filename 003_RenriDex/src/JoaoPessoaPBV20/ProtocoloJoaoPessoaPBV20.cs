@@ -44,7 +44,7 @@ namespace RenriDex.JoaoPessoaPBV20
         private static string ProcessarMensagemRetorno(tcMensagemRetorno[] tcMsgRet)
         {
             string protocolo = string.Empty;
-            string erro = string.Empty;
+            string vazio = string.Empty;
             if (tcMsgRet == null)
                 return "";
             foreach (tcMensagemRetorno tmr in tcMsgRet)
@@ -58,8 +58,8 @@ namespace RenriDex.JoaoPessoaPBV20
                     // Correcao becomes an empty field.
                     protocolo += "MensagemRetorno|" +
                                     tmr.Codigo + csv +
-                                    (tmr.Mensagem != null ? tmr.Mensagem.Replace("\r\n", erro).Replace("\n", erro).Replace("\r", erro) : string.Empty) + csv +
-                                    (tmr.Correcao != null ? tmr.Correcao.Replace("\r\n", erro).Replace("\n", erro).Replace("\r", erro) : string.Empty) + csv +
+                                    (tmr.Mensagem != null ? tmr.Mensagem.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv +
+                                    (tmr.Correcao != null ? tmr.Correcao.Replace("\r\n", vazio).Replace("\n", vazio).Replace("\r", vazio) : string.Empty) + csv +
                                     System.Environment.NewLine;
                 }
                 else
