@@ -90,25 +90,25 @@ namespace RenriDex.FiorilliV21
             // recebe uma string XML
             XDocument xDoc = XDocument.Parse(xml); ;
 
-            XElement ret3 = xDoc.Root;
+            XElement root = xDoc.Root;
             // Every element lookup must carry this namespace; an unqualified name would match
             // nothing and return null.
             XNamespace n = XNamespace.Get("http://www.abrasf.org.br/nfse.xsd");
 
             // The receipt line needs Protocolo; without it, NumeroLote and DataRecebimento alone
             // are not printed.
-            if (ret3.Element(n + "Protocolo") != null)
+            if (root.Element(n + "Protocolo") != null)
             {
                 ret += "Protocolo" + csv +
-                       (ret3.Element(n + "NumeroLote") != null ? ret3.Element(n + "NumeroLote").Value : "") + csv +
-                       (ret3.Element(n + "DataRecebimento") != null ? ret3.Element(n + "DataRecebimento").Value : "") + csv +
-                       (ret3.Element(n + "Protocolo") != null ? ret3.Element(n + "Protocolo").Value : "") + csv + Environment.NewLine;
+                       (root.Element(n + "NumeroLote") != null ? root.Element(n + "NumeroLote").Value : "") + csv +
+                       (root.Element(n + "DataRecebimento") != null ? root.Element(n + "DataRecebimento").Value : "") + csv +
+                       (root.Element(n + "Protocolo") != null ? root.Element(n + "Protocolo").Value : "") + csv + Environment.NewLine;
             }
-            if (ret3.Element(n + "ListaNfse") != null)
+            if (root.Element(n + "ListaNfse") != null)
             {
-                if (ret3.Element(n + "ListaNfse").HasElements)
+                if (root.Element(n + "ListaNfse").HasElements)
                 {
-                    var CompNfseS = ret3.Element(n + "ListaNfse").Elements(n + "CompNfse");
+                    var CompNfseS = root.Element(n + "ListaNfse").Elements(n + "CompNfse");
 
                     foreach (var CompNfse in CompNfseS)
                     {
@@ -141,7 +141,7 @@ namespace RenriDex.FiorilliV21
                     }
                     // Messages found inside ListaNfse are added to ret1 and end up after all NFSe
                     // lines.
-                    var MensagemRetornoS = ret3.Element(n + "ListaNfse").Elements(n + "MensagemRetorno");
+                    var MensagemRetornoS = root.Element(n + "ListaNfse").Elements(n + "MensagemRetorno");
                     foreach (var MensagemRetorno in MensagemRetornoS)
                     {
                             ret1 += "MensagemRetorno" + csv +
@@ -152,11 +152,11 @@ namespace RenriDex.FiorilliV21
                     }
                 }
             }
-            if (ret3.Element(n + "ListaMensagemRetornoLote") != null)
+            if (root.Element(n + "ListaMensagemRetornoLote") != null)
             {
-                if (ret3.Element(n + "ListaMensagemRetornoLote").HasElements)
+                if (root.Element(n + "ListaMensagemRetornoLote").HasElements)
                 {
-                    var MensagemRetornoS = ret3.Element(n + "ListaMensagemRetornoLote").Elements(n + "MensagemRetorno");
+                    var MensagemRetornoS = root.Element(n + "ListaMensagemRetornoLote").Elements(n + "MensagemRetorno");
                     foreach (var MensagemRetorno in MensagemRetornoS)
                     {
                         // Batch messages name the RPS as type, series and number before the code
@@ -171,11 +171,11 @@ namespace RenriDex.FiorilliV21
                     }
                 }
             }
-            if (ret3.Element(n + "ListaMensagemRetorno") != null)
+            if (root.Element(n + "ListaMensagemRetorno") != null)
             {
-                if (ret3.Element(n + "ListaMensagemRetorno").HasElements)
+                if (root.Element(n + "ListaMensagemRetorno").HasElements)
                 {
-                    var MensagemRetornoS = ret3.Element(n + "ListaMensagemRetorno").Elements(n + "MensagemRetorno");
+                    var MensagemRetornoS = root.Element(n + "ListaMensagemRetorno").Elements(n + "MensagemRetorno");
                     foreach (var MensagemRetorno in MensagemRetornoS)
                     {
                         ret1 += "MensagemRetorno" + csv +
