@@ -530,8 +530,7 @@ namespace RenriDex.FisslexV100
                 if (!string.IsNullOrEmpty(rps.IssRetido))
                 {
                     posicaoCodigo = "IssRetido";
-                    var issRido = rps.IssRetido;
-                    tcInfRps.Servico.Valores.IssRetido = sbyte.Parse(issRido);
+                    tcInfRps.Servico.Valores.IssRetido = sbyte.Parse(rps.IssRetido);
                 }
                 if (!string.IsNullOrEmpty(rps.OutrasRetencoes))
                 {
@@ -872,8 +871,7 @@ namespace RenriDex.FisslexV100
                 if (!string.IsNullOrEmpty(rps.IssRetido))
                 {
                     posicaoCodigo = "IssRetido";
-                    var issRido = rps.IssRetido;
-                    tcInfRps.Servico.Valores.IssRetido = sbyte.Parse(issRido);
+                    tcInfRps.Servico.Valores.IssRetido = sbyte.Parse(rps.IssRetido);
                 }
                 if (!string.IsNullOrEmpty(rps.Valores.OutrasRetencoes))
                 {
@@ -1721,9 +1719,7 @@ namespace RenriDex.FisslexV100
                     objeto.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = int.Parse(codIbgeMunicipio);
                     objeto.Pedido.InfPedidoCancelamento.CodigoCancelamento = codCancelamento;
 
-                    var id = "Canc" + cnpj + numNFSe;
-
-                    objeto.Pedido.InfPedidoCancelamento.id = id;
+                    objeto.Pedido.InfPedidoCancelamento.id = "Canc" + cnpj + numNFSe;
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
 

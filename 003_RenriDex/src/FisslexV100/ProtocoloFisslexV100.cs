@@ -29,8 +29,7 @@ namespace RenriDex.FisslexV100
                 oSettings.DtdProcessing = DtdProcessing.Prohibit;
                 oSettings.XmlResolver = null;
                 XmlReader oXmlReader = XmlReader.Create(oStringReader, oSettings);
-                Object o = oXmlSerializer.Deserialize(oXmlReader);
-                return o;
+                return oXmlSerializer.Deserialize(oXmlReader);
             }
             else
                 return null;

@@ -675,9 +675,7 @@ namespace RenriDex.GovBRV104
                         Convert.ToInt32(codIbgeMunicipio.Trim());
                     xmlCancel.Pedido.InfPedidoCancelamento.CodigoCancelamento = codCancelamento;
 
-                    string id = string.Format("Canc{0}{1}", cnpj, numNFSe);
-
-                    xmlCancel.Pedido.InfPedidoCancelamento.id = id;
+                    xmlCancel.Pedido.InfPedidoCancelamento.id = string.Format("Canc{0}{1}", cnpj, numNFSe);
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
 
@@ -1181,8 +1179,7 @@ namespace RenriDex.GovBRV104
             posicaoCodigo = "Informações Prestador";
 
             // Informações do Lote RPS
-            var cabecalho = new EnviarLoteRpsEnvio();
-            var enviarLoteRpsEnvio = cabecalho;
+            var enviarLoteRpsEnvio = new EnviarLoteRpsEnvio();
 
             var loteRps = new tcLoteRps();
             enviarLoteRpsEnvio.LoteRps = loteRps;
@@ -1496,8 +1493,7 @@ namespace RenriDex.GovBRV104
             posicaoCodigo = "Informações Prestador";
 
             // Informações do Lote RPS
-            var cabecalho = new EnviarLoteRpsEnvio();
-            var enviarLoteRpsEnvio = cabecalho;
+            var enviarLoteRpsEnvio = new EnviarLoteRpsEnvio();
 
             var loteRpsStc = new tcLoteRps();
             enviarLoteRpsEnvio.LoteRps = loteRpsStc;

@@ -533,8 +533,7 @@ namespace RenriDex.GovDigitalV21
                     if (!string.IsNullOrEmpty(codCancelamento))
                         cancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento = ConvertUtils.GetUltimoSbyte(codCancelamento);
 
-                    string id = string.Format("Canc_{0}{1}{2}", cnpj, numNFSe, DateTime.Now.ToString("-HH'h'mm'm's's'fff'ms'"));
-                    cancelarNfseEnvio.Pedido.InfPedidoCancelamento.Id = id;
+                    cancelarNfseEnvio.Pedido.InfPedidoCancelamento.Id = string.Format("Canc_{0}{1}{2}", cnpj, numNFSe, DateTime.Now.ToString("-HH'h'mm'm's's'fff'ms'"));
 
                     #region Assinatura do Documento
                     Log.Debug("Serializando o objeto para consulta");
