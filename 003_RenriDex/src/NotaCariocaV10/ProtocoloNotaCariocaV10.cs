@@ -96,30 +96,30 @@ namespace RenriDex.NotaCariocaV10 {
         private static string retEnviarLoteRpsResposta(string xml)
         {
             string tstr = String.Empty;
-            string tau = String.Empty;
+            string mensagens = String.Empty;
 
-            nsNotaCariocaV10.EnviarLoteRpsResposta tn = (nsNotaCariocaV10.EnviarLoteRpsResposta)LoadObject(xml, typeof(nsNotaCariocaV10.EnviarLoteRpsResposta));
+            nsNotaCariocaV10.EnviarLoteRpsResposta resposta = (nsNotaCariocaV10.EnviarLoteRpsResposta)LoadObject(xml, typeof(nsNotaCariocaV10.EnviarLoteRpsResposta));
 
             string protocolo = string.Empty;
             string dtReceb = string.Empty;
             string nloteR = string.Empty;
             // Items and ItemsElementName are parallel arrays. The element name at a position
             // decides the cast applied to the item at that position.
-            for (int pos = 0; pos < tn.Items.Length; pos++)
+            for (int pos = 0; pos < resposta.Items.Length; pos++)
             {
-                switch (tn.ItemsElementName[pos])
+                switch (resposta.ItemsElementName[pos])
                 {
                     case nsNotaCariocaV10.ItemsChoiceType3.Protocolo:
-                        protocolo = (string)tn.Items[pos];
+                        protocolo = (string)resposta.Items[pos];
                         break;
                     case nsNotaCariocaV10.ItemsChoiceType3.DataRecebimento:
-                        if (!String.IsNullOrEmpty(((DateTime)tn.Items[pos]).ToString())) dtReceb = ConvertUtils.FormatDate((DateTime)tn.Items[pos]); break;
+                        if (!String.IsNullOrEmpty(((DateTime)resposta.Items[pos]).ToString())) dtReceb = ConvertUtils.FormatDate((DateTime)resposta.Items[pos]); break;
                     case nsNotaCariocaV10.ItemsChoiceType3.NumeroLote:
-                        nloteR = (string)tn.Items[pos];
+                        nloteR = (string)resposta.Items[pos];
                         break;
 
                     case nsNotaCariocaV10.ItemsChoiceType3.ListaMensagemRetorno:
-                        tau += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)tn.Items[pos]);
+                        mensagens += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)resposta.Items[pos]);
                         break;
                 }
             }
@@ -129,7 +129,7 @@ namespace RenriDex.NotaCariocaV10 {
                 tstr += "Protocolo|" + nloteR + csv + dtReceb + csv + protocolo + csv + Environment.NewLine;
 
             // The protocol line comes before any message lines.
-            return tstr + tau;
+            return tstr + mensagens;
         }
         private static string retConsultarSituacaoLoteRpsResposta(string xml)
         {
@@ -137,30 +137,30 @@ namespace RenriDex.NotaCariocaV10 {
             // Each string item is appended as one field in document order. An empty string becomes
             // a single space so later fields keep their positions.
             string tlote = "Situacao|";
-            string tau = String.Empty;
+            string mensagens = String.Empty;
             string situacao1 = String.Empty;
 
-            nsNotaCariocaV10.ConsultarSituacaoLoteRpsResposta tn = (nsNotaCariocaV10.ConsultarSituacaoLoteRpsResposta)LoadObject(xml, typeof(nsNotaCariocaV10.ConsultarSituacaoLoteRpsResposta));
+            nsNotaCariocaV10.ConsultarSituacaoLoteRpsResposta resposta = (nsNotaCariocaV10.ConsultarSituacaoLoteRpsResposta)LoadObject(xml, typeof(nsNotaCariocaV10.ConsultarSituacaoLoteRpsResposta));
 
-            for (int pos = 0; pos < tn.Items.Length; pos++)
+            for (int pos = 0; pos < resposta.Items.Length; pos++)
             {
-                if (tn.Items[pos] is nsNotaCariocaV10.ListaMensagemRetorno)
+                if (resposta.Items[pos] is nsNotaCariocaV10.ListaMensagemRetorno)
                 {
-                    tau += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)tn.Items[pos]);
+                    mensagens += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)resposta.Items[pos]);
                     continue;
                 }
 
-                if (tn.Items[pos] is string)
+                if (resposta.Items[pos] is string)
                 {
-                    tlote += !string.IsNullOrEmpty(tn.Items[pos].ToString()) ? tn.Items[pos].ToString() + csv : " " + csv;
+                    tlote += !string.IsNullOrEmpty(resposta.Items[pos].ToString()) ? resposta.Items[pos].ToString() + csv : " " + csv;
                     continue;
                 }
 
                 // Codes 1 to 4 become two fields, the code and its label. Any other value becomes
                 // one field holding the raw value only.
-                if (tn.Items[pos] is SByte)
+                if (resposta.Items[pos] is SByte)
                 {
-                    switch (tn.Items[pos].ToString())
+                    switch (resposta.Items[pos].ToString())
                     {
                         case "1":
                             situacao1 += "1" + csv + "Não Recebido" + csv;
@@ -175,7 +175,7 @@ namespace RenriDex.NotaCariocaV10 {
                             situacao1 += "4" + csv + "Processado com Sucesso" + csv;
                             break;
                         default:
-                            situacao1 += tn.Items[pos] + csv;
+                            situacao1 += resposta.Items[pos] + csv;
                             break;
                     }
                     // Assigned rather than appended, so all situation fields share one line with
@@ -186,7 +186,7 @@ namespace RenriDex.NotaCariocaV10 {
             }
 
             // Output order: the Situacao fields, then the situation line, then the messages.
-            return tlote + tstr + tau;
+            return tlote + tstr + mensagens;
         }
         /// <summary>
         /// Writes one NFSe line per invoice in the list, with messages placed before invoice lines.
@@ -196,17 +196,17 @@ namespace RenriDex.NotaCariocaV10 {
         private static string retConsultarLoteRpsResposta(string xml)
         {
             string tstr = String.Empty;
-            string tau = String.Empty;
+            string mensagens = String.Empty;
 
-            nsNotaCariocaV10.ConsultarLoteRpsResposta tn = (nsNotaCariocaV10.ConsultarLoteRpsResposta)LoadObject(xml, typeof(nsNotaCariocaV10.ConsultarLoteRpsResposta));
+            nsNotaCariocaV10.ConsultarLoteRpsResposta resposta = (nsNotaCariocaV10.ConsultarLoteRpsResposta)LoadObject(xml, typeof(nsNotaCariocaV10.ConsultarLoteRpsResposta));
 
-            if (tn.Item is nsNotaCariocaV10.ListaMensagemRetorno)
+            if (resposta.Item is nsNotaCariocaV10.ListaMensagemRetorno)
             {
-                tau += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)tn.Item);
+                mensagens += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)resposta.Item);
             }
-            else if (tn.Item is nsNotaCariocaV10.ConsultarLoteRpsRespostaListaNfse)
+            else if (resposta.Item is nsNotaCariocaV10.ConsultarLoteRpsRespostaListaNfse)
             {
-                foreach (nsNotaCariocaV10.tcCompNfse cnfse in ((nsNotaCariocaV10.ConsultarLoteRpsRespostaListaNfse)tn.Item).CompNfse)
+                foreach (nsNotaCariocaV10.tcCompNfse cnfse in ((nsNotaCariocaV10.ConsultarLoteRpsRespostaListaNfse)resposta.Item).CompNfse)
                 {
                     tstr += "NFSe" + csv + cnfse.Nfse.InfNfse.Numero + csv + cnfse.Nfse.InfNfse.CodigoVerificacao + csv + ConvertUtils.FormatDate(cnfse.Nfse.InfNfse.DataEmissao) + csv;
                     tstr += cnfse.Nfse.InfNfse.IdentificacaoRps.Tipo + csv + cnfse.Nfse.InfNfse.IdentificacaoRps.Serie + csv + cnfse.Nfse.InfNfse.IdentificacaoRps.Numero + csv;
@@ -228,7 +228,7 @@ namespace RenriDex.NotaCariocaV10 {
                     tstr += Environment.NewLine;
                 }
             }
-            return tau + tstr;
+            return mensagens + tstr;
         }
         /// <summary>
         /// Anything other than a message list is cast to a cancellation. A reply holding some other
@@ -238,15 +238,15 @@ namespace RenriDex.NotaCariocaV10 {
         {
             string tstr = String.Empty;
 
-            nsNotaCariocaV10.CancelarNfseResposta tn = (nsNotaCariocaV10.CancelarNfseResposta)LoadObject(xml, typeof(nsNotaCariocaV10.CancelarNfseResposta));
+            nsNotaCariocaV10.CancelarNfseResposta resposta = (nsNotaCariocaV10.CancelarNfseResposta)LoadObject(xml, typeof(nsNotaCariocaV10.CancelarNfseResposta));
 
-            if (tn.Item is nsNotaCariocaV10.ListaMensagemRetorno)
+            if (resposta.Item is nsNotaCariocaV10.ListaMensagemRetorno)
             {
-                tstr += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)tn.Item);
+                tstr += ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)resposta.Item);
             }
             else
             {
-                nsNotaCariocaV10.tcCancelamentoNfse cnfse = (nsNotaCariocaV10.tcCancelamentoNfse)tn.Item;
+                nsNotaCariocaV10.tcCancelamentoNfse cnfse = (nsNotaCariocaV10.tcCancelamentoNfse)resposta.Item;
                 tstr = "Cancelamento|" + ConvertUtils.FormatDate(cnfse.Confirmacao.DataHoraCancelamento) + csv + cnfse.Confirmacao.Pedido.InfPedidoCancelamento.CodigoCancelamento + csv;
                 tstr += cnfse.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Cnpj + csv + cnfse.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + csv;
                 tstr += cnfse.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero + csv + cnfse.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + csv + Environment.NewLine;
@@ -260,35 +260,35 @@ namespace RenriDex.NotaCariocaV10 {
         private static string retConsultarNfseRpsResposta(string xml)
         {
             string tstr = String.Empty;
-            string tau = String.Empty;
+            string linhaNfse = String.Empty;
 
-            nsNotaCariocaV10.ConsultarNfseRpsResposta tn = (nsNotaCariocaV10.ConsultarNfseRpsResposta)LoadObject(xml, typeof(nsNotaCariocaV10.ConsultarNfseRpsResposta));
+            nsNotaCariocaV10.ConsultarNfseRpsResposta resposta = (nsNotaCariocaV10.ConsultarNfseRpsResposta)LoadObject(xml, typeof(nsNotaCariocaV10.ConsultarNfseRpsResposta));
 
-            if (tn.Item is nsNotaCariocaV10.ListaMensagemRetorno)
+            if (resposta.Item is nsNotaCariocaV10.ListaMensagemRetorno)
             {
-                tstr = ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)tn.Item);
+                tstr = ProcessarListaMensagemRetorno((nsNotaCariocaV10.ListaMensagemRetorno)resposta.Item);
             }
-            else if (tn.Item is nsNotaCariocaV10.tcCompNfse)
+            else if (resposta.Item is nsNotaCariocaV10.tcCompNfse)
             {
-                nsNotaCariocaV10.tcCompNfse cnfse = (nsNotaCariocaV10.tcCompNfse)tn.Item;
-                tau += "NFSe" + csv + cnfse.Nfse.InfNfse.Numero + csv + cnfse.Nfse.InfNfse.CodigoVerificacao + csv + ConvertUtils.FormatDate(cnfse.Nfse.InfNfse.DataEmissao) + csv;
-                tau += cnfse.Nfse.InfNfse.IdentificacaoRps.Tipo + csv + cnfse.Nfse.InfNfse.IdentificacaoRps.Serie + csv + cnfse.Nfse.InfNfse.IdentificacaoRps.Numero + csv;
+                nsNotaCariocaV10.tcCompNfse cnfse = (nsNotaCariocaV10.tcCompNfse)resposta.Item;
+                linhaNfse += "NFSe" + csv + cnfse.Nfse.InfNfse.Numero + csv + cnfse.Nfse.InfNfse.CodigoVerificacao + csv + ConvertUtils.FormatDate(cnfse.Nfse.InfNfse.DataEmissao) + csv;
+                linhaNfse += cnfse.Nfse.InfNfse.IdentificacaoRps.Tipo + csv + cnfse.Nfse.InfNfse.IdentificacaoRps.Serie + csv + cnfse.Nfse.InfNfse.IdentificacaoRps.Numero + csv;
 
                 if (cnfse.NfseCancelamento != null && cnfse.NfseCancelamento.Confirmacao != null)
-                    tau += ConvertUtils.FormatDate(cnfse.NfseCancelamento.Confirmacao.DataHoraCancelamento) + csv;
+                    linhaNfse += ConvertUtils.FormatDate(cnfse.NfseCancelamento.Confirmacao.DataHoraCancelamento) + csv;
                 else
-                    tau += csv;
+                    linhaNfse += csv;
 
-                tau += cnfse.Nfse.InfNfse.NfseSubstituida + csv;
+                linhaNfse += cnfse.Nfse.InfNfse.NfseSubstituida + csv;
 
                 if (cnfse.NfseSubstituicao != null && cnfse.NfseSubstituicao.SubstituicaoNfse != null)
-                    tau += cnfse.NfseSubstituicao.SubstituicaoNfse.NfseSubstituidora + csv;
+                    linhaNfse += cnfse.NfseSubstituicao.SubstituicaoNfse.NfseSubstituidora + csv;
                 else
-                    tau += csv;
+                    linhaNfse += csv;
 
-                tau += Environment.NewLine;
+                linhaNfse += Environment.NewLine;
             }
-            return tstr + tau;
+            return tstr + linhaNfse;
         }
 
         /// <summary>
