@@ -210,10 +210,10 @@ namespace RenriDex.SalvadorBAV10
                     //==============================================================================
                     LoteRpsAbrasf loteRpsAbrasf = new LoteRpsAbrasf();
                     Entidades.Generico.Lote loteRps = new Entidades.Generico.Lote();
-                    bool lenf = conteudoLoteTxt.StartsWith("GN");
+                    bool isGenerico = conteudoLoteTxt.StartsWith("GN");
                     //==============================================================================
                     posicaoCodigo = "Iniciando validação de dados.";
-                    if (lenf)
+                    if (isGenerico)
                     {
                         if (!TabelaDados.GerarGenerico(conteudoLoteTxt, out loteRps, out retNfseEasy))
                         {
@@ -228,7 +228,7 @@ namespace RenriDex.SalvadorBAV10
                         }
                     }
 
-                    EnviarLoteRpsEnvio loteRps1 = (lenf) ? InicializarGenerico(out posicaoCodigo, loteRps) : InicializarAbrasf(out posicaoCodigo, loteRpsAbrasf);
+                    EnviarLoteRpsEnvio loteRps1 = (isGenerico) ? InicializarGenerico(out posicaoCodigo, loteRps) : InicializarAbrasf(out posicaoCodigo, loteRpsAbrasf);
 
                     //================================================================================
                     ProjetoBase.Log.Debug("Inicia serialização do lote.");
@@ -732,13 +732,13 @@ namespace RenriDex.SalvadorBAV10
                     //===============================================================================================
                     ProjetoBase.Log.Debug("Assinatura do lote terminada. NFS-e assinada:" + Environment.NewLine + FormatarUtils.GetFormatXml(xmlGerado));
                     //=========================================================================================================
-                    EnvioLoteRPS wsBetha = new EnvioLoteRPS();
-                    wsBetha = WsHelper.GetWebService<EnvioLoteRPS>(codIbgeMunicipio, nomeMetodo);
-                    wsBetha.ClientCertificates.Add(certificado);
+                    EnvioLoteRPS ws = new EnvioLoteRPS();
+                    ws = WsHelper.GetWebService<EnvioLoteRPS>(codIbgeMunicipio, nomeMetodo);
+                    ws.ClientCertificates.Add(certificado);
                     //===============================================================================================
                     ProjetoBase.Log.Debug(@"Iniciando chamada ao Web Service (SalvadorBAV10) ws.RecepcionarLoteRps().");
                     //===============================================================================================
-                    string s = wsBetha.EnviarLoteRPS(xmlGerado);
+                    string s = ws.EnviarLoteRPS(xmlGerado);
                     //================================================================================================
                     ProjetoBase.Log.Debug("Retorno do ws.RecepcionarLoteRps(): " + Environment.NewLine + s);
                     //================================================================================================
@@ -855,10 +855,10 @@ namespace RenriDex.SalvadorBAV10
                     tInfRps.RegimeEspecialTributacao = Convert.ToSByte(rps.RegimeEspecialTributacao);
                     tInfRps.RegimeEspecialTributacaoSpecified = true;
                 }
-                string ss = rps.OptanteSimplesNacional;
-                tInfRps.OptanteSimplesNacional = (sbyte)((ss == "S" || ss == "1" ? tcNfseOptanteSimplesNacional.Sim : tcNfseOptanteSimplesNacional.Nao));
-                string sa = rps.IncentivadorCultural;
-                tInfRps.IncentivadorCultural = (sbyte)((sa == "S" || sa == "1" ? tcNfseIncentivadorCultural.Sim : tcNfseIncentivadorCultural.Nao));
+                string optanteSimples = rps.OptanteSimplesNacional;
+                tInfRps.OptanteSimplesNacional = (sbyte)((optanteSimples == "S" || optanteSimples == "1" ? tcNfseOptanteSimplesNacional.Sim : tcNfseOptanteSimplesNacional.Nao));
+                string incentivador = rps.IncentivadorCultural;
+                tInfRps.IncentivadorCultural = (sbyte)((incentivador == "S" || incentivador == "1" ? tcNfseIncentivadorCultural.Sim : tcNfseIncentivadorCultural.Nao));
                 tInfRps.Status = ConvertUtils.GetSbyte(rps.Status);
                 posicaoCodigo = "RpsSubstituida";
                 if (!string.IsNullOrEmpty(rps.NumSubst))
@@ -1127,10 +1127,10 @@ namespace RenriDex.SalvadorBAV10
                     tInfRps.RegimeEspecialTributacao = Convert.ToSByte(rps.RegimeEspecialTributacao);
                     tInfRps.RegimeEspecialTributacaoSpecified = true;
                 }
-                string ss = rps.OptanteSimplesNacional;
-                tInfRps.OptanteSimplesNacional = (sbyte)((ss == "S" || ss == "1" ? tcNfseOptanteSimplesNacional.Sim : tcNfseOptanteSimplesNacional.Nao));
-                string sa = rps.IncentivadorCulturalFiscal;
-                tInfRps.IncentivadorCultural = (sbyte)((sa == "S" || sa == "1" ? tcNfseIncentivadorCultural.Sim : tcNfseIncentivadorCultural.Nao));
+                string optanteSimples = rps.OptanteSimplesNacional;
+                tInfRps.OptanteSimplesNacional = (sbyte)((optanteSimples == "S" || optanteSimples == "1" ? tcNfseOptanteSimplesNacional.Sim : tcNfseOptanteSimplesNacional.Nao));
+                string incentivador = rps.IncentivadorCulturalFiscal;
+                tInfRps.IncentivadorCultural = (sbyte)((incentivador == "S" || incentivador == "1" ? tcNfseIncentivadorCultural.Sim : tcNfseIncentivadorCultural.Nao));
                 tInfRps.Status = ConvertUtils.GetSbyte(rps.Status);
                 posicaoCodigo = "RpsSubstituida";
                 if (!string.IsNullOrEmpty(rps.NumSubstituido))
