@@ -724,7 +724,7 @@ namespace RenriDex.NotaCariocaV10
                 {
                     EasySslValidator.OverrideValidation(SetExpect100Continue);
 
-                    const string nsUri = "EnviarLoteRpsEnvio";
+                    const string tagAssinatura = "EnviarLoteRpsEnvio";
                     Log.Debug("XML recebido foi validado corretamente.");
 
                     CertificadoUtils.SituacaoCertificado situacaoCertificado;
@@ -749,7 +749,7 @@ namespace RenriDex.NotaCariocaV10
                     var conteudoLoteXmlStream = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
 
                     Log.Debug("Assinatura dos Rps's terminados.");
-                    string xmlAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(conteudoLoteXmlStream, nsUri, X509CertificadoCliente));
+                    string xmlAssinado = XmlUtils.MsToString(AssinaDocs.AssinaLote(conteudoLoteXmlStream, tagAssinatura, X509CertificadoCliente));
 
                     Log.Debug(String.Format("Assinatura do LOTE terminada. NFS-e NÃO assinada (assinatura opcional):{0}{1}", Environment.NewLine, xmlAssinado.GetFormatXml()));
 
@@ -824,9 +824,9 @@ namespace RenriDex.NotaCariocaV10
 
                     var conteudoLoteXmlStream = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
 
-                    const string nsUri = "GerarNfseEnvio/Rps";
+                    const string tagAssinatura = "GerarNfseEnvio/Rps";
 
-                    conteudoLoteXmlStream = AssinaDocs.AssinaRps(conteudoLoteXmlStream, nsUri, X509CertificadoCliente);
+                    conteudoLoteXmlStream = AssinaDocs.AssinaRps(conteudoLoteXmlStream, tagAssinatura, X509CertificadoCliente);
 
                     String xmlAssinado = XmlUtils.MsToString(conteudoLoteXmlStream);
 
@@ -900,10 +900,10 @@ namespace RenriDex.NotaCariocaV10
                     itemInfRps.RegimeEspecialTributacao = Convert.ToSByte(rpsAbrasf.RegimeEspecialTributacao);
                     itemInfRps.RegimeEspecialTributacaoSpecified = true;
                 }
-                var str = rpsAbrasf.OptanteSimplesNacional;
-                itemInfRps.OptanteSimplesNacional = (sbyte)((str == "S" || str == "1") ? 1 : 2);
-                var str1 = rpsAbrasf.IncentivadorCultural;
-                itemInfRps.IncentivadorCultural = (sbyte)((str1 == "S" || str1 == "1") ? 1 : 2);
+                var optanteSimples = rpsAbrasf.OptanteSimplesNacional;
+                itemInfRps.OptanteSimplesNacional = (sbyte)((optanteSimples == "S" || optanteSimples == "1") ? 1 : 2);
+                var incentivador = rpsAbrasf.IncentivadorCultural;
+                itemInfRps.IncentivadorCultural = (sbyte)((incentivador == "S" || incentivador == "1") ? 1 : 2);
                 itemInfRps.Status = ConvertUtils.GetSbyte(rpsAbrasf.Status);
 
                 posicaoCodigo = "RpsSubstituida";
@@ -953,8 +953,8 @@ namespace RenriDex.NotaCariocaV10
                     itemInfRps.Servico.Valores.ValorCsll = Decimal.Parse(rpsAbrasf.ValorCsll);
                     itemInfRps.Servico.Valores.ValorCsllSpecified = true;
                 }
-                var str2 = rpsAbrasf.IssRetido;
-                itemInfRps.Servico.Valores.IssRetido = (sbyte)((str2 == "S" || str2 == "1") ? 1 : 2);
+                var issRetido = rpsAbrasf.IssRetido;
+                itemInfRps.Servico.Valores.IssRetido = (sbyte)((issRetido == "S" || issRetido == "1") ? 1 : 2);
                 if (!String.IsNullOrEmpty(rpsAbrasf.OutrasRetencoes))
                 {
                     posicaoCodigo = "Outras Retenções";
@@ -1150,10 +1150,10 @@ namespace RenriDex.NotaCariocaV10
                     itemInfRps.RegimeEspecialTributacao = Convert.ToSByte(rpsAbrasf.RegimeEspecialTributacao);
                     itemInfRps.RegimeEspecialTributacaoSpecified = true;
                 }
-                var str = rpsAbrasf.OptanteSimplesNacional;
-                itemInfRps.OptanteSimplesNacional = (sbyte)((str == "S" || str == "1") ? 1 : 2);
-                var str1 = rpsAbrasf.IncentivadorCulturalFiscal;
-                itemInfRps.IncentivadorCultural = (sbyte)((str1 == "S" || str1 == "1") ? 1 : 2);
+                var optanteSimples = rpsAbrasf.OptanteSimplesNacional;
+                itemInfRps.OptanteSimplesNacional = (sbyte)((optanteSimples == "S" || optanteSimples == "1") ? 1 : 2);
+                var incentivador = rpsAbrasf.IncentivadorCulturalFiscal;
+                itemInfRps.IncentivadorCultural = (sbyte)((incentivador == "S" || incentivador == "1") ? 1 : 2);
                 itemInfRps.Status = ConvertUtils.GetSbyte(rpsAbrasf.Status);
 
                 posicaoCodigo = "RpsSubstituida";
@@ -1203,8 +1203,8 @@ namespace RenriDex.NotaCariocaV10
                     itemInfRps.Servico.Valores.ValorCsll = Decimal.Parse(rpsAbrasf.Valores.ValorCsll);
                     itemInfRps.Servico.Valores.ValorCsllSpecified = true;
                 }
-                var str2 = rpsAbrasf.IssRetido;
-                itemInfRps.Servico.Valores.IssRetido = (sbyte)((str2 == "S" || str2 == "1") ? 1 : 2);
+                var issRetido = rpsAbrasf.IssRetido;
+                itemInfRps.Servico.Valores.IssRetido = (sbyte)((issRetido == "S" || issRetido == "1") ? 1 : 2);
                 if (!String.IsNullOrEmpty(rpsAbrasf.Valores.OutrasRetencoes))
                 {
                     posicaoCodigo = "Outras Retenções";
