@@ -461,9 +461,9 @@ namespace RenriDex.SimplISSV10
                 // method.
                 case "RetNfseEasy":
 
-                    RetNfseEasy retFoto = (RetNfseEasy)LoadObject(xmlRetorno, typeof(RetNfseEasy));
+                    RetNfseEasy retNfseEasy = (RetNfseEasy)LoadObject(xmlRetorno, typeof(RetNfseEasy));
 
-                    return retFoto.MsgErrToStringTxt();
+                    return retNfseEasy.MsgErrToStringTxt();
 
                 #endregion Ocorrencias Easy
 
