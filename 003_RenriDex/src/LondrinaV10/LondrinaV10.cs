@@ -256,8 +256,7 @@ namespace RenriDex.LondrinaV10
                 Log.Debug(string.Format("Entrando no método LondrinaV10.ConverterXml2Txt(). codIbgeMunicípio:[{0}] ", codIbgeMunicipio));
                 try
                 {
-                    string strRetorno = ProtocoloLondrinaV10.GetProtocolo(xml);
-                    return strRetorno;
+                    return ProtocoloLondrinaV10.GetProtocolo(xml);
                 }
                 catch (Exception ex)
                 {

@@ -214,8 +214,7 @@ namespace RenriDex.PronimV202
 
             ProjetoBase.Log.Debug("Serializando o objeto para consulta");
             //Gera o XML de consulta que será enviado!
-            string consultarNfsRpsString = XmlUtils.Serialize(consultarNfsRps);
-            return consultarNfsRpsString;
+            return XmlUtils.Serialize(consultarNfsRps);
         }
 
         private static string GetXmlConsultarNfseRpsV100(string cnpj, string inscricaoEmissor, string numRps, string serieRps, string tipoRps)
@@ -248,8 +247,7 @@ namespace RenriDex.PronimV202
 
             ProjetoBase.Log.Debug("Serializando o objeto para consulta");
             //Gera o XML de consulta que será enviado!
-            string consultarNfsRpsString = XmlUtils.Serialize(consultarNfsRps);
-            return consultarNfsRpsString;
+            return XmlUtils.Serialize(consultarNfsRps);
         }
     }
 }

@@ -28,9 +28,7 @@ namespace RenriDex.SIAMV202
 
                 // DTDs are ignored and no resolver is set, so external entities in the answer are
                 // never fetched while parsing.
-                object obj2 = serializer.Deserialize(XmlReader.Create(text, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }));
-
-                return obj2;
+                return serializer.Deserialize(XmlReader.Create(text, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }));
             }
 
             return null;

@@ -912,8 +912,7 @@ namespace RenriDex.SalvadorBAV10
                     tInfRps.Servico.Valores.ValorCsll = decimal.Parse(rps.ValorCsll);
                     tInfRps.Servico.Valores.ValorCsllSpecified = true;
                 }
-                string sb = rps.IssRetido;
-                tInfRps.Servico.Valores.IssRetido = sbyte.Parse(sb);
+                tInfRps.Servico.Valores.IssRetido = sbyte.Parse(rps.IssRetido);
                 if (!string.IsNullOrEmpty(rps.OutrasRetencoes))
                 {
                     posicaoCodigo = "Outras Retenções";
@@ -1184,8 +1183,7 @@ namespace RenriDex.SalvadorBAV10
                     tInfRps.Servico.Valores.ValorCsll = decimal.Parse(rps.Valores.ValorCsll);
                     tInfRps.Servico.Valores.ValorCsllSpecified = true;
                 }
-                string sb = rps.IssRetido;
-                tInfRps.Servico.Valores.IssRetido = sbyte.Parse(sb);
+                tInfRps.Servico.Valores.IssRetido = sbyte.Parse(rps.IssRetido);
                 if (!string.IsNullOrEmpty(rps.Valores.OutrasRetencoes))
                 {
                     posicaoCodigo = "Outras Retenções";
