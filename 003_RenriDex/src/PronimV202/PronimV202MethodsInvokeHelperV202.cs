@@ -17,7 +17,7 @@ namespace RenriDex.PronimV202
         {
             //2.02 inicializa objeto e modifica para arquivo configurado com consultar por protocolo
             
-            var ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio
+            var consultarLoteRpsEnvio = new ConsultarLoteRpsEnvio
             {
                 //Prestador
                 Prestador = new tcIdentificacaoPrestador
@@ -35,9 +35,9 @@ namespace RenriDex.PronimV202
 
             ProjetoBase.Log.Debug("Serializando o objeto para consulta");
             // This is not signed and no namespace is removed before it is returned.
-            string consutarLoteRpsEnvio = XmlUtils.Serialize(ConsultarLoteRpsEnvio);
-            ProjetoBase.Log.Debug(string.Format("Objeto Consulta Serializado, XML:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(consutarLoteRpsEnvio)));
-            return consutarLoteRpsEnvio;
+            string consultarLoteRpsEnvioXml = XmlUtils.Serialize(consultarLoteRpsEnvio);
+            ProjetoBase.Log.Debug(string.Format("Objeto Consulta Serializado, XML:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(consultarLoteRpsEnvioXml)));
+            return consultarLoteRpsEnvioXml;
         }
 
         /// <summary>
@@ -59,9 +59,9 @@ namespace RenriDex.PronimV202
 
             ProjetoBase.Log.Debug("Serializando o objeto para consulta");
             //gera o XML de consulta que será enviado!
-            string consutarLoteRpsEnvioXml = XmlUtils.Serialize(consultarLoteRpsEnvio);
-            ProjetoBase.Log.Debug(string.Format("Objeto Consulta Serializado, XML:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(consutarLoteRpsEnvioXml)));
-            return consutarLoteRpsEnvioXml;
+            string consultarLoteRpsEnvioXml = XmlUtils.Serialize(consultarLoteRpsEnvio);
+            ProjetoBase.Log.Debug(string.Format("Objeto Consulta Serializado, XML:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(consultarLoteRpsEnvioXml)));
+            return consultarLoteRpsEnvioXml;
             
         }
 
