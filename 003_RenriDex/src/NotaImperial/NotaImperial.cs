@@ -480,13 +480,13 @@ namespace RenriDex.NotaImperial
 
                 if (!String.IsNullOrEmpty(rps.Valores.ValorCsll))
                 {
-                    var cssl = new Sdt_ProcessarpsInSDTRPSReg20ItemReg30Item
+                    var csll = new Sdt_ProcessarpsInSDTRPSReg20ItemReg30Item
                     {
                         TributoSigla = "CSLL",
                         TributoValor = rps.Valores.ValorCsll.Replace(".", ","),
                         TributoAliquota = rps.Valores.AliquotaCsll.Replace(".", ","),
                     };
-                    sdtProcessaRpsReg30Info.Add(cssl);
+                    sdtProcessaRpsReg30Info.Add(csll);
                 }
 
                 if (!String.IsNullOrEmpty(rps.Valores.ValorInss))
