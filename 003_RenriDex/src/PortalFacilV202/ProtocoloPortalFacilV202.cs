@@ -272,19 +272,19 @@ namespace RenriDex.PortalFacilV202
             else
             {
                 // Verificando se Retorno do Cancelamento é válido
-                var NfseReceber = (tcRetCancelamento)objCancelarNfseResposta.Item;
+                var retCancelamento = (tcRetCancelamento)objCancelarNfseResposta.Item;
                 // Only a confirmation carries the date and request data needed for the
                 // Cancelamento line.
-                if (NfseReceber.NfseCancelamento.Confirmacao != null)
+                if (retCancelamento.NfseCancelamento.Confirmacao != null)
                 {
                     // Fields are date and time, cancellation code, CPF/CNPJ, municipal
                     // registration, invoice number and city code.
-                    Retorno = Retorno + "Cancelamento" + CSV + SharedUtils.ConvertUtils.FormatDate(NfseReceber.NfseCancelamento.Confirmacao.DataHora) + CSV +
-                        NfseReceber.NfseCancelamento.Confirmacao.Pedido.InfPedidoCancelamento.CodigoCancelamento + CSV +
-                        NfseReceber.NfseCancelamento.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item + CSV +
-                        NfseReceber.NfseCancelamento.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + CSV +
-                        NfseReceber.NfseCancelamento.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero + CSV +
-                        NfseReceber.NfseCancelamento.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + CSV + Environment.NewLine;
+                    Retorno = Retorno + "Cancelamento" + CSV + SharedUtils.ConvertUtils.FormatDate(retCancelamento.NfseCancelamento.Confirmacao.DataHora) + CSV +
+                        retCancelamento.NfseCancelamento.Confirmacao.Pedido.InfPedidoCancelamento.CodigoCancelamento + CSV +
+                        retCancelamento.NfseCancelamento.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item + CSV +
+                        retCancelamento.NfseCancelamento.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + CSV +
+                        retCancelamento.NfseCancelamento.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero + CSV +
+                        retCancelamento.NfseCancelamento.Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + CSV + Environment.NewLine;
                 }
                 else
                 {
