@@ -42,8 +42,8 @@ namespace RenriDex.ThemaV10
                 ProjetoBase.Log.Debug($"Entrando no contrutor da classe, codIbgeMunicípio:[{codIbgeMunicipio}].");
                 // The expect100 setting is read per municipality but stored in a static field. The
                 // last constructed instance wins for every caller on every thread.
-                bool TryParse = Boolean.TryParse(SharedUtils.MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, SharedUtils.MunicipioKeyValues.expect100), out SetExpect100Continue);
-                if (!TryParse)
+                bool parsed = Boolean.TryParse(SharedUtils.MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, SharedUtils.MunicipioKeyValues.expect100), out SetExpect100Continue);
+                if (!parsed)
                 {
                     // TryParse already leaves the out value false on failure. Assigning it again
                     // keeps the fallback explicit.
