@@ -34,8 +34,8 @@ namespace RenriDex.TinusV10
                 var setExpect =
                     MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio,
                         MunicipioKeyValues.SetExpect100Continue);
-                var convert = bool.TryParse(setExpect, out SetExpect100Continue);
-                if (!convert)
+                var parsed = bool.TryParse(setExpect, out SetExpect100Continue);
+                if (!parsed)
                 {
                     SetExpect100Continue = false;
                     ProjetoBase.Log.Error(" Erro no TryParse do atributo expect100 do arquivo Municipio.config. Parâmetro [SetExpect100Continue] definido como falso");
@@ -180,10 +180,10 @@ namespace RenriDex.TinusV10
                     var loteRpsAbrasf = new LoteRpsAbrasf();
                     var loteRpsGenerico = new Lote();
                     
-                    var validarLayoutGenerico = conteudoLoteTxt.StartsWith("GN");
+                    var layoutGenerico = conteudoLoteTxt.StartsWith("GN");
                     posicionalCodigo = "Iniciando validação de dados.";
 
-                    if (validarLayoutGenerico)
+                    if (layoutGenerico)
                     {
                         if (!RenriDex.FrameWork.TabelaDados.GerarGenerico(conteudoLoteTxt, out loteRpsGenerico, out retNfseEasy)) return retNfseEasy.SerializeToXml();   //Processa arquivo TXT
                     }
@@ -192,7 +192,7 @@ namespace RenriDex.TinusV10
                         if (!RenriDex.FrameWork.TabelaDados.GerarAbrasf(conteudoLoteTxt, out loteRpsAbrasf, out retNfseEasy)) return retNfseEasy.SerializeToXml();   //Processa arquivo TXT                    
                     }
 
-                    var lote = validarLayoutGenerico ? InicializarGenerico(out posicionalCodigo, loteRpsGenerico)                             // Efetua as validações dos campos do Objeto e Popula o Objeto
+                    var lote = layoutGenerico ? InicializarGenerico(out posicionalCodigo, loteRpsGenerico)                             // Efetua as validações dos campos do Objeto e Popula o Objeto
                         : InicializarAbrasf(out posicionalCodigo, loteRpsAbrasf);                  
 
                     ProjetoBase.Log.Debug("Executando chamada do método para envio do lote.");
@@ -425,10 +425,10 @@ namespace RenriDex.TinusV10
                     ws.ClientCertificates.Add(certificado);
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (TinusV10) ws.ConsultarLoteRps().");
 
-                    var qualquerUrl = ws.Url.Contains("http://www2") ? "http://www2.tinus.com.br" : "http://www.tinus.com.br";
+                    var namespaceTinus = ws.Url.Contains("http://www2") ? "http://www2.tinus.com.br" : "http://www.tinus.com.br";
                     var soapResult = HelperWs.CallWebService(ws.Url, "http://www.tinus.com.br/WSNFSE.ConsultarLoteRps.ConsultarLoteRps"
                         , _soapHeader,
-                        string.Format("<ConsultarLoteRps xmlns=\"{3}\"><Arg><Prestador><Cnpj>{0}</Cnpj><InscricaoMunicipal>{1}</InscricaoMunicipal></Prestador><Protocolo>{2}</Protocolo></Arg></ConsultarLoteRps>", cnpj, inscricaoEmissor, protocolo, qualquerUrl)
+                        string.Format("<ConsultarLoteRps xmlns=\"{3}\"><Arg><Prestador><Cnpj>{0}</Cnpj><InscricaoMunicipal>{1}</InscricaoMunicipal></Prestador><Protocolo>{2}</Protocolo></Arg></ConsultarLoteRps>", cnpj, inscricaoEmissor, protocolo, namespaceTinus)
                         , _soapHeaderTail);
 
                     var xmlRetorno = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" + GetXmlRetornoSoapConsultarLoteRps(soapResult) + "</ConsultarLoteRpsResposta>";
@@ -663,12 +663,12 @@ namespace RenriDex.TinusV10
                     const string signatureFinder = "<Signature";
                     var xmlAssinaturaCancelamento = cancXmlAssinado.Substring(cancXmlAssinado.IndexOf(signatureFinder, StringComparison.Ordinal));
                     xmlAssinaturaCancelamento = xmlAssinaturaCancelamento.Substring(0, xmlAssinaturaCancelamento.IndexOf("</Signature>", StringComparison.Ordinal) + 12);
-                    var qualquerUrl = ws.Url.Contains("http://www2") ? "http://www2.tinus.com.br" : "http://www.tinus.com.br";
+                    var namespaceTinus = ws.Url.Contains("http://www2") ? "http://www2.tinus.com.br" : "http://www.tinus.com.br";
                     var soapResult = HelperWs.CallWebService(
                        ws.Url,
                        "http://www.tinus.com.br/WSNFSE.CancelarNfse.CancelarNfse",
                        _soapHeader,
-                       string.Format("<CancelarNfse xmlns=\"{6}\"><Arg><Pedido><InfPedidoCancelamento id=\"{0}\"><IdentificacaoNfse><Numero>{1}</Numero><Cnpj>{2}</Cnpj><InscricaoMunicipal>{3}</InscricaoMunicipal><CodigoMunicipio>{7}</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>{4}</CodigoCancelamento></InfPedidoCancelamento>{5}</Pedido></Arg></CancelarNfse>", id, numNFSe, cnpj, inscricaoEmissor, codCancelamento, xmlAssinaturaCancelamento, qualquerUrl, codIbgeMunicipio),
+                       string.Format("<CancelarNfse xmlns=\"{6}\"><Arg><Pedido><InfPedidoCancelamento id=\"{0}\"><IdentificacaoNfse><Numero>{1}</Numero><Cnpj>{2}</Cnpj><InscricaoMunicipal>{3}</InscricaoMunicipal><CodigoMunicipio>{7}</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>{4}</CodigoCancelamento></InfPedidoCancelamento>{5}</Pedido></Arg></CancelarNfse>", id, numNFSe, cnpj, inscricaoEmissor, codCancelamento, xmlAssinaturaCancelamento, namespaceTinus, codIbgeMunicipio),
                        _soapHeaderTail);
                     
                     var xmlRetorno = "<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" + GetXmlRetornoSoapCancelarNfse(soapResult) + "</CancelarNfseResposta>";
@@ -740,12 +740,12 @@ namespace RenriDex.TinusV10
                     var ws = WsHelper.GetWebService<RecepcionarLoteRps>(codIbgeMunicipio, tipoRecursoWs);
                     
                     var xmlLote = XmlUtils.Serialize(lote);
-                    var canalComHttps = ws != null && ws.Url.Contains("http://www2") ? "http://www2.tinus.com.br" : "http://www.tinus.com.br";
-                    xmlLote = xmlLote.Replace("http://www.tinus.com.br", canalComHttps);
+                    var namespaceTinus = ws != null && ws.Url.Contains("http://www2") ? "http://www2.tinus.com.br" : "http://www.tinus.com.br";
+                    xmlLote = xmlLote.Replace("http://www.tinus.com.br", namespaceTinus);
                     var mem = new System.IO.MemoryStream(ConvertUtils.StringToUTF8ByteArray(xmlLote));
-                    const string tag1 = "ListaRps";
-                    const string tag2 = "Rps";
-                    mem = AssinaDocs.AssinaListaRps(mem, tag1, tag2, certificado);
+                    const string tagListaRps = "ListaRps";
+                    const string tagRps = "Rps";
+                    mem = AssinaDocs.AssinaListaRps(mem, tagListaRps, tagRps, certificado);
                     ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
                     mem = AssinaDocs.AssinaLote(mem, tipoElemento, certificado);
                     ProjetoBase.Log.Debug("Assinatura do lote terminada.");
@@ -769,14 +769,14 @@ namespace RenriDex.TinusV10
                         .Replace("</EnviarLoteRpsEnvio>", string.Empty);
 
                     ProjetoBase.Log.Debug(string.Format("Pamratros chamada WS município:\r\n - WS: {0}\r\n - SOAP Envio: {1}", ws.Url, _soapHeader +
-                        string.Format("<RecepcionarLoteRps xmlns=\"{1}\"><Arg>{0}</Arg></RecepcionarLoteRps>", xmlLoteAssinado, canalComHttps)
+                        string.Format("<RecepcionarLoteRps xmlns=\"{1}\"><Arg>{0}</Arg></RecepcionarLoteRps>", xmlLoteAssinado, namespaceTinus)
                         + _soapHeaderTail));
 
                     var soapResult = HelperWs.CallWebService(
                         ws.Url,
                         "http://www.tinus.com.br/WSNFSE.RecepcionarLoteRps.RecepcionarLoteRps",
                         _soapHeader,
-                        string.Format("<RecepcionarLoteRps xmlns=\"{1}\"><Arg>{0}</Arg></RecepcionarLoteRps>", xmlLoteAssinado, canalComHttps),
+                        string.Format("<RecepcionarLoteRps xmlns=\"{1}\"><Arg>{0}</Arg></RecepcionarLoteRps>", xmlLoteAssinado, namespaceTinus),
                         _soapHeaderTail);
 
                     ProjetoBase.Log.Debug(string.Format("SOAP Retorno: {0}", soapResult));
@@ -848,8 +848,8 @@ namespace RenriDex.TinusV10
                 //NOTA: 1 = Sim ou 2 = Não //INCLUIDO CONVERSÃO DO VALOR S = SIM que no GRUPO não há tal opção.
                 var optanteSn = r.OptanteSimplesNacional;
                 infRps.OptanteSimplesNacional = (sbyte)(optanteSn is "S" or "1" ? 1 : 2);
-                var incentivadorCulutral = r.IncentivadorCultural;
-                infRps.IncentivadorCultural = (sbyte)(incentivadorCulutral is "S" or "1" ? 1 : 2);
+                var incentivadorCultural = r.IncentivadorCultural;
+                infRps.IncentivadorCultural = (sbyte)(incentivadorCultural is "S" or "1" ? 1 : 2);
                 infRps.Status = ConvertUtils.GetSbyte(r.Status);
                 posicaoCodigo = "RpsSubstituida";
                 if (!string.IsNullOrEmpty(r.NumSubst))
@@ -1108,8 +1108,8 @@ namespace RenriDex.TinusV10
                 //NOTA: 1 = Sim ou 2 = Não //INCLUIDO CONVERSÃO DO VALOR S = SIM que no GRUPO não há tal opção.
                 var optanteSn = r.OptanteSimplesNacional;
                 infRps.OptanteSimplesNacional = (sbyte)(optanteSn is "S" or "1" ? 1 : 2);
-                var incentivadorCulutral = r.IncentivadorCulturalFiscal;
-                infRps.IncentivadorCultural = (sbyte)(incentivadorCulutral is "S" or "1" ? 1 : 2);
+                var incentivadorCultural = r.IncentivadorCulturalFiscal;
+                infRps.IncentivadorCultural = (sbyte)(incentivadorCultural is "S" or "1" ? 1 : 2);
                 infRps.Status = ConvertUtils.GetSbyte(r.Status);
                 posicaoCodigo = "RpsSubstituida";
                 if (!string.IsNullOrEmpty(r.NumSubstituido))
