@@ -405,9 +405,9 @@ namespace RenriDex.TiplanAbrasfV10
                 // method.
                 case "RetNfseEasy":
 
-                    RetNfseEasy retFoto = (RetNfseEasy)LoadObject(xmlRetorno, typeof(RetNfseEasy));
+                    RetNfseEasy retNfseEasy = (RetNfseEasy)LoadObject(xmlRetorno, typeof(RetNfseEasy));
 
-                    return retFoto.MsgErrToStringTxt();
+                    return retNfseEasy.MsgErrToStringTxt();
 
                 #endregion Ocorrencias Easy
 

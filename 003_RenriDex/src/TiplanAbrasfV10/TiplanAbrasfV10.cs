@@ -80,12 +80,12 @@ namespace RenriDex.TiplanAbrasfV10
                 var consultaSituacao = ConsultarSituacaoLoteRps(codIbgeMunicipio, cnpj, inscricaoEmissor, protocolo,
                     certFileNameOrThumbPrint, senha);
 
-                var percentualProcessamento = ProcessarConsultaSituacao(consultaSituacao);
+                var situacao = ProcessarConsultaSituacao(consultaSituacao);
 
                 // Status 1 or 2 (not received, not processed) returns the status reply itself.
                 // Status 3 or 4 means processing finished, so the batch itself is queried. A -1
                 // (no status line, or an error text) also returns the status reply unchanged.
-                return percentualProcessamento <= 2 ? consultaSituacao :
+                return situacao <= 2 ? consultaSituacao :
                     //Consulta Lote
                     ConsultarLoteRps(codIbgeMunicipio, cnpj, inscricaoEmissor, protocolo, certFileNameOrThumbPrint, senha);
             }
@@ -214,11 +214,11 @@ namespace RenriDex.TiplanAbrasfV10
                     var generico = new Lote();
                     // A text starting with "GN" is read as the generic layout. Any other text is
                     // read as the ABRASF layout.
-                    var generico2 = conteudoLoteTxt.StartsWith("GN"); // identifica layout Generico
+                    var envioGenerico = conteudoLoteTxt.StartsWith("GN"); // identifica layout Generico
                     posicaoCodigo = "Iniciando validação de dados.";
 
                     //Carrega TXT na Classe Base
-                    if (generico2)
+                    if (envioGenerico)
                     {
                         // On a parse failure the parser supplies retNfseEasy, and that message is
                         // returned as XML without contacting the service.
@@ -233,7 +233,7 @@ namespace RenriDex.TiplanAbrasfV10
                     }
 
                     //Cria Lote de Rps para envio
-                    var lote = generico2 ? InicializarGenerico(out posicaoCodigo, generico) : InicializarAbrasf(out posicaoCodigo, abrasf);
+                    var lote = envioGenerico ? InicializarGenerico(out posicaoCodigo, generico) : InicializarAbrasf(out posicaoCodigo, abrasf);
 
                     ProjetoBase.Log.Debug("Inicia serialização do lote.");
                     //Objeto Lote convertido para XML
@@ -684,8 +684,8 @@ namespace RenriDex.TiplanAbrasfV10
                     // The Id is "Canc" followed by the CNPJ and the invoice number. For example,
                     // CNPJ "123" and number "45" give "Canc12345". The signature step can
                     // reference the signed element by this Id.
-                    string idPedidoDeCancelamneto = string.Format("Canc{0}{1}", cnpj, numNFSe);
-                    cancelamentoNotaEnvio.Pedido.InfPedidoCancelamento.Id = idPedidoDeCancelamneto;
+                    string idPedidoDeCancelamento = string.Format("Canc{0}{1}", cnpj, numNFSe);
+                    cancelamentoNotaEnvio.Pedido.InfPedidoCancelamento.Id = idPedidoDeCancelamento;
 
 
                     ProjetoBase.Log.Debug("Serializando o objeto para consulta");
