@@ -287,7 +287,7 @@ namespace RenriDex.TiplanRecifeV11
                 try
                 {
                     var lote = new LoteRpsAbrasf();
-                    var loteAbrasf = new Entidades.Generico.Lote();
+                    var loteGenerico = new Entidades.Generico.Lote();
 
                     // A leading "GN" selects the generic TXT layout. Any other content is treated
                     // as the ABRASF layout. The check is case-sensitive.
@@ -299,7 +299,7 @@ namespace RenriDex.TiplanRecifeV11
                     {
                         // When generation fails, GerarGenerico fills retNfseEasy with the
                         // validation errors. That object is what gets returned.
-                        if (!TabelaDados.GerarGenerico(conteudoLoteTxt, out loteAbrasf, out retNfseEasy))
+                        if (!TabelaDados.GerarGenerico(conteudoLoteTxt, out loteGenerico, out retNfseEasy))
                         {
                             return retNfseEasy.SerializeToXml();
                         }
@@ -315,7 +315,7 @@ namespace RenriDex.TiplanRecifeV11
                     // The chosen initializer keeps posicaoCodigo updated per field. If it throws,
                     // the catch message names the last field reached.
                     var loteRps = (isGenerico)
-                                              ? InicializarGenerico(out posicaoCodigo, loteAbrasf)
+                                              ? InicializarGenerico(out posicaoCodigo, loteGenerico)
                                               : InicializarAbrasf(out posicaoCodigo, lote);
 
                     ProjetoBase.Log.Debug("Inicia serialização do lote.");
@@ -996,18 +996,18 @@ namespace RenriDex.TiplanRecifeV11
                             ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
 
                             // Signs the EnviarLoteRpsEnvio root as the last step. Nothing may
-                            // alter tx2 before it is sent.
+                            // alter xmlLoteAssinado before it is sent.
                             msXml = AssinaDocs.AssinaLote(msXml, tagAssinatura, certificado);
 
-                            var tx2 = XmlUtils.MsToString(msXml);
+                            var xmlLoteAssinado = XmlUtils.MsToString(msXml);
 
-                            ProjetoBase.Log.Debug(string.Format("Assinatura do lote terminada. NFS-e assinada:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(tx2)));
+                            ProjetoBase.Log.Debug(string.Format("Assinatura do lote terminada. NFS-e assinada:{0}{1}", Environment.NewLine, FormatarUtils.GetFormatXml(xmlLoteAssinado)));
 
                             var wsproxy = WsHelper.GetWebService<RenriDex.wsTiplanRecifeV11.Nfse_v01>(codIbgeMunicipio);
                             wsproxy.ClientCertificates.Add(certificado);
 
                             ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (TiplanRecifeV11) ws.RecepcionarLoteRps().");
-                            var retorno = wsproxy.RecepcionarLoteRps(tx2);
+                            var retorno = wsproxy.RecepcionarLoteRps(xmlLoteAssinado);
                             ProjetoBase.Log.Debug(string.Format("Retorno do ws.RecepcionarLoteRps(): {0}{1}", Environment.NewLine, retorno));
 
                             return retorno;
