@@ -78,17 +78,17 @@ namespace RenriDex.TiplanSPV22
             XPathExpression expr = nav.Compile(path);
             expr.SetContext(nsmgr);
 
-            XPathNodeIterator oi = nav.Select(expr);
+            XPathNodeIterator iterador = nav.Select(expr);
 
-            if (oi == null)
+            if (iterador == null)
             {
                 throw new ArgumentException("Erro no formato do protocolo!. Não encontrou a Tag <" + path + "> do resultado da resposta da PM SP. Registrando o ERRO no LOG da aplicação e encerrando o Processamento.");
             }
 
             // Select never returns null, so the null check above never fires. When nothing
             // matches, MoveNext returns false and Current throws instead.
-            oi.MoveNext();
-            rValue = oi.Current.OuterXml;
+            iterador.MoveNext();
+            rValue = iterador.Current.OuterXml;
 
             return rValue;
         }

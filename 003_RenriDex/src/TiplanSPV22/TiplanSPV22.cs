@@ -419,32 +419,32 @@ namespace RenriDex.TiplanSPV22
                         Versao = VersaoSchema
                     };
 
-                    var pedConsulta = new nsTiplanSPV22.PedidoCancelamentoNFe
+                    var pedCancelamento = new nsTiplanSPV22.PedidoCancelamentoNFe
                     {
                         Cabecalho = pedCabec,
                         Detalhe = new nsTiplanSPV22.PedidoCancelamentoNFeDetalhe[1]
                     };
 
-                    pedConsulta.Detalhe[0] = new nsTiplanSPV22.PedidoCancelamentoNFeDetalhe();
-                    pedConsulta.Detalhe[0].ChaveNFe = new nsTiplanSPV22.tpChaveNFe();
-                    pedConsulta.Detalhe[0].ChaveNFe.InscricaoPrestador = Convert.ToInt64(inscricaoEmissor);
-                    pedConsulta.Detalhe[0].ChaveNFe.NumeroNFe = Convert.ToInt64(numNFSe);
+                    pedCancelamento.Detalhe[0] = new nsTiplanSPV22.PedidoCancelamentoNFeDetalhe();
+                    pedCancelamento.Detalhe[0].ChaveNFe = new nsTiplanSPV22.tpChaveNFe();
+                    pedCancelamento.Detalhe[0].ChaveNFe.InscricaoPrestador = Convert.ToInt64(inscricaoEmissor);
+                    pedCancelamento.Detalhe[0].ChaveNFe.NumeroNFe = Convert.ToInt64(numNFSe);
 
                     ProjetoBase.Log.Debug("Assinando documento XML.");
                     // The per-invoice cancellation signature is built from the registration and
                     // invoice number strings as received. It is computed before serialisation so
                     // that it lands inside the signed XML.
-                    pedConsulta.Detalhe[0].AssinaturaCancelamento = SharedUtils.AssinaDocs.AssinaCancelamentoSmfSP(inscricaoEmissor, numNFSe, cert);
+                    pedCancelamento.Detalhe[0].AssinaturaCancelamento = SharedUtils.AssinaDocs.AssinaCancelamentoSmfSP(inscricaoEmissor, numNFSe, cert);
 
                     ProjetoBase.Log.Debug("Serializando o objeto para Cancelamento");
-                    var xmlStream = XmlUtils.SerializeToXmlStream(pedConsulta);
+                    var xmlStream = XmlUtils.SerializeToXmlStream(pedCancelamento);
                     xmlStream.Position = 0;
                     xmlStream.Flush();
 
                     ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
-                    var pedEnvioLoteStr = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, cMETHOD, cert));
+                    var pedCancelamentoStr = XmlUtils.MsToString(AssinaDocs.AssinaLote(xmlStream, cMETHOD, cert));
 
-                    ProjetoBase.Log.Debug($"Documento XML de pedido de Cancelamento Assinado:{Environment.NewLine}{SharedUtils.FormatarUtils.GetFormatXml(pedEnvioLoteStr)}");
+                    ProjetoBase.Log.Debug($"Documento XML de pedido de Cancelamento Assinado:{Environment.NewLine}{SharedUtils.FormatarUtils.GetFormatXml(pedCancelamentoStr)}");
 
                     xmlStream.Close();
 
@@ -459,7 +459,7 @@ namespace RenriDex.TiplanSPV22
                     if (Main.Ambiente.ToUpper().StartsWith("P"))
                     {
                         ProjetoBase.Log.Debug("Entrando em PRODUCAO e chamando ws.EnvioLoteRPS()");
-                        val = ws.CancelamentoNFe(VersaoSchema, pedEnvioLoteStr);
+                        val = ws.CancelamentoNFe(VersaoSchema, pedCancelamentoStr);
                         ProjetoBase.Log.Debug($"Resposta do WS EnvioLoteRPS:{Environment.NewLine}{val}");
                     }
                     else
@@ -839,7 +839,7 @@ namespace RenriDex.TiplanSPV22
         {
             posicaoCodigo = string.Empty;
             retornoNfseEasy = string.Empty;
-            var arqtxt = new PedidoEnvioLoteRPS();
+            var pedidoEnvioLoteRps = new PedidoEnvioLoteRPS();
             var cabec = new PedidoEnvioLoteRPSCabecalho();
             var rps = new ArrayList();
 
@@ -1158,12 +1158,12 @@ namespace RenriDex.TiplanSPV22
                 }
             }
 
-            arqtxt.Cabecalho = cabec;
+            pedidoEnvioLoteRps.Cabecalho = cabec;
             // The ArrayList is converted to the typed array the serialiser needs. An empty list
             // gives an empty RPS array.
-            arqtxt.RPS = (nsTiplanSPV22.tpRPS[]) rps.ToArray(typeof(nsTiplanSPV22.tpRPS));
+            pedidoEnvioLoteRps.RPS = (nsTiplanSPV22.tpRPS[]) rps.ToArray(typeof(nsTiplanSPV22.tpRPS));
 
-            return arqtxt;
+            return pedidoEnvioLoteRps;
         }
 
         #endregion
@@ -1178,7 +1178,7 @@ namespace RenriDex.TiplanSPV22
         {
             posicaoCodigo = string.Empty;
             retornoNfseEasy = string.Empty;
-            var arqtxt = new PedidoEnvioLoteRPS();
+            var pedidoEnvioLoteRps = new PedidoEnvioLoteRPS();
             var cabec = new PedidoEnvioLoteRPSCabecalho();
             var rps = new ArrayList();
             // The start date begins at MaxValue and the end date at MinValue, so the first RPS
@@ -1477,10 +1477,10 @@ namespace RenriDex.TiplanSPV22
             // The generic path uses VersaoSchema, while the ABRASF path writes the literal 1.
             cabec.Versao = VersaoSchema;
 
-            arqtxt.Cabecalho = cabec;
-            arqtxt.RPS = (nsTiplanSPV22.tpRPS[])rps.ToArray(typeof(nsTiplanSPV22.tpRPS));
+            pedidoEnvioLoteRps.Cabecalho = cabec;
+            pedidoEnvioLoteRps.RPS = (nsTiplanSPV22.tpRPS[])rps.ToArray(typeof(nsTiplanSPV22.tpRPS));
 
-            return arqtxt;
+            return pedidoEnvioLoteRps;
         }
 
         #endregion
