@@ -74,12 +74,12 @@ namespace RenriDex.ValterelV10
                         TabelaDados.GerarValterel(conteudoLoteTxt, out htRps);
                     }
                     
-                    var xml = new XmlGen
+                    var xmlGen = new XmlGen
                     {
                         HtRps = gn ? null : htRps,
                         Lote = gn ? lote : null
                     };
-                    var nfd = xml.GetTbNfd();
+                    var nfd = xmlGen.GetTbNfd();
                     ProjetoBase.Log.Debug(string.Format("XML Recepcionar: [{0}]", nfd));                    
                     return InternalRecepcionarNfse(codIbgeMunicipio, nfd, certFileNameOrThumbPrint, senhaCert, usuario, senha);
                 }
@@ -119,8 +119,8 @@ namespace RenriDex.ValterelV10
                 {
                     ProjetoBase.Log.Debug(string.Format("Entrando no método ValterelV10.ConsultarNfseValterel(). codIbgeMunicípio:[{0}] ", codIbgeMunicipio));
 
-                    var xml = new XmlGen();
-                    var consulta = xml.GetNfdRecibo(recibo);
+                    var xmlGen = new XmlGen();
+                    var consulta = xmlGen.GetNfdRecibo(recibo);
                     ProjetoBase.Log.Debug(string.Format("XML Consulta: [{0}]", consulta));                    
 
 
@@ -161,8 +161,8 @@ namespace RenriDex.ValterelV10
                 {
                     ProjetoBase.Log.Debug(string.Format("Entrando no método ValterelV10.CancelarNfseValterel(). codIbgeMunicípio:[{0}] ", codIbgeMunicipio));
 
-                    var xml = new XmlGen();
-                    var consulta = xml.GetNfdCanc(inscricaoEmissor, long.Parse(numNFSe), motCancelamento);
+                    var xmlGen = new XmlGen();
+                    var consulta = xmlGen.GetNfdCanc(inscricaoEmissor, long.Parse(numNFSe), motCancelamento);
                     ProjetoBase.Log.Debug(string.Format("XML Consulta: [{0}]", consulta));
 
                     //loading certificado

@@ -54,11 +54,11 @@ namespace RenriDex.ValterelV10
             ms.Position = 0;
             // The stream is read before Close, because closing the writer also closes the
             // underlying MemoryStream.
-            string zx = XmlUtils.MsToString(ms);
+            string xml = XmlUtils.MsToString(ms);
             xw.Close();
 
             // retorna
-            return zx;
+            return xml;
         }
 
         public string GetNfdRecibo(string recibo)
@@ -79,11 +79,11 @@ namespace RenriDex.ValterelV10
             xw.WriteEndDocument();
             xw.Flush();
             ms.Position = 0;
-            string zx = XmlUtils.MsToString(ms);
+            string xml = XmlUtils.MsToString(ms);
             xw.Close();
 
             // retorna
-            return zx;
+            return xml;
         }
 
 		private string GerarHashTable()
@@ -171,11 +171,11 @@ namespace RenriDex.ValterelV10
             xw.WriteEndDocument();
             xw.Flush();
             ms.Position = 0;
-            var zx = XmlUtils.MsToString(ms);
+            var xml = XmlUtils.MsToString(ms);
             xw.Close();
 
             // retorna
-            return zx;
+            return xml;
 		}
 
         private string GerarGenerico()
@@ -260,10 +260,10 @@ namespace RenriDex.ValterelV10
             xw.WriteEndDocument();
             xw.Flush();
             ms.Position = 0;
-            var zx = XmlUtils.MsToString(ms);
+            var xml = XmlUtils.MsToString(ms);
             xw.Close();
 
-            return zx;
+            return xml;
 	    }
 	}
 }
