@@ -406,8 +406,8 @@ namespace RenriDex.VitoriaESV201
                 default:
                     // An unknown root gets a fixed error line with code -1046. The received XML is
                     // appended inside a CDATA block so the caller still sees the raw answer.
-                    RetNfseEasy msgRetSonothing = new RetNfseEasy("MensagemNfseEasy|-1046|Conversão de XML para TXT não implementado para esta chamada. Caso necessite, acione a Mivilia. |", " Retornando Xml recebido do municipio <![CDATA[" + xmlRetorno + "]]>");
-                    return msgRetSonothing.MsgErrToStringTxt();
+                    RetNfseEasy naoImplementado = new RetNfseEasy("MensagemNfseEasy|-1046|Conversão de XML para TXT não implementado para esta chamada. Caso necessite, acione a Mivilia. |", " Retornando Xml recebido do municipio <![CDATA[" + xmlRetorno + "]]>");
+                    return naoImplementado.MsgErrToStringTxt();
             }
         }
 

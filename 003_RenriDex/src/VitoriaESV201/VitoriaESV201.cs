@@ -31,11 +31,11 @@ namespace RenriDex.VitoriaESV201
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
                 ProjetoBase.Log.Debug($"Entrando no contrutor da classe, codIbgeMunicípio:[{codIbgeMunicipio}].");
 
-                var temp = bool.TryParse(
+                var parsed = bool.TryParse(
                     SharedUtils
                     .MunicipioSettings
                     .GetAtributoXmConfig(codIbgeMunicipio, MunicipioKeyValues.SetExpect100Continue), out SetExpect100Continue);
-                if (!temp)
+                if (!parsed)
                 {
                     SetExpect100Continue = false;
                     ProjetoBase.Log.Error(" Erro no TryParse do atributo expect100 do arquivo Municipio.config. " +
@@ -591,15 +591,15 @@ namespace RenriDex.VitoriaESV201
                     ProjetoBase.Log.Debug("Certificado carregado.");
 
                     var ms = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
-                    var signedTag = "ListaRps";
-                    var signatureParentTag = "Rps";
-                    ms = AssinaDocs.AssinaListaRps(ms, signedTag, signatureParentTag, cert);  //##WS
+                    var tagListaRps = "ListaRps";
+                    var tagRps = "Rps";
+                    ms = AssinaDocs.AssinaListaRps(ms, tagListaRps, tagRps, cert);  //##WS
 
                     ProjetoBase.Log.Debug("Assinatura dos Rps's terminados.");
 
                     var tagAssinatura = "EnviarLoteRpsSincronoEnvio";                 //##WS
-                    var strXml = AssinaDocs.AssinaLote(ms, tagAssinatura, cert);      //##WS
-                    var xmlAssinado = strXml.MsToString();
+                    var msAssinado = AssinaDocs.AssinaLote(ms, tagAssinatura, cert);      //##WS
+                    var xmlAssinado = msAssinado.MsToString();
 
                     ProjetoBase.Log.Debug($"Assinatura do lote terminada. NFS-e assinada:{Environment.NewLine}" +
                                           $"{xmlAssinado.GetFormatXml()}");
