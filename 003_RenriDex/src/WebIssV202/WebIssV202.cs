@@ -130,9 +130,9 @@ namespace RenriDex.WebIssV202
                     LoteRpsAbrasf loteRpsAbrasf = new LoteRpsAbrasf();
                     Lote loteRps = new Lote();
 
-                    bool isLoteAbrangente = conteudoLoteTxt.StartsWith("GN");
+                    bool isGenerico = conteudoLoteTxt.StartsWith("GN");
                     posicao = "Iniciando validação de dados.";
-                    if (isLoteAbrangente)
+                    if (isGenerico)
                     {
                         if (!TabelaDados.GerarGenerico(conteudoLoteTxt, out loteRps, out retNfseEasy))
                             return retNfseEasy.SerializeToXml();
@@ -144,7 +144,7 @@ namespace RenriDex.WebIssV202
                     }
 
                     // Inicializa o objeto lote com os dados de entrada
-                    EnviarLoteRpsSincronoEnvio loteCompleto = isLoteAbrangente ? InicializarGenerico(out posicao, loteRps) : InicializarAbrasf(out posicao, loteRpsAbrasf); 
+                    EnviarLoteRpsSincronoEnvio loteCompleto = isGenerico ? InicializarGenerico(out posicao, loteRps) : InicializarAbrasf(out posicao, loteRpsAbrasf); 
 
                     // Serializa o objeto e obtém a string do Lote
                     ProjetoBase.Log.Debug($"Inicia serialização do lote."); 
@@ -197,9 +197,9 @@ namespace RenriDex.WebIssV202
                     LoteRpsAbrasf loteRpsAbrasf = new LoteRpsAbrasf();
                     Lote loteRps = new Lote();
 
-                    bool isLoteAbrangente = conteudoRpsTxt.StartsWith("GN");
+                    bool isGenerico = conteudoRpsTxt.StartsWith("GN");
                     posicao = "Iniciando validação de dados.";
-                    if (isLoteAbrangente)
+                    if (isGenerico)
                     {
                         if (!TabelaDados.GerarGenerico(conteudoRpsTxt, out loteRps, out retNfseEasy))
                             return retNfseEasy.SerializeToXml();
@@ -211,7 +211,7 @@ namespace RenriDex.WebIssV202
                     }
 
                     // Inicializa o objeto lote com os dados de entrada
-                    EnviarLoteRpsSincronoEnvio loteCompleto = isLoteAbrangente ? InicializarGenerico(out posicao, loteRps) : InicializarAbrasf(out posicao, loteRpsAbrasf); 
+                    EnviarLoteRpsSincronoEnvio loteCompleto = isGenerico ? InicializarGenerico(out posicao, loteRps) : InicializarAbrasf(out posicao, loteRpsAbrasf); 
 
                     // Criando novo objeto visto que GerarNfseV2 trata string contendo um Rps e não mais um lote
                     GerarNfseEnvio gerarNfseEnvio = new GerarNfseEnvio()
@@ -456,8 +456,8 @@ namespace RenriDex.WebIssV202
                     objetoCancelamento.Pedido.InfPedidoCancelamento.Id = id;
 
                     ProjetoBase.Log.Debug($"Serializando o objeto para consulta");
-                    string xmlAssinado = XmlUtils.Serialize(objetoCancelamento);
-                    xmlAssinado = XmlUtils.RemoverNamespaceW3C(xmlAssinado, "CancelarNfseEnvio");
+                    string xmlCancelamento = XmlUtils.Serialize(objetoCancelamento);
+                    xmlCancelamento = XmlUtils.RemoverNamespaceW3C(xmlCancelamento, "CancelarNfseEnvio");
 
                     // Obtem o certificado
                     X509Certificate2 x509Certificate2 = null;
@@ -476,7 +476,7 @@ namespace RenriDex.WebIssV202
                                 .SerializeToXml();
                     }
 
-                    MemoryStream mStreamObjCancelamento = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(xmlAssinado));
+                    MemoryStream mStreamObjCancelamento = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(xmlCancelamento));
                     ProjetoBase.Log.Debug($"Assinando cancelamento de NFSe");
                     mStreamObjCancelamento = AssinaDocs.AssinaLote(mStreamObjCancelamento, "CancelarNfseEnvio/Pedido", x509Certificate2);
 
