@@ -188,7 +188,7 @@ namespace RenriDex.WebissV10
             string str = string.Empty;
             string str2 = string.Empty;
             EnviarLoteRpsResposta loadObject = (EnviarLoteRpsResposta) LoadObject(xml, typeof(EnviarLoteRpsResposta));
-            string data = string.Empty;
+            string protocolo = string.Empty;
             string sDhRecbto = string.Empty;
             string lote = string.Empty;
             for (int i = 0; i < loadObject.Items.Length; i++)
@@ -198,7 +198,7 @@ namespace RenriDex.WebissV10
                 switch (loadObject.ItemsElementName[i])
                 {
                     case ItemsChoiceLoteRpsResposta.Protocolo:
-                        data = (string) loadObject.Items[i];
+                        protocolo = (string) loadObject.Items[i];
                         break;
 
                     case ItemsChoiceLoteRpsResposta.DataRecebimento:
@@ -222,9 +222,9 @@ namespace RenriDex.WebissV10
             // The Protocolo line is written only when at least one of number, date or protocol
             // came back. Fields are in the order lote, date, protocol, which is not the order they
             // are read.
-            if ((data + sDhRecbto + lote).Length > 0)
+            if ((protocolo + sDhRecbto + lote).Length > 0)
             {
-                str = str + "Protocolo|" + lote + csv + sDhRecbto + csv + data + csv + Environment.NewLine;
+                str = str + "Protocolo|" + lote + csv + sDhRecbto + csv + protocolo + csv + Environment.NewLine;
             }
             // The Protocolo line always comes before any messages, whatever order the Items arrive
             // in.
@@ -323,8 +323,8 @@ namespace RenriDex.WebissV10
                 // CDATA so it reaches the caller unchanged.
                 default:
                 {
-                    RetNfseEasy easy1 = new RetNfseEasy("MensagemNfseEasy|-1046|Conversão de XML para TXT não implementado para esta chamada. Caso necessite, acione a Mivilia. |", " Retornando Xml recebido do municipio <![CDATA[" + xmlRetorno + "]]>");
-                    return easy1.MsgErrToStringTxt();
+                    RetNfseEasy naoImplementado = new RetNfseEasy("MensagemNfseEasy|-1046|Conversão de XML para TXT não implementado para esta chamada. Caso necessite, acione a Mivilia. |", " Retornando Xml recebido do municipio <![CDATA[" + xmlRetorno + "]]>");
+                    return naoImplementado.MsgErrToStringTxt();
                 }
             }
         }

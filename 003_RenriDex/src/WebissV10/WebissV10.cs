@@ -213,9 +213,9 @@ namespace RenriDex.WebissV10
                     // conteudoLoteTxt must not be null, because StartsWith runs before the try can
                     // turn a failure into a coded message. A null would throw
                     // NullReferenceException, which this catch would turn into -1020.
-                    bool transparencia = conteudoLoteTxt.StartsWith("GN");
+                    bool envioGenerico = conteudoLoteTxt.StartsWith("GN");
                     posicaoCodigo = "Iniciando validação de dados.";
-                    if (transparencia)
+                    if (envioGenerico)
                     {
                         // The parser reports failure through its out parameter, which writes
                         // straight into the static retNfseEasy that is serialized on the next
@@ -237,7 +237,7 @@ namespace RenriDex.WebissV10
 
                     // Both builders set posicaoCodigo as they go, so an exception thrown inside
                     // them is reported with the field that was being converted.
-                    EnviarLoteRpsEnvio enviarLoteRpsEnvio = transparencia ?
+                    EnviarLoteRpsEnvio enviarLoteRpsEnvio = envioGenerico ?
                         InicializarGenerico(out posicaoCodigo, loteRps) :
                         InicializarAbrasf(out posicaoCodigo, loteRpsAbrasf);
 
