@@ -123,8 +123,7 @@ namespace RenriDex.TinusV10
                 ProjetoBase.Log.Debug(string.Format("Entrando no método TinusV10.ConverterXml2Txt(). codIbgeMunicípio:[{0}] ", codIbgeMunicipio));
                 try
                 {
-                    var result = ProtocoloTinusV10.GetProtocolo(xml);
-                    return result;
+                    return ProtocoloTinusV10.GetProtocolo(xml);
                 }
                 catch (Exception ex)
                 {

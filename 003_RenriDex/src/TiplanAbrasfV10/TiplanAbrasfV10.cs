@@ -778,8 +778,7 @@ namespace RenriDex.TiplanAbrasfV10
                     conteudoLoteXml = XmlUtils.RemoverNamespaceW3C(conteudoLoteXml, "EnviarLoteRpsEnvio");
 
                     //Atualizar o XML
-                    byte[] conteudoXml = ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml);
-                    var msXmlOriginal = new MemoryStream(conteudoXml);
+                    var msXmlOriginal = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
 
                     //Assinatura das RPS
                     const string tagAssinatura = "ListaRps";

@@ -983,9 +983,7 @@ namespace RenriDex.TiplanRecifeV11
                             // content cannot be edited afterwards.
                             conteudoLoteXml = XmlUtils.RemoverNamespaceW3C(conteudoLoteXml, "EnviarLoteRpsEnvio");
 
-                            var xmlBuff = ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml);
-
-                            var msXml = new MemoryStream(xmlBuff);
+                            var msXml = new MemoryStream(ConvertUtils.StringToUTF8ByteArray(conteudoLoteXml));
                             const string tagAssinaturaRps = "ListaRps";
                             const string tagAssRps = "Rps";
                             // Each Rps inside ListaRps is signed first. The lot is signed after

@@ -128,8 +128,7 @@ namespace RenriDex.ValterelV10
                     var ws = GetSaidaClient();
                     WsHelper.GetService<WSSaidaClient, WSSaida>(ws, serviceName, codIbgeMunicipio);
 
-                    var sk = senha;
-                    var usuarioKey = AssinaDocs.HashSHA1ToBase64(sk);
+                    var usuarioKey = AssinaDocs.HashSHA1ToBase64(senha);
 
                     ProjetoBase.Log.Debug("Iniciando chamada ao Web Service (ValterelV10) ws.ConsultarNfseValterel().");
                     string ret = ws.nfdSaida

@@ -97,8 +97,7 @@ namespace RenriDex.WebissV10
                 }
                 else
                 {
-                    var listaConsulta = ConsultarLoteRps(codIbgeMunicipio, cnpj, inscricaoEmissor, protocolo, certFileNameOrThumbPrint, senha);
-                    return listaConsulta;
+                    return ConsultarLoteRps(codIbgeMunicipio, cnpj, inscricaoEmissor, protocolo, certFileNameOrThumbPrint, senha);
                 }
             }
         }
@@ -150,8 +149,7 @@ namespace RenriDex.WebissV10
             {
                 ProjetoBase.Log.Debug($"Entrando no método WebissV10.Echo(). codIbgeMunicípio:[{codIbgeMunicipio}].");
 
-                var strRetorno = $"Método chamado WebissV10.Echo(). Código IBGE:[{codIbgeMunicipio}]. Texto ECHO[{texto}].";
-                return strRetorno;
+                return $"Método chamado WebissV10.Echo(). Código IBGE:[{codIbgeMunicipio}]. Texto ECHO[{texto}].";
             }
         }
 
@@ -185,8 +183,7 @@ namespace RenriDex.WebissV10
             {
                 ProjetoBase.Log.Debug($"Entrando no método WebissV10.RecepcionarLoteRps(). codIbgeMunicípio:[{codIbgeMunicipio}] ");
 
-                var retorno = InternalRecepcionarLoteRps(codIbgeMunicipio, conteudoLoteXml, certFileNameOrThumbPrint, senha);
-                return retorno;
+                return InternalRecepcionarLoteRps(codIbgeMunicipio, conteudoLoteXml, certFileNameOrThumbPrint, senha);
             }
         }
 
@@ -259,8 +256,7 @@ namespace RenriDex.WebissV10
 
                     // The serialized text batch goes through the same signing and sending path as
                     // a batch received directly as XML.
-                    string retornoInternal = InternalRecepcionarLoteRps(codIbgeMunicipio, conteudoLote, certFileNameOrThumbPrint, senha);
-                    return retornoInternal;
+                    return InternalRecepcionarLoteRps(codIbgeMunicipio, conteudoLote, certFileNameOrThumbPrint, senha);
                 }
                 catch (Exception ex)
                 {

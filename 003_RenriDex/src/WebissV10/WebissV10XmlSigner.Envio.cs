@@ -24,9 +24,7 @@ namespace RenriDex.WebissV10
         /// </summary>
         public string SignCSLR(object obj)
         {
-            string xml = XmlUtils.Serialize(obj);
-
-            return xml;
+            return XmlUtils.Serialize(obj);
         }
 
         /// <summary>

@@ -14,9 +14,7 @@ namespace RenriDex.WebissV10
         /// </summary>
         public string SignCLR(object obj)
         {
-            string xml = XmlUtils.Serialize(obj);
-
-            return xml;
+            return XmlUtils.Serialize(obj);
         }
 
         public void SetCert(X509Certificate2 cert)
