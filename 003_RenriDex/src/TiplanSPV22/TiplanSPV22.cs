@@ -1115,8 +1115,7 @@ namespace RenriDex.TiplanSPV22
                     cabec.ValorTotalDeducoesSpecified = true;
                 }
 
-                // The literal 1 is written here, while the generic path uses VersaoSchema.
-                cabec.Versao = 1;
+                cabec.Versao = VersaoSchema;
             }
             else
             {
@@ -1474,7 +1473,6 @@ namespace RenriDex.TiplanSPV22
                 cabec.ValorTotalDeducoes = decTotalDeducao;
                 cabec.ValorTotalDeducoesSpecified = true;
             }
-            // The generic path uses VersaoSchema, while the ABRASF path writes the literal 1.
             cabec.Versao = VersaoSchema;
 
             pedidoEnvioLoteRps.Cabecalho = cabec;

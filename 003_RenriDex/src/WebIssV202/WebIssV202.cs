@@ -290,8 +290,8 @@ namespace RenriDex.WebIssV202
 
                     // Cria o cabeçalho
                     cabecalho cabecalho = new cabecalho();
-                    cabecalho.versao = "2.02";
-                    cabecalho.versaoDados = "2.02";
+                    cabecalho.versao = VersaoSchema;
+                    cabecalho.versaoDados = VersaoSchema;
                     var xmlCabec = XmlUtils.Serialize(cabecalho);
 
                     // Chama o web service
@@ -494,8 +494,8 @@ namespace RenriDex.WebIssV202
                     wsWebIssV202.ClientCertificates.Add(x509Certificate2);
 
                     cabecalho cabecalho = new cabecalho();
-                    cabecalho.versao = "2.02";
-                    cabecalho.versaoDados = "2.02";
+                    cabecalho.versao = VersaoSchema;
+                    cabecalho.versaoDados = VersaoSchema;
 
                     var xmlCabec = XmlUtils.Serialize(cabecalho);
 

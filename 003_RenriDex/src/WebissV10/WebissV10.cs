@@ -41,7 +41,7 @@ namespace RenriDex.WebissV10
 
                 ProjetoBase.Log.Debug($"Entrando no contrutor da classe, codIbgeMunicípio:[{codIbgeMunicipio}].");
                 // Lê o atributo expect100 do arquivo Municipio.config
-                var strSetExpect100Continue = MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, (MunicipioKeyValues)7);
+                var strSetExpect100Continue = MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, MunicipioKeyValues.Expect100Continue);
 
                 // bool.TryParse accepts only "true" or "false", in any case and with surrounding
                 // spaces. Any other value, including null or empty, makes it return false and
