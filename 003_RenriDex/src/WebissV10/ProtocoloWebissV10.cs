@@ -25,7 +25,7 @@ namespace RenriDex.WebissV10
                 if (!string.IsNullOrEmpty(value))
                 {
                     StringReader reader = new StringReader(value);
-                    return serializer.Deserialize((TextReader) reader);
+                    return serializer.Deserialize(reader);
                 }
                 return null;
         }
