@@ -38,28 +38,28 @@ namespace RenriDex.FrameWork
 
 			int Soma = 105; // O número a ser somado pelos dígitos na tabela de código de barras (START C)
 			int Cont = 0;
-			int Param = 1;
+			int Peso = 1;
 
 			ArrayList[] Tabela = GetArrayForCode128c();
 			 
 			while (Cont < valor.Length)
 			{
 				char DigitoLido = valor[Cont];
-				if (ProcuraDigitoOuAlgoAssim(DigitoLido.ToString()))
+				if (EhDigito(DigitoLido.ToString()))
 				{
 					DigitoLido = valor[Cont];
 					char Digito2Lido = valor[Cont + 1];
-					Soma += Tabela[2].IndexOf(DigitoLido.ToString().Trim() + Digito2Lido.ToString().Trim()) * Param;
+					Soma += Tabela[2].IndexOf(DigitoLido.ToString().Trim() + Digito2Lido.ToString().Trim()) * Peso;
 					Cont += 2;
 				}
 				else
 				{
 					DigitoLido = valor[Cont];
-					Soma += Tabela[2].IndexOf(((int)DigitoLido).ToString()) * Param;
+					Soma += Tabela[2].IndexOf(((int)DigitoLido).ToString()) * Peso;
 					Cont += 1;
 				}
     
-				Param += 1;
+				Peso += 1;
 			}
 
 			return (string)ArrayFactory.ArrayCode128c.GetValue(Soma % 103, 3);
@@ -133,7 +133,7 @@ namespace RenriDex.FrameWork
 			for (int X = 0; X < valor.Length; X++)
 			{
 				char DigitoLido = valor[X];
-				if (ProcuraDigitoOuAlgoAssim(DigitoLido.ToString()))
+				if (EhDigito(DigitoLido.ToString()))
 				{
 					DigitoLido = valor[X];
 					char Digito2Lido = valor[X + 1];
@@ -188,12 +188,12 @@ namespace RenriDex.FrameWork
 		}
 
 		///-----------------------------------------------------------------------------
-		///	Method: ProcuraDigitoOuAlgoAssim
+		///	Method: EhDigito
 		/// <summary>
 		/// Verifica se o dígito é um número
 		///	</summary>
 		///-----------------------------------------------------------------------------
-		private bool ProcuraDigitoOuAlgoAssim(string valor)
+		private bool EhDigito(string valor)
 		{
 			System.Text.RegularExpressions.Regex Pat = new System.Text.RegularExpressions.Regex(@"^\d{1}$");
 			return Pat.IsMatch(valor);
@@ -214,11 +214,11 @@ namespace RenriDex.FrameWork
 			System.Drawing.Graphics objGraphics = System.Drawing.Graphics.FromImage(objBitmap);
 			objGraphics.FillRectangle(new SolidBrush(Color.White), 0, 0, ChavesBitMap.Length * larguraBarraEmPontos, alturaBitmap);
 			System.Drawing.Pen Barra = new Pen(new SolidBrush(Color.Black), larguraBarraEmPontos);
-			int PraOndeMandar = 0;
+			int PosicaoX = 0;
 			for (int i = 0; i < ChavesBitMap.Length; i++)
 			{
-				if (ChavesBitMap[i] == '1') objGraphics.DrawLine(Barra, PraOndeMandar, 0, PraOndeMandar, alturaBitmap);
-				PraOndeMandar += larguraBarraEmPontos;
+				if (ChavesBitMap[i] == '1') objGraphics.DrawLine(Barra, PosicaoX, 0, PosicaoX, alturaBitmap);
+				PosicaoX += larguraBarraEmPontos;
 			}
 			return objBitmap;
 		}
