@@ -556,8 +556,8 @@ namespace RenriDex.FrameWork
                 dadosPdf.SetField("retValorCSLL", "R$ " + csll.ToString("N", new CultureInfo("pt-BR")));
                 
                 lastCommand = "--> calculando deducoes e formatando campos. Valor: ";
-                decimal _temp = 0.00M;
-                decimal _temp2 = 0.00M;
+                decimal valorServicos = 0.00M;
+                decimal valorDeducoes = 0.00M;
                 decimal _valorBaseCalculo;
                 // Services and deductions come from the lot totals; a blank total counts as zero.
                 var rpsValorServicos = _lote.ValorTotalServicos;
@@ -565,32 +565,32 @@ namespace RenriDex.FrameWork
                 if (!string.IsNullOrWhiteSpace(rpsValorServicos))
                 {
                     lastCommand = string.Format("{0}{1}", lastCommand, rpsValorServicos);
-                    _temp = decimal.Parse(rpsValorServicos, CultureInfo.InvariantCulture);
+                    valorServicos = decimal.Parse(rpsValorServicos, CultureInfo.InvariantCulture);
                 }
                 if (!string.IsNullOrWhiteSpace(rpsValorDeducoes))
                 {
                     lastCommand = string.Format("{0}{1}", lastCommand, rpsValorDeducoes);
-                    _temp2 = decimal.Parse(rpsValorDeducoes, CultureInfo.InvariantCulture);
+                    valorDeducoes = decimal.Parse(rpsValorDeducoes, CultureInfo.InvariantCulture);
                 }
                 
                 lastCommand = "--> calculando base de calculo e formatando campos";
                 // The base is derived from the lot-level totals, not from the first RPS, so in
                 // this layout every printed amount that depends on it reflects the whole lot.
-                _valorBaseCalculo = _temp - _temp2;
-                dadosPdf.SetField("valorServicos", "R$ " + _temp.ToString("N", new CultureInfo("pt-BR")));
-                dadosPdf.SetField("valorDeducoes", "R$ " + _temp2.ToString("N", new CultureInfo("pt-BR")));
+                _valorBaseCalculo = valorServicos - valorDeducoes;
+                dadosPdf.SetField("valorServicos", "R$ " + valorServicos.ToString("N", new CultureInfo("pt-BR")));
+                dadosPdf.SetField("valorDeducoes", "R$ " + valorDeducoes.ToString("N", new CultureInfo("pt-BR")));
                 dadosPdf.SetField("valorBaseCalculo", "R$ " + _valorBaseCalculo.ToString("N", new CultureInfo("pt-BR")));
                 
                 lastCommand = "--> calculando ALIQUOTAATIVIDADE. Valor: ";
                 var rpsAliquotaAtividade = rpsZero.Valores.Aliquota;
-                decimal _valorAliquota = 0.00M;
+                decimal valorIss = 0.00M;
                 if (!string.IsNullOrWhiteSpace(rpsAliquotaAtividade))
                 {
                     lastCommand = string.Format("{0}{1}", lastCommand, rpsAliquotaAtividade);
-                    // Despite the name, this holds the ISS amount, not the rate: base × rate /
-                    // 100. Example: base 1000.00 with rate "5" gives 50.00. It stays zero when the
+                    // The ISS amount is base × rate / 100.
+                    // Example: base 1000.00 with rate "5" gives 50.00. It stays zero when the
                     // rate is blank.
-                    _valorAliquota = _valorBaseCalculo * decimal.Parse(rpsAliquotaAtividade, CultureInfo.InvariantCulture) / 100;
+                    valorIss = _valorBaseCalculo * decimal.Parse(rpsAliquotaAtividade, CultureInfo.InvariantCulture) / 100;
                 }
 
                 lastCommand = "--> carrregando alíquota atividade";
@@ -608,13 +608,13 @@ namespace RenriDex.FrameWork
                 {
                     if (rpsZero.TipoRecolhimento.ToUpper() == "R")
                     {
-                        dadosPdf.SetField("valorISSRetido", "R$ " + _valorAliquota.ToString("N", new CultureInfo("pt-BR")));
+                        dadosPdf.SetField("valorISSRetido", "R$ " + valorIss.ToString("N", new CultureInfo("pt-BR")));
                         dadosPdf.SetField("valorISS", "R$ 0,00");
-                        rTotal = _valorAliquota;
+                        rTotal = valorIss;
                     }
                     else
                     {
-                        dadosPdf.SetField("valorISS", "R$ " + _valorAliquota.ToString("N", new CultureInfo("pt-BR")));
+                        dadosPdf.SetField("valorISS", "R$ " + valorIss.ToString("N", new CultureInfo("pt-BR")));
                         dadosPdf.SetField("valorISSRetido", "R$ 0,00");
                     }
                 }
@@ -642,10 +642,10 @@ namespace RenriDex.FrameWork
                 lastCommand = "--> carrregando itens Discriminação Serviços";
                 foreach (var v in rpsZero.ItensServico)
                 {
-                    var qv = v.ValorUnitario;
-                    if (!string.IsNullOrWhiteSpace(qv)) valorUnitario = decimal.Parse(qv, CultureInfo.InvariantCulture);
-                    var vt = v.ValorTotal;
-                    if (!string.IsNullOrWhiteSpace(vt)) valorTotalItem = decimal.Parse(vt, CultureInfo.InvariantCulture);
+                    var strValorUnitario = v.ValorUnitario;
+                    if (!string.IsNullOrWhiteSpace(strValorUnitario)) valorUnitario = decimal.Parse(strValorUnitario, CultureInfo.InvariantCulture);
+                    var strValorTotal = v.ValorTotal;
+                    if (!string.IsNullOrWhiteSpace(strValorTotal)) valorTotalItem = decimal.Parse(strValorTotal, CultureInfo.InvariantCulture);
                     var itemServicoDescricao = v.DiscriminacaoServico;
                     if (!string.IsNullOrWhiteSpace(itemServicoDescricao))
                         itemServicoDescricao = itemServicoDescricao.Replace(Environment.NewLine, ", ");
@@ -692,7 +692,7 @@ namespace RenriDex.FrameWork
                 // deductions minus the five federal withholdings, minus ISS only when it was
                 // withheld. Example: 1000.00 services, 0 deductions, 6.50 PIS, 30.00 COFINS, 50.00
                 // ISS withheld gives 913.50.
-                decimal valorLiquido = (_temp - _temp2) - (pis + cofins + inss + ir + csll + rTotal);
+                decimal valorLiquido = (valorServicos - valorDeducoes) - (pis + cofins + inss + ir + csll + rTotal);
                 dadosPdf.SetField("retValorLiquido", "R$ " + valorLiquido.ToString("N", new CultureInfo("pt-BR")));
 
                 #endregion GN102
