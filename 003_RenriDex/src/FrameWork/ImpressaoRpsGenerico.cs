@@ -56,7 +56,7 @@ namespace RenriDex.FrameWork
                                 
                 Image imagem = null;
 
-                string CidadeDescricao;
+                string texto;
                 var strTemp = ManipularArquivo.GetImgLogoPath(rpsZero.InfoPdf.CaminhoLogoPdf);
 
                 
@@ -99,10 +99,10 @@ namespace RenriDex.FrameWork
 
                 // This value is never empty because of the fixed prefix, so the city field is
                 // always written, even when the municipality name was not found.
-                CidadeDescricao = "Prefeitura Municipal de " + _cidade;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = "Prefeitura Municipal de " + _cidade;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("prestadorCidade", CidadeDescricao.ToUpper());
+                    dadosPdf.SetField("prestadorCidade", texto.ToUpper());
                 }
                 #endregion
                 
@@ -111,85 +111,85 @@ namespace RenriDex.FrameWork
                 #endregion Informações do RPS/NFS-e
 
                 #region Prestador
-                CidadeDescricao = rpsZero.Prestador.CpfCnpjPrestador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Prestador.CpfCnpjPrestador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("prestadorNumDocReceita", FormatarUtils.FormatarCpfCnpj(CidadeDescricao));
+                    dadosPdf.SetField("prestadorNumDocReceita", FormatarUtils.FormatarCpfCnpj(texto));
                 }
                 dadosPdf.SetField("prestadorInscricao", rpsZero.Prestador.InscricaoMunicipalPrestador);
 
-                CidadeDescricao = rpsZero.Prestador.RazaoSocialPrestador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Prestador.RazaoSocialPrestador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("prestadorRazaoSocial", CidadeDescricao.ToUpper());
+                    dadosPdf.SetField("prestadorRazaoSocial", texto.ToUpper());
                 }
-                CidadeDescricao = rpsZero.Prestador.NomeMunicipioPrestador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Prestador.NomeMunicipioPrestador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("prestadorMunicipio", CidadeDescricao.ToUpper());
+                    dadosPdf.SetField("prestadorMunicipio", texto.ToUpper());
                 }
-                CidadeDescricao = rpsZero.Prestador.UfPrestador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Prestador.UfPrestador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("prestadorUf", CidadeDescricao.ToUpper());
+                    dadosPdf.SetField("prestadorUf", texto.ToUpper());
                 }
                 // The " - " separator makes this string non-blank even when address and district
                 // are both empty, so the field is always written.
-                CidadeDescricao = rpsZero.Prestador.EnderecoCompletoPrestador + " - " + rpsZero.Prestador.BairroPrestador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Prestador.EnderecoCompletoPrestador + " - " + rpsZero.Prestador.BairroPrestador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("prestadorEndereco", CidadeDescricao);
+                    dadosPdf.SetField("prestadorEndereco", texto);
                 }
-                CidadeDescricao = rpsZero.Prestador.TelefoneCompletoPrestador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Prestador.TelefoneCompletoPrestador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("prestadorTelefone", FormatarUtils.FormatarTelefone(CidadeDescricao));
+                    dadosPdf.SetField("prestadorTelefone", FormatarUtils.FormatarTelefone(texto));
                 }
-                CidadeDescricao = rpsZero.Prestador.EmailPrestador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Prestador.EmailPrestador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("prestadorEmail", CidadeDescricao);                    
+                    dadosPdf.SetField("prestadorEmail", texto);                    
                 }
 
-                CidadeDescricao = rpsZero.Prestador.CepPrestador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Prestador.CepPrestador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("prestadorCep", FormatarUtils.FormatarCep(CidadeDescricao));          
+                    dadosPdf.SetField("prestadorCep", FormatarUtils.FormatarCep(texto));          
                 }
                 #endregion Prestador
 
                 #region Tomador
-                CidadeDescricao = rpsZero.Tomador.NomeMunicipioTomador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Tomador.NomeMunicipioTomador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("tomadorMunicipio", CidadeDescricao.ToUpper());
+                    dadosPdf.SetField("tomadorMunicipio", texto.ToUpper());
                 }
                 
                 dadosPdf.SetField("tomadorEndereco", rpsZero.Tomador.EnderecoCompletoTomador + " - " + rpsZero.Tomador.BairroTomador);
 
-                CidadeDescricao = rpsZero.Tomador.CepTomador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Tomador.CepTomador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("tomadorCep", FormatarUtils.FormatarCep(CidadeDescricao));
+                    dadosPdf.SetField("tomadorCep", FormatarUtils.FormatarCep(texto));
                 }
                 dadosPdf.SetField("tomadorUf", rpsZero.Tomador.UfTomador);
                 dadosPdf.SetField("tomadorEmail", rpsZero.Tomador.EmailTomador);
 
-                CidadeDescricao = rpsZero.Tomador.TelefoneCompletoTomador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Tomador.TelefoneCompletoTomador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("tomadorTelefone", FormatarUtils.FormatarTelefone(CidadeDescricao));
+                    dadosPdf.SetField("tomadorTelefone", FormatarUtils.FormatarTelefone(texto));
                 }
-                CidadeDescricao = rpsZero.Tomador.RazaoSocialTomador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Tomador.RazaoSocialTomador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("tomadorRazaoSocial", CidadeDescricao.ToUpper());
+                    dadosPdf.SetField("tomadorRazaoSocial", texto.ToUpper());
                 }
 
-                CidadeDescricao = rpsZero.Tomador.CpfCnpjTomador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Tomador.CpfCnpjTomador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("tomadorNumDocReceita", FormatarUtils.FormatarCpfCnpj(CidadeDescricao));
+                    dadosPdf.SetField("tomadorNumDocReceita", FormatarUtils.FormatarCpfCnpj(texto));
                 }
 
                 dadosPdf.SetField("tomadorInscricao", rpsZero.Tomador.InscricaoMunicipalTomador);
@@ -207,10 +207,10 @@ namespace RenriDex.FrameWork
                 dadosPdf.SetField("descricaoCampo3", rpsZero.InfoPdf.DescricaoCampo3);
                 dadosPdf.SetField("descricaoCampo4", rpsZero.InfoPdf.DescricaoCampo4);
 
-                CidadeDescricao = rpsZero.InfoPdf.RodapeTextoLivre;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.InfoPdf.RodapeTextoLivre;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("rodapeTextoLivre", CidadeDescricao);
+                    dadosPdf.SetField("rodapeTextoLivre", texto);
                 }
                 #endregion Nomear Campos variaveis
 
@@ -296,10 +296,10 @@ namespace RenriDex.FrameWork
 
                 #region Descrição Serviços
 
-                CidadeDescricao = rpsZero.Prestador.RazaoSocialPrestador;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.Prestador.RazaoSocialPrestador;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
-                    dadosPdf.SetField("razaoSocialPrestador", CidadeDescricao.ToUpper());
+                    dadosPdf.SetField("razaoSocialPrestador", texto.ToUpper());
                 }
 
                 // The verification code is shown only together with an NFS-e number, so an RPS
@@ -310,8 +310,8 @@ namespace RenriDex.FrameWork
                     dadosPdf.SetField("codVerificacao", rpsZero.InfoPdf.CodVerificacao);
                 }
 
-                CidadeDescricao = rpsZero.InfoPdf.DataCancelamento;
-                if (!string.IsNullOrWhiteSpace(CidadeDescricao))
+                texto = rpsZero.InfoPdf.DataCancelamento;
+                if (!string.IsNullOrWhiteSpace(texto))
                 {
                     dadosPdf.SetField("nfseCancelada", "NFS-e Cancelada em " + rpsZero.InfoPdf.DataCancelamento);
                 }
