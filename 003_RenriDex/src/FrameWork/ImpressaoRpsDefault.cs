@@ -56,36 +56,36 @@ namespace RenriDex.FrameWork
                     acroFields.SetField("dataCompetencia", item.DataEmissao.Substring(0, 10));
 
                 // ImgLogo
-                Image gif = null;
+                Image logo = null;
                 // A logo passed as Base64 wins over the path taken from the batch; invalid Base64
                 // throws and ends as code -1039.
                 if (!string.IsNullOrWhiteSpace(_logoBase64))
                 {
                     Byte[] bytes = Convert.FromBase64String(_logoBase64);
-                    gif = Image.GetInstance(bytes);
+                    logo = Image.GetInstance(bytes);
                 }
                 else
                 {
                     lStrTemp = ManipularArquivo.GetImgLogoPath(item.CaminhoLogoPdf);
                     if (!string.IsNullOrWhiteSpace(lStrTemp))
                     {
-                        gif = Image.GetInstance(lStrTemp);
+                        logo = Image.GetInstance(lStrTemp);
                     }
                 }
 
-                if (gif != null)
+                if (logo != null)
                 {
                     // ImgLogo
 
                     // Diminuindo o tamanho da logo
-                    gif.ScaleAbsoluteWidth(gif.ScaledWidth * 0.8f);
+                    logo.ScaleAbsoluteWidth(logo.ScaledWidth * 0.8f);
 
                     PushbuttonField brf = acroFields.GetNewPushbuttonFromField("logotipo");
                     brf.Layout = PushbuttonField.LAYOUT_ICON_ONLY;
                     brf.ProportionalIcon = true;
                     brf.IconFitToBounds = false;
                     brf.ScaleIcon = PushbuttonField.SCALE_ICON_ALWAYS;
-                    brf.Image = gif;
+                    brf.Image = logo;
                     acroFields.ReplacePushbuttonField("logotipo", brf.Field);
                 }
 
