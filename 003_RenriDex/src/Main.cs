@@ -320,14 +320,14 @@ namespace RenriDex
 
           if (oCertificado != null)
           {
-            var boolTmp = false;
-            var isOk = Boolean.TryParse(MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, MunicipioKeyValues.SetExpect100Continue), out boolTmp);
+            var setExpect100 = false;
+            var isOk = Boolean.TryParse(MunicipioSettings.GetAtributoXmConfig(codIbgeMunicipio, MunicipioKeyValues.SetExpect100Continue), out setExpect100);
             if (!isOk)
             {
-              boolTmp = false;
+              setExpect100 = false;
               Log.Error(@" Erro no TryParse do atributo expect100 do arquivo Municipio.config. Parâmetro [SetExpect100Continue] definido como falso");
             }
-            EasySslValidator.OverrideValidation(boolTmp);
+            EasySslValidator.OverrideValidation(setExpect100);
             var url = WsHelper.GetUrl(codIbgeMunicipio);
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.ClientCertificates.Add(oCertificado);

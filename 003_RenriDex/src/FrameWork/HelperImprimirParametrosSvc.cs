@@ -74,10 +74,10 @@ namespace RenriDex.FrameWork
                     }
                     else if (name.Equals("SmtpSettings"))
                     {
-                        ClassSmtpSettings xse = (ClassSmtpSettings)value;
-                        if (xse != null)
+                        ClassSmtpSettings smtp = (ClassSmtpSettings)value;
+                        if (smtp != null)
                             sb.Append(string.Format("{0} --> Parametros SmtpSettings{0}{1}",
-                                Environment.NewLine, xse)
+                                Environment.NewLine, smtp)
                                 );
                     }
                     else if (name.Equals("DbSettings"))

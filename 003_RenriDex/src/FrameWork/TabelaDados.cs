@@ -470,7 +470,7 @@ namespace RenriDex.FrameWork
                                     "S5|QTDESERVICO|DESCRICAO|CODATIVIDADE|VALORUNITARIO|ALIQUOTA|IMPOSTORETIDO|" + Environment.NewLine +
                                     "S6|PIS|COFINS|CSLL|IRRF|INSS|";
 
-                var horz = new Hashtable();
+                var htRegistros = new Hashtable();
 
                 var strReader = new System.IO.StringReader(loteRecebe);
                 string linha = "";
@@ -486,7 +486,7 @@ namespace RenriDex.FrameWork
                     for (int j = 1; j < partes.Length - 1; j++)
                         campos.Add(partes[j]);
 
-                    horz.Add(partes[0], campos);
+                    htRegistros.Add(partes[0], campos);
                 }//while
 
                 //Escreve LINHAS
@@ -501,7 +501,7 @@ namespace RenriDex.FrameWork
                 {
                     // An unknown token, including a field value that is not a type name, returns
                     // null. The loop below treats that as a one-token step.
-                    ArrayList campos = ((ArrayList)horz[conteudo[i].Replace("\n", "").Trim().ToUpper()]);
+                    ArrayList campos = ((ArrayList)htRegistros[conteudo[i].Replace("\n", "").Trim().ToUpper()]);
 
                     if (conteudo[i].Trim("\n\r ".ToCharArray()).ToUpper() == "S4")
                     {

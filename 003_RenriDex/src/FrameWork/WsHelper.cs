@@ -512,9 +512,9 @@ namespace RenriDex.FrameWork
 
                     doc.Open();
 
-                    var rdEvento =
+                    var pdfReader =
                         new iTextSharp.text.pdf.PdfReader(_ms.ToArray());
-                    pdfCpy.AddPage(pdfCpy.GetImportedPage(rdEvento, 1));
+                    pdfCpy.AddPage(pdfCpy.GetImportedPage(pdfReader, 1));
 
                     // Closing the document finishes the copy; the file stream is closed here. The
                     // finally block closes the document and the copy again on both the success and

@@ -85,10 +85,10 @@ namespace RenriDex.HandlersXmlFiles
                 }
                 catch (Exception e)
                 {
-                    var ex = MessageUtils.ExtractMessageAndStackTrace(e);
-                    ex = $"Erro encontrado enquanto no metodo MAIN(), Erro:{Environment.NewLine}{ex}";
+                    var msg = MessageUtils.ExtractMessageAndStackTrace(e);
+                    msg = $"Erro encontrado enquanto no metodo MAIN(), Erro:{Environment.NewLine}{msg}";
 
-                    Log.Fatal(ex, e);
+                    Log.Fatal(msg, e);
                     throw;
                 }
                 finally
