@@ -207,8 +207,7 @@ namespace RenriDex
         var sData = implementacao.Echo(codIbgeMunicipio, string.Format(@"{0} AMBIENTE:{1} SETTINGS:{2}", texto, ambiente, MunicipioSettings.GetElementoMunicipioConfig(codIbgeMunicipio)));
         sSerialize += sData + @"|";
         var nfse = new RetNfseEasy(sSerialize);
-        var xml = nfse.SerializeToXml();
-        return xml;
+        return nfse.SerializeToXml();
       }
       catch (Exception ex)
       {
@@ -1142,8 +1141,7 @@ string certFileNameOrThumbPrint, string senha)
         {
           if (Ambiente.Trim().ToUpper().StartsWith("H") || ProcessarLicencaEasy.ValidarLicenciamento(conteudoLoteTxt, codIbgeMunicipio, out retNfse))
           {
-            var result = Implementacao.GetImplementacao(codIbgeMunicipio).EnviarLoteGenerico(codIbgeMunicipio, conteudoLoteTxt, certFileNameOrThumbPrint, senha);
-            return result;
+            return Implementacao.GetImplementacao(codIbgeMunicipio).EnviarLoteGenerico(codIbgeMunicipio, conteudoLoteTxt, certFileNameOrThumbPrint, senha);
           }
 
           return retNfse.SerializeToXml();
@@ -1175,10 +1173,8 @@ string certFileNameOrThumbPrint, string senha)
           Ambiente = ambiente;
           WsHelper.SetAmbiente();
 
-          var result = Implementacao.GetImplementacao(codIbgeMunicipio).ConsultarLoteGenerico(codIbgeMunicipio, cnpj, inscricaoEmissor,
+          return Implementacao.GetImplementacao(codIbgeMunicipio).ConsultarLoteGenerico(codIbgeMunicipio, cnpj, inscricaoEmissor,
             protocolo, certFileNameOrThumbPrint, senha);
-
-          return result;
         }
         catch (Exception ex)
         {
@@ -1206,10 +1202,8 @@ string certFileNameOrThumbPrint, string senha)
           Ambiente = ambiente;
           WsHelper.SetAmbiente();
 
-          var result = Implementacao.GetImplementacao(codIbgeMunicipio).CancelarNfseGenerico(codIbgeMunicipio, cnpj, inscricaoEmissor, numNfSe, codCancelamento,
+          return Implementacao.GetImplementacao(codIbgeMunicipio).CancelarNfseGenerico(codIbgeMunicipio, cnpj, inscricaoEmissor, numNfSe, codCancelamento,
             certFileNameOrThumbPrint, senha);
-
-          return result;
 
         }
         catch (Exception ex)
@@ -1239,11 +1233,9 @@ string certFileNameOrThumbPrint, string senha)
           Ambiente = ambiente;
           WsHelper.SetAmbiente();
 
-          var result = Implementacao.GetImplementacao(codIbgeMunicipio).ConsultarNfseGenerico(codIbgeMunicipio, cnpjEmissor, inscricaoEmissor,
+          return Implementacao.GetImplementacao(codIbgeMunicipio).ConsultarNfseGenerico(codIbgeMunicipio, cnpjEmissor, inscricaoEmissor,
             numNfSe, dataInicial, dataFinal, cnpjTomador, inscricaoTomador, cnpjIntermediario, inscricaoIntermediario,
             razaoSocialIntermediario, certFileNameOrThumbPrint, senha);
-
-          return result;
 
         }
         catch (Exception ex)
@@ -1327,8 +1319,7 @@ string certFileNameOrThumbPrint, string senha)
         {
           if (Ambiente.Trim().ToUpper().StartsWith("H") || ProcessarLicencaEasy.ValidarLicenciamento(conteudoLoteTxt, codIbgeMunicipio, out retNfse))
           {
-            var result = Implementacao.GetImplementacao(codIbgeMunicipio).EnviarLoteGenerico(codIbgeMunicipio, conteudoLoteTxt, certFileNameOrThumbPrint, senha);
-            return result;
+            return Implementacao.GetImplementacao(codIbgeMunicipio).EnviarLoteGenerico(codIbgeMunicipio, conteudoLoteTxt, certFileNameOrThumbPrint, senha);
           }
 
                     return retNfse.SerializeToXml();
@@ -2220,9 +2211,8 @@ string certFileNameOrThumbPrint, string senha)
                     Log.Debug("Instanciando objeto ImpressaoRps para geração dos PDF's.");
 
                     RetNfseEasy retNfse;
-                    var gen = conteudoLoteTxt.StartsWith("GN");
 
-                    if (gen)
+                    if (conteudoLoteTxt.StartsWith("GN"))
                     {
                         Log.Debug("Rps2Pdf - Genérico.");
                         var ipGenerico = new ImpressaoRpsGenerico();

@@ -545,8 +545,7 @@ namespace RenriDex.FrameWork
                 }
 
                 lastCommand = "--> carregando descricao RPS";
-                var DescricaoRps = rpsZero.Discriminacao;                
-                dadosPdf.SetField("descricao", DescricaoRps);
+                dadosPdf.SetField("descricao", rpsZero.Discriminacao);
 
                 lastCommand = "--> formatando valores tributos federais";
                 dadosPdf.SetField("retValorPIS", "R$ " + pis.ToString("N", new CultureInfo("pt-BR")));
