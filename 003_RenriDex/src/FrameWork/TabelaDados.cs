@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using RenriDex.Entidades;
+using RenriDex.Entidades.Generico;
 
 namespace RenriDex.FrameWork
 {
@@ -1326,22 +1327,22 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.IdLote:
                             long id;
                             // Numeric ids get the prefix "Lote", so "7" becomes "Lote7".
                             // Non-numeric ids are kept as is.
                             lote.Id = (long.TryParse(valor, out id) ? "Lote" : string.Empty) + valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.NumeroLote:
                             lote.Numero = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.CpfCnpjRemetente:
                             lote.CpfCnpjRemetente = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.InscriaoMunicipalRemetente:
                             lote.InscriaoMunicipalRemetente = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.QuantidadeRps:
                             lote.QuantidadeRps = valor;
                             break;
                     }
@@ -1362,22 +1363,22 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.CodigoCidade:
                             lote.CodigoCidade = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.RazaoSocialRemetente:
                             lote.RazaoSocialRemetente = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.DtInicio:
                             lote.DtInicio = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.DtFim:
                             lote.DtFim = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.ValorTotalServicos:
                             lote.ValorTotalServicos = valor;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.ValorTotalDeducoes:
                             lote.ValorTotalDeducoes = valor;
                             break;
                     }
@@ -1399,22 +1400,22 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.Token:
                             aut.Token = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.Usuario:
                             aut.Usuario = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.Senha:
                             aut.Senha = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.EhSenhaCriptografada:
                             // Any value whose upper-cased form starts with "T" or "V" sets the
                             // flag. Any other non-blank value clears it, and a blank value leaves
                             // it at its default.
                             aut.EhSenhaCriptografada = (valor.ToUpper().StartsWith("T") || valor.ToUpper().StartsWith("V"));
                             break;
-                        case 5:
+                        case PosicaoInformacoes.CodigoContribuinte:
                             aut.CodigoContribuinte = valor;
                             break;
                     }
@@ -1435,7 +1436,7 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.OperacaoWs:
                             lote.Operacao = valor;
                             break;
                     }
@@ -1456,13 +1457,13 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.TipoTributacaoPrestador:
                             lote.TipoTributacaoPrestador = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.DtAdesaoSimplesNacional:
                             lote.DtAdesaoSimplesNacional = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.AliquotaIssIp:
                             lote.AliquotaIssIp = valor;
                             break;
                     }
@@ -1484,28 +1485,28 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.IdRps:
                             long id;
                             // Numeric RPS ids in the generic layout get the prefix "Rps". For
                             // example, "15" becomes "Rps15".
                             rps.Id = (long.TryParse(valor, out id) ? "Rps" : string.Empty) + valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.NumeroRps:
                             rps.Numero = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.SerieRps:
                             rps.Serie = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.TipoRps:
                             rps.Tipo = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.DataEmissao:
                             rps.DataEmissao = valor;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.Status:
                             rps.Status = valor;
                             break;
-                        case 7:
+                        case PosicaoInformacoes.SituacaoRps:
                             rps.Situacao = valor;
                             break;
                     }
@@ -1527,13 +1528,13 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.SeriePrestacao:
                             rps.SeriePrestacao = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.TipoRecolhimento:
                             rps.TipoRecolhimento = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.MotCancelamento:
                             rps.MotCancelamento = valor;
                             break;
                     }
@@ -1555,19 +1556,19 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.NumRpsSubstituido:
                             rps.NumSubstituido = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.SerieRpsSubstituido:
                             rps.SerieSubstituido = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.TipoRpsSubstituido:
                             rps.TipoSubstituido = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.NumNfseSubstituido:
                             rps.NumNfseSubstituido = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.DataEmissaoNfseSubstituida:
                             rps.DataEmissaoNfseSubstituida = valor;
                             break;
                     }
@@ -1589,10 +1590,10 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.NumeroNfd:
                             rps.NumeroNfd = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.SerieDocumento:
                             rps.SerieDocumento = valor;
                             break;
                     }
@@ -1614,16 +1615,16 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.DataCompetencia:
                             rps.DataCompetencia = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.RegimeEspecialTributacao:
                             rps.RegimeEspecialTributacao = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.OptanteSimplesNacional:
                             rps.OptanteSimplesNacional = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.IncentivadorCulturalFiscal:
                             rps.IncentivadorCulturalFiscal = valor;
                             break;
                     }
@@ -1645,25 +1646,25 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.IssRetido:
                             rps.IssRetido = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.ResponsavelRetencao:
                             rps.ResponsavelRetencao = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.ItemListaServico:
                             rps.ItemListaServico = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.CodigoCnae:
                             rps.CodigoCnae = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.CodigoTributacaoMunicipio:
                             rps.CodigoTributacaoMunicipio = valor;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.CodigoMunicipo:
                             rps.CodigoMunicipio = valor;
                             break;
-                        case 7:
+                        case PosicaoInformacoes.CodigoPais:
                             rps.CodigoPais = valor;
                             break;
                     }
@@ -1685,19 +1686,19 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.NaturezaOperacaoExigibilidadeIss:
                             rps.NaturezaOperacaoExigibilidadeIss = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.MunicipioIncidencia:
                             rps.MunicipioIncidencia = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.NumeroProcesso:
                             rps.NumeroProcesso = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.Operacao:
                             rps.Operacao = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.Tributacao:
                             rps.Tributacao = valor;
                             break;
                     }
@@ -1724,34 +1725,34 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.DiscriminacaoServico:
                             itemServico.DiscriminacaoServico = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.Quantidade:
                             itemServico.Quantidade = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.ValorUnitario:
                             itemServico.ValorUnitario = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.ValorTotal:
                             itemServico.ValorTotal = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.Tributavel:
                             itemServico.Tributavel = valor;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.CodigoAtividade:
                             itemServico.CodigoAtividade = valor;
                             break;
-                        case 7:
+                        case PosicaoInformacoes.AliquotaAtividade:
                             itemServico.Aliquota = valor;
                             break;
-                        case 8:
+                        case PosicaoInformacoes.ImpostoRetido:
                             itemServico.ImpostoRetido = valor;
                             break;
-                        case 9:
+                        case PosicaoInformacoes.Unidade:
                             itemServico.Unidade = valor;
                             break;
-                        case 10:
+                        case PosicaoInformacoes.Desconto:
                             itemServico.Desconto = valor;
                             break;
                     }
@@ -1780,34 +1781,34 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.DiscriminacaoServico:
                             itemServico.DiscriminacaoServico = itemServico.DiscriminacaoServico + Environment.NewLine + valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.Quantidade:
                             itemServico.Quantidade = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.ValorUnitario:
                             itemServico.ValorUnitario = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.ValorTotal:
                             itemServico.ValorTotal = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.Tributavel:
                             itemServico.Tributavel = valor;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.CodigoAtividade:
                             itemServico.CodigoAtividade = valor;
                             break;
-                        case 7:
+                        case PosicaoInformacoes.AliquotaAtividade:
                             itemServico.Aliquota = valor;
                             break;
-                        case 8:
+                        case PosicaoInformacoes.ImpostoRetido:
                             itemServico.ImpostoRetido = valor;
                             break;
-                        case 9:
+                        case PosicaoInformacoes.Unidade:
                             itemServico.Unidade = valor;
                             break;
-                        case 10:
+                        case PosicaoInformacoes.Desconto:
                             itemServico.Desconto = valor;
                             break;
                     }
@@ -1832,19 +1833,19 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.CodigoMunicipioPrestacaoAtividade:
                             itemServico.CodigoMunicipioPrestacao = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.NomeMunicipioPrestacaoAtividade:
                             itemServico.NomeMunicipioPrestacao = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.SituacaoTributaria:
                             itemServico.SituacaoTributaria = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.Deducao:
                             itemServico.Deducao = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.ValorIssAtividade:
                             itemServico.ValorIss = valor;
                             break;
                     }
@@ -1870,28 +1871,28 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.ValorServicos:
                             valor.ValorServicos = valorCampo;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.ValorDeducoes:
                             valor.ValorDeducoes = valorCampo;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.ValorPis:
                             valor.ValorPis = valorCampo;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.ValorCofins:
                             valor.ValorCofins = valorCampo;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.ValorInss:
                             valor.ValorInss = valorCampo;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.ValorIr:
                             valor.ValorIr = valorCampo;
                             break;
-                        case 7:
+                        case PosicaoInformacoes.ValorCsll:
                             valor.ValorCsll = valorCampo;
                             break;
-                        case 8:
+                        case PosicaoInformacoes.OutrasRetencoes:
                             valor.OutrasRetencoes = valorCampo;
                             break;
                     }
@@ -1912,25 +1913,25 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.ValorIss:
                             valor.ValorIss = valorCampo;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.Aliquota:
                             valor.Aliquota = valorCampo;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.DescontoIncondiconado:
                             valor.DescontoIncondicionado = valorCampo;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.DescontoCondicionado:
                             valor.DescontoCondicionado = valorCampo;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.ValorIssRetido:
                             valor.ValorIssRetido = valorCampo;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.BaseCalculo:
                             valor.BaseCalculo = valorCampo;
                             break;
-                        case 7:
+                        case PosicaoInformacoes.ValorLiquidoNfse:
                             valor.ValorLiquidoNfse = valorCampo;
                             break;
                     }
@@ -1951,19 +1952,19 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.AliquotaPis:
                             valor.AliquotaPis = valorCampo;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.AliquotaCofins:
                             valor.AliquotaCofins = valorCampo;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.AliquotaInss:
                             valor.AliquotaInss = valorCampo;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.AliquotaIr:
                             valor.AliquotaIr = valorCampo;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.AliquotaCsll:
                             valor.AliquotaCsll = valorCampo;
                             break;
                     }
@@ -1986,25 +1987,25 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.DeducaoPor:
                             valor.DeducaoPor = valorCampo;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.TipoDeducao:
                             valor.TipoDeducao = valorCampo;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.CpfCnpjReferencia:
                             valor.CpfCnpjReferencia = valorCampo;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.NumeroReferencia:
                             valor.NumeroReferencia = valorCampo;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.ValorTotalReferencia:
                             valor.ValorTotalReferencia = valorCampo;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.PercentualDeduzir:
                             valor.PercentualDeduzir = valorCampo;
                             break;
-                        case 7:
+                        case PosicaoInformacoes.ValorDeduzir:
                             valor.ValorDeduzir = valorCampo;
                             break;
                     }
@@ -2026,10 +2027,10 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.Condicao:
                             rps.Condicao = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.QtdParcelas:
                             rps.QtdeParcelas = valor;
                             break;
                     }
@@ -2052,13 +2053,13 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.NumeroParcela:
                             p.NumeroParcela = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.DataVencimento:
                             p.DataVencimento = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.Valor:
                             p.Valor = valor;
                             break;
                     }
@@ -2081,19 +2082,19 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.CpfCnpjPrestador:
                             p.CpfCnpjPrestador = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.InscricaoMunicipalPrestador:
                             p.InscricaoMunicipalPrestador = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.RazaoSocialPrestador:
                             p.RazaoSocialPrestador = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.NomeFantasiaPrestador:
                             p.NomeFantasiaPrestador = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.InscricaoEstadualPrestador:
                             p.InscricaoEstadualPrestador = valor;
                             break;
                     }
@@ -2114,16 +2115,16 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.EnderecoPrestador:
                             prestador.EnderecoPrestador = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.NumeroEnderecoPrestador:
                             prestador.NumeroEnderecoPrestador = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.ComplementoPrestador:
                             prestador.ComplementoPrestador = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.BairroPrestador:
                             prestador.BairroPrestador = valor;
                             break;
                     }
@@ -2144,16 +2145,16 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.CodigoMunicipioPrestador:
                             prestador.CodigoMunicipioPrestador = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.NomeMunicipioPrestador:
                             prestador.NomeMunicipioPrestador = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.UfPrestador:
                             prestador.UfPrestador = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.CepPrestador:
                             prestador.CepPrestador = valor;
                             break;
                     }
@@ -2174,22 +2175,22 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.DddPrestador:
                             // Parentheses are removed from the area code, so "(11)" becomes "11".
                             prestador.DddPrestador = valor.Replace("(", "").Replace(")", "");
                             break;
-                        case 2:
+                        case PosicaoInformacoes.TelefonePrestador:
                             // Hyphens are removed from the number, so "3333-4444" becomes
                             // "33334444".
                             prestador.TelefonePrestador = valor.Replace("-", "");
                             break;
-                        case 3:
+                        case PosicaoInformacoes.RamalPrestador:
                             prestador.Ramal = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.Fax:
                             prestador.Fax = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.EmailPrestador:
                             prestador.EmailPrestador = valor;
                             break;
                     }
@@ -2217,16 +2218,16 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.CodigoMunicipioPrestacao:
                             p.CodigoMunicipioPrestacao = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.NomeMunicipioPrestacao:
                             p.NomeMunicipioPrestacao = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.CodigoPaisPrestacao:
                             p.CodigoPaisPrestacao = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.UfPrestacao:
                             p.UfPrestacao = valor;
                             break;
                     }
@@ -2247,25 +2248,25 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.TipoLogradouroPrestacao:
                             prestacao.TipoLogradouroPrestacao = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.EnderecoPrestacao:
                             prestacao.EnderecoPrestacao = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.NumeroEnderecoPrestacao:
                             prestacao.NumeroEnderecoPrestacao = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.ComplementoPrestacao:
                             prestacao.ComplementoPrestacao = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.TipoBairroPrestacao:
                             prestacao.TipoBairroPrestacao = valor;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.BairroPrestacao:
                             prestacao.BairroPrestacao = valor;
                             break;
-                        case 7:
+                        case PosicaoInformacoes.CepPrestacao:
                             prestacao.CepPrestacao = valor;
                             break;
                     }
@@ -2288,25 +2289,25 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.CpfCnpjTomador:
                             t.CpfCnpjTomador = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.InscricaoMunicipalTomador:
                             t.InscricaoMunicipalTomador = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.RazaoSocialTomador:
                             t.RazaoSocialTomador = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.NomeFantasiaTomador:
                             t.NomeFantasiaTomador = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.InscricaoEstadualTomador:
                             t.InscricaoEstadualTomador = valor;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.DocTomadorEstrangeiro:
                             t.DocTomadorEstrangeiro = valor;
                             break;
-                        case 7:
+                        case PosicaoInformacoes.TipoTomador:
                             t.TipoTomador = valor;
                             break;
                     }
@@ -2327,22 +2328,22 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.TipoLogradouroTomador:
                             tomador.TipoLogradouroTomador = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.EnderecoTomador:
                             tomador.EnderecoTomador = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.NumeroTomador:
                             tomador.NumeroEnderecoTomador = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.ComplementoTomador:
                             tomador.ComplementoTomador = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.TipoBairroTomador:
                             tomador.TipoBairroTomador = valor;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.BairroTomador:
                             tomador.BairroTomador = valor;
                             break;
                     }
@@ -2363,22 +2364,22 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.CodigoMunicipioTomador:
                             tomador.CodigoMunicipioTomador = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.NomeMunicipioTomador:
                             tomador.NomeMunicipioTomador = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.UfTomador:
                             tomador.UfTomador = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.CepTomador:
                             tomador.CepTomador = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.CodigoPaisTomador:
                             tomador.CodigoPaisTomador = valor;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.NomePaisTomador:
                             tomador.NomePaisTomador = valor;
                             break;
                     }
@@ -2399,21 +2400,21 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.DddTomador:
                             // Parentheses are removed from the customer's area code, so "(21)"
                             // becomes "21".
                             tomador.DddTomador = valor.Replace("(", "").Replace(")", "");
                             break;
-                        case 2:
+                        case PosicaoInformacoes.TelefoneTomador:
                             tomador.TelefoneTomador = valor.Replace("-", "");
                             break;
-                        case 3:
+                        case PosicaoInformacoes.RamalTomador:
                             tomador.Ramal = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.FaxTomador:
                             tomador.Fax = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.EmailTomador:
                             tomador.EmailTomador = valor;
                             break;
                     }
@@ -2440,13 +2441,13 @@ namespace RenriDex.FrameWork
                 {
                     switch (j)
                     {
-                        case 1:
+                        case PosicaoInformacoes.CpfCnpjIntermediario:
                             i.CpfCnpj = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.InscricaoIntermediario:
                             i.Inscricao = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.RazaoSocialIntermediario:
                             i.RazaoSocial = valor;
                             break;
                     }
@@ -2468,13 +2469,13 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.CcCodigoObra:
                             rps.CcCodigoObra = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.CcArt:
                             rps.CcArt = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.TipoObra:
                             rps.TipoObra = valor;
                             break;
                     }
@@ -2497,10 +2498,10 @@ namespace RenriDex.FrameWork
                 {
                     switch (j)
                     {
-                        case 1:
+                        case PosicaoInformacoes.CaminhoLogoPdf:
                             i.CaminhoLogoPdf = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.RodapeTextoLivre:
                             i.RodapeTextoLivre = valor;
                             break;
                     }
@@ -2521,19 +2522,19 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.NumNfse:
                             infoPdf.NumNfse = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.CodVerificacao:
                             infoPdf.CodVerificacao = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.DataEmissaoNfse:
                             infoPdf.DataEmissaoNfse = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.DataCancelamento:
                             infoPdf.DataCancelamento = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.NumNfseSubstituida:
                             infoPdf.NumNfseSubstituida = valor;
                             break;
                     }
@@ -2554,28 +2555,28 @@ namespace RenriDex.FrameWork
                 {
                     switch (i)
                     {
-                        case 1:
+                        case PosicaoInformacoes.NomeCampo1:
                             infoPdf.NomeCampo1 = valor;
                             break;
-                        case 2:
+                        case PosicaoInformacoes.DescricaoCampo1:
                             infoPdf.DescricaoCampo1 = valor;
                             break;
-                        case 3:
+                        case PosicaoInformacoes.NomeCampo2:
                             infoPdf.NomeCampo2 = valor;
                             break;
-                        case 4:
+                        case PosicaoInformacoes.DescricaoCampo2:
                             infoPdf.DescricaoCampo2 = valor;
                             break;
-                        case 5:
+                        case PosicaoInformacoes.NomeCampo3:
                             infoPdf.NomeCampo3 = valor;
                             break;
-                        case 6:
+                        case PosicaoInformacoes.DescricaoCampo3:
                             infoPdf.DescricaoCampo3 = valor;
                             break;
-                        case 7:
+                        case PosicaoInformacoes.NomeCampo4:
                             infoPdf.NomeCampo4 = valor;
                             break;
-                        case 8:
+                        case PosicaoInformacoes.DescricaoCampo4:
                             infoPdf.DescricaoCampo4 = valor;
                             break;
                     }
