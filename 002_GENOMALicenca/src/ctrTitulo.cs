@@ -254,15 +254,13 @@ namespace GENOMA.Licenca
 
         private void MouseEntrar(object sender, EventArgs e)
         {
-            ctrTitulo titulo1 = this;
-            titulo1.BackColor = (this.div1.BackColor = (this.div2.BackColor = (this.div3.BackColor = (this.div4.BackColor = (this.lblHistorico.BackColor = (this.lblCodigo.BackColor = (this.lblValor.BackColor = (this.lblVencimento.BackColor = this.pbBotao.BackColor = Color.FromArgb(0xeb, 0xf3, 0xfb)))))))));
+            this.BackColor = (this.div1.BackColor = (this.div2.BackColor = (this.div3.BackColor = (this.div4.BackColor = (this.lblHistorico.BackColor = (this.lblCodigo.BackColor = (this.lblValor.BackColor = (this.lblVencimento.BackColor = this.pbBotao.BackColor = Color.FromArgb(0xeb, 0xf3, 0xfb)))))))));
             Application.DoEvents();
         }
 
         private void MouseSair(object sender, EventArgs e)
         {
-            ctrTitulo titulo1 = this;
-            titulo1.BackColor = (this.div1.BackColor = (this.div2.BackColor = (this.div3.BackColor = (this.div4.BackColor = (this.lblHistorico.BackColor = (this.lblCodigo.BackColor = (this.lblValor.BackColor = (this.lblVencimento.BackColor = this.pbBotao.BackColor = Color.Transparent))))))));
+            this.BackColor = (this.div1.BackColor = (this.div2.BackColor = (this.div3.BackColor = (this.div4.BackColor = (this.lblHistorico.BackColor = (this.lblCodigo.BackColor = (this.lblValor.BackColor = (this.lblVencimento.BackColor = this.pbBotao.BackColor = Color.Transparent))))))));
             Application.DoEvents();
         }
     }
