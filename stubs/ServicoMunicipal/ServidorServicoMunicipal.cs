@@ -266,10 +266,9 @@ namespace ServicoMunicipal
         {
             if (e.Name.NamespaceName == "http://www.w3.org/2000/09/xmldsig#")
                 return new XElement(e);
-            var copia = new XElement(ns + e.Name.LocalName,
+            return new XElement(ns + e.Name.LocalName,
                 e.Attributes().Where(a => !a.IsNamespaceDeclaration),
                 e.Nodes().Select(n => n is XElement ? (object)NoNamespace((XElement)n, ns) : n is XText ? new XText(((XText)n).Value) : null));
-            return copia;
         }
 
         public static string DataHora(DateTime d) { return d.ToString("yyyy-MM-dd'T'HH:mm:ss"); }
