@@ -18,7 +18,6 @@ namespace ServicoMunicipal
         public XNamespace Tipos;
         /// <summary>Namespace of a reply root and of its own elements, by the reply's name; Tipos when null.</summary>
         public Func<string, XNamespace> Raiz;
-        /// <summary>Codes of this provider's error messages.</summary>
         /// <summary>ABRASF 1.0 reply element of a cancellation: Cancelamento (tcCancelamentoNfse) or RetCancelamento.</summary>
         public string ElementoCancelamento = "Cancelamento";
         /// <summary>Element of the confirmation inside NfseCancelamento (Confirmacao, or ConfirmacaoCancelamento).</summary>
@@ -27,6 +26,7 @@ namespace ServicoMunicipal
         public bool NumeroNoPedido;
         /// <summary>The cancellation reply is the short form: Sucesso, DataHora (and a MensagemRetorno when refused).</summary>
         public bool CancelamentoSimples;
+        /// <summary>Codes of this provider's error messages.</summary>
         public string ErroProtocolo = "E86", ErroRps = "E4", ErroNfse = "E78", ErroCancelada = "E79";
 
         public Abrasf(string provedor, Armazem armazem, XNamespace ns)

@@ -250,7 +250,7 @@ namespace ServicoMunicipal
             return x == null ? null : x.Value.Trim();
         }
 
-        /// <summary>Text of the first of these paths found (each "A/B/C" by local names below e).</summary>
+        /// <summary>Text at this path below e ("A/B/C": each part the first descendant with that local name), or null.</summary>
         public static string Caminho(this XElement e, string caminho)
         {
             var atual = e;
