@@ -78,26 +78,6 @@ namespace RenriDex.AraucariaV100
             return retorno;
         }
 
-        /// <summary>
-        /// Same output as the single-list overload, repeated for each list in order.
-        /// </summary>
-        private static string ProcessarListaMensagemRetorno(IEnumerable<ListaMensagemRetorno> lmr)
-        {
-            string retorno = string.Empty;
-            foreach (var item in lmr)
-            {
-                if (item.MensagemRetorno != null)
-                {
-                    retorno += ProcessarMensagemRetorno(item.MensagemRetorno);                    
-                }
-                else
-                {
-                    retorno += "MensagemRetorno|<Codigo>Nenhum|<Mensagem>Vazia|<Correcao>Vazia...Retorno do Município sem informações.|" + Environment.NewLine;
-                }
-            }
-            return retorno;
-        }
-
         private static string retEnviarLoteRpsResposta(string xml)
         {
             string resposta = string.Empty;

@@ -76,24 +76,6 @@ namespace RenriDex.BHISSV10
             return retorno;
         }
 
-        /// <summary>
-        /// Handles several message lists in one go. Each list yields either its message lines or
-        /// the "no information" line.
-        /// </summary>
-        private static string ProcessarListaMensagemRetorno(IEnumerable<ListaMensagemRetorno> lmr)
-        {
-            string retorno = string.Empty;
-            foreach (ListaMensagemRetorno msg in lmr)
-            {
-                if (msg.MensagemRetorno != null)
-                    retorno += ProcessarMensagemRetorno(msg.MensagemRetorno);
-                else
-                    retorno += "MensagemRetorno|<Codigo>Nenhum|<Mensagem>Vazia|<Correcao>Vazia...Retorno do Município sem informações.|"
-                        + Environment.NewLine;
-            }
-            return retorno;
-        }
-
         private static string retEnviarLoteRpsResposta(string xml)
         {
             string result = string.Empty;
