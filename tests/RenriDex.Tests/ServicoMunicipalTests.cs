@@ -548,10 +548,13 @@ namespace RenriDex.Tests
         public void AssessorPublico_envia_consulta_e_cancela()
         {
             string rps;
-            var protocolo = Campo(Txt(PontaGrossa, Main.RecepcionarLoteRpsTxt(H, PontaGrossa, LoteGn(out rps), Usuario, SenhaWs)), "Protocolo", 1);
+            var envio = Txt(PontaGrossa, Main.RecepcionarLoteRpsTxt(H, PontaGrossa, LoteGn(out rps), Usuario, SenhaWs));
+            var lote = Campo(envio, "Protocolo", 1);
+            var protocolo = Campo(envio, "Protocolo", 3);
+            Assert.NotEqual(lote, protocolo); // o protocolo do serviço, não o número do lote
             var consulta = Txt(PontaGrossa, Main.ConsultarLoteGenerico(H, PontaGrossa, Cnpj, Im, protocolo, Usuario, SenhaWs));
             Assert.Equal(rps, Campo(consulta, "NFSe", 6));
-            var canc = Txt(PontaGrossa, Main.CancelarNfseAssessorPublico(H, PontaGrossa, Cnpj, Im, protocolo, rps, Usuario, SenhaWs));
+            var canc = Txt(PontaGrossa, Main.CancelarNfseAssessorPublico(H, PontaGrossa, Cnpj, Im, lote, rps, Usuario, SenhaWs));
             Assert.StartsWith("Cancelamento|", canc);
         }
 

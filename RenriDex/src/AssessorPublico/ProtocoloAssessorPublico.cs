@@ -98,7 +98,7 @@ namespace RenriDex.AssessorPublico
         protected static string RetProtocolo(string xml)
         {
             var root = (Protocolo)LoadObject(xml, typeof(Protocolo));
-            return "Protocolo|" + root.NumeroLote + "|" + root.DataRecebimento + "|" + root.NumeroLote + "|";
+            return "Protocolo|" + root.NumeroLote + "|" + root.DataRecebimento + "|" + root.ProtocoloAssessorPublico + "|";
         }
 
         protected static string RetNfseCancelamento(string xml)
