@@ -268,9 +268,13 @@ using (NDC.Push("ConvertEnviarLoteRpsEnvioToTxt"))
                 LinhaK1 = LinhaK1.Replace("ContatoTelefone", tomador.Element(real + "Contato").Element(real + "Telefone") != null ? tomador.Element(real + "Contato").Element(real + "Telefone").Value : "");
                 LinhaK1 = LinhaK1.Replace("EMAILTOMADOR", tomador.Element(real + "Contato").Element(real + "Email") != null ? tomador.Element(real + "Contato").Element(real + "Email").Value : "");
             }
+            else
+            {
+                LinhaK1 = LinhaK1.Replace("ContatoTelefone", "").Replace("EMAILTOMADOR", "");
+            }
 
             // K, L and M are appended whether or not their source elements exist. When a source
-            // element is absent, the template text is kept as is.
+            // element is absent, their fields are left empty.
             sb.Append(LinhaK1);
 
             var intermediario = infDPS.Element(real + "Intermediario");
@@ -283,6 +287,10 @@ using (NDC.Push("ConvertEnviarLoteRpsEnvioToTxt"))
                 LinhaL1 = LinhaL1.Replace("RazaoSocialIntermediario", intermediario.Element(real + "RazaoSocial").Value);
                 LinhaL1 = LinhaL1.Replace("InscricaoIntermediario", intermediario.Element(real + "IdentificacaoIntermediario").Element(real + "InscricaoMunicipal").Value);
             }
+            else
+            {
+                LinhaL1 = LinhaL1.Replace("CpfCnpjIntermediario", "").Replace("RazaoSocialIntermediario", "").Replace("InscricaoIntermediario", "");
+            }
 
             sb.Append(LinhaL1);
             
@@ -292,6 +300,10 @@ using (NDC.Push("ConvertEnviarLoteRpsEnvioToTxt"))
             {               
                 LinhaM1 = LinhaM1.Replace("CCCodigoObra", infDPS.Element(real + "ConstrucaoCivil").Element(real + "CodigoObra").Value);
                 LinhaM1 = LinhaM1.Replace("CCArt", infDPS.Element(real + "ConstrucaoCivil").Element(real + "Art").Value);
+            }
+            else
+            {
+                LinhaM1 = LinhaM1.Replace("CCCodigoObra", "").Replace("CCArt", "");
             }
 
             sb.Append(LinhaM1);
