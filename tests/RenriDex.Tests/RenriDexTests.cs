@@ -26,6 +26,7 @@ namespace RenriDex.Tests
         private const string Curitiba = "4106902";       // AbrasfV201 (ABRASF 2.01), Versao 2
         private const string FeiraDeSantana = "2910800"; // WebissV10 (ABRASF 1.0)
         private const string Campinas = "3509502";       // DsfV10
+        private const string SaoLuis = "2111300";        // DsfSaoLuisV10
         private const string SaoPaulo = "3550308";       // TiplanSPV22
         private const string Londrina = "4113700";       // LondrinaV10
         private const string DuqueDeCaxias = "3301702";  // BoaNotaV10
@@ -343,6 +344,10 @@ namespace RenriDex.Tests
 
             Assert.Equal(new[] { "Protocolo|EnvioLoteRps|6291|False|7|11222333000181|2024-01-15T10:00:00|0|0|0||||1|", "Erro|203|Assinatura invalida|" },
                 Linhas(Main.ConverterXml2Txt(Campinas, xml)));
+            // a nota consultada leva o valor a deduzir
+            Assert.Equal("NFSe|55|AB12|2024-01-15|A|NF|101|10||||" + Environment.NewLine, Main.ConverterXml2Txt(SaoLuis, "<RetornoConsultaLote><ListaNFSe><ConsultaNFSe>" +
+                "<NumeroNFe>55</NumeroNFe><CodigoVerificacao>AB12</CodigoVerificacao><SerieRPS>NF</SerieRPS><NumeroRPS>101</NumeroRPS>" +
+                "<DataEmissaoRPS>2024-01-15</DataEmissaoRPS><TipoRecolhimento>A</TipoRecolhimento><ValorDeduzir>10</ValorDeduzir></ConsultaNFSe></ListaNFSe></RetornoConsultaLote>"));
         }
 
         [Fact]

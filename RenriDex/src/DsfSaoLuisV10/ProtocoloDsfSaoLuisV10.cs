@@ -139,7 +139,7 @@
                         if (tpNFSeConsultada.ValorDeduzirSpecified.Equals(true))
                             valorDeduzir = tpNFSeConsultada.ValorDeduzir.ToString();
 
-                        _lineNfseConsultada = _lineNfseConsultada + "NFSe|" + tpNFSeConsultada.NumeroNFe + csv + tpNFSeConsultada.CodigoVerificacao + csv + tpNFSeConsultada.DataEmissaoRPS + csv + tpNFSeConsultada.TipoRecolhimento + csv + tpNFSeConsultada.SerieRPS + csv + tpNFSeConsultada.NumeroRPS + csv + csv + csv + csv + csv + Environment.NewLine;
+                        _lineNfseConsultada = _lineNfseConsultada + "NFSe|" + tpNFSeConsultada.NumeroNFe + csv + tpNFSeConsultada.CodigoVerificacao + csv + tpNFSeConsultada.DataEmissaoRPS + csv + tpNFSeConsultada.TipoRecolhimento + csv + tpNFSeConsultada.SerieRPS + csv + tpNFSeConsultada.NumeroRPS + csv + valorDeduzir + csv + csv + csv + csv + Environment.NewLine;
                     }
                 }
                 #endregion
