@@ -31,6 +31,7 @@ namespace RenriDex.Tests
         private const string Londrina = "4113700";       // LondrinaV10
         private const string DuqueDeCaxias = "3301702";  // BoaNotaV10
         private const string Salvador = "2927408";       // SalvadorBAV10
+        private const string Paranagua = "4118204";      // EloTechV201
         private const string Desconhecido = "9999999";
 
         private static readonly string Saida = Path.GetDirectoryName(typeof(RenriDexTests).Assembly.Location);
@@ -268,7 +269,7 @@ namespace RenriDex.Tests
         }
 
         [Fact]
-        public void CriarXmlEnvio_LoteAbrasfMalFormado_DevolveOErroDeValidacao()
+        public void LoteAbrasfMalFormado_DevolveOErroDeValidacao()
         {
             var lote = Lote("lote-abrasf.txt").Replace("D|1|2024-01-15T10:00:00|1|0|2|2|1|2024-01-15|", "D|1|2024-01-15T10:00:00|");
 
@@ -276,6 +277,7 @@ namespace RenriDex.Tests
 
             Assert.Equal("RetNfseEasy", XDocument.Parse(xml).Root.Name.LocalName);
             Assert.Equal(-1020, Ret(xml).Codigo);
+            Assert.Equal(-1020, Ret(Main.RecepcionarLoteRpsTxtV2("H", Paranagua, lote, "", "")).Codigo); // o envio também, antes do certificado
         }
 
         [Fact]

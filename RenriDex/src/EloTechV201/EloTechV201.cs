@@ -166,6 +166,8 @@ namespace RenriDex.EloTechV201
                 try
                 {
                     var loteRps = GerarLoteRps(out posicaoCodigo, conteudoLoteTxt);
+                    if (loteRps is string)
+                        return (string)loteRps;
 
                     ProjetoBase.Log.Debug("Inicializando objeto (Sincrono)");
 
