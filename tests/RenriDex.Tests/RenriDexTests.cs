@@ -180,6 +180,28 @@ namespace RenriDex.Tests
             Assert.Equal("0.05", rps.Descendants().Single(e => e.Name.LocalName == "AliquotaServicos").Value.TrimEnd('0'));
         }
 
+        [Fact]
+        public void CriarXmlEnvio_LoteDeLarguraFixa()
+        {
+            // cabeçalho 1, um RPS (2) isento em São Paulo, um cupom (3) e o rodapé 9 com 5,00 de deduções
+            const string inicio = "A    00000000010120240115";
+            const string valores = "000000000010000000000000000000026600500" + "22" + "99888777000166";
+            var lote = string.Join("\n", "1001123456782024011520240115" + "11222333000181",
+                "2RPS  " + inicio + "I" + valores + new string('0', 20) + "TOMADOR TESTE SA".PadRight(75) + new string(' ', 123) +
+                    "3550308".PadRight(50) + "SP01001000" + new string(' ', 75) + "Desenvolvimento de sistemas",
+                "3RPS-C" + inicio.Replace("101", "102") + "T" + valores + "Cupom fiscal",
+                "9" + "0000002" + "000000000015000" + "000000000000500");
+
+            var xml = XDocument.Parse(Main.CriarXmlEnvio(SaoPaulo, lote));
+
+            var cabecalho = xml.Descendants().Single(e => e.Name.LocalName == "Cabecalho");
+            Assert.Equal("1", cabecalho.Attribute("Versao").Value);
+            Assert.Equal(5m, decimal.Parse(cabecalho.Elements().Single(e => e.Name.LocalName == "ValorTotalDeducoes").Value, System.Globalization.CultureInfo.InvariantCulture));
+            var rps = xml.Descendants().Where(e => e.Name.LocalName == "RPS").ToList();
+            Assert.Equal(new[] { "RPS", "RPS-C" }, rps.Select(r => r.Elements().Single(e => e.Name.LocalName == "TipoRPS").Value));
+            Assert.Equal("A", rps[0].Elements().Single(e => e.Name.LocalName == "TributacaoRPS").Value);
+        }
+
         // ---------------------------------------------------------------- regras
 
         [Fact]

@@ -620,7 +620,7 @@ namespace RenriDex.TiplanSPV22
                 ProjetoBase.Log.Debug("Entrando no método e carregando dados para formatar o cabeçalho.");
                 inscMuncPrestador = string.Empty;
 
-                var pedEnvioLoteCabec = new PedidoEnvioLoteRPSCabecalho();
+                var pedEnvioLoteCabec = new PedidoEnvioLoteRPSCabecalho { Versao = VersaoSchema };
                 try
                 {
                     // The remitter is read from columns 29 to 42. A header line too short to reach
@@ -661,13 +661,14 @@ namespace RenriDex.TiplanSPV22
                 };
 
                 if (GetInfo(linha, 1, 1) == "2")
-                    ret.TipoRPS = GetInfo(linha, 1, 1).ToUpper() == "RPS" ? nsTiplanSPV22.tpTipoRPS.RPS : nsTiplanSPV22.tpTipoRPS.RPSM;
+                    ret.TipoRPS = GetInfo(linha, 2, 5).ToUpper() == "RPS" ? nsTiplanSPV22.tpTipoRPS.RPS : nsTiplanSPV22.tpTipoRPS.RPSM;
                 else if (GetInfo(linha, 1, 1) == "3")
                     ret.TipoRPS = nsTiplanSPV22.tpTipoRPS.RPSC;
 
                 ret.DataEmissao = ConvertUtils.StringAAAAMMDDToDate(GetInfo(linha, 24, 8));
 
-                // The status character at position 32 also selects the taxation type. C and E set
+                // The status character at position 32 also selects the taxation type; I (exempt)
+                // and J (ISS suspended by court order) are the schema's A and X. C and E set
                 // the status instead and leave taxation unset. Any other character aborts the
                 // whole batch.
                 if ("TIFJ".IndexOf(GetInfo(linha, 32, 1)) >= 0)
@@ -681,6 +682,7 @@ namespace RenriDex.TiplanSPV22
                         case "F":
                             ret.TributacaoRPS = nsTiplanSPV22.tpTributacaoNFe.F;
                             break;
+                        case "I":
                         case "A":
                             ret.TributacaoRPS = nsTiplanSPV22.tpTributacaoNFe.A;
                             break;
@@ -696,6 +698,7 @@ namespace RenriDex.TiplanSPV22
                         case "P":
                             ret.TributacaoRPS = nsTiplanSPV22.tpTributacaoNFe.P;
                             break;
+                        case "J":
                         case "X":
                             ret.TributacaoRPS = nsTiplanSPV22.tpTributacaoNFe.X;
                             break;
@@ -821,6 +824,7 @@ namespace RenriDex.TiplanSPV22
                 // "000000000100000" becomes 1000.00.
                 cabec.ValorTotalServicos = Decimal.Parse(GetInfo(linha, 9, 15)) / 100;
                 cabec.ValorTotalDeducoes = Decimal.Parse(GetInfo(linha, 24, 15)) / 100;
+                cabec.ValorTotalDeducoesSpecified = cabec.ValorTotalDeducoes > 0;
 
                 return cabec;
             }
@@ -1126,7 +1130,7 @@ namespace RenriDex.TiplanSPV22
                     string inscMuncPrestador = string.Empty;
 
                     // Each line is routed by its first character: 1 is the header, 2 is an RPS, 3
-                    // is ignored and 9 is the trailer. Other first characters are skipped. An
+                    // a coupon (RPS-C) and 9 is the trailer. Other first characters are skipped. An
                     // empty line makes Substring throw.
                     while ((linha = myReader.ReadLine()) != null)
                     {
@@ -1139,9 +1143,8 @@ namespace RenriDex.TiplanSPV22
                                 cabec = CarregaCabecalho(linha, out inscMuncPrestador);
                                 break;
                             case "2":
-                                rps.Add(CarregaRPS(linha, inscMuncPrestador));
-                                break;
                             case "3":
+                                rps.Add(CarregaRPS(linha, inscMuncPrestador));
                                 break;
                             case "9":
                                 // CarregaRodaPe writes into the same header object, so the return
