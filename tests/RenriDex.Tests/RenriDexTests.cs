@@ -355,6 +355,8 @@ namespace RenriDex.Tests
                 Main.ConverterXml2Txt(DuqueDeCaxias, "<ConsultarNfseRpsResposta" + ns + lista + "</ConsultarNfseRpsResposta>"));
             Assert.Equal("MensagemRetorno|E92|RPS nao encontrado||" + Environment.NewLine,
                 Main.ConverterXml2Txt(Salvador, "<ConsultarSituacaoLoteRpsResposta" + ns + lista + "</ConsultarSituacaoLoteRpsResposta>"));
+            Assert.Equal("MensagemRetorno|E92|RPS nao encontrado||" + Environment.NewLine,
+                Main.ConverterXml2Txt(DuqueDeCaxias, "<ConsultarSituacaoLoteRpsResposta" + ns + lista + "</ConsultarSituacaoLoteRpsResposta>"));
         }
 
         [Fact]

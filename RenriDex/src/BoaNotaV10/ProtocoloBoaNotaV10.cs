@@ -146,9 +146,9 @@ namespace RenriDex.BoaNotaV10
 
        
             // The header "Situacao|" comes first, followed by the batch number field, then the
-            // status line and then the messages; when the reply cannot be read only "Situacao|" is
-            // returned.
-            return campos + sRet + msgRet;
+            // status line and then the messages. A reply with no status, such as an error reply,
+            // gives the message lines alone.
+            return (Situacao.Length > 0 ? campos + sRet : string.Empty) + msgRet;
 
         }
 
